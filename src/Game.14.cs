@@ -394,7 +394,7 @@ namespace DragonWars
             filmNext = false;
         }
 
-        private void FilmNote(string text, string who = null)
+        private void FilmNote(string text = null, string who = null)
         {
             filmWho = who; filmCap = text;
             filmCapT0 = Time.unscaledTime;     // type-on (FilmShown)

@@ -86,7 +86,7 @@ public partial class Game : MonoBehaviour {
  }
  // Column slots shift on/off with partyCol01, which eases toward its target rather than snapping.
  // partyCheckAt throttles the per-frame collision test.
- void FilmWalk(List<GameObject> who, List<Vector3> from, Vector3 by, float k, bool moving) {
+ void FilmWalk(List<GameObject> who, List<Vector3> from, Vector3 by, float k, bool moving = true) {
   bool party = who == partyList && who.Count == partyLine.Count && who.Count > 0;
   if (party) {
    float now = Time.unscaledTime;
@@ -187,7 +187,7 @@ public partial class Game : MonoBehaviour {
   films["sunken"] = FilmSunken;
   films["lansk"] = FilmLansk;
   films["fall"] = FilmFall;
-  films["cave"] = FilmCave;
+  films["cave"] = TheCave;
   films["shrine"] = FilmShrine;
   films["valley"] = () => FilmEyes(true);
   films["arrive78"] = () => FilmArrival(78);

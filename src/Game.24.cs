@@ -91,7 +91,7 @@ namespace DragonWars
             n[evt] = (byte)(m.Length & 0xff);
             n[evt + 1] = (byte)(m.Length >> 8);
 
-            DwCellLayout chk = new DwCellLayout();
+            ic chk = new ic();
             chk.W = info.Width;
             chk.H = info.Height;
             chk.g = info.GridOffset;
@@ -107,10 +107,10 @@ namespace DragonWars
             }
             // Cells are moved only if one order matched and the tiles still hold their unpatched
             // values, so the map edit below is never applied to a grid of a different layout.
-            if ((chk.same | chk.flip) && n[uy(7, 9, ref chk)] == 20 && n[uy(8, 8, ref chk)] == 0)
+            if ((chk.same | chk.flip) && n[BlueAt(7, 9, chk.flip, chk.same, chk.W, chk.H, chk.g)] == 20 && n[BlueAt(8, 8, chk.flip, chk.same, chk.W, chk.H, chk.g)] == 0)
             {
-                n[uy(7, 9, ref chk)] = FerryX;
-                n[uy(8, 8, ref chk)] = 20;
+                n[BlueAt(7, 9, chk.flip, chk.same, chk.W, chk.H, chk.g)] = FerryX;
+                n[BlueAt(8, 8, chk.flip, chk.same, chk.W, chk.H, chk.g)] = 20;
             }
 
             v.ReplaceMem(72, n);

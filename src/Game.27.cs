@@ -168,7 +168,7 @@ namespace DragonWars
             return t;
         }
 
-        static Material HallMat(Texture2D tex, Color col, float tu, float tv, float gloss)
+        static Material HallMat(Texture2D tex, Color col, float tu = 1f, float tv = 1f, float gloss = 0f)
         {
             var m = new Material(Shader.Find("Standard")) { color = col };
             // With a null texture the material is flat colour and tu/tv are unused.

@@ -588,7 +588,7 @@ namespace DragonWars
         void HelpInput()
         {
             // Escape only closes the overlay and is ignored in a frame where F1 toggled it.
-            if (Input.GetKeyDown(KeyCode.F1) && state != State.Boot
+            if (Input.GetKeyDown(KeyCode.F1) && state != State.Title
                 && GUIUtility.keyboardControl == 0)              // never inside a text box
                 helpOpen = !helpOpen;
             else if (helpOpen && Input.GetKeyDown(KeyCode.Escape)) helpOpen = false;

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace DragonWars {
     public partial class Game : MonoBehaviour {
         // --- Movement between maps ---
-        private void LoadMap(int index, int startX, int startY) {
+        private void LoadMap(int index, int startX = -1, int startY = -1) {
             if (arenaOn) ArenaCleanup();
             int fromId = map != null ? map.id : -1;
             if (fromId >= 0) cameFromMap = fromId;

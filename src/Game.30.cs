@@ -145,7 +145,7 @@ namespace DragonWars
 			GUI.DrawTexture(new Rect(0f, 0f, 1280f, 720f), this.white);
 			GUI.color = Color.white;
 			Rect panel = new Rect(240f, 60f, 800f, 580f);
-			Game.Box(panel);
+			Box(panel);
 			GUI.Label(new Rect(panel.x + 20f, panel.y + 12f, 200f, 34f), "Journal  (J)", this.bold);
 			float tabX = panel.xMax - 600f;
 			if (Game.Assisted && GUI.Button(new Rect(tabX, panel.y + 10f, 70f, 30f), "Guide", this.button))
@@ -672,12 +672,12 @@ namespace DragonWars
 		/// Resets the options and quit-confirm submenus so the pause menu always opens at its top
 		/// level. A time scale of 0 freezes everything driven by scaled time.
 		/// </summary>
-		private void SetPaused(bool p)
+		private void SetPaused(bool paused)
 		{
-			this.paused = p;
+			this.paused = paused;
 			this.optionsOpen = false;
 			this.confirmQuit = false;
-			Time.timeScale = (p ? 0f : 1f);
+			Time.timeScale = (paused ? 0f : 1f);
 		}
 
 		/// <summary>

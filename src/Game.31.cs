@@ -5,6 +5,9 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        /// <summary>Width and height of the 1280 x 720 canvas the menus are laid out on.</summary>
+        const float w = 1280f, h = 720f;
+
         /// <summary>The ESC menu: over a paused world, drawn last so it sits on top.</summary>
         void DrawPause()
         {

@@ -7,7 +7,7 @@ namespace DragonWars {
 
         // ===== Pit of Magan: cone geometry =====
 
-        static Mesh PitCone(float rBot, float rTop, float yBot, float yTop, int seg, bool cap, bool inward, float uvScale) {
+        static Mesh PitCone(float rBot, float rTop, float yBot, float yTop, int seg, bool cap, bool inward = false, float uvScale = 2f) {
             // Side wall of seg quads between two circles, with an optional flat cap at yTop.
             // Vertices come in pairs, bottom at an even index and top at the odd one after it, so
             // pair i starts at 2 × i.
@@ -167,7 +167,7 @@ namespace DragonWars {
         }
 
         ParticleSystem PitEmitter(Transform parent, Vector3 pos, float radius, float rate,
-            Vector2 size, Vector2 life, float rise, Gradient fade, float gravity, bool smoke) {
+            Vector2 size, Vector2 life, float rise, Gradient fade, float gravity, bool smoke = false) {
             var go = new GameObject(smoke ? "Smoke" : "Flames");
             go.transform.SetParent(parent, false);
             go.transform.localPosition = pos;

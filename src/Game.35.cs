@@ -43,7 +43,7 @@ namespace DragonWars
             {
                 // The storm grows along the walk, from z=-72 (0) to z=-10 (0.75), with 0.15 more
                 // once on the stair. For example, z=-41 gives 31/62*0.75=0.375.
-                if (pitPhase == PitPhase.Reynard) target = Mathf.Clamp01((pitPos.z + 72f) / 62f) * 0.75f + (pitInLedge ? 0.15f : 0f);
+                if (pitPhase == PitPhase.Walk) target = Mathf.Clamp01((pitPos.z + 72f) / 62f) * 0.75f + (pitInLedge ? 0.15f : 0f);
                 else if (pitPhase == PitPhase.Ledge || pitPhase == PitPhase.Cinematic) target = 1f;
             }
             // The storm moves at most 0.5 per second, so a full swing from calm to storm takes two
@@ -282,14 +282,14 @@ namespace DragonWars
             if (beatOpenFlag) { BeatInput(); PitAnimate(dt); PitCamPlace(); return; }
             PitAnimate(dt);
             // free look only when the eye is free: while walking, the mouse has to steer
-            PitCursor(pitPhase != PitPhase.Reynard);
+            PitCursor(pitPhase != PitPhase.Walk);
             if (pitPhase == PitPhase.Ledge || pitPhase == PitPhase.After)
             {
                 pitYaw += Input.GetAxis("Mouse X") * 2.6f;
                 pitPitch = Mathf.Clamp(pitPitch - Input.GetAxis("Mouse Y") * 2.6f, -60f, 60f);
             }
             // steering: ←/→ or A/D turn, ↑/↓ or W/S walk, Q/E sidestep, PgUp/PgDn or R/F look up and down
-            if (pitPhase == PitPhase.Reynard || pitPhase == PitPhase.After)
+            if (pitPhase == PitPhase.Walk || pitPhase == PitPhase.After)
             {
                 float turn = (Input.GetKey(KeyCode.RightArrow) || Input.GetKey(KeyCode.D) ? 1f : 0f)
                            - (Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.A) ? 1f : 0f);
@@ -312,7 +312,7 @@ namespace DragonWars
                 pitPos = new Vector3(cl.x, Mathf.Lerp(pitPos.y, gy, Mathf.Clamp01(dt * 12f)), cl.z);
                 // The ledge needs the eased height above 6.5 as well as the position, so you have
                 // to have actually climbed.
-                if (pitPhase == PitPhase.Reynard && pitInLedge && pitPos.z > -12.6f && pitPos.y > 6.5f)
+                if (pitPhase == PitPhase.Walk && pitInLedge && pitPos.z > -12.6f && pitPos.y > 6.5f)
                     pitPhase = PitPhase.Ledge;
             }
             else if (pitPhase == PitPhase.Ledge)
@@ -417,7 +417,7 @@ namespace DragonWars
             }
             if (!beatOpenFlag)
             {
-                if (pitPhase == PitPhase.Reynard && !pitThrown && t < 40f)
+                if (pitPhase == PitPhase.Walk && !pitThrown && t < 40f)
                     GUI.Label(new Rect(140f, 664f, 1000f, 28f),
                         "W / S  walk     A / D  turn     Q / E  sidestep     Shift  run        Climb the stair to the ledge above the Pit", small);
                 if (pitPhase == PitPhase.Ledge && !pitThrown)
@@ -481,7 +481,7 @@ namespace DragonWars
 
         // a 2D voice into the host, with an optional echo. Returns nothing if the file
         // is not here or there is no host - the sound is an ornament.
-        private AudioSource PitAudio(string clip, float vol, float pitch, bool loop, bool echo)
+        private AudioSource PitAudio(string clip, float vol, float pitch, bool loop = false, bool echo = true)
         {
             var ac = Resources.Load<AudioClip>("DragonWars/finale/" + clip);
             // Callers must allow for null, which comes back when the clip is not found or the host

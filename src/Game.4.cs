@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using LBLeveller;
-using GearArt;
 using MoonSharp.Interpreter;
 using MoonSharp.Interpreter.Loaders;
 using MScript = MoonSharp.Interpreter.Script;
@@ -368,7 +366,7 @@ namespace DragonWars
                     // The arguments are swapped so equipped items (true) sort before unequipped
                     // ones.
                     int c = IsEquipped(hh, b).CompareTo(IsEquipped(hh, a));
-                    if (c == 0) c = ts(a).CompareTo(ts(b));
+                    if (c == 0) c = SortRank(a).CompareTo(SortRank(b));
                     if (c == 0 && a.isArmor && b.isArmor) c = a.ArmorSlot.CompareTo(b.ArmorSlot);
                     if (c == 0) c = string.Compare(a.Title, b.Title, StringComparison.OrdinalIgnoreCase);
                     return c != 0 ? c : order[a].CompareTo(order[b]);

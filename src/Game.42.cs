@@ -465,11 +465,11 @@ namespace DragonWars
             if (!save && !load) return;
             // The start screen ignores F6 silently, and any other state but exploring answers "Not
             // now."
-            if (state != State.Explore && !(load && state == State.Start)) { if (state != State.Start) Say("Not now."); return; }
+            if (state != State.Explore && !(load && state == State.Title)) { if (state != State.Title) Say("Not now."); return; }
             if (ScriptRunning) { Say("Finish what you are doing first."); return; }
             if (save)
             {
-                if (state == State.Start) return; // no adventure to save yet
+                if (state == State.Title) return; // no adventure to save yet
                 try
                 {
                     Directory.CreateDirectory(SaveDir);

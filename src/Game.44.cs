@@ -341,7 +341,7 @@ namespace DragonWars
                 else HallForFight();
             }
             if (map.id == FinalBattleMapId && !arenaEntranceDone && !arenaEntering && (scriptFightGroup == 9 || scriptFightGroup == 6))
-            { arenaEntranceDone = arenaEntering = true; EnterArena(); StartCoroutine(NamtarEntrance()); return; }
+            { arenaEntranceDone = arenaEntering = true; EnterArena(); StartCoroutine(PitCinematic()); return; }
             if (map.id == FinalBattleMapId && arenaEntranceDone && !arenaEntering && !arenaRiseSkip && scriptFightGroup >= 6 && scriptFightGroup <= 9)
             { arenaEntering = true; StartCoroutine(NamtarRise()); return; }
             // The skip flag lasts for a single fight request.

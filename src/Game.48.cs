@@ -355,7 +355,7 @@ namespace DragonWars
             Pose(7, 4, 0);
             yield return new WaitForSecondsRealtime(1f);
             // step forward into the cutscene and shoot it until it ends
-            Step(DW1Actions.Up);
+            Step(dir);
             for (int i = 0; i < 24; i++)
             {
                 yield return new WaitForSecondsRealtime(0.55f);

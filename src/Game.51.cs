@@ -91,11 +91,11 @@ namespace DragonWars
                     yield return new WaitForSecondsRealtime(0.9f);
                     // A prompt is answered only while a script is actually waiting. Otherwise the
                     // tick just passes.
-                    if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.WaitKind.None)
+                    if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
                     {
                         File.AppendAllText(logPath, "stairs88 t" + trial + " asks (pending " + sh.Pending + "): "
                             + sh.Snapshot().Replace("\n", " | ") + Environment.NewLine);
-                        if (sh.Pending == ScriptHost.WaitKind.YesNo)
+                        if (sh.Pending == ScriptHost.YesNoReq)
                             sh.YesAnswer = true;
                         else
                             sh.KeyAnswer = '\x8d';
@@ -128,10 +128,10 @@ namespace DragonWars
             for (int i = 0; i < 10; i++)
             {
                 yield return new WaitForSecondsRealtime(0.9f);
-                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.WaitKind.None)
+                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
                 {
                     File.AppendAllText(logPath, "stairs88 walk asks: " + sh.Snapshot().Replace("\n", " | ") + Environment.NewLine);
-                    if (sh.Pending == ScriptHost.WaitKind.YesNo) sh.YesAnswer = true; else sh.KeyAnswer = '\x8d';
+                    if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = true; else sh.KeyAnswer = '\x8d';
                     sh.Release();
                 }
             }
@@ -162,10 +162,10 @@ namespace DragonWars
                 yield return new WaitForSecondsRealtime(0.9f);
                 // Before a body has been put, idle ticks are skipped and waiting goes on. After
                 // the put, the first idle tick ends the loop early.
-                if (state != Game.State.Script || sh == null || sh.Pending == ScriptHost.WaitKind.None) { if (put) break; else continue; }
+                if (state != Game.State.Script || sh == null || sh.Pending == ScriptHost.None) { if (put) break; else continue; }
                 string snap = sh.Snapshot();
                 File.AppendAllText(logPath, "putbody88 menu: " + snap.Replace("\n", " | ") + Environment.NewLine);
-                if (sh.Pending == ScriptHost.WaitKind.Key)
+                if (sh.Pending == ScriptHost.Key)
                 {
                     if (snap.Contains("Who puts"))
                     {
@@ -193,7 +193,7 @@ namespace DragonWars
                         sh.KeyAnswer = '\x9b';
                     }
                 }
-                else if (sh.Pending == ScriptHost.WaitKind.YesNo)
+                else if (sh.Pending == ScriptHost.YesNoReq)
                     sh.YesAnswer = true;
                 else
                     sh.KeyAnswer = '\x8d';
@@ -215,10 +215,10 @@ namespace DragonWars
             for (int i = 0; i < 10; i++)
             {
                 yield return new WaitForSecondsRealtime(0.9f);
-                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.WaitKind.None)
+                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
                 {
                     File.AppendAllText(logPath, "putbody88 passage asks: " + sh.Snapshot().Replace("\n", " | ") + Environment.NewLine);
-                    if (sh.Pending == ScriptHost.WaitKind.YesNo) sh.YesAnswer = true; else sh.KeyAnswer = '\x8d';
+                    if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = true; else sh.KeyAnswer = '\x8d';
                     sh.Release();
                 }
             }
@@ -284,7 +284,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(0.8f);
             for (int i = 0; i < 6; i++)
             {
-                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.WaitKind.None)
+                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
                 {
                     // Both answers are set so that either kind of pending prompt is covered by one
                     // Release.
@@ -357,15 +357,15 @@ namespace DragonWars
                 {
                     // Polls every 0.1 s for up to about 4 s, stopping early once a script prompt
                     // is pending.
-                    for (float t = 0f; t < 4f && !(state == Game.State.Script && sh != null && sh.Pending != ScriptHost.WaitKind.None); t += 0.1f)
+                    for (float t = 0f; t < 4f && !(state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None); t += 0.1f)
                         yield return new WaitForSecondsRealtime(0.1f);
-                    File.AppendAllText(logPath, "chest88 t" + trial + " step " + step + " state " + state + " pending " + (sh != null ? sh.Pending : (ScriptHost.WaitKind)(-9))
+                    File.AppendAllText(logPath, "chest88 t" + trial + " step " + step + " state " + state + " pending " + (sh != null ? sh.Pending : -9)
                         + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
                     // When no prompt appeared within the wait, the remaining steps of this trial
                     // are skipped.
-                    if (sh == null || sh.Pending == ScriptHost.WaitKind.None) break;
-                    if (sh.Pending == ScriptHost.WaitKind.Key) sh.KeyAnswer = '\xc1';
-                    else if (sh.Pending == ScriptHost.WaitKind.YesNo) sh.YesAnswer = true;
+                    if (sh == null || sh.Pending == ScriptHost.None) break;
+                    if (sh.Pending == ScriptHost.Key) sh.KeyAnswer = '\xc1';
+                    else if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = true;
                     else sh.KeyAnswer = '\x8d';
                     sh.Release();
                     yield return new WaitForSecondsRealtime(0.8f);

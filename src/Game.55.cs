@@ -76,13 +76,13 @@ namespace DragonWars {
                     if (state != State.Script || sh == null || sh.Pending == 0) break;
                     // only a pick prompt whose text holds "Ask for volunteers" counts as reached;
                     // every other prompt is answered and released.
-                    if (sh.Pending == Pend.Pick && sh.Snapshot().Contains("Ask for volunteers")) {
+                    if (sh.Pending == ScriptHost.MenuReq && sh.Snapshot().Contains("Ask for volunteers")) {
                         yield return new WaitForSecondsRealtime(0.3f);
                         result = "VOLUNTEER MENU up=" + TavernMenuUp() + " party " + party.Length;
                         break;
-                    } else if (sh.Pending == Pend.Pick)
+                    } else if (sh.Pending == ScriptHost.MenuReq)
                         sh.KeyAnswer = 155;   // the first choice of the prompt's list
-                    else if (sh.Pending == Pend.Yes)
+                    else if (sh.Pending == ScriptHost.YesNoReq)
                         sh.YesAnswer = false;
                     else
                         sh.KeyAnswer = 141;   // Esc over a key menu

@@ -177,7 +177,7 @@ namespace DragonWars
         /// <summary>
         /// Each entry pairs two FoeModel values as a tuple.
         /// </summary>
-        private readonly List<(FoeModel, FoeModel)> ridgeDuels = new List<(FoeModel, FoeModel)>();
+        private readonly List<(FoeModel thief, FoeModel victim)> ridgeDuels = new List<(FoeModel thief, FoeModel victim)>();
         private string newName = "";
         /// <summary>
         /// There are four values here, each starting at 10. The array reference is readonly, but

@@ -255,15 +255,6 @@ namespace DragonWars
             }
         }
 
-        sealed class FilmStatue
-        {
-            public GameObject g;
-            public FoeModel fm;
-            public bool awake;
-            public readonly List<Renderer> rends = new List<Renderer>();
-            public readonly List<Material[]> orig = new List<Material[]>();
-        }
-
         sealed class FilmDebris
         {
             public float floor;

@@ -216,7 +216,7 @@ namespace DragonWars
             StartCoroutine(CaveLife(heroes, tower.transform, towerHalo.transform,
                 towerLight, ambLights, ambFade, caveLives, caveLifeBase,
                 tips, towerPos, glows, tints, towerMat));
-            GameObject wind = FilmSound("WIND_Storm_Blowing_Howling_03_loop_mono", 0.1f, 0.5f, true);
+            AudioSource wind = FilmSound("WIND_Storm_Blowing_Howling_03_loop_mono", 0.1f, 0.5f, true);
             Sfx.Play("drip", 0.5f, 0.8f);
             FilmNote("In the shadows of the mountains, an eerie cave. After the long dark of the Underworld, something ahead of you is shining.");
             FilmCam(new Vector3(300.9f, 1.5f, -39f), new Vector3(300f, 1.9f, 0f), 58f, true);

@@ -6,7 +6,21 @@ using DragonWars.Vm;
 
 namespace DragonWars {
     public partial class Game : MonoBehaviour {
+        /// The shrine film: its body is the state machine lc.
+        IEnumerator FilmShrine() { return new lc(0) { cca = this }; }
+
         private sealed partial class lc : IEnumerator<object>, IEnumerator, IDisposable {
+            int cby; object cbz; public Game cca; GarlandFilm ccb;
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            public lc(int initialState) {
+                cby = initialState;
+            }
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            void IDisposable.Dispose() {
+            }
+
             bool IEnumerator.MoveNext() {
                 Game game = cca;
                 switch (cby) {
@@ -17,13 +31,13 @@ namespace DragonWars {
                     // MoveNext returns false rather than rerunning it, because the next step
                     // number is set only just before yielding.
                     cby = -1;
-                    ccb = new ia {
-                        bjh = cca
+                    ccb = new GarlandFilm {
+                        game = cca
                     };
                     game.FilmBegin("shrine", true, 1, false);
                     game.shrineEyes = .25f;
                     // Fixed seed 6 lays out the scenery the same way on every play. Every
-                    // ccb.bji() call below draws from this sequence, so adding, removing or
+                    // ccb.Roll() call below draws from this sequence, so adding, removing or
                     // reordering a draw moves all later scenery.
                     ccb.rng = new System.Random(6);
                     Material rockM = FilmRock(new Color(.30f, .50f, .24f), 4, 30f);
@@ -44,24 +58,24 @@ namespace DragonWars {
                     PitObj("Shrine wall", game.FR, PitCone(9.5f, 8.6f, 0f, 6.2f, 30, false, true, 8f), slabM);
                     PitObj("Shrine wall outside", game.FR, PitCone(10.1f, 9.2f, 0f, 6.2f, 30, false, false, 8f), slabM);
                     for (int i = 0; i < 34; i++) {                        // forest canopy
-                        float a1 = i / 34f * Mathf.PI * 2f + ccb.bji() * .1f;
+                        float a1 = i / 34f * Mathf.PI * 2f + ccb.Roll() * .1f;
                         float rr = 9.3f;
-                        float s = 1.3f + ccb.bji() * 1.5f;
+                        float s = 1.3f + ccb.Roll() * 1.5f;
                         game.FilmPrim(PrimitiveType.Sphere,
-                            new Vector3(Mathf.Sin(a1) * rr, 6.1f + ccb.bji() * .5f, Mathf.Cos(a1) * rr),
-                            new Vector3(s * 1.5f, s * .8f, s * 1.3f), i % 3 == 0 ? leafM : slabM).transform.localRotation = Quaternion.Euler(ccb.bji() * 30f, ccb.bji() * 360f, ccb.bji() * 30f);
+                            new Vector3(Mathf.Sin(a1) * rr, 6.1f + ccb.Roll() * .5f, Mathf.Cos(a1) * rr),
+                            new Vector3(s * 1.5f, s * .8f, s * 1.3f), i % 3 == 0 ? leafM : slabM).transform.localRotation = Quaternion.Euler(ccb.Roll() * 30f, ccb.Roll() * 360f, ccb.Roll() * 30f);
                     }
                     for (int i = 0; i < 26; i++) {                        // mossy floor tufts
-                        float a1 = ccb.bji() * Mathf.PI * 2f;
-                        float s = .5f + ccb.bji() * 1.0f;
+                        float a1 = ccb.Roll() * Mathf.PI * 2f;
+                        float s = .5f + ccb.Roll() * 1.0f;
                         game.FilmPrim(PrimitiveType.Sphere,
                             new Vector3(Mathf.Sin(a1) * 8.8f, .1f, Mathf.Cos(a1) * 8.8f),
                             new Vector3(s * 1.6f, s * .5f, s * 1.2f), i % 2 == 0 ? leafM : leaf3);
                     }
                     for (int i = 0; i < 16; i++) {                        // vines draped down the wall
-                        float a1 = i / 16f * Mathf.PI * 2f + ccb.bji() * .25f;
-                        float w = .22f + ccb.bji() * .3f;
-                        float ph = ccb.bji() * 6f;
+                        float a1 = i / 16f * Mathf.PI * 2f + ccb.Roll() * .25f;
+                        float w = .22f + ccb.Roll() * .3f;
+                        float ph = ccb.Roll() * 6f;
                         int sgn = 7; Vector3 prev = Vector3.zero;
                         for (int k = 0; k <= sgn; k++) {
                             float t = k / (float) sgn;
@@ -82,18 +96,18 @@ namespace DragonWars {
                     }
                     for (int i = 0; i < 11; i++) {                        // outer trees
                         float a1 = i / 11f * Mathf.PI * 2f + 0.2f;
-                        float rr = 13.5f + ccb.bji() * 4f; float h = 26f + ccb.bji() * 8f;
+                        float rr = 13.5f + ccb.Roll() * 4f; float h = 26f + ccb.Roll() * 8f;
                         Vector3 bs = new Vector3(Mathf.Sin(a1) * rr, 0, Mathf.Cos(a1) * rr);
-                        game.FilmPrim(PrimitiveType.Cylinder, bs + Vector3.up * h * .5f, new Vector3(2.2f + ccb.bji(), h * .5f, 2.2f + ccb.bji()), trunkM);
+                        game.FilmPrim(PrimitiveType.Cylinder, bs + Vector3.up * h * .5f, new Vector3(2.2f + ccb.Roll(), h * .5f, 2.2f + ccb.Roll()), trunkM);
                         for (int k = 0; k < 4; k++) {
                             game.FilmPrim(PrimitiveType.Sphere,
-                                new Vector3(bs.x * (.25f + ccb.bji() * .6f), h * (.72f + ccb.bji() * .3f), bs.z * (.25f + ccb.bji() * .6f)),
-                                new Vector3(9f + ccb.bji() * 6, 5f + ccb.bji() * 3, 9f + ccb.bji() * 6), k % 2 == 0 ? leaf2 : leaf3);
+                                new Vector3(bs.x * (.25f + ccb.Roll() * .6f), h * (.72f + ccb.Roll() * .3f), bs.z * (.25f + ccb.Roll() * .6f)),
+                                new Vector3(9f + ccb.Roll() * 6, 5f + ccb.Roll() * 3, 9f + ccb.Roll() * 6), k % 2 == 0 ? leaf2 : leaf3);
                         }
                     }
                     List<Transform> rays = new List<Transform>();
                     for (int i = 0; i < 6; i++) {                         // roof light shafts
-                        var g = game.FilmHalo(new Vector3(-5f + i * 2.1f + ccb.bji(), 7.5f, -2f + ccb.bji() * 7f), new Vector2(1.6f + ccb.bji() * 1.4f, 19), new Color(1.0f, .93f, .62f, .16f), new Vector3(0, 0, 14f + ccb.bji() * 8f));
+                        var g = game.FilmHalo(new Vector3(-5f + i * 2.1f + ccb.Roll(), 7.5f, -2f + ccb.Roll() * 7f), new Vector2(1.6f + ccb.Roll() * 1.4f, 19), new Color(1.0f, .93f, .62f, .16f), new Vector3(0, 0, 14f + ccb.Roll() * 8f));
                         rays.Add(g.transform);
                     }
                     List<Transform> hideEyes = new List<Transform>();
@@ -133,8 +147,8 @@ namespace DragonWars {
                     for (int i = 0; i < 12; i++) {                         // flowers of sacrifice
                         // Uses the same three x positions as the bowls above, with a small jitter,
                         // so four flowers land on each bowl.
-                        game.FilmPrim(PrimitiveType.Sphere, new Vector3(-.9f + (i % 3) * .9f + (ccb.bji() - .5f) * .28f, 1.04f, 4.5f + (ccb.bji() - .5f) * .28f),
-                            Vector3.one * (.11f + ccb.bji() * .06f), FilmMat(petal[i % petal.Length], .5f));
+                        game.FilmPrim(PrimitiveType.Sphere, new Vector3(-.9f + (i % 3) * .9f + (ccb.Roll() - .5f) * .28f, 1.04f, 4.5f + (ccb.Roll() - .5f) * .28f),
+                            Vector3.one * (.11f + ccb.Roll() * .06f), FilmMat(petal[i % petal.Length], .5f));
                     }
                     foreach (float sx in new[] { -1.25f, 1.25f }) {
                         game.FilmPrim(PrimitiveType.Cylinder, new Vector3(sx, 1.05f, 4.9f), new Vector3(.07f, .16f, .07f), boneM);
@@ -149,15 +163,15 @@ namespace DragonWars {
                     for (int j = 0; j < 11; j++) {
                         float ang = j / 11f * Mathf.PI * 2f;
                         game.FilmPrim(PrimitiveType.Sphere, new Vector3(-4.6f + Mathf.Sin(ang) * 1.6f, .12f, 2.4f + Mathf.Cos(ang) * 1.6f),
-                            new Vector3(.6f + ccb.bji() * .3f, .34f, .5f + ccb.bji() * .3f), j % 4 == 0 ? leafM : slabM);
+                            new Vector3(.6f + ccb.Roll() * .3f, .34f, .5f + ccb.Roll() * .3f), j % 4 == 0 ? leafM : slabM);
                     }
                     Color[] fish = { new Color(.95f, .9f, .4f), new Color(.9f, .5f, .7f), new Color(.95f, .95f, .95f), new Color(.5f, .6f, .95f) };
                     for (int j = 0; j < 60; j++) {
-                        float ang = ccb.bji() * Mathf.PI * 2f; float rr = 4.5f + ccb.bji() * 4.2f;
+                        float ang = ccb.Roll() * Mathf.PI * 2f; float rr = 4.5f + ccb.Roll() * 4.2f;
                         Vector3 sq = new Vector3(Mathf.Sin(ang) * rr, .1f, Mathf.Cos(ang) * rr);
                         if (Mathf.Abs(sq.x) < 2.2f && sq.z < 3.5f) continue;   // keep the path clear
                         game.FilmPrim(PrimitiveType.Cylinder, sq + Vector3.up * .08f, new Vector3(.02f, .14f, .02f), leaf3);
-                        game.FilmPrim(PrimitiveType.Sphere, sq + Vector3.up * .26f, Vector3.one * (.09f + ccb.bji() * .06f), FilmMat(fish[j % fish.Length], .3f));
+                        game.FilmPrim(PrimitiveType.Sphere, sq + Vector3.up * .26f, Vector3.one * (.09f + ccb.Roll() * .06f), FilmMat(fish[j % fish.Length], .3f));
                     }
                     game.FilmBox(new Vector3(0, .5f, 7.1f), new Vector3(2.4f, 1f, 2f), hideM);      // altar
                     game.FilmPrim(PrimitiveType.Sphere, new Vector3(-1.1f, .9f, 6.5f), new Vector3(.9f, .35f, .7f), leafM);
@@ -186,7 +200,7 @@ namespace DragonWars {
                     // Yields the value FilmRun returns. The next step runs on the following
                     // MoveNext, after Unity has waited on that value. The FilmSay steps work the
                     // same way.
-                    cbz = game.FilmRun(7f, ccb.bjj);
+                    cbz = game.FilmRun(7f, ccb.Arrive);
                     cby = 1;
                     return true;
                 case 1:
@@ -194,7 +208,7 @@ namespace DragonWars {
                     game.FilmWalk(ccb.heroes, ccb.from, new Vector3(0f, 0f, 5.2f), 1f);
                     game.FilmNote("He welcomes you to his temple, saying the place of worship is open to all.");
                     game.FilmCam(new Vector3(-.6f, 1.5f, .2f), new Vector3(2.6f, 1.45f, 3f), 42f);
-                    cbz = game.FilmRun(5.5f, ccb.bjk);
+                    cbz = game.FilmRun(5.5f, ccb.Close);
                     cby = 2;
                     return true;
                 case 2:
@@ -203,7 +217,7 @@ namespace DragonWars {
                     Sfx.Play("mgrowl", .18f, .6f);
                     game.FilmNote("The shrine is earthy and natural. The walls seem rooted in the depths of the earth, the rock seems alive with animal spirit, the very air is crisp and sweet.");
                     game.FilmCam(new Vector3(0, 1.9f, -1f), new Vector3(-8f, 3f, 2f), 58f);
-                    cbz = game.FilmRun(11f, ccb.bjl);
+                    cbz = game.FilmRun(11f, ccb.Pan);
                     cby = 3;
                     return true;
                 case 3:
@@ -212,7 +226,7 @@ namespace DragonWars {
                     game.FilmNote("You see that the patron deity of this shrine is the man-animal Enkidu.");
                     Sfx.Play("druid", .6f, .6f);
                     game.FilmCam(new Vector3(.9f, .9f, 1.6f), new Vector3(0, 1.6f, 7f), 52f);
-                    cbz = game.FilmRun(6.5f, ccb.bjm);
+                    cbz = game.FilmRun(6.5f, ccb.Rise);
                     cby = 4;
                     return true;
                 case 4:
@@ -232,7 +246,7 @@ namespace DragonWars {
                 case 6:
                     cby = -1;
                     game.FilmCam(new Vector3(-3.5f, 5.6f, -5.5f), new Vector3(.6f, 1.2f, 3.6f), 60f);
-                    cbz = game.FilmRun(4.5f, ccb.bjn);
+                    cbz = game.FilmRun(4.5f, ccb.Away);
                     cby = 7;
                     return true;
                 case 7:
@@ -249,6 +263,9 @@ namespace DragonWars {
             object IEnumerator.Current { get { return cbz; } }
         }
 
+
+        /// Moves the talker's mouth with its captions while the film runs: the body is lf.
+        IEnumerator FilmTalkCo(FilmTalker talker, string who) { return new lf(0) { ccp = this, tk = talker, who = who }; }
 
         private sealed class lf : IEnumerator<object>, IEnumerator, IDisposable {
             int state; object current; public Game ccp; public string who; public FilmTalker tk; string spokenCap; float capStart;
@@ -312,19 +329,6 @@ namespace DragonWars {
             object IEnumerator<object>.Current { get { return current; } }
             void IEnumerator.Reset() { throw new NotSupportedException(); }
             object IEnumerator.Current { get { return current; } }
-        }
-
-        private sealed partial class mk : IEnumerator<object>, IEnumerator, IDisposable {
-            int cgv; object cgw; public Game cgx; public string logPath; HealHost cgy; DwVm cgz; int cha; int chb; int chc; MapData[] chd; int che;
-
-            [System.Diagnostics.DebuggerHiddenAttribute]
-            public mk(int initialState) {
-                cgv = initialState;
-            }
-
-            [System.Diagnostics.DebuggerHiddenAttribute]
-            void IDisposable.Dispose() {
-            }
         }
 
     }

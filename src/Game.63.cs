@@ -9,6 +9,36 @@ namespace DragonWars
     {
         private sealed partial class mx : IEnumerator<object>, IEnumerator, IDisposable
         {
+            // cja is the step to resume at and cjb the wait it yielded; cjc is the game.
+            private int cja;
+            private object cjb;
+            public Game cjc;
+            // The log line writer and, once the tavern is found, the tavern script's slot.
+            private dr cjd;
+            private du cje;
+            // Marrow's cell as y * width + x, and the ambushes cleared on the way to him.
+            private int cjf;
+            private int cjg;
+            // The tavern, the seconds counted by the polls, whether the volunteers choice was
+            // sent, the prompts answered, and the script text last read.
+            private Place cjh;
+            private float cji;
+            private bool cjj;
+            private int cjk;
+            private string cjl;
+            public string logPath;
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            public mx(int initialState)
+            {
+                cja = initialState;
+            }
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            void IDisposable.Dispose()
+            {
+            }
+
             /// <summary>
             /// Each case is one step. cja holds the step to resume at and is set to -1 on entry, so
             /// an unknown step or a thrown step ends the walkthrough. cjb is the yielded wait, and
@@ -379,38 +409,33 @@ namespace DragonWars
             }
         }
 
-        private sealed partial class mz : IEnumerator<object>, IEnumerator, IDisposable
+        /// <summary>
+        /// What the Marrow tour shares with its log lines: the log file and the game. bau writes
+        /// one line to the log.
+        /// </summary>
+        private sealed class dr
         {
-            private int cjm;
-            private object cjn;
+            public string logPath;
+            public Game bat;
 
-            public Game cjo;
-
-            private fs cjp;
-
-            private fu cjq;
-
-            private fw cjr;
-
-            private fz cjs;
-
-            private Transform cjt;
-
-            private FoeModel cju;
-
-            private Color cjv;
-
-            private GameObject cjw;
-
-            [System.Diagnostics.DebuggerHiddenAttribute]
-            public mz(int state)
+            internal void bau(string line)
             {
-                cjm = state;
+                System.IO.File.AppendAllText(logPath, line + Environment.NewLine);
             }
+        }
 
-            [System.Diagnostics.DebuggerHiddenAttribute]
-            void IDisposable.Dispose()
+        /// <summary>
+        /// What the Marrow tour hands the script thread: the tavern's slot, run by baw as
+        /// TavernAllTour runs each tavern's.
+        /// </summary>
+        private sealed class du
+        {
+            public dr bav;
+            public int tslot;
+
+            internal void baw()
             {
+                bav.bat.vm.RunSlot(tslot);
             }
         }
     }

@@ -11,8 +11,28 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        /// Foes marching into battle: the body is the state machine qw.
+        IEnumerator WaveWalkIn() { return new qw(0) { djn = this }; }
+
         private sealed partial class qw : IEnumerator<object>, IEnumerator, IDisposable
         {
+            private int djl;
+            private object djm;
+            public Game djn;
+            private Game.gi djo;
+            private float djp;
+
+            [DebuggerHidden]
+            public qw(int state)
+            {
+                this.djl = state;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
+
             /// <summary>
             /// Per-frame coroutine for foes marching into battle. The first call spawns the
             /// effects, and each later call advances the timer by deltaTime. In the ridge hall it
@@ -62,9 +82,9 @@ namespace DragonWars
                                 Vector3 side = Quaternion.Euler(0f, shape.yawB, 0f) * Vector3.right;
                                 // Render queues 3000, 3001 and 3002 draw the glow, then the rails,
                                 // then the pillar on top.
-                                Game.ug(mid, 3f, new Color(1f, 0.85f, 0.5f, 0.45f), Game.PitGlowTex(), 3000, ref this.djo, ref shape);
-                                Game.ug(mid + side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, ref this.djo, ref shape);
-                                Game.ug(mid - side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, ref this.djo, ref shape);
+                                Game.AddBridge(mid, 3f, new Color(1f, 0.85f, 0.5f, 0.45f), Game.PitGlowTex(), 3000, shape.yawB, shape.len, this.djo.bridges, this.djo.bridgeMats, this.djo.bridgeA);
+                                Game.AddBridge(mid + side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, shape.yawB, shape.len, this.djo.bridges, this.djo.bridgeMats, this.djo.bridgeA);
+                                Game.AddBridge(mid - side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, shape.yawB, shape.len, this.djo.bridges, this.djo.bridgeMats, this.djo.bridgeA);
                                 GameObject gameObject = GameObject.CreatePrimitive(PrimitiveType.Quad);
                                 // The pillar is purely visual, so its collider is removed.
                                 UnityEngine.Object.Destroy(gameObject.GetComponent<Collider>());

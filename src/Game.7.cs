@@ -277,7 +277,6 @@ namespace DragonWars
 
         // Chart art: feature sprites, alpha as coverage, downsampled to the stamp size and
         // drawn in ink over the cells already sighted.
-        static readonly Dictionary<string, float[]> stampCache = new Dictionary<string, float[]>();
         private static float[] ChartStamp(string name, int size)
         {
             // The cache key is the name with the size appended.

@@ -26,7 +26,7 @@ namespace DragonWars
             Vector3 eye = new Vector3(0, 1.6f, -6); this.cineCamPos = eye;
             this.cineLookOverride = true; this.cineLookAt = new Vector3(0, GemQueenH, 30);
             var pr = this.pitRoot.transform;
-            Transform heart = null, wind = null, chant = null; GameObject vortex = null; Light vortexLight = null;
+            AudioSource heart = null, wind = null, chant = null; GameObject vortex = null; Light vortexLight = null;
             Transform eyeT = pr.Find("Eye of Namtar"), coreT = pr.Find("Eye core");
             Light eyeLight = pr.Find("Eye light") != null ? pr.Find("Eye light").GetComponent<Light>() : null;
             // Eye and core scales are captured now so the restore can put them back after the

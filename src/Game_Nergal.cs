@@ -298,7 +298,7 @@ namespace DragonWars
                 float size = 0.6f + (float)random.NextDouble() * 1.4f;
                 // Each quad sits 0.002 higher than the last so overlapping stains don't z-fight; x
                 // spans ±2.1, z 17.4–22.4, size 0.6–2.0.
-                this.HallQuad(this.hallRoot.transform, new UnityEngine.Vector3(((float)random.NextDouble() - 0.5f) * 4.2f, 0.035f + (float)i * 0.002f, 17.4f + (float)random.NextDouble() * 5f), new UnityEngine.Vector3(90f, (float)random.NextDouble() * 360f, 0f), new UnityEngine.Vector2(size, size), material);
+                HallQuad(this.hallRoot.transform, new UnityEngine.Vector3(((float)random.NextDouble() - 0.5f) * 4.2f, 0.035f + (float)i * 0.002f, 17.4f + (float)random.NextDouble() * 5f), new UnityEngine.Vector3(90f, (float)random.NextDouble() * 360f, 0f), new UnityEngine.Vector2(size, size), material);
             }
             Sfx.Play("splat", 0.9f, 0.8f);
         }
@@ -566,8 +566,8 @@ namespace DragonWars
                 {
                     // Summoned heroes, and heroes past the saved ranks, use QueenHoardGold plus
                     // their index as their rank.
-                    int rankA = (a < this.atkRank.Length && !this.party[a].summoned) ? this.atkRank[a] : (this.QueenHoardGold + a);
-                    int rankB = (b < this.atkRank.Length && !this.party[b].summoned) ? this.atkRank[b] : (this.QueenHoardGold + b);
+                    int rankA = (a < this.atkRank.Length && !this.party[a].summoned) ? this.atkRank[a] : (QueenHoardGold + a);
+                    int rankB = (b < this.atkRank.Length && !this.party[b].summoned) ? this.atkRank[b] : (QueenHoardGold + b);
                     if (rankA != rankB)
                     {
                         return rankA.CompareTo(rankB);
