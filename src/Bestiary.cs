@@ -27,15 +27,15 @@ namespace DragonWars
         /// </summary>
         public static readonly MonsterType[] Surface =
         {
-            Kind("Drunk", 8, 1, 0, 1, 3, 6, new Color(0.6f, 0.5f, 0.4f), 1f, MonsterType.Figure, 0),
-            Kind("Loon", 10, 2, 1, 1, 4, 8, new Color(0.7f, 0.65f, 0.5f), 1f, MonsterType.Figure, 0),
-            Kind("Cultist", 14, 3, 2, 2, 5, 12, new Color(0.45f, 0.25f, 0.55f), 1f, MonsterType.Figure, 1),
-            Kind("Cutpurse", 12, 4, 3, 1, 6, 12, new Color(0.35f, 0.35f, 0.3f), 0.95f, MonsterType.Figure, 0),
-            Kind("Wolf", 18, 4, 3, 2, 6, 16, new Color(0.5f, 0.5f, 0.55f), 0.8f, MonsterType.Beast, 0),
-            Kind("Bandit", 22, 5, 3, 2, 8, 20, new Color(0.55f, 0.4f, 0.3f), 1f, MonsterType.Figure, 0),
-            Kind("Namtar's Guard", 28, 6, 4, 3, 9, 28, new Color(0.4f, 0.4f, 0.5f), 1.05f, MonsterType.Figure, 0),
-            Kind("Cave Bear", 36, 6, 3, 3, 10, 34, new Color(0.35f, 0.25f, 0.15f), 1.3f, MonsterType.Beast, 0),
-            Kind("Ogre", 50, 7, 3, 4, 12, 50, new Color(0.45f, 0.55f, 0.35f), 1.6f, MonsterType.Figure, 0),
+            Kind("Drunk", 8, 1, 0, 1, 3, 12, new Color(0.6f, 0.5f, 0.4f), 1f, MonsterType.Figure, 0),
+            Kind("Loon", 10, 2, 1, 1, 4, 16, new Color(0.7f, 0.65f, 0.5f), 1f, MonsterType.Figure, 0),
+            Kind("Cultist", 14, 3, 2, 2, 5, 24, new Color(0.45f, 0.25f, 0.55f), 1f, MonsterType.Figure, 1),
+            Kind("Cutpurse", 12, 4, 3, 1, 6, 24, new Color(0.35f, 0.35f, 0.3f), 0.95f, MonsterType.Figure, 0),
+            Kind("Wolf", 18, 4, 3, 2, 6, 32, new Color(0.5f, 0.5f, 0.55f), 0.8f, MonsterType.Beast, 0),
+            Kind("Bandit", 22, 5, 3, 2, 8, 40, new Color(0.55f, 0.4f, 0.3f), 1f, MonsterType.Figure, 0),
+            Kind("Namtar's Guard", 28, 6, 4, 3, 9, 56, new Color(0.4f, 0.4f, 0.5f), 1.05f, MonsterType.Figure, 0),
+            Kind("Cave Bear", 36, 6, 3, 3, 10, 68, new Color(0.35f, 0.25f, 0.15f), 1.3f, MonsterType.Beast, 0),
+            Kind("Ogre", 50, 7, 3, 4, 12, 100, new Color(0.45f, 0.55f, 0.35f), 1.6f, MonsterType.Figure, 0),
         };
 
         /// <summary>
@@ -44,35 +44,35 @@ namespace DragonWars
         /// </summary>
         public static readonly MonsterType[] Underworld =
         {
-            Kind("Ghoul", 30, 6, 4, 3, 8, 30, new Color(0.5f, 0.55f, 0.45f), 1f, MonsterType.Figure, 0),
-            Kind("Skeleton Guard", 34, 7, 5, 3, 9, 36, new Color(0.85f, 0.85f, 0.75f), 1f, MonsterType.Figure, 0),
-            Kind("Giant Spider", 40, 8, 5, 3, 10, 44, new Color(0.25f, 0.2f, 0.2f), 1.1f, MonsterType.Beast, 0),
-            Kind("Wraith", 44, 8, 7, 4, 10, 56, new Color(0.6f, 0.65f, 0.8f), 1.05f, MonsterType.Figure, 2),
-            Kind("Troll", 70, 9, 5, 5, 14, 75, new Color(0.35f, 0.45f, 0.3f), 1.5f, MonsterType.Figure, 0),
-            Kind("Sorcerer", 50, 8, 7, 3, 9, 90, new Color(0.3f, 0.2f, 0.5f), 1f, MonsterType.Figure, 3),
-            Kind("Stone Golem", 110, 10, 6, 6, 16, 120, new Color(0.55f, 0.55f, 0.5f), 1.6f, MonsterType.Figure, 0),
-            Kind("Demon", 130, 12, 8, 7, 18, 170, new Color(0.7f, 0.15f, 0.1f), 1.5f, MonsterType.Figure, 2),
+            Kind("Ghoul", 24, 5, 3, 2, 7, 50, new Color(0.5f, 0.55f, 0.45f), 1f, MonsterType.Figure, 0),
+            Kind("Skeleton Guard", 34, 7, 5, 3, 9, 72, new Color(0.85f, 0.85f, 0.75f), 1f, MonsterType.Figure, 0),
+            Kind("Giant Spider", 40, 8, 5, 3, 10, 88, new Color(0.25f, 0.2f, 0.2f), 1.1f, MonsterType.Beast, 0),
+            Kind("Wraith", 44, 8, 7, 4, 10, 112, new Color(0.6f, 0.65f, 0.8f), 1.05f, MonsterType.Figure, 2),
+            Kind("Troll", 70, 9, 5, 5, 14, 150, new Color(0.35f, 0.45f, 0.3f), 1.5f, MonsterType.Figure, 0),
+            Kind("Sorcerer", 50, 8, 7, 3, 9, 180, new Color(0.3f, 0.2f, 0.5f), 1f, MonsterType.Figure, 3),
+            Kind("Stone Golem", 110, 10, 6, 6, 16, 240, new Color(0.55f, 0.55f, 0.5f), 1.6f, MonsterType.Figure, 0),
+            Kind("Demon", 130, 12, 8, 7, 18, 340, new Color(0.7f, 0.15f, 0.1f), 1.5f, MonsterType.Figure, 2),
         };
 
         // Foes that come only where a text names them.
-        static readonly MonsterType StarvingDog = Kind("Starving Dog", 12, 4, 3, 1, 5, 10, new Color(0.55f, 0.45f, 0.35f), 0.7f, MonsterType.Beast, 0);
-        static readonly MonsterType VerminSwarm = Kind("Vermin Swarm", 10, 3, 4, 1, 4, 9, new Color(0.4f, 0.35f, 0.3f), 0.6f, MonsterType.Swarm, 0);
-        static readonly MonsterType WalkingTree = Kind("Walking Tree", 40, 6, 2, 3, 9, 40, new Color(0.35f, 0.45f, 0.2f), 1.7f, MonsterType.Tree, 0);
+        static readonly MonsterType StarvingDog = Kind("Starving Dog", 12, 4, 3, 1, 5, 20, new Color(0.55f, 0.45f, 0.35f), 0.7f, MonsterType.Beast, 0);
+        static readonly MonsterType VerminSwarm = Kind("Vermin Swarm", 10, 3, 4, 1, 4, 18, new Color(0.4f, 0.35f, 0.3f), 0.6f, MonsterType.Swarm, 0);
+        static readonly MonsterType WalkingTree = Kind("Walking Tree", 40, 6, 2, 3, 9, 80, new Color(0.35f, 0.45f, 0.2f), 1.7f, MonsterType.Tree, 0);
 
         // The road to the Pit and Namtar's own.
-        static readonly MonsterType Revenant = Kind("Revenant", 60, 11, 7, 5, 14, 120, new Color(0.6f, 0.7f, 0.6f), 1.05f, MonsterType.Figure, 0);
-        static readonly MonsterType PitWarden = Kind("Pit Warden", 90, 12, 9, 6, 18, 180, new Color(0.4f, 0.3f, 0.3f), 1.4f, MonsterType.Figure, 2);
-        static readonly MonsterType PitHound = Kind("Pit Hound", 55, 12, 8, 5, 15, 110, new Color(0.45f, 0.2f, 0.15f), 0.9f, MonsterType.Beast, 0);
-        static readonly MonsterType Spawn = Kind("Spawn of Namtar", 70, 12, 8, 6, 16, 140, new Color(0.4f, 0.15f, 0.45f), 1.2f, MonsterType.Figure, 1);
+        static readonly MonsterType Revenant = Kind("Revenant", 60, 11, 7, 5, 14, 240, new Color(0.6f, 0.7f, 0.6f), 1.05f, MonsterType.Figure, 0);
+        static readonly MonsterType PitWarden = Kind("Pit Warden", 90, 12, 9, 6, 18, 360, new Color(0.4f, 0.3f, 0.3f), 1.4f, MonsterType.Figure, 2);
+        static readonly MonsterType PitHound = Kind("Pit Hound", 55, 12, 8, 5, 15, 220, new Color(0.45f, 0.2f, 0.15f), 0.9f, MonsterType.Beast, 0);
+        static readonly MonsterType Spawn = Kind("Spawn of Namtar", 70, 12, 8, 6, 16, 280, new Color(0.4f, 0.15f, 0.45f), 1.2f, MonsterType.Figure, 1);
 
         // The armies: Namtar's, and Kingshome's camped around Byzanople.
-        static readonly MonsterType ArmySoldier = Kind("Namtar's Soldier", 40, 9, 6, 4, 11, 60, new Color(0.35f, 0.3f, 0.35f), 1.05f, MonsterType.Figure, 0);
-        static readonly MonsterType ArmyArcher = Kind("Namtar's Archer", 30, 10, 5, 3, 10, 55, new Color(0.35f, 0.35f, 0.3f), 1f, MonsterType.Figure, 0);
-        static readonly MonsterType ArmyCaptain = Kind("Namtar's Captain", 70, 11, 8, 5, 14, 120, new Color(0.5f, 0.2f, 0.2f), 1.15f, MonsterType.Figure, 1);
-        static readonly MonsterType KingshomeRecruit = Kind("Kingshome Recruit", 24, 6, 4, 2, 8, 25, new Color(0.3f, 0.4f, 0.65f), 1f, MonsterType.Figure, 0);
-        static readonly MonsterType KingshomeSoldier = Kind("Kingshome Soldier", 34, 8, 5, 3, 10, 40, new Color(0.3f, 0.4f, 0.7f), 1.05f, MonsterType.Figure, 0);
-        static readonly MonsterType KingshomeArcher = Kind("Kingshome Archer", 26, 9, 4, 3, 9, 38, new Color(0.35f, 0.45f, 0.6f), 1f, MonsterType.Figure, 0);
-        static readonly MonsterType KingshomeCaptain = Kind("Kingshome Captain", 60, 10, 7, 4, 13, 90, new Color(0.25f, 0.35f, 0.75f), 1.15f, MonsterType.Figure, 0);
+        static readonly MonsterType ArmySoldier = Kind("Namtar's Soldier", 40, 9, 6, 4, 11, 120, new Color(0.35f, 0.3f, 0.35f), 1.05f, MonsterType.Figure, 0);
+        static readonly MonsterType ArmyArcher = Kind("Namtar's Archer", 30, 10, 5, 3, 10, 110, new Color(0.35f, 0.35f, 0.3f), 1f, MonsterType.Figure, 0);
+        static readonly MonsterType ArmyCaptain = Kind("Namtar's Captain", 70, 11, 8, 5, 14, 240, new Color(0.5f, 0.2f, 0.2f), 1.15f, MonsterType.Figure, 1);
+        static readonly MonsterType KingshomeRecruit = Kind("Kingshome Recruit", 24, 6, 4, 2, 8, 50, new Color(0.3f, 0.4f, 0.65f), 1f, MonsterType.Figure, 0);
+        static readonly MonsterType KingshomeSoldier = Kind("Kingshome Soldier", 34, 8, 5, 3, 10, 80, new Color(0.3f, 0.4f, 0.7f), 1.05f, MonsterType.Figure, 0);
+        static readonly MonsterType KingshomeArcher = Kind("Kingshome Archer", 26, 9, 4, 3, 9, 76, new Color(0.35f, 0.45f, 0.6f), 1f, MonsterType.Figure, 0);
+        static readonly MonsterType KingshomeCaptain = Kind("Kingshome Captain", 60, 10, 7, 4, 13, 180, new Color(0.25f, 0.35f, 0.75f), 1.15f, MonsterType.Figure, 0);
 
         /// <summary>The words in a text that name each foe, as whole words in any case.</summary>
         static readonly (string[] words, MonsterType type)[] Named =

@@ -68,6 +68,7 @@ namespace DragonWars
             switch (mapId)
             {
                 case 86:    // the Dwarf Clanhall
+                case 101:   // the hidden house of Utnapishtim
                 case 92:    // under the water
                 case 103:   // the hunchback's cellars
                 case 104:   // the cellars of the Yellow Mud Toad
@@ -88,7 +89,7 @@ namespace DragonWars
             {
                 case 71: case 72: case 76: case 78: case 79: case 87: case 89: case 90: case 95: case 107:
                     return Look.Town;
-                case 75: case 84: case 91: case 94: case 105: case 108: case 109:
+                case 75: case 84: case 91: case 94: case 101: case 105: case 108: case 109:
                     return Look.Ruins;
                 case 86: case 92: case 103: case 104: case 106:
                     return Look.Cave;

@@ -21,7 +21,6 @@ namespace DragonWars
             scale = 1f;
             if (t == null) return null;
             FoeModels.Catalog catalog = FoeModels.Get();
-            if (catalog == null) return null;
             string key = ReferenceEquals(t, Bestiary.BroodQueen) ? "DragonQueen" : KeyOf(t.name);
             if (ReferenceEquals(t, Bestiary.DragonWarrior))
             {

@@ -231,12 +231,12 @@ namespace DragonWars
                 breathe = 1f;
             }
             transform.position = pos + Vector3.down * sink * height * 0.6f;
-            // The body turns about its feet, half the height below the actor's middle.
+            // The body turns and breathes about its feet, half the height below the actor's middle.
             Vector3 feet = new Vector3(0f, -height * 0.5f, 0f);
             Quaternion turn = Quaternion.Euler(lean, 0f, 0f);
             body.localRotation = turn;
-            body.localPosition = feet - turn * feet;
             body.localScale = new Vector3(1f, breathe, 1f);
+            body.localPosition = feet - turn * (feet * breathe);
             float white = flashT / FlashLength;
             for (int i = 0; i < mats.Count; i++)
                 if (mats[i] != null) mats[i].color = Color.Lerp(matColors[i], Color.white, white);

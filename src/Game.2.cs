@@ -392,8 +392,8 @@ namespace DragonWars
                     int ph0 = 0;
                     foreach (var h in party) ph0 += h.health;
                     File.AppendAllText(logPath, "sea watch " + w2.ToString("0.0") + "s: state " + state
-                        + " pending " + sh.Pending + " running " + ScriptRunning + " finishing " + scriptFinishing
-                        + " cell " + gx + " partyHP " + ph0 + " text [" + sh.Snapshot().Replace("\n", "|") + "]\n");
+                        + " pending " + (ScriptsOn ? sh.Pending : -1) + " running " + ScriptRunning + " finishing " + scriptFinishing
+                        + " cell " + gx + " partyHP " + ph0 + " text [" + (ScriptsOn ? sh.Snapshot().Replace("\n", "|") : "") + "]\n");
                 }
                 // Only one shot, and only once a prompt is up after the first second.
                 if (state == State.Script && i < 1 && w2 > 1) { i++; yield return Shot("19_sea_prompt"); }

@@ -135,12 +135,6 @@ namespace DragonWars
             return null;
         }
 
-        /// <summary>How long a caption stays up: its reading time, within the given bounds.</summary>
-        static float CaptionSecs(string text, float min, float max)
-        {
-            return Mathf.Clamp(ReadSecs(text, min, max), min, max);
-        }
-
         // ---------- meeting Marrow ----------
 
         /// <summary>
@@ -217,7 +211,7 @@ namespace DragonWars
             // The shop window, then the figure beside it.
             FilmNote(Sentences(found, 1, 1));
             FilmCam(new Vector3(-0.6f, 1.7f, 2.4f), new Vector3(-3.2f, 1.7f, 6f), 46f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 5f, 8f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 5f, 8f), k =>
             {
                 filmLook = Vector3.Lerp(new Vector3(-3.2f, 1.7f, 6f), new Vector3(1.5f, 1.5f, 8.2f), Ease(Mathf.Clamp01(k * 1.4f)));
                 filmPos = Vector3.Lerp(new Vector3(-0.6f, 1.7f, 2.4f), new Vector3(0.2f, 1.65f, 4.8f), Ease(k));
@@ -323,7 +317,7 @@ namespace DragonWars
             Vector3 l0 = teacherAt + Vector3.up * 1.4f;
             FilmCam(p0, l0, 56f, true);
             filmBlack = 1f;
-            yield return FilmRun(CaptionSecs(filmCap, 6f, 9f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 6f, 9f), k =>
             {
                 filmBlack = Mathf.Clamp01(1f - k * 3f);
                 FilmWalk(heroes, from, walk, Mathf.Clamp01(k * 1.3f), true);
@@ -335,7 +329,7 @@ namespace DragonWars
             Vector3 c0 = teacherAt + new Vector3(-1.2f, 1.55f, -3.2f), c1 = teacherAt + new Vector3(-0.7f, 1.5f, -2.5f);
             FilmNote(quote, speaker);
             FilmCam(c0, face, 38f, true);
-            yield return FilmRun(CaptionSecs(quote, 5f, 9f), k => filmPos = Vector3.Lerp(c0, c1, Ease(k)));
+            yield return FilmRun(ReadSecs(quote, 5f, 9f), k => filmPos = Vector3.Lerp(c0, c1, Ease(k)));
 
             // 3. The road passes into them: light from the master's hands to every hero.
             FilmNote();
@@ -362,7 +356,7 @@ namespace DragonWars
             FilmNote(deed);
             Vector3 e0 = centre + new Vector3(-1.5f, 1.4f, -5f), e1 = centre + new Vector3(-2.5f, 3.6f, -9f);
             FilmCam(e0, teacherAt + Vector3.up * 1.2f, 56f, true);
-            yield return FilmRun(CaptionSecs(deed, 4.5f, 7f), k => filmPos = Vector3.Lerp(e0, e1, Ease(k)));
+            yield return FilmRun(ReadSecs(deed, 4.5f, 7f), k => filmPos = Vector3.Lerp(e0, e1, Ease(k)));
             FilmNote();
             FilmEnd();
         }
@@ -578,7 +572,7 @@ namespace DragonWars
             List<Vector3> from2 = FilmSpots(heroes);
             FilmNote(ChronicleLine("out"));
             FilmCam(new Vector3(2.5f, 1.4f, 9f), new Vector3(0f, 1.8f, 0f), 54f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 6.5f, 8f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 6.5f, 8f), k =>
             {
                 FilmWalk(heroes, from2, new Vector3(0f, 0f, 12f), k, true);
                 filmPos = Vector3.Lerp(new Vector3(2.5f, 1.4f, 9f), new Vector3(3.5f, 2.2f, 14f), Ease(k));

@@ -137,7 +137,7 @@ namespace DragonWars
 
             // 2. On board, looking ahead; where they are bound.
             FilmNote(dest ?? Sentences(Guide[1].how, 1, 1));
-            yield return FilmRun(CaptionSecs(filmCap, 5f, 7f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 5f, 7f), k =>
             {
                 sail(Time.unscaledDeltaTime);
                 float z = ship.localPosition.z;
@@ -221,7 +221,7 @@ namespace DragonWars
             // 1. Down into the green.
             FilmNote(Sentences(BeatText("irkallafree"), 1, 1));
             FilmCam(new Vector3(3f, 12f, -14f), new Vector3(0f, 8f, -5f), 58f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 6.5f, 8f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 6.5f, 8f), k =>
             {
                 FilmWalk(heroes, from, new Vector3(0f, -10f, 0f), Ease(k), false);
                 if (Mathf.Repeat(k * 6f, 1f) < 0.05f) { bubbles.transform.localPosition = new Vector3(0f, 10f - 10f * Ease(k), -6f); bubbles.Emit(12); }
@@ -329,7 +329,7 @@ namespace DragonWars
             ParticleSystem dust = FilmBurst(new Vector3(0f, 1.5f, 11f), new Color(0.6f, 0.58f, 0.55f), 2f, 0.2f, 1.4f, 0.5f);
             bool parted = false;
             FilmCam(new Vector3(4.6f, 2f, 2f), new Vector3(0f, 2.5f, 11f), 54f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 6f, 8f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 6f, 8f), k =>
             {
                 float e = Ease(k);
                 dragon.localRotation = Quaternion.Euler(0f, 180f, 14f * (1f - e));
@@ -477,7 +477,7 @@ namespace DragonWars
             Sfx.Play("found", 0.7f, 0.7f);
             FilmNote(ChronicleLine("smith"));
             FilmCam(new Vector3(-1.3f, 1.5f, 5.6f), new Vector3(0f, 1.1f, 7.5f), 40f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 6f, 8f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 6f, 8f), k =>
             {
                 skull.localScale = Vector3.one * Ease(Mathf.Clamp01(k * 3f));
                 filmPos = Vector3.Lerp(new Vector3(-1.3f, 1.5f, 5.6f), new Vector3(-0.9f, 1.4f, 6.2f), Ease(k));
@@ -516,7 +516,7 @@ namespace DragonWars
             FilmSound("MAGIC_SPELL_Slow_In_Muffled_Boom_mono", 0.8f, 0.9f, false);
             FilmNote(Sentences(BeatText("sword"), 0, 1));
             FilmCam(new Vector3(-1.7f, 1f, 5f), new Vector3(0f, 2f, 7.5f), 46f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 5f, 7f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 5f, 7f), k =>
             {
                 sword.transform.localPosition = new Vector3(0f, Mathf.Lerp(1.2f, 2.4f, Ease(k)), 7.5f);
                 sword.transform.localRotation = Quaternion.Euler(0f, k * 200f, 0f);
@@ -601,7 +601,7 @@ namespace DragonWars
             Sfx.Play("found", 0.7f, 0.8f);
             FilmNote(ChronicleLine("sword"));
             FilmCam(new Vector3(-1.6f, 1.6f, 3.6f), new Vector3(0f, 0.7f, 6f), 42f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 5.5f, 7f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 5.5f, 7f), k =>
             {
                 float e = Ease(Mathf.Clamp01(k * 1.6f));
                 lid.localRotation = Quaternion.Euler(-110f * e, 0f, 0f);

@@ -98,7 +98,7 @@ namespace DragonWars
         /// <summary>How long the reel leaves a prompt up: the given wait, else its reading time.</summary>
         static float ReelHold(string text, float wait)
         {
-            return wait > 0f ? wait : Mathf.Clamp(ReadSecs(text, 2.5f, 8f), 2.5f, 8f);
+            return wait > 0f ? wait : ReadSecs(text, 2.5f, 8f);
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace DragonWars
         IEnumerator ReelPit()
         {
             int at = Array.FindIndex(file.maps, m => m.id == FinalMapId);
-            if (at < 0 || party.Length == 0) { Debug.Log("[Reel] no map " + FinalMapId + " for the pit"); yield break; }
+            if (at < 0 || party.Length == 0) { Debug.Log("[Reel] the pit needs map " + FinalMapId + " and a party"); yield break; }
             if (!HasRemains()) party[0].items.Add(new Item { name = RemainsName });
             // Cards and credits close by themselves, and the way out is taken when it opens.
             finaleAuto = true;

@@ -107,7 +107,7 @@ namespace DragonWars
             FilmNote(tavernSeats.Count > 0 ? null
                 : "Nobody here is looking to join you, but you can still change who travels with you.");
             FilmCam(new Vector3(-3.2f, 1.75f, 4.5f), new Vector3(-2.5f, 1.6f, 9.5f), 50f, true);
-            yield return FilmRun(CaptionSecs(filmCap, 6f, 8f), k =>
+            yield return FilmRun(ReadSecs(filmCap, 6f, 8f), k =>
             {
                 filmPos = Vector3.Lerp(new Vector3(-3.2f, 1.75f, 4.5f), new Vector3(2.6f, 1.75f, 4.8f), Ease(k));
                 filmLook = Vector3.Lerp(new Vector3(-2.5f, 1.6f, 9.5f), new Vector3(2.5f, 1.6f, 9.5f), Ease(k));

@@ -13,47 +13,53 @@ namespace DragonWars
     public partial class Game : MonoBehaviour
     {
         /// <summary>
-        /// Runs the tour that the first word of the tour flag file names, started by Awake under
-        /// -selftest while the file exists. The words after it are the tour's own options, read
-        /// by the tour from the same file (for example "reach 12 7", "viewat 86 10 4 2 wake",
+        /// Runs the tour that the first word of the tour flag file names; Awake starts it under
+        /// -selftest while the file exists. The words after it are the tour's own options, which
+        /// the tour reads from the same file (e.g. "reach 12 7", "viewat 86 10 4 2 wake",
         /// "byzridge flee", "newfoes dogonly", "shipback 2 walk round", "film filmreel:cave").
         /// Every tour logs to Tour/log.txt; lines are appended, so earlier runs stay in it.
-        ///
-        /// Words, each the tour's own name (the words the code already reads keep their spelling):
-        /// <list type="table">
-        /// <item>assets: AssetsTour</item>
-        /// <item>byzroute, byzdrop (options tunnel, ridge), byzhall, byzdoor, byzomen, byzpath,
-        /// byzwalk, byzridge (option flee), byzcrack, byzcrackview: the Byz* tours</item>
-        /// <item>tunyes, tunno (option chain): ByzTunnel answering yes, or no (its own log tags)</item>
-        /// <item>nergalcourt, queenlair, dragonsheet, gemcall: NergalCourtTour, QueenLairTour,
-        /// DragonSheetTour, GemCallTour</item>
-        /// <item>film, or filmreel / filmreel:ids: FilmReelTour</item>
-        /// <item>tavernprobe: TavernProbeTour; tavernall: TavernAllTour</item>
-        /// <item>stairs88, putbody88, pocket88, chest88: the map 88 tours</item>
-        /// <item>forestfight, newfoes (options treeonly, dogonly, ratonly), foefloor</item>
-        /// <item>viewat id x y [dir] [walkto|wake|step] (options won, druid2): ViewAtTour</item>
-        /// <item>skelcage, idleview, signaudit, passageaudit, showcase</item>
-        /// <item>crowdview, fightend, shipuser, castdemo, approachview, faceview, walkview,
-        /// houndview, npcdrop</item>
-        /// <item>foeview, npcview, heal (HealTour), shop (ShopTour), shipall (ShipAllTour),
-        /// shipback [N] (options walk, round, only=X): ShipBackTour</item>
-        /// <item>sky [map ids]: SkyTour over the ids given, or every map of the file</item>
-        /// <item>story: StoryTour</item>
-        /// <item>ship: TourShip; slab: TourSlab; streets [map id]: TourStreets on that map, or on
-        /// the map the game started on; sun: TourSun</item>
-        /// <item>reach [x y] (option slot3): TourReach</item>
-        /// <item>firetest: FireTestTour</item>
-        /// <item>marrow: MarrowTour, the quest with Marrow and the tavern's volunteers</item>
-        /// </list>
-        /// An empty file runs the story tour: BeatsHeldBackForTour holds nothing back for a file
-        /// with no word, exactly as for "story", so the tour meant by an empty file is the one
-        /// that lets the beats and films through and watches them; it also needs no save. A first
-        /// word that names no tour (beatshow and epicreview have no tour here) is logged and
-        /// nothing runs.
         /// </summary>
+        /// <remarks>
+        /// Each word is its tour's name; the words the code already reads keep their spelling:
+        ///   assets                      AssetsTour
+        ///   byzroute, byzdrop, byzhall, byzdoor, byzomen, byzpath, byzwalk, byzridge, byzcrack,
+        ///   byzcrackview                the Byz* tours (byzdrop: tunnel, ridge; byzridge: flee)
+        ///   tunyes, tunno               ByzTunnel answering yes or no, its own log tags (chain)
+        ///   nergalcourt, queenlair, dragonsheet, gemcall
+        ///                               NergalCourtTour, QueenLairTour, DragonSheetTour, GemCallTour
+        ///   film, filmreel[:ids]        FilmReelTour
+        ///   tavernprobe, tavernall      TavernProbeTour, TavernAllTour
+        ///   stairs88, putbody88, pocket88, chest88
+        ///                               Stairs88Tour, PutBody88Tour, Pocket88Tour, Chest88Tour
+        ///   forestfight, newfoes, foefloor
+        ///                               ForestFightTour, NewFoesTour (treeonly, dogonly, ratonly),
+        ///                               FoeFloorTour
+        ///   viewat id x y [dir] [tag]   ViewAtTour (tags walkto, wake, step; won, druid2)
+        ///   skelcage, idleview, signaudit, passageaudit, showcase
+        ///   crowdview, fightend, shipuser, castdemo, approachview, faceview, walkview, houndview,
+        ///   npcdrop                     the tour hooks of those names
+        ///   foeview, npcview            FoeView, NpcView
+        ///   heal, shop, shipall         HealTour, ShopTour, ShipAllTour
+        ///   shipback [N]                ShipBackTour (walk, round, only=X)
+        ///   sky [map ids]               SkyTour over those maps, or every map of the file
+        ///   story                       StoryTour
+        ///   ship, slab, sun             TourShip, TourSlab, TourSun
+        ///   streets [map id]            TourStreets on that map, or on the map the game started on
+        ///   reach [x y]                 TourReach (slot3)
+        ///   firetest                    FireTestTour
+        ///   marrow                      MarrowTour: the quest with Marrow and the tavern's volunteers
+        /// An empty file runs the story tour: BeatsHeldBackForTour holds nothing back for a file
+        /// with no word, just as for "story", so an empty file asks for a tour that lets the beats
+        /// and films through, and the story tour is the one that watches them; it needs no save
+        /// either. A first word that names no tour (beatshow and epicreview name none here) is
+        /// logged, and nothing runs.
+        /// </remarks>
         private IEnumerator Tour()
         {
             Directory.CreateDirectory(TourDir);
+            // The story tour answers its prompt with AutoPlay's AnswerPrompt, which shoots into
+            // AutoPlay's folder.
+            Directory.CreateDirectory(AutoDir);
             string logPath = TourDir + "log.txt";
             string flag = File.ReadAllText(TourFlag);
             string[] words = flag.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);

@@ -10,13 +10,21 @@ namespace DragonWars
     /// </summary>
     public class NpcHands : MonoBehaviour
     {
+        /// <summary>Joy, 0..1: lifts the head.</summary>
         public float smile;
+        /// <summary>Sorrow, 0..1: bows the head.</summary>
         public float sad;
+        /// <summary>Menace, 0..1: lowers the chin.</summary>
         public float evil;
+        /// <summary>Chained, 0..1: the arms go behind the back.</summary>
         public float bound;
+        /// <summary>Speaking: the jaw works.</summary>
         public bool talk;
+        /// <summary>Arms down at the sides rather than in the model's spread rest pose.</summary>
         public bool relax;
+        /// <summary>Turn the head toward lookPoint.</summary>
         public bool lookAtPoint;
+        /// <summary>The world point to look at.</summary>
         public Vector3 lookPoint;
 
         private Transform head, jaw, leftArm, rightArm;

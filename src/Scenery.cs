@@ -329,7 +329,7 @@ namespace DragonWars
             switch (kind)
             {
                 case 1:
-                    high = Doorway(piece, lower, rng);
+                    high = Doorway(piece, lower);
                     break;
                 case 2:
                     high = Stall(piece, sub, lower, seed);
@@ -343,7 +343,7 @@ namespace DragonWars
                     high = 0.5f;
                     break;
                 case 6:
-                    high = sub == 1 ? Sign(piece, said, label) : Sight(piece, lower, seed, rng);
+                    high = sub == 1 ? Sign(piece, said, label) : Sight(piece, lower, seed);
                     break;
             }
             high = Mathf.Min(high, CeilingY - 0.2f);
@@ -1079,7 +1079,7 @@ namespace DragonWars
 
         // A way through: stairs going down, a boat, a portal on the final field, or an arch.
         // Returns the height of the piece.
-        private static float Doorway(Transform piece, string lower, System.Random rng)
+        private static float Doorway(Transform piece, string lower)
         {
             Material stone = Lit(new Color(0.5f, 0.48f, 0.44f), 0.05f);
             if (PortalDoors || lower.Contains("portal"))
@@ -1165,7 +1165,7 @@ namespace DragonWars
         }
 
         // A thing to look at, chosen by what the text calls it. Returns its height.
-        private static float Sight(Transform piece, string lower, int seed, System.Random rng)
+        private static float Sight(Transform piece, string lower, int seed)
         {
             Material stone = Lit(new Color(0.55f, 0.54f, 0.5f), 0.05f);
             if (Has(lower, "statue", "image", "idol"))

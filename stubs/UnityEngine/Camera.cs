@@ -5,9 +5,7 @@ namespace UnityEngine
     {
         Skybox = 1,
         Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     /// <summary>A camera. It keeps what it is given and renders nothing; its projection is real, for screen and world points.</summary>

@@ -70,10 +70,19 @@ namespace UnityEngine
             return GuiRuntime.TextField(position, text, maxLength);
         }
 
-        /// <summary>A slider; nothing drags it, so it keeps its value, clamped to its range.</summary>
+        /// <summary>
+        /// A slider, clamped to its range. A mouse press on it moves the thumb to the pressed point,
+        /// as in Unity, so `clickat` sets a value.
+        /// </summary>
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
             float low = Math.Min(leftValue, rightValue), high = Math.Max(leftValue, rightValue);
+            Event e = Event.current;
+            if (e != null && enabled && e.type == EventType.MouseDown && e.button == 0 && position.Contains(e.mousePosition))
+            {
+                e.Use();
+                value = leftValue + (rightValue - leftValue) * Mathf.Clamp01((e.mousePosition.x - position.x) / position.width);
+            }
             return Math.Clamp(value, low, high);
         }
 

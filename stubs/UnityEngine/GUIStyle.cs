@@ -180,14 +180,12 @@ namespace UnityEngine
 
     public enum TextClipping
     {
-        Overflow = 0,
-        Clip = 1
+        Overflow = 0
     }
 
     public enum ScaleMode
     {
         StretchToFill = 0,
-        ScaleAndCrop = 1,
-        ScaleToFit = 2
+        ScaleAndCrop = 1
     }
 }

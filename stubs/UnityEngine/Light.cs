@@ -11,14 +11,12 @@ namespace UnityEngine
     public enum LightShadows
     {
         None = 0,
-        Hard = 1,
         Soft = 2
     }
 
     public enum LightRenderMode
     {
         Auto = 0,
-        ForcePixel = 1,
         ForceVertex = 2
     }
 

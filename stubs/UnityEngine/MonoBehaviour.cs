@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: script components, their coroutines and delayed calls.
 using System.Collections;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -54,7 +55,7 @@ namespace UnityEngine
         internal readonly MonoBehaviour owner;
 
         /// <summary>The routine and the nested routines it is waiting on, innermost last.</summary>
-        internal readonly System.Collections.Generic.List<IEnumerator> stack = new System.Collections.Generic.List<IEnumerator>();
+        internal readonly List<IEnumerator> stack = new List<IEnumerator>();
 
         internal bool finished;
         internal int resumeFrame;

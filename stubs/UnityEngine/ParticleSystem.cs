@@ -16,8 +16,7 @@ namespace UnityEngine
 
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear = 0,
-        StopEmitting = 1
+        StopEmittingAndClear = 0
     }
 
     /// <summary>

@@ -4,9 +4,7 @@ namespace UnityEngine.Rendering
     public enum AmbientMode
     {
         Skybox = 0,
-        Trilight = 1,
-        Flat = 3,
-        Custom = 4
+        Flat = 3
     }
 
     public enum IndexFormat
@@ -17,10 +15,6 @@ namespace UnityEngine.Rendering
 
     public enum RenderQueue
     {
-        Background = 1000,
-        Geometry = 2000,
-        AlphaTest = 2450,
-        Transparent = 3000,
-        Overlay = 4000
+        AlphaTest = 2450
     }
 }

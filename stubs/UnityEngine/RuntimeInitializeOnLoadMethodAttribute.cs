@@ -5,8 +5,7 @@ namespace UnityEngine
 {
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad = 0,
-        BeforeSceneLoad = 1
+        AfterSceneLoad = 0
     }
 
     /// <summary>Marks a static method to be called once when the game starts.</summary>

@@ -16,33 +16,22 @@ namespace UnityEngine
         /// <summary>Calls every static method marked [RuntimeInitializeOnLoadMethod] in the assembly, whatever its visibility.</summary>
         public static void Boot(Assembly game)
         {
-            List<MethodInfo> before = new List<MethodInfo>(), after = new List<MethodInfo>();
+            // There is no scene to load, so "after the scene loads" is now.
             foreach (Type type in game.GetTypes())
             {
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    RuntimeInitializeOnLoadMethodAttribute mark = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                    if (mark == null || method.GetParameters().Length != 0 || method.ContainsGenericParameters)
+                    if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() == null || method.GetParameters().Length != 0)
                         continue;
-                    (mark.loadType == RuntimeInitializeLoadType.BeforeSceneLoad ? before : after).Add(method);
+                    try
+                    {
+                        method.Invoke(null, null);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        Debug.LogException(e.InnerException ?? e);
+                    }
                 }
-            }
-            // Methods for before the scene loads run first, then those for after.
-            foreach (MethodInfo method in before)
-                CallBoot(method);
-            foreach (MethodInfo method in after)
-                CallBoot(method);
-        }
-
-        private static void CallBoot(MethodInfo method)
-        {
-            try
-            {
-                method.Invoke(null, null);
-            }
-            catch (TargetInvocationException e)
-            {
-                Debug.LogException(e.InnerException ?? e);
             }
         }
 

@@ -1,0 +1,109 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace DragonWars.Tests
+{
+    /// <summary>The jobs of the map: walking, events, doors and edges, the chart, a quest giver.</summary>
+    public class MapJobs
+    {
+        [Fact]
+        public void AStepATurnAndAWallThatStopsAStep()
+        {
+            using var play = new Play();
+            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(play.Begin()));
+            play.Do("key A\nwait 15\nkey W\nwait 15");
+            var s = play.Screen();
+            Assert.Equal("Facing W   cell 8,8   steps 0", Play.Where(s));
+            play.Sees(s, "A wall blocks the way.");
+            play.Do("key D\nwait 15\nkey W\nwait 15\nkey E\nwait 15");
+            Assert.Equal("Facing N   cell 9,7   steps 2", Play.Where(play.Screen()));
+        }
+
+        [Fact]
+        public void AnEventCellPutsItsTextInTheLogOncePerVisit()
+        {
+            using var play = new Play();
+            play.Begin();
+            play.Do("key W\nwait 15\nkey W\nwait 15\nkey S\nwait 15\nkey W\nwait 15");
+            var s = play.Screen();
+            Assert.Equal("Facing N   cell 8,6   steps 4", Play.Where(s));
+            Assert.Single(s, l => l == "A cold draught blows through a crack in the wall.");
+        }
+
+        [Fact]
+        public void AMapEdgeAndADoorAskFirstAndTakeTheAnswer()
+        {
+            using var play = new Play();
+            play.Begin();
+            play.Do(string.Concat(Enumerable.Repeat("key W\nwait 12\n", 9)) + "wait 5");
+            var s = play.Screen();
+            play.Sees(s, "Leave Purgatory by the north gate?");
+            Assert.Equal("Facing N   cell 8,0   steps 8", Play.Where(s));
+            play.Do("click Yes\nwait 20");
+            s = play.Settle();
+            play.Sees(s, "Map 70   (16 x 16)");
+            Assert.Equal("Facing N   cell 8,11   steps 0", Play.Where(s));
+
+            // The gate back is a door: refused, the party stays; asked again, it goes through.
+            play.Do("key S\nwait 15");
+            play.Sees(play.Screen(), "Enter the gate of Purgatory?");
+            play.Do("key N\nwait 5");
+            s = play.Screen();
+            play.Lacks(s, "Enter the gate of Purgatory?");
+            play.Sees(s, "Map 70   (16 x 16)");
+            Assert.Equal("Facing N   cell 8,12   steps 1", Play.Where(s));
+            play.Do("key W\nwait 15\nkey S\nwait 15\nkey Return\nwait 20");
+            s = play.Screen();
+            play.Sees(s, "Map 71   (16 x 16)");
+            Assert.Equal("Facing N   cell 8,1   steps 0", Play.Where(s));
+        }
+
+        [Fact]
+        public void TheChartOpensWithTOnTheOverworldOnly()
+        {
+            using var play = new Play();
+            play.Begin();
+            play.Do("key T\nwait 3");
+            play.Lacks(play.Screen(), "The Chart of Dilmun");
+            play.Do("key PageUp\nwait 10");
+            play.Sees(play.Settle(), "Map 70   (16 x 16)");
+            play.Do("key T\nwait 3");
+            var s = play.Screen();
+            play.Sees(s, "The Chart of Dilmun - click a named place to set out for it");
+            play.Sees(s, "Your party");
+            play.Do("key T\nwait 3");
+            play.Lacks(play.Screen(), "The Chart of Dilmun");
+        }
+
+        [Fact]
+        public void MarrowAsksForHisCellarClearedThenTeachesTheLowArts()
+        {
+            using var play = new Play();
+            play.Begin();
+            // Up to the lane, west along it, and north to Marrow's door.
+            play.Do("key W\nwait 12\nkey W\nwait 12\n" + string.Concat(Enumerable.Repeat("key Q\nwait 12\n", 5)) + "key W\nwait 12\nkey W\nwait 20");
+            var s = play.Settle();
+            play.Sees(s, "Marrow, hedge-wizard");
+            play.Sees(s, "[2   Not now]");
+            play.Do("key Alpha2\nwait 3");
+            play.Lacks(play.Screen(), "Marrow, hedge-wizard");
+
+            play.Do("key S\nwait 12\nkey W\nwait 12");
+            play.Sees(play.Screen(), "[1   Go down to the cellar and clear them out]");
+            play.Do("key Alpha1\nwait 40");
+            s = play.Until(x => Play.Has(x, "The cellar falls quiet."), x => Play.Has(x, "[Quick]") ? "key Q\nwait 30" : "wait 30", 40, "the cellar won");
+            play.Sees(s, "Vermin Swarm");
+
+            play.Do("key S\nwait 12\nkey W\nwait 12");
+            play.Sees(play.Screen(), "[1   Learn from Marrow]");
+            play.Do("key Alpha1\nwait 10");
+            s = play.Settle();
+            play.Sees(s, "Marrow teaches Bram, Mira, Corwin, Sable the low arts, and gives you two scrolls.");
+            play.Do("key C\nwait 3");
+            s = play.Screen();
+            play.Sees(s, "Low Magic  1");
+            play.Sees(s, "[Mage Light]");
+        }
+    }
+}
