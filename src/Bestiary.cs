@@ -13,12 +13,12 @@ namespace DragonWars
     public static class Bestiary
     {
         // ---- the named foes the story needs ----
-        public static readonly MonsterType Namtar = Kind("Namtar", 600, 16, 12, 12, 30, 5000, new Color(0.35f, 0.12f, 0.4f), 2f, MonsterType.Figure, 6);
-        public static readonly MonsterType BroodQueen = Kind("Dragon Brood Queen", 500, 16, 10, 12, 28, 3000, new Color(0.75f, 0.2f, 0.15f), 2.4f, MonsterType.Dragon, 4);
+        public static readonly MonsterType Namtar = Kind("Namtar", 600, 16, 12, 12, 30, 5000, new Color(0.35f, 0.12f, 0.4f), 2f, MonsterType.Robed, 6);
+        public static readonly MonsterType BroodQueen = Kind("Dragon Brood Queen", 500, 16, 10, 12, 28, 3000, new Color(0.75f, 0.2f, 0.15f), 2.4f, MonsterType.Winged, 4);
         // 90 health and blows up to 20, like the Dragon Warrior the Dragon's Eye calls.
         public static readonly MonsterType DragonWarrior = Kind("Dragon Warrior", 90, 12, 8, 6, 20, 250, new Color(0.85f, 0.3f, 0.2f), 1.3f, MonsterType.Figure, 0);
-        public static readonly MonsterType GreatDragon = Kind("Great Dragon", 320, 15, 9, 10, 24, 1500, new Color(0.55f, 0.35f, 0.15f), 2f, MonsterType.Dragon, 3);
-        static readonly MonsterType YoungDragon = Kind("Young Dragon", 120, 11, 7, 6, 16, 400, new Color(0.4f, 0.6f, 0.25f), 1.5f, MonsterType.Dragon, 0);
+        public static readonly MonsterType GreatDragon = Kind("Great Dragon", 320, 15, 9, 10, 24, 1500, new Color(0.55f, 0.35f, 0.15f), 2f, MonsterType.Winged, 3);
+        static readonly MonsterType YoungDragon = Kind("Young Dragon", 120, 11, 7, 6, 16, 400, new Color(0.4f, 0.6f, 0.25f), 1.5f, MonsterType.Winged, 0);
 
         /// <summary>
         /// Random encounters on the surface, weakest first: the deeper into a map's steps, the
@@ -29,7 +29,7 @@ namespace DragonWars
         {
             Kind("Drunk", 8, 1, 0, 1, 3, 12, new Color(0.6f, 0.5f, 0.4f), 1f, MonsterType.Figure, 0),
             Kind("Loon", 10, 2, 1, 1, 4, 16, new Color(0.7f, 0.65f, 0.5f), 1f, MonsterType.Figure, 0),
-            Kind("Cultist", 14, 3, 2, 2, 5, 24, new Color(0.45f, 0.25f, 0.55f), 1f, MonsterType.Figure, 1),
+            Kind("Cultist", 14, 3, 2, 2, 5, 24, new Color(0.45f, 0.25f, 0.55f), 1f, MonsterType.Robed, 1),
             Kind("Cutpurse", 12, 4, 3, 1, 6, 24, new Color(0.35f, 0.35f, 0.3f), 0.95f, MonsterType.Figure, 0),
             Kind("Wolf", 18, 4, 3, 2, 6, 32, new Color(0.5f, 0.5f, 0.55f), 0.8f, MonsterType.Beast, 0),
             Kind("Bandit", 22, 5, 3, 2, 8, 40, new Color(0.55f, 0.4f, 0.3f), 1f, MonsterType.Figure, 0),
@@ -47,9 +47,9 @@ namespace DragonWars
             Kind("Ghoul", 24, 5, 3, 2, 7, 50, new Color(0.5f, 0.55f, 0.45f), 1f, MonsterType.Figure, 0),
             Kind("Skeleton Guard", 34, 7, 5, 3, 9, 72, new Color(0.85f, 0.85f, 0.75f), 1f, MonsterType.Figure, 0),
             Kind("Giant Spider", 40, 8, 5, 3, 10, 88, new Color(0.25f, 0.2f, 0.2f), 1.1f, MonsterType.Beast, 0),
-            Kind("Wraith", 44, 8, 7, 4, 10, 112, new Color(0.6f, 0.65f, 0.8f), 1.05f, MonsterType.Figure, 2),
+            Kind("Wraith", 44, 8, 7, 4, 10, 112, new Color(0.6f, 0.65f, 0.8f), 1.05f, MonsterType.Robed, 2),
             Kind("Troll", 70, 9, 5, 5, 14, 150, new Color(0.35f, 0.45f, 0.3f), 1.5f, MonsterType.Figure, 0),
-            Kind("Sorcerer", 50, 8, 7, 3, 9, 180, new Color(0.3f, 0.2f, 0.5f), 1f, MonsterType.Figure, 3),
+            Kind("Sorcerer", 50, 8, 7, 3, 9, 180, new Color(0.3f, 0.2f, 0.5f), 1f, MonsterType.Robed, 3),
             Kind("Stone Golem", 110, 10, 6, 6, 16, 240, new Color(0.55f, 0.55f, 0.5f), 1.6f, MonsterType.Figure, 0),
             Kind("Demon", 130, 12, 8, 7, 18, 340, new Color(0.7f, 0.15f, 0.1f), 1.5f, MonsterType.Figure, 2),
         };

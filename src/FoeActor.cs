@@ -7,10 +7,9 @@ namespace DragonWars
     /// <summary>
     /// A foe on the fight's stage: its body stands at its home spot facing the camera, breathes while it waits,
     /// lunges when it strikes, flashes when it is hit, and falls and sinks away when it dies; a rank of foes
-    /// can also walk in to their spots from afar. The body is the foe's model when one ships (Foe3D), else a
-    /// blank figure of primitives in the foe's colour and in its kind's body shape.
-    /// The figure is made of capsules and cubes only, since the fight hides spheres and cylinders that stand
-    /// between the camera and a foe.
+    /// can also walk in to their spots from afar. The body is the foe's model (Foe3D: the one that ships, else a
+    /// blank one in its kind's shape), or, when none can be had or measured, a blank figure of primitives in the
+    /// foe's colour and in its kind's body shape.
     /// </summary>
     public class FoeActor : MonoBehaviour
     {
@@ -289,9 +288,8 @@ namespace DragonWars
             return true;
         }
 
-        // The blank figure, in the body shape of its kind (MonsterType): a beast, a figure, a swarm, a serpent,
-        // a tree or a dragon. Every part is placed in parts of the height, from the feet up, with +z toward the
-        // camera; the glowing eyes go last.
+        // The blank figure, in the body shape of its kind (MonsterType) and its colour, for a foe that has no model
+        // at all. The body's origin is the actor's middle, so the figure stands half the height below it.
         private void BuildFigure()
         {
             Color skin = foe != null && foe.type != null ? foe.type.color : new Color(0.5f, 0.45f, 0.4f);
@@ -301,78 +299,10 @@ namespace DragonWars
             mats.Add(flesh);
             matColors.Add(skin);
             int shape = foe != null && foe.type != null ? foe.type.shape : MonsterType.Figure;
-            // Where the eyes go: apart, up, and forward.
-            float eyeX = 0.05f, eyeUp = 0.92f, eyeZ = 0.095f;
-            switch (shape)
-            {
-                case MonsterType.Beast:
-                case MonsterType.Dragon:
-                    // On four legs, the barrel lying toward the camera; a dragon adds a long neck and wings.
-                    bool dragon = shape == MonsterType.Dragon;
-                    Part(PrimitiveType.Capsule, 0f, 0.5f, 0f, 0.5f, 0.4f, 0.5f, 90f, flesh);
-                    for (int i = 0; i < 4; i++)
-                        Part(PrimitiveType.Capsule, i % 2 == 0 ? -0.17f : 0.17f, 0.2f, i < 2 ? 0.25f : -0.25f, 0.14f, 0.2f, 0.14f, 0f, flesh);
-                    if (dragon)
-                    {
-                        Part(PrimitiveType.Capsule, 0f, 0.72f, 0.38f, 0.14f, 0.22f, 0.14f, 40f, flesh);
-                        Part(PrimitiveType.Cube, -0.45f, 0.75f, -0.05f, 0.6f, 0.4f, 0.02f, 0f, flesh).transform.localRotation = Quaternion.Euler(0f, 15f, 30f);
-                        Part(PrimitiveType.Cube, 0.45f, 0.75f, -0.05f, 0.6f, 0.4f, 0.02f, 0f, flesh).transform.localRotation = Quaternion.Euler(0f, -15f, -30f);
-                    }
-                    Part(PrimitiveType.Capsule, 0f, dragon ? 0.88f : 0.72f, dragon ? 0.55f : 0.45f, 0.26f, 0.15f, 0.3f, 0f, flesh);
-                    eyeX = 0.07f; eyeUp = dragon ? 0.92f : 0.76f; eyeZ = dragon ? 0.7f : 0.6f;
-                    break;
-                case MonsterType.Swarm:
-                    // Many small bodies in a loose cloud; the same cloud for every swarm of the kind.
-                    var rng = new System.Random(foe != null && foe.type != null && foe.type.name != null ? foe.type.name.Length : 7);
-                    for (int i = 0; i < 14; i++)
-                        Part(PrimitiveType.Capsule, (float)rng.NextDouble() * 0.8f - 0.4f, 0.15f + (float)rng.NextDouble() * 0.7f,
-                            (float)rng.NextDouble() * 0.4f - 0.2f, 0.1f, 0.06f, 0.1f, 90f, flesh);
-                    eyeX = 0.04f; eyeUp = 0.6f; eyeZ = 0.25f;
-                    break;
-                case MonsterType.Serpent:
-                    // Coils on the floor and a raised neck.
-                    Part(PrimitiveType.Capsule, 0f, 0.15f, 0f, 0.3f, 0.45f, 0.3f, 90f, flesh);
-                    Part(PrimitiveType.Capsule, 0f, 0.15f, -0.05f, 0.28f, 0.4f, 0.28f, 90f, flesh).transform.localRotation = Quaternion.Euler(90f, 90f, 0f);
-                    Part(PrimitiveType.Capsule, 0f, 0.55f, 0.1f, 0.16f, 0.3f, 0.16f, 15f, flesh);
-                    Part(PrimitiveType.Capsule, 0f, 0.88f, 0.18f, 0.24f, 0.12f, 0.24f, 0f, flesh);
-                    eyeX = 0.06f; eyeUp = 0.9f; eyeZ = 0.3f;
-                    break;
-                case MonsterType.Tree:
-                    // A trunk, two limbs and a broad crown; its eyes are knots in the bark.
-                    Part(PrimitiveType.Cube, 0f, 0.35f, 0f, 0.22f, 0.7f, 0.22f, 0f, flesh);
-                    Part(PrimitiveType.Capsule, -0.22f, 0.6f, 0f, 0.08f, 0.22f, 0.08f, 0f, flesh).transform.localRotation = Quaternion.Euler(0f, 0f, 50f);
-                    Part(PrimitiveType.Capsule, 0.22f, 0.6f, 0f, 0.08f, 0.22f, 0.08f, 0f, flesh).transform.localRotation = Quaternion.Euler(0f, 0f, -50f);
-                    Part(PrimitiveType.Capsule, 0f, 0.82f, 0f, 0.7f, 0.18f, 0.5f, 0f, flesh);
-                    eyeX = 0.05f; eyeUp = 0.55f; eyeZ = 0.115f;
-                    break;
-                default:
-                    // A figure on two legs.
-                    Part(PrimitiveType.Capsule, -0.1f, 0.22f, 0f, 0.16f, 0.22f, 0.16f, 0f, flesh);
-                    Part(PrimitiveType.Capsule, 0.1f, 0.22f, 0f, 0.16f, 0.22f, 0.16f, 0f, flesh);
-                    Part(PrimitiveType.Capsule, 0f, 0.62f, 0f, 0.36f, 0.22f, 0.26f, 0f, flesh);
-                    Part(PrimitiveType.Capsule, -0.25f, 0.6f, 0.02f, 0.1f, 0.2f, 0.1f, 0f, flesh);
-                    Part(PrimitiveType.Capsule, 0.25f, 0.6f, 0.02f, 0.1f, 0.2f, 0.1f, 0f, flesh);
-                    Part(PrimitiveType.Capsule, 0f, 0.9f, 0f, 0.2f, 0.1f, 0.2f, 0f, flesh);
-                    break;
-            }
-            Part(PrimitiveType.Cube, -eyeX, eyeUp, eyeZ, 0.04f, 0.04f, 0.02f, 0f, glow);
-            Part(PrimitiveType.Cube, eyeX, eyeUp, eyeZ, 0.04f, 0.04f, 0.02f, 0f, glow);
-        }
-
-        // One part of the figure, without its collider: x, f (up from the feet) and z place it, sx..sz size it,
-        // all in parts of the height; pitch tips it about x.
-        private GameObject Part(PrimitiveType type, float x, float f, float z, float sx, float sy, float sz, float pitch, Material mat)
-        {
-            float h = height;
-            GameObject go = GameObject.CreatePrimitive(type);
-            Destroy(go.GetComponent<Collider>());
-            go.name = "Figure";
-            go.transform.SetParent(body, false);
-            go.transform.localPosition = new Vector3(x * h, (f - 0.5f) * h, z * h);
-            go.transform.localRotation = Quaternion.Euler(pitch, 0f, 0f);
-            go.transform.localScale = new Vector3(sx * h, sy * h, sz * h);
-            go.GetComponent<Renderer>().sharedMaterial = mat;
-            return go;
+            var figure = new GameObject("Figure").transform;
+            figure.SetParent(body, false);
+            figure.localPosition = new Vector3(0f, -height * 0.5f, 0f);
+            FoeModels.BuildBody(figure, shape, height, flesh, glow, foe != null && foe.type != null && foe.type.name != null ? foe.type.name.Length : 7);
         }
     }
 }

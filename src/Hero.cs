@@ -238,7 +238,8 @@ namespace DragonWars
 
             // ---- levels ----
 
-            /// <summary>Experience the next level needs: 50 for level 2, then 25 × level × (level + 1).</summary>
+            /// <summary>Experience the next level needs, 25 × level × (level + 1): 50 to reach level 2,
+            /// 150 more for level 3.</summary>
             public int XpToNext
             {
                 get { return 25 * level * (level + 1); }

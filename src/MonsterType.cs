@@ -8,8 +8,20 @@ namespace DragonWars
     /// </summary>
     public class MonsterType
     {
-        // The body shapes a foe is drawn with when no model is found.
-        public const int Beast = 0, Figure = 1, Swarm = 2, Serpent = 3, Tree = 4, Dragon = 5;
+        // The body shapes a foe is drawn in: its blank model, its figure in a fight and its portrait.
+        // 1 and 3 are the shapes the game's speakers are given (ordinary people, robed speakers).
+        /// <summary>On four legs: wolves, dogs, bears, spiders, hounds.</summary>
+        public const int Beast = 0;
+        /// <summary>Standing on two legs: people, the dead, trolls, golems.</summary>
+        public const int Figure = 1;
+        /// <summary>Many small bodies in a cloud: vermin.</summary>
+        public const int Swarm = 2;
+        /// <summary>A robed, hooded figure: cultists, sorcerers, wraiths, speakers in robes.</summary>
+        public const int Robed = 3;
+        /// <summary>A winged body: the dragons.</summary>
+        public const int Winged = 4;
+        /// <summary>A trunk and a crown: the walking trees.</summary>
+        public const int Tree = 5;
 
         public string name;
         /// <summary>Hit points a fresh foe of this kind has; 200 or more calls for the big fight music.</summary>
@@ -27,7 +39,7 @@ namespace DragonWars
         public Color color;
         /// <summary>Height against a man's: 1 is man-sized.</summary>
         public float size;
-        /// <summary>The body shape: Beast, Figure, Swarm, Serpent, Tree or Dragon.</summary>
+        /// <summary>The body shape: Beast, Figure, Swarm, Robed, Winged or Tree.</summary>
         public int shape;
 
         /// <summary>

@@ -4,20 +4,24 @@ using Xunit;
 namespace DragonWars.Tests
 {
     /// <summary>
-    /// Fights: the starving dogs of the slums' alley at (11,8) of the start map, the trees of the
-    /// grove next to the start of map 93, and spells in and out of a fight.
+    /// Fights: the starving dogs of the slums' alley (Slums), the trees of the grove next to the
+    /// start of map 93, and spells in and out of a fight.
     /// </summary>
     public class FightJobs
     {
-        // Sidestepping east three times from the start reaches the alley.
-        const string ToTheDogs = "key E\nwait 12\nkey E\nwait 12\nkey E\nwait 30";
+        // Walks to the dogs' alley, the last step into the fight.
+        static void ToTheDogs(Play play)
+        {
+            play.Walk(Slums.ToTheDogs.Substring(0, Slums.ToTheDogs.Length - 1));
+            play.Do("key " + Slums.ToTheDogs[^1] + "\nwait 30");
+        }
 
         [Fact]
         public void AFightWonGivesExperienceAndGoldAndIsSaved()
         {
             using var play = new Play();
             play.Begin();
-            play.Do(ToTheDogs);
+            ToTheDogs(play);
             var s = play.Screen();
             play.Sees(s, "A pack of starving dogs bursts out of an alley, snarling.");
             play.Sees(s, "Starving Dog");
@@ -27,7 +31,7 @@ namespace DragonWars.Tests
             s = play.Until(x => Play.Has(x, "Victory! "), x => Play.Has(x, "[Quick]") ? "key Q\nwait 30" : "wait 30", 60, "victory");
             play.Sees(s, "experience each");
             play.Lacks(s, "[Attack]");
-            Assert.Equal("Facing N   cell 11,8   steps 3", Play.Where(s));
+            Assert.Equal(Slums.AtTheDogs, Play.Where(s));
             Assert.True(File.Exists(Path.Combine(play.SaveDir, "autosave.json")), "no autosave after the victory");
         }
 
@@ -36,11 +40,11 @@ namespace DragonWars.Tests
         {
             using var play = new Play();
             play.Begin();
-            play.Do(ToTheDogs);
+            ToTheDogs(play);
             var s = play.Until(x => Play.Has(x, "You slip away into the dark."), x => Play.Has(x, "[Flee]") ? "key F\nwait 20" : "wait 20", 80, "an escape");
             play.Lacks(s, "Victory");
             play.Lacks(s, "[Attack]");
-            Assert.Equal("Facing N   cell 11,8   steps 3", Play.Where(s));
+            Assert.Equal(Slums.AtTheDogs, Play.Where(s));
         }
 
         [Fact]
@@ -51,16 +55,16 @@ namespace DragonWars.Tests
             play.Do("key PageDown\nwait 10");
             play.Settle();
             play.Do("key PageDown\nwait 10");
-            play.Sees(play.Settle(), "Map 93   (16 x 16)");
+            play.Sees(play.Settle(), "Map 93");
             play.Do("key W\nwait 30");
             play.Sees(play.Screen(), "Walking Tree");
             var s = play.Until(x => Play.Has(x, "The party has fallen"), x => Play.Has(x, "[Defend]") ? "key D\nwait 5" : "wait 20", 400, "defeat");
             play.Sees(s, "Press Enter to be dragged back to the start (half your gold is gone)");
             play.Do("key Return\nwait 10");
             s = play.Screen();
-            play.Sees(s, "Map 71   (16 x 16)");
+            play.Sees(s, "Map 71");
             play.Sees(s, "Battered and robbed of hope, you crawl back to where it began.");
-            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(s));
+            Assert.Equal(Slums.Start, Play.Where(s));
             play.Sees(s, "Health 40/40");
             play.Sees(s, "Stun 34/34");
         }
@@ -68,9 +72,8 @@ namespace DragonWars.Tests
         [Fact]
         public void ASpellCastFromTheSheetAndOneInAFight()
         {
-            using var play = new Play("", null, ("~/save1.json", Play.Data("party.json")));
-            play.Do("key L\nwait 3\nclick Slot 1\nwait 3");
-            play.Sees(play.Settle(), "Facing E   cell 10,8");
+            using var play = Play.WithParty();
+            Assert.Equal("Facing E   cell 10,8   steps 5", Play.Where(play.Screen()));
             play.Do("key C\nwait 2\nclick Corwin\nwait 2\nclick Lesser Heal\nwait 2\nclick Cast (1)\nwait 2");
             var s = play.Screen();
             play.Sees(s, "Corwin casts Lesser Heal on Sable: +");

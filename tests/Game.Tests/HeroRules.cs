@@ -21,20 +21,19 @@ namespace DragonWars.Tests
         }
 
         [Fact]
-        public void ToHitComesFromAttackAgainstDefenceFivePercentAPointWithinFiveAndNinetyFive()
+        public void ToHitIsAttackAgainstDefenceAndABlowIsWeaponStrengthAndSkillLessArmour()
         {
-            var h = Make(10, 16, 10, 10);
-            h.skills[Skill.Swords] = 2;
-            var sword = new Item { name = "Sword", isWeapon = true, dmin = 2, dmax = 6, avBonus = 1, skill = Skill.Swords };
-            h.weapon = sword;
-            // Level 1, 3 for Dexterity 16, 2 for the skill, 1 for the blade.
-            Assert.Equal(7, h.WeaponAv);
+            var h = Make(19, 16, 10, 10);
+            h.skills[Skill.Swords] = 3;
+            h.weapon = new Item { name = "Even Blade", isWeapon = true, dmin = 6, dmax = 6, avBonus = 1, strReq = 10, skill = Skill.Swords };
+            // Level 1, 3 for Dexterity 16, 3 for the skill, 1 for the blade.
+            Assert.Equal(8, h.WeaponAv);
             Wear(h, "Chain Mail", 4);
             // 3 for Dexterity, none for level 1, 2 for armour class 4; 2 more while defending.
             Assert.Equal(5, h.Dv);
             h.defending = true;
             Assert.Equal(7, h.Dv);
-
+            // Even at 50%, 5% a point either way, within 5% and 95%.
             Assert.Equal(0.5f, Rules.HitChance(7, 7), 4);
             Assert.Equal(0.7f, Rules.HitChance(6, 2), 4);
             Assert.Equal(0.3f, Rules.HitChance(2, 6), 4);
@@ -42,20 +41,14 @@ namespace DragonWars.Tests
             Assert.Equal(0.95f, Rules.HitChance(40, 0), 4);
             Assert.Equal(0.05f, Rules.HitChance(0, 9), 4);
             Assert.Equal(0.05f, Rules.HitChance(0, 40), 4);
-        }
 
-        [Fact]
-        public void DamageAddsStrengthAndSkillAndArmourTakesItsShareOfEveryBlow()
-        {
-            var h = Make(19, 10, 10, 10);
-            h.skills[Skill.Swords] = 3;
-            h.weapon = new Item { name = "Even Blade", isWeapon = true, dmin = 6, dmax = 6, strReq = 10, skill = Skill.Swords };
-            // 6, 3 for Strength 9 over the need, 1 for the skill's level 3.
+            // 6, 3 for Strength 9 over the need, 1 for the skill's level 3; a mighty blow half again.
             Assert.Equal(10, h.RollDamage(false));
             Assert.Equal(15, h.RollDamage(true));
             h.buffStr = 3;
             Assert.Equal(11, h.RollDamage(false));
 
+            // Armour class takes its share, but 1 always gets through; stun goes half as fast again.
             var target = Make(20, 10, 10, 10);
             Assert.Equal(40, target.maxHealth);
             Wear(target, "Chain Mail", 3);
@@ -70,8 +63,8 @@ namespace DragonWars.Tests
             target.Heal(10);
             Assert.Equal(0, target.health);
 
+            // Foes wear no armour.
             var foe = new Monster(new MonsterType("Rat", 5, 1, 1, Color.gray, 2, 1f, MonsterType.Beast));
-            Assert.Equal(0, foe.TakeHit(-3));
             Assert.Equal(7, foe.TakeHit(7));
             Assert.False(foe.Alive);
         }

@@ -11,13 +11,13 @@ namespace DragonWars.Tests
         public void AStepATurnAndAWallThatStopsAStep()
         {
             using var play = new Play();
-            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(play.Begin()));
+            Assert.Equal(Slums.Start, Play.Where(play.Begin()));
             play.Do("key A\nwait 15\nkey W\nwait 15");
             var s = play.Screen();
-            Assert.Equal("Facing W   cell 8,8   steps 0", Play.Where(s));
+            Assert.Equal(Slums.TurnedWest, Play.Where(s));
             play.Sees(s, "A wall blocks the way.");
-            play.Do("key D\nwait 15\nkey W\nwait 15\nkey E\nwait 15");
-            Assert.Equal("Facing N   cell 9,7   steps 2", Play.Where(play.Screen()));
+            play.Do("key D\nwait 15\nkey W\nwait 15");
+            Assert.Equal(Slums.OneStepNorth, Play.Where(play.Screen()));
         }
 
         [Fact]
@@ -25,10 +25,12 @@ namespace DragonWars.Tests
         {
             using var play = new Play();
             play.Begin();
-            play.Do("key W\nwait 15\nkey W\nwait 15\nkey S\nwait 15\nkey W\nwait 15");
-            var s = play.Screen();
-            Assert.Equal("Facing N   cell 8,6   steps 4", Play.Where(s));
-            Assert.Single(s, l => l == "A cold draught blows through a crack in the wall.");
+            var s = play.Walk(Slums.ToTheRubbish);
+            Assert.Equal(Slums.AtTheRubbish, Play.Where(s));
+            play.Sees(s, Slums.Rubbish);
+            s = play.Walk("SW");
+            Assert.Equal(Slums.AtTheRubbish.Replace("steps 11", "steps 13"), Play.Where(s));
+            Assert.Single(s, l => l == Slums.Rubbish);
         }
 
         [Fact]
@@ -36,27 +38,26 @@ namespace DragonWars.Tests
         {
             using var play = new Play();
             play.Begin();
-            play.Do(string.Concat(Enumerable.Repeat("key W\nwait 12\n", 9)) + "wait 5");
-            var s = play.Screen();
-            play.Sees(s, "Leave Purgatory by the north gate?");
-            Assert.Equal("Facing N   cell 8,0   steps 8", Play.Where(s));
+            Assert.Equal(Slums.AtTheNorthGate, Play.Where(play.Walk(Slums.ToTheNorthGate)));
+            play.Do("key W\nwait 12");
+            play.Sees(play.Screen(), Slums.NorthGate);
             play.Do("click Yes\nwait 20");
-            s = play.Settle();
-            play.Sees(s, "Map 70   (16 x 16)");
-            Assert.Equal("Facing N   cell 8,11   steps 0", Play.Where(s));
+            var s = play.Settle();
+            play.Sees(s, "Map 70");
+            Assert.Equal(Slums.OnTheRoad, Play.Where(s));
 
             // The gate back is a door: refused, the party stays; asked again, it goes through.
             play.Do("key S\nwait 15");
-            play.Sees(play.Screen(), "Enter the gate of Purgatory?");
+            play.Sees(play.Screen(), Slums.TheGate);
             play.Do("key N\nwait 5");
             s = play.Screen();
-            play.Lacks(s, "Enter the gate of Purgatory?");
-            play.Sees(s, "Map 70   (16 x 16)");
-            Assert.Equal("Facing N   cell 8,12   steps 1", Play.Where(s));
+            play.Lacks(s, Slums.TheGate);
+            play.Sees(s, "Map 70");
+            Assert.Equal(Slums.BeforeTheGate, Play.Where(s));
             play.Do("key W\nwait 15\nkey S\nwait 15\nkey Return\nwait 20");
             s = play.Screen();
-            play.Sees(s, "Map 71   (16 x 16)");
-            Assert.Equal("Facing N   cell 8,1   steps 0", Play.Where(s));
+            play.Sees(s, "Map 71");
+            Assert.Equal(Slums.InByTheGate, Play.Where(s));
         }
 
         [Fact]
@@ -67,7 +68,7 @@ namespace DragonWars.Tests
             play.Do("key T\nwait 3");
             play.Lacks(play.Screen(), "The Chart of Dilmun");
             play.Do("key PageUp\nwait 10");
-            play.Sees(play.Settle(), "Map 70   (16 x 16)");
+            play.Sees(play.Settle(), "Map 70");
             play.Do("key T\nwait 3");
             var s = play.Screen();
             play.Sees(s, "The Chart of Dilmun - click a named place to set out for it");
@@ -81,8 +82,7 @@ namespace DragonWars.Tests
         {
             using var play = new Play();
             play.Begin();
-            // Up to the lane, west along it, and north to Marrow's door.
-            play.Do("key W\nwait 12\nkey W\nwait 12\n" + string.Concat(Enumerable.Repeat("key Q\nwait 12\n", 5)) + "key W\nwait 12\nkey W\nwait 20");
+            play.Walk(Slums.ToMarrow);
             var s = play.Settle();
             play.Sees(s, "Marrow, hedge-wizard");
             play.Sees(s, "[2   Not now]");

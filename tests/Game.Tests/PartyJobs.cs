@@ -4,37 +4,29 @@ using Xunit;
 
 namespace DragonWars.Tests
 {
-    /// <summary>
-    /// The party's jobs: the sheet, saving and loading, the reel. Data/party.json is a saved game
-    /// at (10,8) of the start map facing the alley: Bram carries a Short Sword and a Leather Helm,
-    /// Corwin knows Low Magic with Lesser Heal and Mage Light and carries a Mage Fire scroll,
-    /// Sable is hurt and her pack is full.
-    /// </summary>
+    /// <summary>The party's jobs: the sheet, saving and loading, the reel.</summary>
     public class PartyJobs
     {
-        static Play Loaded(string switches = "")
-        {
-            var play = new Play(switches, null, ("~/save1.json", Play.Data("party.json")));
-            play.Do("key L\nwait 3\nclick Slot 1\nwait 3");
-            play.Sees(play.Settle(), "Game loaded.");
-            return play;
-        }
-
         [Fact]
         public void TheSheetEquipsArrangesGivesDropsAndLearns()
         {
-            using var play = Loaded();
+            using var play = Play.WithParty();
             play.Do("key C\nwait 2\nclick Equip\nwait 2");
             var s = play.Screen();
             play.Sees(s, "Items (2/12)");
             play.Sees(s, "Weapon: Short Sword");
             play.Sees(s, "[Short Sword *]");
 
+            // The sword does most for Mira; Bram, in front, puts the helm on.
             play.Do("click Auto-assign Gear\nwait 2");
-            play.Sees(play.Screen(), "[Undo]");
+            s = play.Screen();
+            play.Sees(s, "Gear sorted: 1 weapon and 1 armour piece put on");
+            play.Sees(s, "Weapon: Fists");
+            play.Sees(s, "Worn: Leather Helm");
             play.Do("click Undo\nwait 2");
             s = play.Screen();
             play.Sees(s, "Gear put back the way it was.");
+            play.Sees(s, "Items (2/12)");
             play.Sees(s, "Weapon: Short Sword");
             play.Sees(s, "Worn: nothing");
 
@@ -74,15 +66,16 @@ namespace DragonWars.Tests
             var s = first.Screen();
             first.Sees(s, "Quick saved.");
             first.Sees(s, "Quick loaded.");
-            Assert.Equal("Facing N   cell 8,6   steps 2", Play.Where(s));
+            Assert.Equal(Slums.TwoStepsNorth, Play.Where(s));
             first.Do("key Escape\nwait 2\nclick Load game\nwait 2\nclick Slot 1\nwait 2");
             s = first.Screen();
             first.Sees(s, "Game loaded.");
             first.Lacks(s, "Paused");
-            Assert.Equal("Facing N   cell 8,7   steps 1", Play.Where(s));
+            Assert.Equal(Slums.OneStepNorth, Play.Where(s));
 
             // North through the gate: arriving on the overworld saves the game.
-            first.Do(string.Concat(Enumerable.Repeat("key W\nwait 12\n", 8)) + "key Return\nwait 20");
+            first.Walk(Slums.ToTheNorthGate.Substring(1));
+            first.Do("key W\nwait 12\nkey Return\nwait 20");
             first.Sees(first.Settle(), "Map 70");
             Assert.Equal(0, first.Finish());
 
@@ -94,8 +87,8 @@ namespace DragonWars.Tests
             second.Sees(s, "Autosave\nMap 70");
             second.Do("click Autosave\nwait 3");
             s = second.Settle();
-            second.Sees(s, "Map 70   (16 x 16)");
-            Assert.Equal("Facing N   cell 8,11   steps 0", Play.Where(s));
+            second.Sees(s, "Map 70");
+            Assert.Equal(Slums.OnTheRoad, Play.Where(s));
         }
 
         [Fact]

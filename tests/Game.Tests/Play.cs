@@ -140,18 +140,40 @@ namespace DragonWars.Tests
             return Settle();
         }
 
-        /// <summary>Skips a film (Esc) or reads a story card to its end (a key, then another) until the map's HUD shows.</summary>
+        /// <summary>
+        /// Skips a film (Esc) or reads a story card to its end (a key, then another) until the
+        /// map's HUD shows. A card waits for the map's name banner (some 3.4 s), and takes keys
+        /// only after 1.5 s, so each round lets 4 s pass first.
+        /// </summary>
         public List<string> Settle()
         {
             List<string> s = null;
             for (int i = 0; i < 12; i++)
             {
+                Do("wait 120");
                 s = Screen();
                 if (Where(s).Length > 0)
                     return s;
-                Do(Has(s, "Esc: skip the scene") ? "key Escape\nwait 10" : "wait 45\nkey Return\nwait 2\nkey Return\nwait 5");
+                Do(Has(s, "Esc: skip the scene") ? "key Escape" : "key Return\nwait 2\nkey Return");
             }
             throw Fail("No map after the films and cards", s);
+        }
+
+        /// <summary>
+        /// Moves a key at a time (W, A, S, D, Q, E, one letter each), as a user walks. A random
+        /// fight on the way is won with the quick fight, and the walk goes on.
+        /// </summary>
+        public List<string> Walk(string keys)
+        {
+            List<string> s = null;
+            foreach (char k in keys)
+            {
+                Do("key " + k + "\nwait 12");
+                s = Screen();
+                if (Has(s, "[Attack]"))
+                    s = Until(x => Has(x, "Victory! "), x => Has(x, "[Quick]") ? "key Q\nwait 30" : "wait 30", 60, "a random fight won");
+            }
+            return s;
         }
 
         /// <summary>Runs the commands again and again, a bounded number of times, until a screen passes the test.</summary>
@@ -191,6 +213,21 @@ namespace DragonWars.Tests
             string full = path.StartsWith("~/") ? Path.Combine(SaveDir, path.Substring(2)) : Path.Combine(Dir, path);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             File.WriteAllText(full, text);
+        }
+
+        /// <summary>
+        /// A run that loads the tests' saved game (Data/party.json) from the title: the party
+        /// stands at (10,8) of the start map, facing the dogs' alley to the east. Bram carries a
+        /// Short Sword and a Leather Helm, Corwin knows Low Magic with Lesser Heal and Mage Light
+        /// and carries a Mage Fire scroll, Sable is hurt and her pack is full.
+        /// </summary>
+        public static Play WithParty()
+        {
+            var play = new Play("", null, ("~/save1.json", Data("party.json")));
+            // The first-run choice comes up over a loaded game too.
+            play.Do("key L\nwait 3\nclick Slot 1\nwait 3\nkey Alpha2\nwait 2");
+            play.Sees(play.Settle(), "Game loaded.");
+            return play;
         }
 
         /// <summary>A file of the tests' own data (tests/Game.Tests/Data).</summary>

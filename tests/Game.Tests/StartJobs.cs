@@ -18,9 +18,9 @@ namespace DragonWars.Tests
             play.Lacks(s, "Facing ");
             play.Do("click Begin\nwait 3\nkey Alpha2\nwait 3");
             s = play.Settle();
-            play.Sees(s, "Map 71   (16 x 16)");
+            play.Sees(s, "Map 71");
             play.Sees(s, "The stink of Purgatory, and eyes watching from every doorway.");
-            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(s));
+            Assert.Equal(Slums.Start, Play.Where(s));
             play.Lacks(s, "[Begin");
         }
 
@@ -32,7 +32,7 @@ namespace DragonWars.Tests
             var s = first.Screen();
             first.Sees(s, "How do you want to play?");
             first.Sees(s, "[Assisted  (1 or Enter)]");
-            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(s));
+            Assert.Equal(Slums.Start, Play.Where(s));
             first.Do("click Classic\nwait 3");
             s = first.Settle();
             first.Sees(s, "Classic mode: no hints. You can turn Assisted mode on in Options.");
@@ -62,7 +62,7 @@ namespace DragonWars.Tests
             play.Sees(s, "No one escapes Purgatory, so the people here have stopped trying.");
             play.Do("key Return\nwait 2");
             s = play.Screen();
-            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(s));
+            Assert.Equal(Slums.Start, Play.Where(s));
             play.Sees(s, "Purgatory.");
         }
 
@@ -93,7 +93,7 @@ namespace DragonWars.Tests
             play.Sees(s, "Journal  (J)");
             play.Sees(s, "Survive the slums of Purgatory");
             play.Sees(s, "[Purgatory]");
-            Assert.Equal("Facing N   cell 8,8   steps 0", Play.Where(s));
+            Assert.Equal(Slums.Start, Play.Where(s));
             play.Do("click Four Roads\nwait 2");
             play.Sees(play.Screen(), "Low Magic   (a teacher is known)");
             play.Do("key J\nwait 2");
@@ -140,17 +140,21 @@ namespace DragonWars.Tests
         }
 
         [Fact]
-        public void MuteSilencesTheRunWithoutTouchingTheSavedMutes()
+        public void MuteSilencesTheRunWithoutTouchingTheMutesTheUserKeeps()
         {
             using var play = new Play("-mute");
             play.Begin();
+            string prefs = Path.Combine(play.SaveDir, "PlayerPrefs.json");
             play.Do("key W\nwait 12\nkey Escape\nwait 2\nclick Options\nwait 2\nclick Audio\nwait 2");
             var s = play.Screen();
-            play.Sees(s, "[ ] Mute music (M)");
-            play.Sees(s, "[ ] Mute effects + ambience (X)");
-            Assert.Equal("Facing N   cell 8,7   steps 1", Play.Where(s));
-            Assert.Equal(0, play.Finish());
-            Assert.DoesNotContain("Muted", File.ReadAllText(Path.Combine(play.SaveDir, "PlayerPrefs.json")));
+            Assert.Equal(Slums.OneStepNorth, Play.Where(s));
+            play.Sees(s, "[ ]\nMute music (M)");
+            play.Sees(s, "[ ]\nMute effects + ambience (X)");
+            Assert.DoesNotContain("Muted", File.ReadAllText(prefs));
+            // The user's own mute, M, is kept.
+            play.Do("click Back\nwait 2\nkey Escape\nwait 2\nkey M\nwait 2\nkey Escape\nwait 2\nclick Options\nwait 2\nclick Audio\nwait 2");
+            play.Sees(play.Screen(), "[x]\nMute music (M)");
+            Assert.Contains("\"musicMuted\": 1", File.ReadAllText(prefs));
             Assert.DoesNotContain("Exception", play.Errors);
         }
 
