@@ -768,6 +768,11 @@ namespace DragonWars
 					this.placesOpen = false;
 					return;
 				}
+				if (this.helpOpen)
+				{
+					this.helpOpen = false;
+					return;
+				}
 				this.SetPaused(true);
 				return;
 			}

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using Xunit;
 
 namespace DragonWars.Tests
@@ -89,14 +87,13 @@ namespace DragonWars.Tests
             play.Do("key Alpha2\nwait 3");
             play.Lacks(play.Screen(), "Marrow, hedge-wizard");
 
-            play.Do("key S\nwait 12\nkey W\nwait 12");
-            play.Sees(play.Screen(), "[1   Go down to the cellar and clear them out]");
+            // A step back and one in again, and he asks again.
+            play.Sees(play.Walk("SW"), "[1   Go down to the cellar and clear them out]");
             play.Do("key Alpha1\nwait 40");
             s = play.Until(x => Play.Has(x, "The cellar falls quiet."), x => Play.Has(x, "[Quick]") ? "key Q\nwait 30" : "wait 30", 40, "the cellar won");
             play.Sees(s, "Vermin Swarm");
 
-            play.Do("key S\nwait 12\nkey W\nwait 12");
-            play.Sees(play.Screen(), "[1   Learn from Marrow]");
+            play.Sees(play.Walk("SW"), "[1   Learn from Marrow]");
             play.Do("key Alpha1\nwait 10");
             s = play.Settle();
             play.Sees(s, "Marrow teaches Bram, Mira, Corwin, Sable the low arts, and gives you two scrolls.");

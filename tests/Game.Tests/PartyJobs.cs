@@ -100,7 +100,7 @@ namespace DragonWars.Tests
             play.Do(string.Concat(Enumerable.Repeat("wait 3000\n", 6)));
             Assert.True(play.Ended(60), "the reel did not end the run");
             Assert.Equal(0, play.Finish());
-            Assert.Empty(Directory.GetFiles(play.SaveDir).Select(Path.GetFileName).Where(f => f != "save1.json" && f != "PlayerPrefs.json"));
+            Assert.DoesNotContain(Directory.GetFiles(play.SaveDir).Select(Path.GetFileName), f => f != "save1.json" && f != "PlayerPrefs.json");
         }
     }
 }

@@ -142,7 +142,7 @@ namespace DragonWars.Tests
 
         /// <summary>
         /// Skips a film (Esc) or reads a story card to its end (a key, then another) until the
-        /// map's HUD shows. A card waits for the map's name banner (some 3.4 s), and takes keys
+        /// map's HUD shows. A card opens once the view has glided to a new place and takes keys
         /// only after 1.5 s, so each round lets 4 s pass first.
         /// </summary>
         public List<string> Settle()
@@ -161,17 +161,27 @@ namespace DragonWars.Tests
 
         /// <summary>
         /// Moves a key at a time (W, A, S, D, Q, E, one letter each), as a user walks. A random
-        /// fight on the way is won with the quick fight, and the walk goes on.
+        /// fight on the way is won with the quick fight, and the walk goes on; a key the fight's
+        /// start swallowed (the HUD unchanged) is pressed again.
         /// </summary>
         public List<string> Walk(string keys)
         {
-            List<string> s = null;
+            List<string> s = Screen();
             foreach (char k in keys)
             {
-                Do("key " + k + "\nwait 12");
-                s = Screen();
-                if (Has(s, "[Attack]"))
-                    s = Until(x => Has(x, "Victory! "), x => Has(x, "[Quick]") ? "key Q\nwait 30" : "wait 30", 60, "a random fight won");
+                string before = Where(s);
+                for (int tries = 0; tries < 3; tries++)
+                {
+                    Do("key " + k + "\nwait 12");
+                    s = Screen();
+                    if (!Has(s, "[Attack]"))
+                        break;
+                    Until(x => Has(x, "Victory! "), x => Has(x, "[Quick]") ? "key Q\nwait 30" : "wait 30", 60, "a random fight won");
+                    Do("wait 12");
+                    s = Screen();
+                    if (Where(s) != before)
+                        break;
+                }
             }
             return s;
         }

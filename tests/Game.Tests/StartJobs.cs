@@ -170,8 +170,12 @@ namespace DragonWars.Tests
                 play.Screen();
             }
             string text = File.Exists(log) ? File.ReadAllText(log) : "(no log)";
-            Assert.True(text.Contains("autoplay done"), "the self-test did not finish:\n" + text.Substring(0, System.Math.Min(text.Length, 3000)));
-            Assert.DoesNotContain("Exception", text);
+            string told = string.Join("\n", text.Split('\n').Where(l => !l.StartsWith("watch:")).Take(40));
+            Assert.True(text.Contains("autoplay done") && !text.Contains("Exception"), "The self-test did not run clean:\n" + told);
+            // Through the gate into the slums and out again, a save and its load alike, a quick fight over.
+            Assert.Contains("entered: map 71", text);
+            Assert.Contains("left: map 70", text);
+            Assert.Contains("quick fight: state Explore", text);
             Assert.Contains("save True load True", text);
             var lines = text.Split('\n');
             string before = lines.First(l => l.Contains("before:")).Split("before:")[1].Trim();
