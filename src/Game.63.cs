@@ -420,7 +420,7 @@ namespace DragonWars
 
             internal void bau(string line)
             {
-                System.IO.File.AppendAllText(logPath, line + Environment.NewLine);
+                AppendLog(logPath, line);
             }
         }
 

@@ -64,7 +64,7 @@ namespace DragonWars
             string flag = File.ReadAllText(TourFlag);
             string[] words = flag.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             string word = words.Length > 0 ? words[0] : "story";
-            File.AppendAllText(logPath, "tour start: " + (words.Length > 0 ? string.Join(" ", words) : "(no word) story") + Environment.NewLine);
+            TourLog(logPath, "tour start: " + (words.Length > 0 ? string.Join(" ", words) : "(no word) story"));
             // As in AutoPlay, warnings, errors and exceptions from anywhere go into the tour's log.
             Application.logMessageReceived += (msg, stack, type) =>
             {
@@ -74,11 +74,11 @@ namespace DragonWars
             IEnumerator run = TourNamed(word, words, flag, logPath);
             if (run == null)
             {
-                File.AppendAllText(logPath, "tour: no tour is named '" + word + "'" + Environment.NewLine);
+                TourLog(logPath, "tour: no tour is named '" + word + "'");
                 yield break;
             }
             yield return run;
-            File.AppendAllText(logPath, "tour done: " + word + Environment.NewLine);
+            TourLog(logPath, "tour done: " + word);
         }
 
         /// <summary>The tour a word names, with its options from the flag's words; null for none.</summary>
@@ -222,7 +222,7 @@ namespace DragonWars
         /// <summary>Appends one line to a tour's log.</summary>
         private static void TourLog(string logPath, string text)
         {
-            File.AppendAllText(logPath, text + Environment.NewLine);
+            AppendLog(logPath, text);
         }
 
         /// <summary>
