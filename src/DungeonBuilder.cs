@@ -283,13 +283,7 @@ namespace DragonWars
 
         private static GameObject Box(Transform root, string name, Vector3 pos, Vector3 size, Material mat)
         {
-            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            box.name = name;
-            box.transform.SetParent(root, false);
-            box.transform.localPosition = pos;
-            box.transform.localScale = size;
-            box.GetComponent<Renderer>().sharedMaterial = mat;
-            return box;
+            return Scenery.Part(root, name, PrimitiveType.Cube, pos, size, mat);
         }
 
         // A flat quad facing up (a floor) or down (a ceiling).
@@ -388,11 +382,7 @@ namespace DragonWars
                             pix[Y * tw + X] = p;
                         }
                 }
-            var tex = new Texture2D(tw, th, TextureFormat.RGBA32, true);
-            tex.wrapMode = TextureWrapMode.Clamp;
-            tex.filterMode = FilterMode.Bilinear;
-            tex.SetPixels(pix);
-            tex.Apply();
+            var tex = ProceduralArt.Finish(pix, tw, th, true, TextureWrapMode.Clamp);
             Material m = Surface(look + " ground", tex, 0.05f);
             return m;
         }

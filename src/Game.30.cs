@@ -773,6 +773,11 @@ namespace DragonWars
 					this.helpOpen = false;
 					return;
 				}
+				if (this.questDlg != null)
+				{
+					this.questDlg = null;
+					return;
+				}
 				this.SetPaused(true);
 				return;
 			}

@@ -9,7 +9,7 @@ namespace DragonWars
     /// every frame through <see cref="Tick"/>; a track's clip is Resources/Music/&lt;name&gt;, and a track with no
     /// clip is silence, though it still counts as the current track.
     /// Tick also reads the mute keys the help lists: M mutes the music and X the effects and ambience, unless
-    /// the game has blocked them (in a fight M is the mighty blow).
+    /// the game has blocked them (in a fight M is the mighty blow) or a text box has the keys.
     /// The volume is read back from the options' PlayerPrefs key "musicVol"; the mute is kept here under
     /// "musicMuted".
     /// </summary>
@@ -52,19 +52,7 @@ namespace DragonWars
         public static bool Muted
         {
             get { Load(); return muted; }
-            set
-            {
-                Load();
-                muted = value;
-                PlayerPrefs.SetInt(MutedKey, value ? 1 : 0);
-                PlayerPrefs.Save();
-            }
-        }
-
-        /// <summary>The track last asked for by Tick; "" for none.</summary>
-        public static string Current
-        {
-            get { return current; }
+            set { Load(); muted = Sfx.SaveMute(MutedKey, value); }
         }
 
         /// <summary>
@@ -86,7 +74,7 @@ namespace DragonWars
         /// </summary>
         public static void Tick(string song)
         {
-            if (!MuteKeyBlocked)
+            if (!MuteKeyBlocked && GUIUtility.keyboardControl == 0) // never inside a text box
             {
                 if (Input.GetKeyDown(KeyCode.M)) Muted = !Muted;
                 if (Input.GetKeyDown(KeyCode.X)) Sfx.Muted = !Sfx.Muted;

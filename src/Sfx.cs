@@ -45,13 +45,15 @@ namespace DragonWars
         public static bool Muted
         {
             get { Load(); return muted; }
-            set
-            {
-                Load();
-                muted = value;
-                PlayerPrefs.SetInt(MutedKey, value ? 1 : 0);
-                PlayerPrefs.Save();
-            }
+            set { Load(); muted = SaveMute(MutedKey, value); }
+        }
+
+        /// <summary>Keeps a mute under its PlayerPrefs key, saved at once; gives the mute back.</summary>
+        internal static bool SaveMute(string key, bool value)
+        {
+            PlayerPrefs.SetInt(key, value ? 1 : 0);
+            PlayerPrefs.Save();
+            return value;
         }
 
         /// <summary>

@@ -14,8 +14,21 @@ namespace DragonWars
         /// <summary>The director now showing its sky, or null indoors.</summary>
         public static SkyDirector Active;
 
-        /// <summary>Lightning flashes are shown only while this is on (an option for the sensitive).</summary>
-        public static bool Flashes = true;
+        private const string FlashesKey = "skyFlashes";
+
+        /// <summary>
+        /// Lightning flashes are shown only while this is on (an option for the sensitive); kept in
+        /// PlayerPrefs under "skyFlashes" and saved as soon as it changes.
+        /// </summary>
+        public static bool Flashes
+        {
+            get { return PlayerPrefs.GetInt(FlashesKey, 1) != 0; }
+            set
+            {
+                PlayerPrefs.SetInt(FlashesKey, value ? 1 : 0);
+                PlayerPrefs.Save();
+            }
+        }
 
         public SkyProgram Program;
         /// <summary>The scene's sun, tinted and turned by the sky; may be null.</summary>

@@ -12,8 +12,5 @@ namespace UnityEngine
         {
             m_Keys = keys == null ? new Keyframe[0] : (Keyframe[])keys.Clone();
         }
-
-        /// <summary>A copy of the keys.</summary>
-        public Keyframe[] keys => (Keyframe[])m_Keys.Clone();
     }
 }

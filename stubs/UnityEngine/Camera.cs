@@ -48,7 +48,7 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Transform t = transform;
-            Vector3 local = Transform.Inverse(t.rotation) * (position - t.position);
+            Vector3 local = Quaternion.Inverse(t.rotation) * (position - t.position);
             float halfHeight = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float aspect = (float)PixelWidth / PixelHeight;
             if (local.z == 0f)

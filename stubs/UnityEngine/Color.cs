@@ -62,8 +62,5 @@ namespace UnityEngine
 
         /// <summary>Multiplies every channel, alpha too, by a number.</summary>
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-
-        /// <summary>The 0..255 channels scaled to [0, 1].</summary>
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 }

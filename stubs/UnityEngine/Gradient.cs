@@ -18,12 +18,6 @@ namespace UnityEngine
             new GradientAlphaKey(1f, 1f)
         };
 
-        /// <summary>The colour keys.</summary>
-        public GradientColorKey[] colorKeys => (GradientColorKey[])m_ColorKeys.Clone();
-
-        /// <summary>The alpha keys.</summary>
-        public GradientAlphaKey[] alphaKeys => (GradientAlphaKey[])m_AlphaKeys.Clone();
-
         /// <summary>Replaces both sets of keys (copies of the arrays are kept).</summary>
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {

@@ -14,19 +14,5 @@ namespace UnityEngine
             m_Time = time;
             m_Value = value;
         }
-
-        /// <summary>The key's time.</summary>
-        public float time
-        {
-            get { return m_Time; }
-            set { m_Time = value; }
-        }
-
-        /// <summary>The key's value.</summary>
-        public float value
-        {
-            get { return m_Value; }
-            set { m_Value = value; }
-        }
     }
 }

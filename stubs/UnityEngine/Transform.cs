@@ -76,7 +76,7 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get { return parentTransform == null ? localRotationValue : parentTransform.rotation * localRotationValue; }
-            set { localRotationValue = parentTransform == null ? value : Inverse(parentTransform.rotation) * value; }
+            set { localRotationValue = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
 
         public Vector3 eulerAngles
@@ -91,7 +91,7 @@ namespace UnityEngine
             {
                 Vector3 s = localScaleValue;
                 for (Transform t = parentTransform; t != null; t = t.parentTransform)
-                    s = Scale(t.localScaleValue, s);
+                    s = Vector3.Scale(t.localScaleValue, s);
                 return s;
             }
         }
@@ -209,7 +209,7 @@ namespace UnityEngine
         /// <summary>Maps a point from this transform's local space to world space.</summary>
         public Vector3 TransformPoint(Vector3 position)
         {
-            Vector3 inParent = localPositionValue + localRotationValue * Scale(localScaleValue, position);
+            Vector3 inParent = localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, position);
             return parentTransform == null ? inParent : parentTransform.TransformPoint(inParent);
         }
 
@@ -217,19 +217,8 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 inParent = parentTransform == null ? position : parentTransform.InverseTransformPoint(position);
-            Vector3 unrotated = Inverse(localRotationValue) * (inParent - localPositionValue);
+            Vector3 unrotated = Quaternion.Inverse(localRotationValue) * (inParent - localPositionValue);
             return new Vector3(Divide(unrotated.x, localScaleValue.x), Divide(unrotated.y, localScaleValue.y), Divide(unrotated.z, localScaleValue.z));
-        }
-
-        /// <summary>The inverse of a unit quaternion is its conjugate.</summary>
-        internal static Quaternion Inverse(Quaternion q)
-        {
-            return new Quaternion(-q.x, -q.y, -q.z, q.w);
-        }
-
-        private static Vector3 Scale(Vector3 a, Vector3 b)
-        {
-            return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         }
 
         /// <summary>Division that treats a zero scale as giving zero, as Unity's inverse does.</summary>

@@ -84,8 +84,11 @@ namespace DragonWars.Tests
             var s = play.Settle();
             play.Sees(s, "Marrow, hedge-wizard");
             play.Sees(s, "[2   Not now]");
-            play.Do("key Alpha2\nwait 3");
-            play.Lacks(play.Screen(), "Marrow, hedge-wizard");
+            // Esc closes the dialog and pauses nothing.
+            play.Do("key Escape\nwait 3");
+            s = play.Screen();
+            play.Lacks(s, "Marrow, hedge-wizard");
+            play.Lacks(s, "Paused");
 
             // A step back and one in again, and he asks again.
             play.Sees(play.Walk("SW"), "[1   Go down to the cellar and clear them out]");

@@ -114,7 +114,7 @@ namespace DragonWars.Tests
         }
 
         [Fact]
-        public void ThePauseMenuKeepsARenamedHeroAndQuitsWhenConfirmed()
+        public void ThePauseMenuKeepsARenamedHeroAndTheOptionsAndQuitsWhenConfirmed()
         {
             using var first = new Play();
             first.Begin();
@@ -122,21 +122,26 @@ namespace DragonWars.Tests
             var s = first.Screen();
             first.Sees(s, "Paused");
             first.Sees(s, "[Resume]");
-            first.Do("click Options\nwait 2\ntype Brannoc\nwait 2\nclick Back\nwait 2\nclick Quit game\nwait 2");
+            // M and X typed into a name are letters, not the mute keys.
+            first.Do("click Options\nwait 2\ntype Brannoc\nwait 2\nkey M\nwait 2\nkey X\nwait 2");
+            first.Do("click Game\nwait 2\nclick Lightning flashes\nwait 2\nclick Back\nwait 2\nclick Quit game\nwait 2");
             s = first.Screen();
             first.Sees(s, "Are you sure you want to quit?");
             first.Do("click No, Go Back\nwait 2");
             s = first.Screen();
             first.Lacks(s, "Are you sure you want to quit?");
-            first.Sees(s, "Brannoc");
+            first.Sees(s, "Brannocmx");
+            Assert.DoesNotContain("Muted", File.ReadAllText(Path.Combine(first.SaveDir, "PlayerPrefs.json")));
             first.Do("click Quit game\nwait 2\nclick Yes, Quit\nwait 2");
             Assert.True(first.Ended(30), "the game did not quit");
             Assert.Equal(0, first.Finish());
 
             using var second = new Play("", first.Home);
             s = second.Begin();
-            second.Sees(s, "Brannoc");
+            second.Sees(s, "Brannocmx");
             second.Lacks(s, "Bram");
+            second.Do("key Escape\nwait 2\nclick Options\nwait 2\nclick Game\nwait 2");
+            second.Sees(second.Screen(), "[ ]\nLightning flashes in storms");
         }
 
         [Fact]

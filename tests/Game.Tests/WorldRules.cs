@@ -116,16 +116,19 @@ namespace DragonWars.Tests
         [Fact]
         public void AMapWithoutAnEdgeExitKeepsThePartyOnItAtItsBorder()
         {
-            // North across the overworld (id 70, no way off its edges) and on against its border.
+            // North across the overworld (id 70, no way off its edges) from (10,15), up to its
+            // border in row 0 and on against it.
             using var play = new Play();
             play.Begin();
             play.Do("key PageUp");
-            play.Sees(play.Settle(), "Map 70");
-            var s = play.Walk(new string('W', 40));
-            var size = s.First(l => l.StartsWith("Map 70")).Split('(', 'x', ')').Skip(1).Take(2).Select(int.Parse).ToArray();
-            var cell = Play.Where(s).Split("cell ")[1].Split(' ')[0].Split(',').Select(int.Parse).ToArray();
-            if (cell[0] < 0 || cell[1] < 0 || cell[0] >= size[0] || cell[1] >= size[1] || play.Errors.Contains("Exception"))
-                throw play.Fail("The party left the map", s);
+            var s = play.Settle();
+            play.Sees(s, "Map 70");
+            Assert.Equal("Facing N   cell 10,15   steps 0", Play.Where(s));
+            s = play.Walk(new string('W', 40));
+            Assert.Equal("Facing N   cell 10,0   steps 15", Play.Where(s));
+            play.Sees(s, "A wall blocks the way.");
+            if (play.Errors.Contains("Exception"))
+                throw play.Fail("The game threw at the border", s);
         }
 
         [Fact]
