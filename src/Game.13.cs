@@ -183,7 +183,7 @@ namespace DragonWars
                 // This is the half-opening of the crack. It is 0.035 at the bottom, widest near
                 // mid-height, and back to 0.035 from t ≈ 0.93 upward, because the clamp holds the
                 // sine at zero there. Noise scales the widening by 0.65 to 1.35.
-                float open = 0.035f + 0.2f * Mathf.Pow(Mathf.Sin(Mathf.Clamp01(t * 1.08f) * Mathf.PI), 0.8f) * (0.65f + 0.7f * Mathf.PerlinNoise(t * 11f, 8.4f));
+                float open = 0.035f + 0.2f * Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.Clamp01(t * 1.08f) * Mathf.PI)), 0.8f) * (0.65f + 0.7f * Mathf.PerlinNoise(t * 11f, 8.4f));
                 foreach (int side in new int[] { -1, 1 })
                 {
                     // edge is the inner face of the rock on this side and wall is the outer limit
