@@ -305,7 +305,7 @@ namespace DragonWars
             }
             else
             {
-                var talk = new GUIStyle(body) { fontSize = FerryLandX, wordWrap = true, alignment = TextAnchor.MiddleCenter };
+                var talk = new GUIStyle(body) { fontSize = 22, wordWrap = true, alignment = TextAnchor.MiddleCenter };
                 GUI.Label(new Rect(r.x + 40f, r.y + 90f, r.width - 80f, 100f),
                     "Send " + rosterPick.name + " away? Their gear goes to the rest of the party.", talk);
                 if (GUI.Button(new Rect(r.center.x - 150f, r.y + 220f, 140f, 48f), "Yes, Send Away", button))
@@ -323,7 +323,7 @@ namespace DragonWars
             int left = NewPool - NewSpent();
             if (createConfirm)
             {
-                var small = new GUIStyle(body) { fontSize = FerryLandX, wordWrap = true, alignment = TextAnchor.MiddleCenter };
+                var small = new GUIStyle(body) { fontSize = 22, wordWrap = true, alignment = TextAnchor.MiddleCenter };
                 var skillNote = new StringBuilder();
                 foreach (var s in AllSkills) if (NewLv(s) > 0) skillNote.Append((skillNote.Length > 0 ? ", " : "") + Rules.SkillName(s) + " " + NewLv(s));
                 string descr = "Add " + newName.Trim() + " to the party?\n\n" +

@@ -306,7 +306,7 @@ public partial class Game : MonoBehaviour {
             GUI.DrawTexture(new Rect(hl.x - 3, hl.y - 3, 4, hl.height + 6), white);
             GUI.DrawTexture(new Rect(hl.xMax - 1, hl.y - 3, 4, hl.height + 6), white);
             GUI.color = UColor.white;
-            var warn = new GUIStyle(bold) { alignment = TextAnchor.MiddleCenter, wordWrap = true, fontSize = StairSteps };
+            var warn = new GUIStyle(bold) { alignment = TextAnchor.MiddleCenter, wordWrap = true, fontSize = 18 };
             warn.normal.textColor = new UColor(1f, 0.3f, 0.25f);
             GUI.Label(new Rect(r.x + 20, r.y + 80 + 264 - 4, r.width - 40, 64), note, warn);
         } else {
