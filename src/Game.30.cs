@@ -198,7 +198,7 @@ namespace DragonWars
 			// StoryBody runs twice: this pass only measures the total height for the scroll view,
 			// and the pass below draws. Both passes must advance y by the same amounts, so any new
 			// row needs its height added outside the draw checks.
-			float height = this.StoryBody(view, false);
+			float height = this.StoryBody(new Rect(0f, 0f, view.width - 20f, 0f), false);
 			// Content height is kept at least the view height so short content does not collapse
 			// the scroll area.
 			this.storyScroll = GUI.BeginScrollView(view, this.storyScroll, new Rect(0f, 0f, view.width - 20f, Mathf.Max(height, view.height)));
