@@ -116,7 +116,7 @@ public partial class Game : MonoBehaviour
         // the steps and dais of his throne at the end of the hall
         PitBox(H, new Vector3(0, .15f, 21.2f), new Vector3(15f, .3f, 2f), stoneMat);
         PitBox(H, new Vector3(0, .3f, 23.2f), new Vector3(14f, .6f, 2f), stoneMat);
-        PitBox(H, new Vector3(0, .45f, 26.6f), new Vector3(GemQueenH, .9f, 7f), stoneMat);
+        PitBox(H, new Vector3(0, .45f, 26.6f), new Vector3(13f, .9f, 7f), stoneMat);
         // The fixed seed keeps the bone pile and the bench clutter the same on every build. Each
         // pile pass draws a different number of values depending on the skip and on whether
         // NergalSkull returns null, so any change here also moves the bench items.
