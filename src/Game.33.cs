@@ -108,7 +108,7 @@ namespace DragonWars {
                     float n = Mathf.PerlinNoise(s * 5f + seed, t * 5f) * 0.6f
                         + Mathf.PerlinNoise(s * GemQueenH, t * GemQueenH + seed) * 0.4f;
                     // rock is 0 below noise 0.52 and 1 above 0.7.
-                    float rock = Mathf.SmoothStep(0.52f, 0.7f, Mathf.PerlinNoise(s * 7f + 40f + seed, t * 7f + 11f));
+                    float rock = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.52f, 0.7f, Mathf.PerlinNoise(s * 7f + 40f + seed, t * 7f + 11f)));
                     // Colour runs from orange at n = 0.4 to pale yellow at n ≥ 0.733, then toward
                     // dark crust by rock × 0.85, so crust never takes the dark colour fully.
                     Color hot = Color.Lerp(Color.Lerp(new Color(1f, 0.28f, 0.03f), new Color(1f, 0.85f, 0.35f),

@@ -497,8 +497,8 @@ namespace DragonWars
                     // where it is near 0. At f1 = 0.51, c = 0.02, SmoothStep gives 0.352, and the
                     // glow is 0.648.
                     float c = Mathf.Abs(f1 - .5f) * 2f, c2 = Mathf.Abs(f2 - .5f) * 2f;
-                    float glow = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, .05f, c))
-                               + .6f * Mathf.Clamp01(1f - Mathf.SmoothStep(0f, .035f, c2));
+                    float glow = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, c / .05f))
+                               + .6f * Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, c2 / .035f));
                     glow = Mathf.Clamp01(glow);
                     // Dim rock shows wherever the glow is zero.
                     float rock = .025f + Mathf.PerlinNoise(u * 40, v * 40) * .04f;

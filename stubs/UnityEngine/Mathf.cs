@@ -119,6 +119,9 @@ namespace UnityEngine
         /// <summary>Interpolates from a to b, with t clamped to [0, 1].</summary>
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 
+        /// <summary>Where value lies between a and b, as a fraction clamped to [0, 1]; 0 when a equals b.</summary>
+        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
+
         /// <summary>Interpolates between two angles in degrees the short way round, with t clamped to [0, 1].</summary>
         public static float LerpAngle(float a, float b, float t)
         {
