@@ -377,6 +377,7 @@ namespace DragonWars
                         label.localPosition = at;
                         Scenery.Label(label, new Vector3(0f, 7.8f, 0f), who, new Color(1f, 0.92f, 0.6f),
                             1.6f, 45f, 14, false, true);
+                        pitFolk.Add(null);
                         pitFolkPos.Add(at);
                         // Only a loaded dragon skips the person below. Otherwise Nergal becomes a
                         // tinted, widened "NPC_King_01" figure with a green glow.
@@ -813,13 +814,13 @@ namespace DragonWars
                         Mathf.PerlinNoise(u * 64f + 7f, v * 64f) * 0.2f;
 
                     noise = Mathf.Clamp01((noise - 0.5f) * 2.6f + 0.5f);
-                    float cover = Mathf.SmoothStep(0.5f, 0.64f, noise);
+                    float cover = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.5f, 0.64f, noise));
 
                     // dist is 0 at the centre and 1 at the middle of an edge. Cover fades from 0.8
                     // to 1, so edges and corners are clear, and Clamp wrapping keeps it from
                     // tiling.
                     float dist = Mathf.Sqrt((u - 0.5f) * (u - 0.5f) + (v - 0.5f) * (v - 0.5f)) * 2f;
-                    cover *= 1f - Mathf.SmoothStep(0.8f, 1f, dist);
+                    cover *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.8f, 1f, dist));
 
                     // White in every pixel; only alpha holds the cover.
                     pixels[y * n + x] = new Color(1f, 1f, 1f, cover);
