@@ -56,7 +56,7 @@ namespace DragonWars
             pitGlowMul = 1f + pitStorm01 * 0.7f;
             if (pitChant != null)
             {
-                pitChant.volume = Mathf.Clamp01((0.3f + pitStorm01 * 0.55f) * Sfx.Volume * Sfx.Master);
+                pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01((0.3f + pitStorm01 * 0.55f) * Sfx.Volume * Sfx.Master);
                 pitChant.pitch = Mathf.Lerp(0.8f, 0.6f, pitStorm01);
             }
             // On the ledge the shake never decays below 0.03, so the ground keeps trembling.

@@ -165,7 +165,7 @@ namespace DragonWars {
             float dy = Mathf.DeltaAngle(y0, y1);
             PitAudio("THUNDER_Clap_Rumble_02_stereo", 0.9f, 0.9f, false, false);
             PitStrike(1f);
-            if (pitChant != null) { pitChant.volume = Mathf.Clamp01(0.7f * Sfx.Volume * Sfx.Master); pitChant.pitch = 0.7f; }
+            if (pitChant != null) { pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.7f * Sfx.Volume * Sfx.Master); pitChant.pitch = 0.7f; }
             for (float t = 0; t < 1; t += Time.unscaledDeltaTime / 1.7f) {
                 float e = Mathf.SmoothStep(0, 1, t);
                 pitPos = Vector3.Lerp(p0, p1, e);

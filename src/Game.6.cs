@@ -166,7 +166,7 @@ namespace DragonWars {
                 cineDim = Mathf.Lerp(1f, .25f, Mathf.Clamp01(t * 3f)); cineDark = Mathf.Lerp(0, .5f, Mathf.Clamp01(t * 3f)); cineVignette = Mathf.Lerp(0, .6f, t);
                 cineCamPos = new Vector3(0f, .7f, -3.5f) + new Vector3(0, 0, .8f * t);   // slow push in
                 // Scaled by the player's sound settings and clamped to 0..1.
-                if (wind != null) wind.volume = Mathf.Clamp01(Mathf.Lerp(.05f, .25f, t) * Sfx.Volume * Sfx.Master);
+                if (wind != null) wind.volume = Sfx.Muted ? 0f : Mathf.Clamp01(Mathf.Lerp(.05f, .25f, t) * Sfx.Volume * Sfx.Master);
                 if (heart != null) heart.pitch = Mathf.Lerp(.7f, .9f, t);
             });
             // Lazarus light from above/below before the body even wakes.
@@ -328,8 +328,8 @@ namespace DragonWars {
             PitSurge(1f);
             cineHush = false; cineDim = 1; cineRoll = 0; cineVignette = 0; cineDark = 0; cineLookOverride = false; cineJitter = 0;
             pitStorm01 = .9f; cineRotInit = false; cineMats.Clear(); cineMatOrig.Clear();
-            if (pitChant != null) pitChant.volume = Mathf.Clamp01(.32f * Sfx.Volume * Sfx.Master);
-            if (pitFurnace != null) pitFurnace.volume = Mathf.Clamp01(.5f * Sfx.Volume * Sfx.Master);
+            if (pitChant != null) pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(.32f * Sfx.Volume * Sfx.Master);
+            if (pitFurnace != null) pitFurnace.volume = Sfx.Muted ? 0f : Mathf.Clamp01(.5f * Sfx.Volume * Sfx.Master);
             // Camera returns to the gameplay pose and base field of view before the fight starts.
             cam.transform.position = targetPos; cam.transform.rotation = Quaternion.identity; cam.fieldOfView = BaseFov;
             Time.timeScale = 1f; arenaCine = false; arenaBars = 0; arenaEntering = false; arenaRiseSkip = true;

@@ -345,8 +345,8 @@ namespace DragonWars
             this.cineJitter = 0;
             this.pitStorm01 = 0.9f;
             this.cineRotInit = false;
-            if (this.pitChant != null) this.pitChant.volume = Mathf.Clamp01(0.32f * Sfx.Volume * Sfx.Master);
-            if (this.pitFurnace != null) this.pitFurnace.volume = Mathf.Clamp01(0.5f * Sfx.Volume * Sfx.Master);
+            if (this.pitChant != null) this.pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.32f * Sfx.Volume * Sfx.Master);
+            if (this.pitFurnace != null) this.pitFurnace.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.5f * Sfx.Volume * Sfx.Master);
             this.cam.transform.position = this.targetPos;
             this.cam.transform.rotation = Quaternion.identity;
             this.cam.fieldOfView = BaseFov;
