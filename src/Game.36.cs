@@ -252,7 +252,7 @@ namespace DragonWars {
             }
             UnityEngine.Object.Destroy(body);
             pitBody = null;
-            while (!cleared) yield return null;
+            if (!cleared) StartCoroutine(PitBreak());   // the break starts even if a long frame skipped past it
             yield return new WaitForSecondsRealtime(2.2f);
             pitPhase = PitPhase.After;
             pitEscapeAt = Time.unscaledTime + 3.5f;
