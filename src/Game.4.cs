@@ -72,7 +72,7 @@ namespace DragonWars
                     // While the roster is open it takes the mouse; the scene window is drawn disabled beneath it.
                     if (rosterMode != 0) GUI.enabled = false;
                     DrawScript();
-                    GUI.enabled = true;
+                    GUI.enabled = !paused && !slotsOpen;
                     DrawRoster();
                 }
                 if (state == State.Defeat) DrawDefeat();
