@@ -557,7 +557,7 @@ namespace DragonWars
                     float d = Vector2.Distance(new Vector2(x, y), new Vector2(32f, 32f)) / 32f;
                     // Alpha is 0 inside 0.35 of the radius. At the middle of each edge (d = 1) it
                     // is about 0.91, and it reaches full by the corners (d ≈ 1.41).
-                    float alpha = Mathf.SmoothStep(0.35f, 1.15f, d);
+                    float alpha = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1.15f, d));
                     cineVigTex.SetPixel(x, y, new Color(0.22f, 0f, 0.04f, alpha));
                 }
             cineVigTex.Apply();
