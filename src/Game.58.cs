@@ -412,7 +412,7 @@ namespace DragonWars
                 { 104, "the cellars of the Yellow Mud Toad" }, { 108, "the vaults beneath Lansk" }, { 109, "the depths of the ancient ruins" }, { 105, "Jordan's rooms" },
                 { 106, "the Byzanople tunnels" }, { 107, "the Slave Estate" },
             };
-            TrapRx = new Regex(@"\u0008pit!|\u0008trap|\u0008snare|\u0008dart|\u0008needle", RegexOptions.IgnoreCase);
+            TrapRx = new Regex(@"\bpit!|\btrap|\bsnare|\bdart|\bneedle", RegexOptions.IgnoreCase);
             // KindColor and KindName are read side by side: seven entries each, with index 0 being
             // white and an empty name. Adding a kind means adding to both, at the same position.
             KindColor = new Color[] { Color.white, new Color(1.0f, 0.55f, 0.15f), new Color(0.3f, 0.9f, 1.0f), new Color(1.0f, 0.25f, 0.25f), new Color(0.95f, 0.9f, 0.4f), new Color(1.0f, 0.8f, 0.2f), new Color(0.75f, 0.6f, 1.0f) };
