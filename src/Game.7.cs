@@ -321,12 +321,12 @@ namespace DragonWars
                     // texture rows. For example a = 2, Z = 8, pz = 24 gives 16 + 4 - 12 = 8 before
                     // jitter.
                     int ox = a * Z + Z / 2 - pz / 2 + (r >> 4) % 7 - 3, oy = (h - 1 - b) * Z + Z / 2 - pz / 2 + (r >> 11) % 7 - 3;
-                    for (int j = 0; j < pz; j++)                      // rows are stored top-down; the world reads bottom-up
+                    for (int j = 0; j < pz; j++)                      // stamp rows and texture rows both run bottom-up
                         for (int i = 0; i < pz; i++)
                         {
                             // Coverage is capped at 0.85 so the paper shows through even where the
                             // ink is solid.
-                            float cov = st[(pz - 1 - j) * pz + i] * 0.85f; if (cov <= 0) continue;
+                            float cov = st[j * pz + i] * 0.85f; if (cov <= 0) continue;
                             int X = ox + i, Y = oy + j;
                             // A 40-pixel stamp overhangs its 8-pixel tile, so pixels past the
                             // texture edge are clipped.
