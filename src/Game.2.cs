@@ -268,11 +268,11 @@ namespace DragonWars
             }
             if (ScriptsOn)
             {
-                yield return ProbeEvent(logPath, 71, FerryX, false, force: 'A');
-                yield return ProbeEvent(logPath, 72, FerryX, false);
+                yield return ProbeEvent(logPath, 71, 21, false, force: 'A');
+                yield return ProbeEvent(logPath, 72, 21, false);
                 yield return ProbeEvent(logPath, 72, 10, false);
                 yield return ProbeEvent(logPath, 74, 6, false);
-                yield return ProbeEvent(logPath, EdgeExitSub, 17, false);
+                yield return ProbeEvent(logPath, 78, 17, false);
                 yield return ProbeEvent(logPath, 79, 8, false);
                 // Cell change test: note a change for the first wall cell
                 // found, apply the changes, and see whether it took.

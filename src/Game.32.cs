@@ -128,7 +128,7 @@ public partial class Game : MonoBehaviour
             float a = (float)rng.NextDouble() * Mathf.PI * 2, d = 1.6f + (float)rng.NextDouble() * 4.2f;
             // Height shrinks as d grows, so the pile peaks near its middle. The Max keeps the
             // range at least 0.1.
-            var p = new Vector3(Mathf.Cos(a) * d * 1.3f, .9f + (float)rng.NextDouble() * Mathf.Max(.1f, BannerLife - d * .55f),
+            var p = new Vector3(Mathf.Cos(a) * d * 1.3f, .9f + (float)rng.NextDouble() * Mathf.Max(.1f, 3.4f - d * .55f),
                 27.4f + Mathf.Sin(a) * d * .45f + .8f);
             if (p.z < 25.2f && Mathf.Abs(p.x) < 2.6f) continue;         // clear of the throne dais
             if (NergalSkull(H, p, (.5f + (float)rng.NextDouble() * .45f) * (d < 2.6f ? 1.25f : 1f), Quaternion.Euler((float)rng.NextDouble() * 360, (float)rng.NextDouble() * 360, (float)rng.NextDouble() * 360), i * 7 + 3, i % 13 == 5) != null) continue;

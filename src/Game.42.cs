@@ -18,7 +18,7 @@ namespace DragonWars
                 case 1: hallHoldPos = new Vector3(-11.5f, 0.8f, 6f); hallHoldLook = new Vector3(-2f, 1.6f, 34f); cineFov = 58f; break;
                 case 2:
                     hallCine = true; cineEnding = false;
-                    hallHoldPos = new Vector3(-11f, BannerLife, 2.5f); hallHoldLook = new Vector3(1.5f, -3f, 22f); cineFov = 66f;
+                    hallHoldPos = new Vector3(-11f, 3.4f, 2.5f); hallHoldLook = new Vector3(1.5f, -3f, 22f); cineFov = 66f;
                     StartCoroutine(RidgeArrival());
                     break;
                 case 3: hallHoldPos = new Vector3(0f, 1.7f, -3.6f); hallHoldLook = new Vector3(0f, 1.5f, 5f); cineFov = 56f; StartCoroutine(RidgeEscortsClose()); break;
@@ -95,7 +95,7 @@ namespace DragonWars
             {
                 float u = Ease(Mathf.Clamp01(t / 2.6f));
                 // Each escort ends at 55% of its starting x, so one at x 4 closes to x 2.2.
-                foreach (var e in esc) if (e.tr != null) e.tr.localPosition = Vector3.Lerp(e.from, new Vector3(e.from.x * 0.55f, e.from.y, e.from.z - BannerLife), u);
+                foreach (var e in esc) if (e.tr != null) e.tr.localPosition = Vector3.Lerp(e.from, new Vector3(e.from.x * 0.55f, e.from.y, e.from.z - 3.4f), u);
                 yield return null;
             }
         }

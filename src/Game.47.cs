@@ -144,7 +144,7 @@ namespace DragonWars
                 {
                     // This one shrine-edge cell gets its own message. Create Wall never spends
                     // Power anywhere.
-                    if (sp.name == "Create Wall" && map != null && map.id == EdgeExitSub && gx == 5 && gy == 4)
+                    if (sp.name == "Create Wall" && map != null && map.id == 78 && gx == 5 && gy == 4)
                     {
                         SheetSay("The fissure is already walled up: no more mud comes through. Tell the priest. No Power was spent.");
                         return;
@@ -511,10 +511,10 @@ namespace DragonWars
         List<Vector3> BoltPath(Vector3 top, Vector3 bot, float jag)
         {
             List<Vector3> path = new List<Vector3>();
-            int count = StairSteps;
+            int count = 18;
             for (int i = 0; i < count; i++)
             {
-                // Needs StairSteps of at least 2, or this divides by zero.
+                // Needs a count of at least 2, or this divides by zero.
                 float t = i / (count - 1f);
                 Vector3 p = Vector3.Lerp(top, bot, t);
                 // The sine is 0 at both ends, and the last point is forced to 0 as well, so the

@@ -174,8 +174,8 @@ namespace DragonWars {
         // outside the skill range.
         static int SkillActionId(Skill s) {
             int v = (int)s;
-            // Skill 32 maps to action 160. Anything below 32 or above NewPool has no action.
-            return (v < 32 || v > NewPool) ? -1 : v + 128;
+            // Skill 32 maps to action 160. Anything below 32 or above 50 has no action.
+            return (v < 32 || v > 50) ? -1 : v + 128;
         }
 
         // An attribute trigger (action 140 + attr*2) with the attribute's
@@ -234,7 +234,7 @@ namespace DragonWars {
         // The Golden Charnel: bit 4 of byte 154, or standing on row 3 west
         // of column 2, clears the west wall of (2,3).
         void DynamicWalls() {
-            if (map == null || map.id != GoldOff || vm == null || !ScriptsOn) {
+            if (map == null || map.id != 85 || vm == null || !ScriptsOn) {
                 return;
             }
             bool field = (vm.R[154] & 4) != 0;
@@ -259,7 +259,7 @@ namespace DragonWars {
                 return false;
             }
             // The mud spill: the cast turns the party to face north first.
-            if (map.id == EdgeExitSub && gx == 5 && gy == 4 && action == 33 && dir != 1) {
+            if (map.id == 78 && gx == 5 && gy == 4 && action == 33 && dir != 1) {
                 dir = 1;
                 targetYaw = yaw = 90f;
                 cam.transform.rotation = Quaternion.Euler(0f, yaw, 0f);

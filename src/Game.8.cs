@@ -472,7 +472,7 @@ public static bool ChestListEmpty(DragonWars.Vm.DwVm v, DragonWars.Vm.DwData dat
     // every header read and the fixed parameter offset inside the buffer.
     for (int q = e; q + 8 < raw.Length && q < e + 400; q++)
     {
-        if (raw[q] != FinalMapId || raw[q + 1] != 11) continue;
+        if (raw[q] != 88 || raw[q + 1] != 11) continue;
         if (raw[q + 3] != 0) continue;
         int act = raw[q + 2];
         if (act != 0x0C && act != 0x0F) continue;

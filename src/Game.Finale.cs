@@ -24,7 +24,7 @@ namespace DragonWars
             // only this run's materials.
             this.cineVignette = 0; this.cineStrobe = 0; this.cineJitter = 0; this.cineMats.Clear(); this.cineMatOrig.Clear();
             Vector3 eye = new Vector3(0, 1.6f, -6); this.cineCamPos = eye;
-            this.cineLookOverride = true; this.cineLookAt = new Vector3(0, GemQueenH, 30);
+            this.cineLookOverride = true; this.cineLookAt = new Vector3(0, 13f, 30);
             var pr = this.pitRoot.transform;
             AudioSource heart = null, wind = null, chant = null; GameObject vortex = null; Light vortexLight = null;
             Transform eyeT = pr.Find("Eye of Namtar"), coreT = pr.Find("Eye core");
@@ -61,7 +61,7 @@ namespace DragonWars
                 // One material serves every crack, so the colour set on any crack below applies to
                 // all of them.
                 var gem = PitSprite(Texture2D.whiteTexture, new Color(1f, 0.38f, 0.1f, 0.95f), 3002);
-                for (int i = 0; i < StairSteps; i++)
+                for (int i = 0; i < 18; i++)
                 {
                     // i/17f spreads indices 0..17 over -80..80 degrees; the +180 turns the fan to
                     // run from z=26 back toward the party.

@@ -14,7 +14,7 @@ namespace DragonWars
         /// </summary>
         bool RidgeDue(int x, int y)
         {
-            return map != null && map.id == DragonWarriorLife && x == 3 && y == 6 && !arenaOn
+            return map != null && map.id == 99 && x == 3 && y == 6 && !arenaOn
                 && vm.GetFlag(36, 153) && !vm.GetFlag(33, 153) && !vm.GetFlag(34, 153);
         }
 
