@@ -86,7 +86,7 @@ namespace DragonWars
                 else templeDoorR = pivot;
             }
             // The city: a ring of buildings behind the square.
-            var rng = new System.Random(StatusOff);
+            var rng = new System.Random(76);
             for (int i = 0; i < 14; i++)
             {
                 // The half-step offset keeps every building off the a = 0 axis, which runs
@@ -266,7 +266,7 @@ namespace DragonWars
             Sfx.Play("whoosh", 0.6f, 0.45f);
             // One eased k drives both doors and camera, so the camera reaches the threshold as the
             // doors finish opening.
-            yield return FilmRun(BannerLife, k =>
+            yield return FilmRun(3.4f, k =>
             {
                 TempleDoors(Ease(k));
                 filmPos = Vector3.Lerp(new Vector3(0f, 3.4f, -62f), new Vector3(0f, 3.6f, -49f), Ease(k));
@@ -531,7 +531,7 @@ namespace DragonWars
             {
                 bootsCaster = null;
                 // Nothing is restored if the party has left this map or now holds the boots.
-                if (map == null || map.id != EdgeExitSub || PartyHolds("Golden Boots")) { return; }
+                if (map == null || map.id != 78 || PartyHolds("Golden Boots")) { return; }
                 // The same spot, a little way back, and step again.
                 gx = 4; gy = 3; dir = 3;
                 // yaw 270 corresponds to dir 3. The camera is snapped, not eased, because

@@ -35,7 +35,7 @@ namespace DragonWars {
             FilmSun(new Vector3(50f, 215f, 0f), new Color(1f, 0.92f, 0.7f), 1f);
             // A fixed seed rather than a time-based one lays out the huts identically on every
             // showing.
-            var rng = new System.Random(EdgeExitSub);
+            var rng = new System.Random(78);
             for (int i = 0; i < 11; i++) {
                 float ang = (i + 0.5f) / 11 * Mathf.PI * 2f;
                 // With eleven slots at angle (i + 0.5) / 11 of a turn, slots 0, 5 and 10 have
@@ -260,7 +260,7 @@ namespace DragonWars {
             var doorR = FilmBox(new Vector3(-2f, 5f, 25.6f), new Vector3(4f, 10f, 1.4f), peak, null);
             var tunnelLight = FilmLight(new Vector3(-4f, 3f, 28f), new Color(1f, 0.65f, 0.3f), 22f, 0f, false);
             // scattered crags
-            var rng = new System.Random(GoldOff);
+            var rng = new System.Random(85);
             for (int i = 0; i < 14; i++) {
                 // This draw runs for every i, before the skip test; the draws below run only for
                 // kept crags. Reordering them reshuffles all crags after the change.
@@ -296,7 +296,7 @@ namespace DragonWars {
             for (int i = 0; i < 5; i++)                                                        // the fan beard
                 FilmBox(new Vector3((i - 2) * 0.42f, 5.5f - Mathf.Abs(i - 2) * 0.3f, 1.25f),
                     new Vector3(0.38f, 2.6f - Mathf.Abs(i - 2) * 0.5f, 0.4f), stone, king);
-            FilmBox(new Vector3(2.4f, BannerLife, 1.6f), new Vector3(0.3f, 6.4f, 0.3f), stone, king);   // the arrow's staff
+            FilmBox(new Vector3(2.4f, 3.4f, 1.6f), new Vector3(0.3f, 6.4f, 0.3f), stone, king);   // the arrow's staff
             FilmBox(new Vector3(2.4f, 6.2f, 1.9f), new Vector3(0.2f, 1.6f, 1.5f), stone, king);         // ...its flight
             // the empty sockets where the eyes belong — read their world spots
             var sockets = new Vector3[2];

@@ -10,9 +10,8 @@ namespace DragonWars
         void DrawHelp()
         {
             if (!helpOpen) return;
-            // The height is 80 plus 34 per key row plus NewPool. With ten keys and NewPool 0, that
-            // is 420.
-            Rect r = new Rect(390, 110, 500, 80 + HelpKeys.Length * 34 + NewPool);
+            // The height is 80 plus 34 per key row plus 50. With ten keys, that is 470.
+            Rect r = new Rect(390, 110, 500, 80 + HelpKeys.Length * 34 + 50);
             // The shade rectangle extends far past the 1280x720 frame so it covers the whole
             // screen at any aspect ratio.
             GUI.DrawTexture(new Rect(-2000, -10, 5300f, 740f), shadeTex);
@@ -47,7 +46,7 @@ namespace DragonWars
                     // Event s is read from slot s + 1. It is marked as a splash only when all four
                     // bytes from that offset match and lie inside the buffer.
                     int o = vm.SlotOffset(map.id, s + 1);
-                    if (buf != null && o >= 0 && o + 3 < buf.Length && buf[o] == FinalMapId && buf[o + 1] == 8 && buf[o + 2] == 3 && buf[o + 3] == 0)
+                    if (buf != null && o >= 0 && o + 3 < buf.Length && buf[o] == 88 && buf[o + 1] == 8 && buf[o + 2] == 3 && buf[o + 3] == 0)
                         splashEvents.Add(s);
                 }
             }

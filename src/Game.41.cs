@@ -21,7 +21,7 @@ namespace DragonWars
             // Materials before any geometry, so every method below can use them.
             Material stoneM = HallMat(ProceduralArt.Bricks(new Color(0.34f, 0.31f, 0.28f), 17), Color.white, 2f, 2f);
             Material darkM = HallMat(null, new Color(0.14f, 0.12f, 0.11f), 1f, 1f);
-            Material hillM = HallMat(ProceduralArt.Foliage(new Color(0.33f, 0.27f, 0.16f), FerryX, true), Color.white, 1f, 1f, 0.04f);   // scorched grass
+            Material hillM = HallMat(ProceduralArt.Foliage(new Color(0.33f, 0.27f, 0.16f), 21, true), Color.white, 1f, 1f, 0.04f);   // scorched grass
             Material floorM = HallMat(HallFloorTex(), new Color(0.6f, 0.56f, 0.5f), 4f, 3f, 0.1f);        // worn flagstone
             pitStoneMat = stoneM;   // the tents and the palace share one mason's stone
 
@@ -93,7 +93,7 @@ namespace DragonWars
             }
 
             // --- The camp at the top of the ridge: tents, cookfires, and walls ---
-            var rng = new System.Random(QuestPlaceSub);
+            var rng = new System.Random(77);
             var clothM = new[] {
                 HallMat(null, new Color(0.62f, 0.14f, 0.1f)),
                 HallMat(null, new Color(0.62f, 0.54f, 0.36f)),
@@ -109,7 +109,7 @@ namespace DragonWars
                     t.transform.localRotation = Quaternion.Euler(0, (float)rng.NextDouble() * 45f, 0);
                 }
             int br = 0;
-            for (int i = 0; i < StairSteps; i++)                        // cookfires
+            for (int i = 0; i < 18; i++)                        // cookfires
             {
                 float x = (float)(rng.NextDouble() - 0.5) * 130f, z = 52f + (float)rng.NextDouble() * 70f;
                 Vector3 p = new Vector3(x, RidgeH(x, z) + 0.1f, z);
@@ -184,7 +184,7 @@ namespace DragonWars
                 PitBox(r, new Vector3(-125f, wt + 15f, z), new Vector3(5f, 3f, 5f), wallS);
                 PitObj("Tower", r, PitCone(5.2f, 4.6f, 0, 20f, 14, true, false, 4f), wallS).transform.localPosition = new Vector3(-125f, wt, z + 9f);
                 PitBox(r, new Vector3(-125.5f, wt + 11f, z + 9f), new Vector3(0.2f, 3f, 2f), PitSprite(Texture2D.whiteTexture, new Color(0.9f, 0.7f, 0.2f, 1f), 2500));
-                HallQuad(r, new Vector3(-122.5f, wt + GemQueenH, z + 9f), new Vector3(0, 90, 0), new Vector2(2.2f, 4.4f),
+                HallQuad(r, new Vector3(-122.5f, wt + 13f, z + 9f), new Vector3(0, 90, 0), new Vector2(2.2f, 4.4f),
                     HallMat(null, new Color(0.15f, 0.25f, 0.7f), 1f, 1f, 0f));
             }
             for (int i = 0; i < 5; i++)                                 // smoke columns ring through the camp
@@ -289,7 +289,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(0.4f);
             Sfx.Play("whoosh", 0.5f, 0.4f);
             // Low flight to the ridge: the camp and the plain spread out before you as it comes
-            yield return CineFor(BannerLife, t =>
+            yield return CineFor(3.4f, t =>
             {
                 float e = Ease(t);
                 cineCamPos = Vector3.Lerp(new Vector3(0, 1.6f, -13.2f), new Vector3(0, 1.7f, -2.5f), e);

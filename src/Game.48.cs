@@ -265,9 +265,9 @@ namespace DragonWars
                 yield return ByzAnswer(logPath, tag + " [" + sp[0] + "," + sp[1] + "]", _ => true, 10);
                 yield return new WaitForSecondsRealtime(2f);
                 File.AppendAllText(logPath, tag + " [" + sp[0] + "," + sp[1] + "] landed: state " + state + " map " + map.id + " at " + gx + "," + gy + Environment.NewLine);
-                // Pathing and the walk to the crack run only when the script lands on the
-                // DragonWarriorLife map.
-                if (map.id == DragonWarriorLife)
+                // Pathing and the walk to the crack run only when the script lands on
+                // map 99.
+                if (map.id == 99)
                 {
                     var palace = FindPath(gx, gy, 3, 6);
                     var fromCrack = FindPath(gx, gy, 2, 6);
@@ -379,7 +379,7 @@ namespace DragonWars
                 (name: "myrilla", p: new Vector3(1.4f, 1.7f, 13.3f), l: new Vector3(2.7f, 1.4f, 16.8f), fov: 42f),
                 (name: "dais", p: new Vector3(0f, 2.8f, 15.0f), l: new Vector3(0f, 2.2f, 26.0f), fov: 62f),
                 (name: "side", p: new Vector3(-9.0f, 2.4f, 5.0f), l: new Vector3(3f, 2.0f, 17f), fov: 62f),
-                (name: "torch", p: new Vector3(-8.8f, BannerLife, 6.0f), l: new Vector3(-11.55f, 3.9f, 4f), fov: 40f),
+                (name: "torch", p: new Vector3(-8.8f, 3.4f, 6.0f), l: new Vector3(-11.55f, 3.9f, 4f), fov: 40f),
                 (name: "myrilla2", p: new Vector3(3.5f, 1.9f, 12.2f), l: new Vector3(2.7f, 1.5f, 16.8f), fov: 38f),
                 (name: "hold", p: new Vector3(0f, 3.0f, 6f), l: new Vector3(0f, 0f, 11.9f), fov: 62f),
                 (name: "wall", p: new Vector3(5.0f, 2.6f, 0f), l: new Vector3(-10f, 3.2f, 10f), fov: 66f),

@@ -480,7 +480,7 @@ namespace DragonWars {
                     torch.transform.SetParent(root, false);
                     torch.transform.localPosition = at + new Vector3(-side * 0.7f, 0.7f, 0f);
                     torch.type = LightType.Point;
-                    torch.range = GemQueenH;
+                    torch.range = 13f;
                     torch.intensity = 1.5f;
                     torch.color = new Color(1f, 0.6f, 0.3f);
                     pitBraziers.Add(torch);

@@ -190,10 +190,10 @@ namespace DragonWars
             var taken = new List<Vector2Int>();
             int shots = 0;
             // Cell centres are 3, 8, 13 and so on. Since cy < height - 2, the ±2 offsets stay
-            // inside the map. The grid stops once StairSteps shots are taken.
-            for (int cy = 3; cy < map.height - 2 && shots < StairSteps; cy += 5)
+            // inside the map. The grid stops once 18 shots are taken.
+            for (int cy = 3; cy < map.height - 2 && shots < 18; cy += 5)
             {
-                for (int cx = 3; cx < map.width - 2 && shots < StairSteps; cx += 5)
+                for (int cx = 3; cx < map.width - 2 && shots < 18; cx += 5)
                 {
                     int bestX = -1, bestY = -1, best = -1;
                     for (int oy = -2; oy <= 2; oy++)
@@ -269,7 +269,7 @@ namespace DragonWars
         // starts and logs the quest stage and the party's skills afterwards.
         IEnumerator TourSun(string logPath)
         {
-            int index = Array.FindIndex(file.maps, m => m.id == StatusOff);
+            int index = Array.FindIndex(file.maps, m => m.id == 76);
             state = State.Explore;
             SetPaused(false);
             sheetOpen = false;
