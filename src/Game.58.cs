@@ -32,7 +32,7 @@ namespace DragonWars
             Guide = new Game.GuideStep[] {
                 new Game.GuideStep { title = "Get out of Purgatory",
                     how = "Talk to everyone in the slums (P lists the places nearby; walk to a name and press Space). Marrow, the hedge-wizard, starts your magic. Every wall has a weak place: someone in the slums knows the way out. Doors marked as passages lead to the roads of Dilmun.",
-                    done = delegate(Game g) { return g.Seen(74) || g.Seen(84) || g.Seen(87) || g.Seen(DragonWarriorHealth) || g.Seen(93) || g.Seen(80); } },
+                    done = delegate(Game g) { return g.Seen(74) || g.Seen(84) || g.Seen(87) || g.Seen(90) || g.Seen(93) || g.Seen(80); } },
                 new Game.GuideStep { title = "Learn the roads and the ships",
                     how = "Towns are reached on foot over the overworld (T shows the chart). Islands need a ship: speak to the harbour master at a dock and choose a destination. Smuggler's Cove (map 80) sails to the Necropolis, Freeport, the sunken ruins and Rustic. Two glowing nexuses on the overworld (22,18 and 19,8) lead into the Mystic Woods, where the Mushrooms grow.",
                     done = delegate(Game g) { return g.Seen(84) || g.Seen(87) || g.exploredByMap.Count >= 5; } },
@@ -103,24 +103,22 @@ namespace DragonWars
             // Each entry gives a map, an x, a y, the hint text and either null or a condition.
             // Most conditions are the negation of the done test of the matching Guide step (for
             // example !g.Fl(106) against "Free Irkalla"), so the hint drops once that step is met.
-            // Map ids and coordinates given through shared constants (EdgeExitSub, GoldOff,
-            // DragonWarriorHealth, FinalMapId, FinalBattleMapId, and ItemSize as the battle-plain
-            // x) move whenever those constants change. The numbers written inside the hint strings
-            // do not move with them.
+            // Map ids given through FinalMapId and FinalBattleMapId move whenever those constants
+            // change. The numbers written inside the hint strings do not move with them.
             CellHints = new Game.CellHint[] {
                 H(84, 5,9, "Hint: beat Nergal's court, then USE the Mushrooms and pick a volunteer. His boon is the Silver Key.", null),
                 H(84, 7,11, "Hint: the wall to the NORTH of this cell is secret. Walk into it.", null),
-                H(EdgeExitSub, 4,3, "Hint: the priest wants the mud flow sealed. Stand on the fissure (5,4) and cast Create Wall from the sheet (C).", delegate (Game g) { return !g.PartyHolds("Golden Boots") && !g.Fl(106); }),
-                H(EdgeExitSub, 5,4, "Hint: cast Create Wall here, from the sheet (C), to seal the leak.", delegate (Game g) { return !g.PartyHolds("Golden Boots") && !g.Fl(106); }),
+                H(78, 4,3, "Hint: the priest wants the mud flow sealed. Stand on the fissure (5,4) and cast Create Wall from the sheet (C).", delegate (Game g) { return !g.PartyHolds("Golden Boots") && !g.Fl(106); }),
+                H(78, 5,4, "Hint: cast Create Wall here, from the sheet (C), to seal the leak.", delegate (Game g) { return !g.PartyHolds("Golden Boots") && !g.Fl(106); }),
                 H(80, 4,4, "Hint: the pirates in the dock house will not let strangers pass. Bribe them to get through to the boats.", delegate (Game g) { return !g.Fl185(1); }),
                 H(80, 3,4, "Hint: the pirates will only let you through if you bribe them. Pay them, then go on to Ugly's boat.", delegate (Game g) { return !g.Fl185(1); }),
                 H(FinalMapId, 2,14, "Hint: face EAST and USE the Golden Boots to hop across the water.", delegate (Game g) { return !g.Fl(106); }),
                 H(FinalMapId, 5,14, "Hint: Irkalla wants the Silver Key. USE it here.", delegate (Game g) { return !g.Fl(106); }),
                 H(91, 5,4, "Hint: the skull lies underwater. Open the sheet (C) and click \"Use here\" on the Water Potion: it lets the party breathe below.", delegate (Game g) { return !g.PartyHolds("Skull") && !g.Fl(14) && !g.PartyHolds("Freedom Sw") && !g.PartyHolds("Sword of Freedom"); }),
-                H(GoldOff, 4,3, "Hint: the statue has no eyes. USE the Jade Eyes on it.", delegate (Game g) { return !g.Seen(86); }),
+                H(85, 4,3, "Hint: the statue has no eyes. USE the Jade Eyes on it.", delegate (Game g) { return !g.Seen(86); }),
                 H(86, 5,7, "Hint: the smith needs the Skull of Roba. Wake the dwarves first (Soften Stone in the vaults).", delegate (Game g) { return !g.PartyHolds("Freedom Sw"); }),
-                H(DragonWarriorHealth, 6,4, "Hint: face the official and USE the Bureaucracy skill from your character sheet (C). He asks for \"lubricating money\": offer 500 gold or more and he unlocks the stairs to the vaults.", delegate (Game g) { return !g.Fl185(1); }),
-                H(DragonWarriorHealth, 5,9, "Hint: the official at 6,4 holds the key. Face him, USE Bureaucracy from the sheet (C), and offer 500 gold or more.", delegate (Game g) { return !g.Fl185(1); }),
+                H(90, 6,4, "Hint: face the official and USE the Bureaucracy skill from your character sheet (C). He asks for \"lubricating money\": offer 500 gold or more and he unlocks the stairs to the vaults.", delegate (Game g) { return !g.Fl185(1); }),
+                H(90, 5,9, "Hint: the official at 6,4 holds the key. Face him, USE Bureaucracy from the sheet (C), and offer 500 gold or more.", delegate (Game g) { return !g.Fl185(1); }),
                 H(108, 7,7, "Hint: cast a healing spell on the dragon to win the Dragon Gem.", delegate (Game g) { return !g.PartyHolds("Dragon Gem"); }),
                 H(74, 5,8, "Hint: face the rock at the end of this dead end, open the sheet (C), click Mountain Lore, then Climb. A hero needs a point in each: buy it with +.", delegate (Game g) { return true; }),
                 H(74, 8,12, "Hint: face EAST and USE the Golden Boots to leap the chasm. Beyond it, go through the door and walk to the glowing middle of the room: the floor gives way.", delegate (Game g) { return true; }),
@@ -136,7 +134,7 @@ namespace DragonWars
                 H(FinalBattleMapId, 15,9, "Hint: face NORTH and use Lockpick from the sheet (C): it picks the lock in this wall. It needs a point in Lockpick; buy one with +.", delegate (Game g) { return true; }),
                 H(FinalBattleMapId, 24,19, "Hint: cast Air Summon at the abyss edge to be carried across.", null),
                 H(FinalBattleMapId, 27,19, "Hint: cast Air Summon at the abyss edge to be carried across.", null),
-                H(FinalBattleMapId, ItemSize,26, "Hint: USE the Dragon Gem here to call the Dragon Queen.", null),
+                H(FinalBattleMapId, 23,26, "Hint: USE the Dragon Gem here to call the Dragon Queen.", null),
             };
             NamtarLines = new string[] {
                 "WHO DARES TREAD ON THE ASH OF MY THRONE?",
@@ -163,14 +161,14 @@ namespace DragonWars
                 C("slums", "Woke in the slums of Purgatory with nothing but wits and fists, and went looking for work, friends, something to wear and something to swing.", delegate (Game g) { return g.Seen(71); }),
                 C("out", "Found the weak place in Purgatory's wall and got out into the wider world of Dilmun.", delegate (Game g) { return g.Seen(72) || g.Seen(70); }),
                 C("marrow", "Met Marrow, the hedge-wizard of the slums, who offered a road into Low Magic.", delegate (Game g) { return g.Stage("low", 1); }),
-                C("phoebus", "Reached Phoebus, a city where soldiers watch the taverns and nobody asks who has the Strosstrupen's ear.", delegate (Game g) { return g.Seen(StatusOff); }),
+                C("phoebus", "Reached Phoebus, a city where soldiers watch the taverns and nobody asks who has the Strosstrupen's ear.", delegate (Game g) { return g.Seen(76); }),
                 C("temple", "Went down into the lower sanctum of Phoebus' temple and drove out the cultists; Berengaria and Mystalvision woke from their dream.", delegate (Game g) { return g.Stage("sun", 2); }),
                 C("sunroad", "Mystalvision taught the road of Sun Magic and sent the party off with two scrolls.", delegate (Game g) { return g.Stage("sun", 3); }),
                 C("highroad", "Utnapishtim taught the road of High Magic and gave two scrolls.", delegate (Game g) { return g.Stage("high", 3); }),
                 C("lowroad", "Marrow taught the road of Low Magic.", delegate (Game g) { return g.Stage("low", 3); }),
                 C("quag", "Came to the bridge to Quag, and was welcomed to the Isle of Luxury at the Official Visitors Information Bureau.", delegate (Game g) { return g.Seen(81); }),
-                C("lansk", "Reached Lansk, where officials and soldiers keep a tight hold and a bribe goes a long way.", delegate (Game g) { return g.Seen(DragonWarriorHealth); }),
-                C("bridge", "Crossed the bridges of Lansk, past the sleepers in the barracks and the armory by the official's desk.", delegate (Game g) { return g.Seen(QuestPlaceSub) || g.Seen(73); }),
+                C("lansk", "Reached Lansk, where officials and soldiers keep a tight hold and a bribe goes a long way.", delegate (Game g) { return g.Seen(90); }),
+                C("bridge", "Crossed the bridges of Lansk, past the sleepers in the barracks and the armory by the official's desk.", delegate (Game g) { return g.Seen(77) || g.Seen(73); }),
                 C("cove", "Found Smuggler's Cove, a hidden dock house full of pirates and the boats beyond it.", delegate (Game g) { return g.Seen(80); }),
                 C("necro", "Sailed to the Necropolis, the City of the Dead, and found the way to its heart through a secret wall.", delegate (Game g) { return g.Seen(84); }),
                 C("nergal", "Served Nergal in the Necropolis: the Mushrooms were given, a volunteer was chosen, and the Silver Key was the boon.", delegate (Game g) { return g.Fl(11); }),
@@ -182,7 +180,7 @@ namespace DragonWars
                 C("potion", "Irkalla's gift: a vial of potion that lets the party breathe the waters of the surface realm.", delegate (Game g) { return g.Stage("irkpotion", 1); }),
                 C("sunken", "Drank Irkalla's potion and went down into the sunken ruins in the Eastern Isles.", delegate (Game g) { return g.Seen(92); }),
                 C("clam", "Found the giant clam in the sunken grotto and took it, hoping the skull of Roba was inside.", delegate (Game g) { return g.Stage("clamtaken", 1); }),
-                C("valley", "Reached the Dwarf Valley, where a statue without eyes guards the way under the mountain.", delegate (Game g) { return g.Seen(GoldOff); }),
+                C("valley", "Reached the Dwarf Valley, where a statue without eyes guards the way under the mountain.", delegate (Game g) { return g.Seen(85); }),
                 C("eyes", "Gave the statue its Jade Eyes. The wall of the tunnel slid open.", delegate (Game g) { return g.Fl(13); }),
                 C("clanhall", "Came up out of the tunnel into the Dwarf Clanhall, where the dwarves stand frozen as stone.", delegate (Game g) { return g.Seen(86); }),
                 C("dwarves", "Softened the vault walls and woke the dwarves of the Clanhall.", delegate (Game g) { return g.Fl(14); }),
@@ -190,7 +188,7 @@ namespace DragonWars
                 C("sword", "Took the Sword of Freedom from its chest on the Island of Woe.", delegate (Game g) { return g.PartyHolds("Freedom Sw") || g.PartyHolds("Sword of Freedom"); }),
                 C("freeport", "Landed at Freeport, a lawless harbour of smiths, wizards and thieves.", delegate (Game g) { return g.Seen(87); }),
                 C("byzanople", "Came to Byzanople, a city under siege, and watched its wall hold.", delegate (Game g) { return g.Seen(79); }),
-                C("siege", "Fought on the ridge above the Kingshomer army and saved the city.", delegate (Game g) { return g.Seen(DragonWarriorLife); }),
+                C("siege", "Fought on the ridge above the Kingshomer army and saved the city.", delegate (Game g) { return g.Seen(99); }),
                 C("kingshome", "Reached Kingshome, the island camp where the war is run from.", delegate (Game g) { return g.Seen(95) || g.Seen(96); }),
                 C("queen", "Entered Dragon Valley and bent the Dragon Brood Queen to the party's side.", delegate (Game g) { return g.Seen(102) && g.QueenBeatenOrGem(); }),
                 C("gem", "Won the Dragon Gem by healing the dragon beneath Lansk.", delegate (Game g) { return g.PartyHolds("Dragon Gem") || g.Fl(137); }),
@@ -263,10 +261,9 @@ namespace DragonWars
             };
             TempleCult = new[] { "Cult0", "Cult1", "Cult2", "Cult3", "Cult4" };
             // Each station spans x0..x1 by y0..y1. The hounds and brood stations are single cells
-            // (x0 equals x1 and y0 equals y1). The cairn's x0 comes from StairSteps and moves with
-            // that constant.
+            // (x0 equals x1 and y0 equals y1).
             FinalStations = new[] { new FinalStation { id = "dead", x0 = 7, y0 = 10, x1 = 9, y1 = 12 }, new FinalStation { id = "wardens", x0 = 15, y0 = 6, x1 = 16, y1 = 6 },
-                new FinalStation { id = "cairn", x0 = StairSteps, y0 = 6, x1 = 19, y1 = 6 }, new FinalStation { id = "hounds", x0 = 20, y0 = 7, x1 = 20, y1 = 7 }, new FinalStation { id = "brood", x0 = 20, y0 = 10, x1 = 20, y1 = 10 } };
+                new FinalStation { id = "cairn", x0 = 18, y0 = 6, x1 = 19, y1 = 6 }, new FinalStation { id = "hounds", x0 = 20, y0 = 7, x1 = 20, y1 = 7 }, new FinalStation { id = "brood", x0 = 20, y0 = 10, x1 = 20, y1 = 10 } };
             // This runs inside the static constructor, so it sees FinalStations and everything
             // assigned above it, and nothing assigned below.
             FinalRoute = BuildFinalRoute();
@@ -289,9 +286,8 @@ namespace DragonWars
             };
             GemNamtarAt = new Vector3(0, 0, 74); GemLandAt = new Vector3(0, 0, 48); GemStareCam = new Vector3(1.2f, 1.7f, 18);
             // Entry 5 equals GemStareCam, but Vector3 is a struct, so they are separate copies and
-            // editing one leaves the other unchanged. The x of entry 3 comes from BannerLife and
-            // moves with that constant.
-            GemCams = new Vector3[] { new Vector3(-30, 5, 36), new Vector3(10, 2.2f, 86), new Vector3(4.6f, 1.4f, 79), new Vector3(BannerLife, 1.2f, 70), new Vector3(1.7f, 1.5f, 69.6f), new Vector3(1.2f, 1.7f, 18), new Vector3(1.2f, 1.7f, 25) };
+            // editing one leaves the other unchanged.
+            GemCams = new Vector3[] { new Vector3(-30, 5, 36), new Vector3(10, 2.2f, 86), new Vector3(4.6f, 1.4f, 79), new Vector3(3.4f, 1.2f, 70), new Vector3(1.7f, 1.5f, 69.6f), new Vector3(1.2f, 1.7f, 18), new Vector3(1.2f, 1.7f, 25) };
             HelpKeys = new string[][] { new[] { "Arrows / WASD", "Walk, turn" }, new[] { "Space / F", "Visit the nearest place (or click it)" }, new[] { "C", "Character sheet: skills, spells, gear" },
                 new[] { "P", "Places nearby (click one to walk there)" }, new[] { "J", "Journal: story cards and the manual's paragraphs" }, new[] { "T", "Chart of Dilmun (overworld)" }, new[] { "F6 / F9", "Quick save / quick load" }, new[] { "M / X", "Mute music / mute effects and ambience" }, new[] { "Esc", "Pause menu: save, load, options" }, new[] { "F1", "This page" } };
             // Same N, E, S, W order as Dx and Dy. East is +x and north is +z, while grid north is
@@ -317,14 +313,14 @@ namespace DragonWars
                 new Game.Milestone { title = "Topple Namtar, the Beast from the Pit", lore = "Vengeance must be yours. Climb Nisir, cross Namtar's own mountain, and carry the Beast's remains to the Pit.", g0 = 9, g1 = 13 }
             };
 
-            // Sun Magic's map is StatusOff, the same constant that Chronicle's "phoebus" entry
-            // tests and that DestNames names.
+            // Sun Magic's map is 76, the same map that Chronicle's "phoebus" entry tests and that
+            // DestNames names.
             MagicRoads = new Game.MagicRoad[] {
                 new Game.MagicRoad { school = Skill.LowMagic, name = "Low Magic", map = 71,
                     lore = "Taught by bush wizards and holy men, and the gate to every other school: no one may learn the rest without it.",
                     rumour = "Someone in the slums still teaches the low arts, though Namtar has outlawed the rest.",
                     found = "In a back alley of Purgatory a mad old gnome keeps a magic shop. Beside it a hedge-wizard named Marrow wants his cellar cleared of vermin before he will teach." },
-                new Game.MagicRoad { school = Skill.SunMagic, name = "Sun Magic", map = StatusOff, lore = "Public and legal, the healing and shining school. Its master is Mystalvision, High Priest of the Temple of the Sun.",
+                new Game.MagicRoad { school = Skill.SunMagic, name = "Sun Magic", map = 76, lore = "Public and legal, the healing and shining school. Its master is Mystalvision, High Priest of the Temple of the Sun.",
                     rumour = "The Temple of the Sun in Phoebus still teaches, but its acolytes whisper that Mystalvision is not himself.",
                     found = "Phoebus, the Temple of the Sun. Mystalvision teaches there, but Namtar's cultists have whispered him mad. The acolyte Berengaria will help anyone who already knows the low arts." },
                 new Game.MagicRoad { school = Skill.DruidMagic, name = "Druid Magic", map = 93,
@@ -400,15 +396,14 @@ namespace DragonWars
             SignRx = new Regex(@"\b(a|the|this) sign\b|\bbureau\b|\bplaque\b|\binscription\b", RegexOptions.IgnoreCase);
             HoleRx = new Regex(@"\bfalling\b|where did the floor go", RegexOptions.IgnoreCase);
             HiddenRx = new Regex(@"ambush|sleep spell|cosmic force|envelopes you", RegexOptions.IgnoreCase);
-            // Keys mix literals with constants (EdgeExitSub, GoldOff, FinalMapId,
-            // DragonWarriorHealth, FinalBattleMapId, DragonWarriorLife, StatusOff). If a constant
-            // ever equals one of the literal keys, Add throws during type initialisation.
+            // Keys are map ids, two of them given through FinalMapId and FinalBattleMapId. A
+            // duplicate key makes Add throw during type initialisation.
             // LandNames is a separate table: 70 and 71 appear in both with different wording.
             DestNames = new Dictionary<int, string> {
-                { 70, "the roads of Dilmun" }, { 71, "Purgatory" }, { 72, "the Slave Camp" }, { 74, "Nisir" }, { 75, "the ancient ruins" }, { EdgeExitSub, "the Yellow Mud Toad" }, { 79, "Byzanople" },
-                { 80, "Smuggler's Cove" }, { 84, "the Necropolis" }, { GoldOff, "the Dwarf Valley" }, { 86, "the Dwarf Clanhall" }, { 87, "Freeport" }, { FinalMapId, "Magan" }, { 89, "the slave market" },
-                { DragonWarriorHealth, "Lansk" }, { 91, "the sunken ruins" }, { 93, "the Mystic Woods" }, { 94, "the decaying city" }, { 95, "Kingshome" }, { 96, "Pilgrim's Dock" }, { FinalBattleMapId, "Namtar's mountain" },
-                { 98, "the Old Dock" }, { DragonWarriorLife, "the Kingshome camp" }, { 102, "Dragon Valley" }, { StatusOff, "the city streets" }, { 103, "the hunchback's cellars" },
+                { 70, "the roads of Dilmun" }, { 71, "Purgatory" }, { 72, "the Slave Camp" }, { 74, "Nisir" }, { 75, "the ancient ruins" }, { 78, "the Yellow Mud Toad" }, { 79, "Byzanople" },
+                { 80, "Smuggler's Cove" }, { 84, "the Necropolis" }, { 85, "the Dwarf Valley" }, { 86, "the Dwarf Clanhall" }, { 87, "Freeport" }, { FinalMapId, "Magan" }, { 89, "the slave market" },
+                { 90, "Lansk" }, { 91, "the sunken ruins" }, { 93, "the Mystic Woods" }, { 94, "the decaying city" }, { 95, "Kingshome" }, { 96, "Pilgrim's Dock" }, { FinalBattleMapId, "Namtar's mountain" },
+                { 98, "the Old Dock" }, { 99, "the Kingshome camp" }, { 102, "Dragon Valley" }, { 76, "the city streets" }, { 103, "the hunchback's cellars" },
                 { 104, "the cellars of the Yellow Mud Toad" }, { 108, "the vaults beneath Lansk" }, { 109, "the depths of the ancient ruins" }, { 105, "Jordan's rooms" },
                 { 106, "the Byzanople tunnels" }, { 107, "the Slave Estate" },
             };
@@ -443,17 +438,17 @@ namespace DragonWars
             WhoHas = new Regex(@"^\s*(.+?)\s+has \d+ gold", RegexOptions.Multiline);
             // City hubs carry the city map and the ship cell inside it (sx, sy). The open-water
             // hubs carry dock only, and the last hub has neither dock nor wood. The two wood hubs
-            // land on each other: King's sits at FerryLandX,StairSteps and lands at 19,8, while
-            // Quag sits at 19,8 and lands at FerryLandX,StairSteps. Moving either one means
+            // land on each other: King's sits at 22,18 and lands at 19,8, while
+            // Quag sits at 19,8 and lands at 22,18. Moving either one means
             // updating the other's lx/ly. The ferry text is built from FerryX, so it follows that
             // constant.
             SeaHubs = new Game.SeaHub[] {
                 new Game.SeaHub { x = 43, y = 8, dock = true, city = 87, sx = 14, sy = 1, menu = "Freeport", board = "enter Freeport and board the ship in its harbour (cell 14,1)", sail = "set sail for Freeport and leave the city", lx = 43, ly = 7 },
-                new Game.SeaHub { x = 24, y = StairSteps, dock = true, city = 80, sx = 1, sy = 6, menu = "Pirate's Cove", board = "enter Smuggler's Cove and board the ship there", sail = "set sail for Pirate's Cove and walk out of the Cove", lx = 24, ly = StairSteps },
+                new Game.SeaHub { x = 24, y = 18, dock = true, city = 80, sx = 1, sy = 6, menu = "Pirate's Cove", board = "enter Smuggler's Cove and board the ship there", sail = "set sail for Pirate's Cove and walk out of the Cove", lx = 24, ly = 18 },
                 new Game.SeaHub { x = 39, y = 17, dock = true, menu = "Sunken ruins", board = "board the ship at 39,17", sail = "set sail for the Sunken ruins", lx = 39, ly = 17 },
                 new Game.SeaHub { x = 29, y = 3, dock = true, menu = "Rustic", board = "board the ship at 29,3", sail = "set sail for Rustic", lx = 29, ly = 3 },
-                new Game.SeaHub { x = FerryLandX, y = StairSteps, wood = true, menu = "King", board = "take the Gateway to the Mystic Woods at 22,18 and choose King's Island at the teleport inside (cell 7,10)", lx = 19, ly = 8 },
-                new Game.SeaHub { x = 19, y = 8, wood = true, menu = "Quag", board = "take the Gateway to the Mystic Woods at 19,8 and choose Quag at the teleport inside (cell 7,10)", lx = FerryLandX, ly = StairSteps },
+                new Game.SeaHub { x = 22, y = 18, wood = true, menu = "King", board = "take the Gateway to the Mystic Woods at 22,18 and choose King's Island at the teleport inside (cell 7,10)", lx = 19, ly = 8 },
+                new Game.SeaHub { x = 19, y = 8, wood = true, menu = "Quag", board = "take the Gateway to the Mystic Woods at 19,8 and choose Quag at the teleport inside (cell 7,10)", lx = 22, ly = 18 },
                 new Game.SeaHub { x = FerryX, y = 12, board = "take the ferryman's boat at " + FerryX + ",12", lx = FerryLandX, ly = 20 },
             };
 
@@ -486,9 +481,9 @@ namespace DragonWars
                 new Game.Beat { id = "byzplan79", map = 79, title = "Waiting for Nightfall",
                     text = "The garrison is slipping away to the citadel and the defenders watch the walls in silence. Explore, rest, shop and spend what you have: nothing is lost by waiting. The stairs to the Kingshome camp, in the heart of the city, are the way to the attack; the hidden passage to the east leads to the same place.",
                     when = delegate(Game g) { return g.map.id == 79 && g.vm.GetFlag(36, 153) && !g.vm.GetFlag(33, 153) && !g.vm.GetFlag(34, 153); } },
-                new Game.Beat { id = "byzcamp99", map = DragonWarriorLife, title = "Behind Enemy Lines",
+                new Game.Beat { id = "byzcamp99", map = 99, title = "Behind Enemy Lines",
                     text = "Mountain rock, the smell of a thousand cook fires, and Buck Ironhead shouting at his new recruits somewhere ahead. The crack in the rock a few steps from here is where the attack begins. Heal, buy and prepare first: stepping into it begins the battle.",
-                    when = delegate(Game g) { return g.map.id == DragonWarriorLife && g.vm.GetFlag(36, 153) && !g.vm.GetFlag(33, 153) && !g.vm.GetFlag(34, 153); } },
+                    when = delegate(Game g) { return g.map.id == 99 && g.vm.GetFlag(36, 153) && !g.vm.GetFlag(33, 153) && !g.vm.GetFlag(34, 153); } },
                 new Game.Beat { id = "ban", title = "The Ban on Magic",
                     text = "The people here lower their voices when they speak of spells. King Drake of Kingshome, a puppet on Namtar's string, forbade the craft, and the Stosstrupen hunted the great sorcerers down one by one. Only Low Magic still hides in plain sight, taught by hedge wizards and holy men. If the old knowledge survives, it survives in out-of-the-way places.",
                     when = delegate(Game g) { return g.map.id != 71 && DungeonBuilder.LookFor(g.map.id) == DungeonBuilder.Look.Town; } },
@@ -519,9 +514,9 @@ namespace DragonWars
                 new Game.Beat { id = "sunken", map = 92, title = "The Sunken Ruins",
                     text = "Green light, slow water and the weight of a drowned city over your head. A hero who has the breath for it will find old bones here, and one skull in particular that a smith has been waiting for.",
                     when = delegate(Game g) { return g.map.id == 92; } },
-                new Game.Beat { id = "dwarfvalley", map = GoldOff, title = "The Dwarf Valley",
+                new Game.Beat { id = "dwarfvalley", map = 85, title = "The Dwarf Valley",
                     text = "A valley the war forgot, and the dwarves stopped being forgotten when they stopped moving. Statues crowd the clearing, and one of them has lost its eyes. Someone has them, or knows who does.",
-                    when = delegate(Game g) { return g.map.id == GoldOff; } },
+                    when = delegate(Game g) { return g.map.id == 85; } },
                 new Game.Beat { id = "clanhall", map = 86, title = "The Clanhall",
                     text = "Cold forges, still anvils and a great hall where the clan stands exactly as it did the day the spell took it. Under the stone are vaults. Where the stone is hardest, something is kept.",
                     when = delegate(Game g) { return g.map.id == 86; } },
@@ -553,23 +548,21 @@ namespace DragonWars
             // Matches a cell like "|C|)|Pell|" with a letter from A to H, and group 1 is "Pell".
             // The name runs up to the next '|', so it cannot contain one.
             TavernNameRx = new Regex(@"\|[A-H]\|\)\|([^|]+)\|");
-            // Each triple is map, x, y. Several maps come from shared constants and move with
-            // them.
+            // Each triple is map, x, y.
             UnreadCells = new[] {
-                new[] { 72, 8, 9 }, new[] { 72, 6, 9 }, new[] { QuestPlaceSub, 1, 5 }, new[] { EdgeExitSub, 4, 3 }, new[] { GoldOff, 1, 1 }, new[] { 86, 0, 0 },
+                new[] { 72, 8, 9 }, new[] { 72, 6, 9 }, new[] { 77, 1, 5 }, new[] { 78, 4, 3 }, new[] { 85, 1, 1 }, new[] { 86, 0, 0 },
                 new[] { 87, 14, 9 }, new[] { 87, 3, 0 }, new[] { FinalMapId, 9, 19 }, new[] { 92, 7, 0 }, new[] { 93, 13, 1 }, new[] { 93, 2, 0 },
-                new[] { DragonWarriorLife, 10, 11 }, new[] { 100, 11, 14 }, new[] { 102, 8, 12 }, new[] { 103, 3, 1 }, new[] { 107, 10, 4 }, new[] { 107, 3, 8 }, new[] { 107, 5, 12 },
+                new[] { 99, 10, 11 }, new[] { 100, 11, 14 }, new[] { 102, 8, 12 }, new[] { 103, 3, 1 }, new[] { 107, 10, 4 }, new[] { 107, 3, 8 }, new[] { 107, 5, 12 },
                 new[] { 109, 7, 2 }, new[] { 109, 4, 0 },
             };
             // Each row holds id, map, x, y and label as boxed objects. The ints must be unboxed
             // with (int); a cast straight to long or short throws InvalidCastException. The battle
-            // plain uses ItemSize for its x, the same constant as its CellHints entry, so the two
-            // stay on one cell.
+            // plain is cell 23,26, the same cell as its CellHints entry.
             EpicStops = new object[][] {                        //  id  map cell(-1 = any)
                 new object[] { "purgatory", 71, -1, -1, "Purgatory: the opening slum, the first thing a new player sees" },
                 new object[] { "dilmun", 70, -1, -1, "Beyond the Walls: first open sky, the wilds" },
                 new object[] { "byzanople", 79, -1, -1, "Byzanople under siege" },
-                new object[] { "byzcamp", DragonWarriorLife, -1, -1, "Behind enemy lines: the Kingshome camp" },
+                new object[] { "byzcamp", 99, -1, -1, "Behind enemy lines: the Kingshome camp" },
                 new object[] { "nisir", 74, -1, -1, "The Mountain of Nisir: approach" },
                 new object[] { "nisir_sanctum", 74, 4, 7, "Nisir: the sanctum at the secret door" },
                 new object[] { "woods", 93, -1, -1, "The Mystic Woods" },
@@ -580,16 +573,16 @@ namespace DragonWars
                 new object[] { "magan", FinalMapId, -1, -1, "Magan, beneath the world" },
                 new object[] { "isle", FinalMapId, 5, 14, "The Isle of Woe" },
                 new object[] { "sunken", 92, 3, 3, "The Sunken Ruins" },
-                new object[] { "dwarfvalley", GoldOff, 4, 4, "The Dwarf Valley" },
+                new object[] { "dwarfvalley", 85, 4, 4, "The Dwarf Valley" },
                 new object[] { "clanhall", 86, -1, -1, "The Clanhall" },
                 new object[] { "ruins75", 75, -1, -1, "The Ancient Ruins" },
                 new object[] { "mountain", FinalBattleMapId, -1, -1, "The Mountain of Salvation: the cavern" },
                 new object[] { "mountain_portal", FinalBattleMapId, 16, 15, "Mountain of Salvation: the portal door" },
                 new object[] { "mountain_lockpick", FinalBattleMapId, 15, 9, "Mountain of Salvation: the Lockpick exit" },
-                new object[] { "battleplain", FinalBattleMapId, ItemSize, 26, "The battle plain before Namtar" },
+                new object[] { "battleplain", FinalBattleMapId, 23, 26, "The battle plain before Namtar" },
                 new object[] { "lansk", 108, 7, 8, "The dragon at Lansk" },
                 new object[] { "estate", 107, -1, -1, "The estate" },
-                new object[] { "bridge", QuestPlaceSub, -1, -1, "The bridge" },
+                new object[] { "bridge", 77, -1, -1, "The bridge" },
                 new object[] { "cove", 80, -1, -1, "The cove" }
             };
             // Named tuple with enemy id, hero model, x, z and facing. Apart from the two on x = 0,
@@ -611,18 +604,16 @@ namespace DragonWars
             };
             // Keys are lower-case full spell names, and each value is that spell's slot in
             // SpellIdNames. For example, "reveal glamour" maps to 13, which SpellIdNames shows as
-            // "Rev. Glamour", and "heal" maps to 17, shown as "Healing". Several values come from
-            // shared constants (StairSteps, FerryX, FerryLandX, ItemSize, NewPool), so changing
-            // one of those constants for its other use also changes a spell id here. The
+            // "Rev. Glamour", and "heal" maps to 17, shown as "Healing". The
             // dictionary uses the default ordinal, case-sensitive comparer, so only an exact
             // lower-case key finds an entry.
             spellActionIds = new Dictionary<string, int> {
                 { "mage fire", 0 }, { "disarm", 1 }, { "charm", 2 }, { "luck", 3 }, { "lesser heal", 4 }, { "mage light", 5 }, { "fire light", 6 }, { "elvar's fire", 7 }, { "poog's vortex", 8 },
                 { "ice chill", 9 }, { "big chill", 10 }, { "dazzle", 11 }, { "mystic might", 12 }, { "reveal glamour", 13 }, { "sala's swift", 14 }, { "vorn's guard", 15 }, { "cowardice", 16 }, { "heal", 17 },
-                { "group heal", StairSteps }, { "cloak arcane", 19 }, { "sense traps", 20 }, { "air summon", FerryX }, { "earth summon", FerryLandX }, { "water summon", ItemSize }, { "fire summon", 24 }, { "death curse", 25 },
+                { "group heal", 18 }, { "cloak arcane", 19 }, { "sense traps", 20 }, { "air summon", 21 }, { "earth summon", 22 }, { "water summon", 23 }, { "fire summon", 24 }, { "death curse", 25 },
                 { "fire blast", 26 }, { "insect plague", 27 }, { "whirlwind", 28 }, { "scare", 29 }, { "brambles", 30 }, { "greater healing", 31 }, { "cure all", 32 }, { "create wall", 33 }, { "soften stone", 34 },
                 { "invoke spirit", 35 }, { "beast call", 36 }, { "wood spirit", 37 }, { "sun stroke", 38 }, { "exorcism", 39 }, { "rage of mithras", 40 }, { "fire storm", 42 }, { "inferno", 43 },
-                { "holy aim", 44 }, { "battle power", 45 }, { "fire column", 46 }, { "armor of light", 49 }, { "sun light", NewPool }, { "major heal", 52 }, { "disarm trap", 53 }, { "guidance", 54 },
+                { "holy aim", 44 }, { "battle power", 45 }, { "fire column", 46 }, { "armor of light", 49 }, { "sun light", 50 }, { "major heal", 52 }, { "disarm trap", 53 }, { "guidance", 54 },
                 { "radiance", 55 }, { "summon salamander", 56 }, { "charger", 57 }, { "zak's speed", 58 }, { "kill ray", 59 }
             };
         }
