@@ -54,7 +54,7 @@ namespace DragonWars
                    Scenery.Lit(new Color(1f, 0.8f, 0.45f), 0.8f));
             PitBox(raft, new Vector3(1.2f, 0.18f, 0f), new Vector3(0.5f, 0.025f, 0.03f), pale);
 
-            var man = Scenery.Person(raft, new Vector3(0.1f, 0.12f, 0.35f), -90f, QuestPlaceSub,
+            var man = Scenery.Person(raft, new Vector3(0.1f, 0.12f, 0.35f), -90f, 77,
                                      Scenery.Role.Peasant, "boatman ferryman");
             // Person can return null, in which case there is no ferryman to rename.
             if (man != null) man.name = "Ferryman";

@@ -19,15 +19,15 @@ namespace DragonWars {
       var heat = FilmGlow(new Color(0.8f, 0.25f, 0.1f), 0.7f);
 
       // the fall itself: a steep spiralling funnel
-      PitObj("Shaft", FR, PitCone(9f, 6f, 16f, 90f, StairSteps, false, true, 6f), rock);
+      PitObj("Shaft", FR, PitCone(9f, 6f, 16f, 90f, 18, false, true, 6f), rock);
       PitObj("Cavern floor", FR, FilmDisc(70f, 0f, 30, 6f), deep);
-      PitObj("Cavern wall", FR, PitCone(62f, 30f, 0f, 26f, FerryLandX, false, true, 10f), rock);
+      PitObj("Cavern wall", FR, PitCone(62f, 30f, 0f, 26f, 22, false, true, 10f), rock);
 
       // violet crystals in the dark
-      System.Random r = new System.Random(FinalBattleMapId);
+      System.Random r = new System.Random(97);
       for (int i = 0; i < 40; i++) {
         float a = (float)r.NextDouble() * Mathf.PI * 2f, dist = 6f + (float)r.NextDouble() * 50f;
-        float tall = 0.8f + (float)r.NextDouble() * BannerLife;
+        float tall = 0.8f + (float)r.NextDouble() * 3.4f;
         var cr = PitObj("Crystal", FR, PitCone(0.25f + tall * 0.12f, 0.03f, 0f, tall, 5, false, false), crystal);
         cr.transform.localPosition = new Vector3(Mathf.Sin(a) * dist, 0f, Mathf.Cos(a) * dist);
         cr.transform.localRotation = Quaternion.Euler((float)r.NextDouble() * 30f - 15f, (float)r.NextDouble() * 360f, (float)r.NextDouble() * 30f - 15f);
@@ -70,7 +70,7 @@ namespace DragonWars {
       GameObject portal = null;
       if (fallMark != null) {
         portal = Object.Instantiate(fallMark, FR);
-        portal.transform.localPosition = new Vector3(0f, BannerLife, 46.9f);
+        portal.transform.localPosition = new Vector3(0f, 3.4f, 46.9f);
         // The 90-degree yaw is applied on top of the prefab's own rotation, so its authored
         // orientation is kept.
         portal.transform.localRotation = Quaternion.Euler(0f, 90f, 0f) * fallMark.transform.localRotation;
@@ -121,7 +121,7 @@ namespace DragonWars {
           heroes[i].transform.localPosition = q;
           heroes[i].transform.localRotation = Quaternion.Euler(Mathf.Sin(fallT * 2.1f + i) * 40f * (1f - k), i * 60f + fallT * 50f * (1f - k), Mathf.Cos(fallT * 1.7f + i * 2f) * 40f * (1f - k));
         }
-        filmPos = new Vector3(BannerLife, y + 3.5f - 2.5f * k, -3.4f);
+        filmPos = new Vector3(3.4f, y + 3.5f - 2.5f * k, -3.4f);
         filmLook = new Vector3(0f, y + 0.6f, 0f);
         // filmEase is changed for the drop only and set back to 2.2 on landing.
         filmEase = 9f;
@@ -145,7 +145,7 @@ namespace DragonWars {
       FilmCam(new Vector3(-7f, 2.2f, -10f), new Vector3(0f, 4f, 30f), 60f);
       yield return FilmRun(7f, k => {
         float e = Ease(k); filmPos = Vector3.Lerp(new Vector3(-7f, 2.2f, -10f), new Vector3(-2f, 5.5f, 6f), e);
-        filmLook = Vector3.Lerp(new Vector3(0f, 1.5f, 0f), new Vector3(0f, BannerLife, 46f), e);
+        filmLook = Vector3.Lerp(new Vector3(0f, 1.5f, 0f), new Vector3(0f, 3.4f, 46f), e);
         // sin(k·20) gives about 3.2 pulses over the run, between scale 2.95 and 3.45.
         if (portal != null) portal.transform.localScale = Vector3.one * (3.2f + 0.25f * Mathf.Sin(k * 20f));
       });
@@ -171,7 +171,7 @@ namespace DragonWars {
       // the ash sea around the isle, far crags, smoke, and a red glow from far off
       PitObj("Ash sea", FR, FilmDisc(420f, -0.9f, 40, 0f), ashMat);
       PitObj("Isle", FR, FilmDisc(11f, 0f, 30, 4f), rock);
-      PitObj("Isle side", FR, PitCone(GemQueenH, 11f, -1.2f, 0f, 30, false, false, 4f), rock);
+      PitObj("Isle side", FR, PitCone(13f, 11f, -1.2f, 0f, 30, false, false, 4f), rock);
       var far = new System.Random(106);
       for (int i = 0; i < 20; i++) {
         float a = (float)far.NextDouble() * Mathf.PI * 2f, d = 34f + (float)far.NextDouble() * 120f;
@@ -194,7 +194,7 @@ namespace DragonWars {
       foreach (var s in new[] { new Vector3(-2.6f, 0f, 5.4f), new Vector3(2.6f, 0f, 5.4f) }) {
         FilmBox(s + Vector3.up * 1.6f, new Vector3(0.5f, 3.2f, 0.5f), cracked);
         FilmBox(s + Vector3.up * 3.3f, new Vector3(0.7f, 0.2f, 0.7f), obsidian);
-        var anchor = s + new Vector3(0f, FoeDepth, -0.2f);
+        var anchor = s + new Vector3(0f, 2.9f, -0.2f);
         // The sign of s.x puts each chain's end on its own pillar's side, at x = ±0.45.
         var drop = new Vector3(Mathf.Sign(s.x) * 0.45f, 1.55f, 4.9f);
         for (int i = 0; i < 12; i++) {

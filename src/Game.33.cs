@@ -106,7 +106,7 @@ namespace DragonWars {
                 for (int x = 0; x < 256; x++) {
                     float s = x / 256f, t = y / 256f;
                     float n = Mathf.PerlinNoise(s * 5f + seed, t * 5f) * 0.6f
-                        + Mathf.PerlinNoise(s * GemQueenH, t * GemQueenH + seed) * 0.4f;
+                        + Mathf.PerlinNoise(s * 13f, t * 13f + seed) * 0.4f;
                     // rock is 0 below noise 0.52 and 1 above 0.7.
                     float rock = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.52f, 0.7f, Mathf.PerlinNoise(s * 7f + 40f + seed, t * 7f + 11f)));
                     // Colour runs from orange at n = 0.4 to pale yellow at n ≥ 0.733, then toward
@@ -286,7 +286,7 @@ namespace DragonWars {
             if (pitFloorMat.HasProperty("_Glossiness")) pitFloorMat.SetFloat("_Glossiness", 0.12f);
 
             pitStoneMat = new Material(Shader.Find("Standard")) {
-                mainTexture = PitRockTex(FerryX), color = new Color(0.3f, 0.26f, 0.25f)
+                mainTexture = PitRockTex(21), color = new Color(0.3f, 0.26f, 0.25f)
             };
             if (pitStoneMat.HasProperty("_Glossiness")) pitStoneMat.SetFloat("_Glossiness", 0.2f);
 
@@ -313,7 +313,7 @@ namespace DragonWars {
         void PitBuildTerrain(Transform root) {
             // Grid of N × N vertices 2 units apart starting at −96; vertex (i, j) is at index j ×
             // N + i.
-            int N = FinalBattleMapId;
+            int N = 97;
             // the surrounding cliffs
             var lv = new List<Vector3>(); var luv = new List<Vector2>(); var ltri = new List<int>();
             for (int j = 0; j < N; j++)

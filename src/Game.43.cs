@@ -279,7 +279,7 @@ public partial class Game : MonoBehaviour {
         for (int slot = slotsSave ? 1 : 0; slot < 4; slot++) {
             int row = slotsSave ? slot - 1 : slot;
             GUI.enabled = slotsSave ? canSave : slotInfo[slot] != null;
-            if (GUI.Button(new Rect(r.x + 40, r.y + 80 + row * FinalMapId, r.width - 80, 76), SlotLabel(slot), button)) {
+            if (GUI.Button(new Rect(r.x + 40, r.y + 80 + row * 88, r.width - 80, 76), SlotLabel(slot), button)) {
                 // The first click on an occupied slot only arms it. A second click on the same
                 // slot writes, and clicking another occupied slot moves the confirmation there.
                 if (slotsSave && slotInfo[slot] != null && confirmSlot != slot) {
@@ -297,7 +297,7 @@ public partial class Game : MonoBehaviour {
         string note = slotNote.Length > 0 ? slotNote : slotsSave && !canSave ? "You can save when you are exploring, not in a fight." : "";
         // Save rows are slot - 1, which matches the row used when the button was drawn.
         if (slotsSave && confirmSlot >= 1) {
-            var hl = new Rect(r.x + 40, r.y + 80 + (confirmSlot - 1) * FinalMapId, r.width - 80, 76);
+            var hl = new Rect(r.x + 40, r.y + 80 + (confirmSlot - 1) * 88, r.width - 80, 76);
             // Alpha swings between 0.3 and 1.0.
             float pulse = 0.65f + 0.35f * Mathf.Sin(Time.unscaledTime * 6f);
             GUI.color = new UColor(1f, 0.15f, 0.12f, pulse);
@@ -447,7 +447,7 @@ public partial class Game : MonoBehaviour {
         if (it.name != null && itemTemplates.TryGetValue(it.name, out var t)) System.Array.Copy(t, rec, ItemSize);
         else {
             string n = it.name ?? "?";
-            for (int i = 0; i < n.Length && 11 + i < FerryLandX; i++) rec[11 + i] = (byte)(n[i] | 0x80);
+            for (int i = 0; i < n.Length && 11 + i < 22; i++) rec[11 + i] = (byte)(n[i] | 0x80);
         }
         return rec;
     }

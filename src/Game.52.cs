@@ -323,7 +323,7 @@ namespace DragonWars
                         Transfer tr = FindCell(m.id, ev);
                         string said = (pl.said ?? "").Replace("\n", " ");
                         if (rx.IsMatch(said) || (tr != null && tr.kind == "teleport"))
-                            fp.Append("map " + m.id + " " + x + "," + y + " ev " + ev + " kind " + pl.kind + " label '" + pl.label + "' transfer " + (tr == null ? "-" : tr.kind + "->" + tr.to) + " said '" + (said.Length > DragonWarriorHealth ? said.Substring(0, DragonWarriorHealth) : said) + "'" + Environment.NewLine);
+                            fp.Append("map " + m.id + " " + x + "," + y + " ev " + ev + " kind " + pl.kind + " label '" + pl.label + "' transfer " + (tr == null ? "-" : tr.kind + "->" + tr.to) + " said '" + (said.Length > 90 ? said.Substring(0, 90) : said) + "'" + Environment.NewLine);
                     }
             }
             File.WriteAllText("E:/Unity/DragonWars/Tour/falls.txt", fp.ToString());

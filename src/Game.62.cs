@@ -44,7 +44,7 @@ namespace DragonWars {
                     Material dirtM = FilmRock(new Color(.36f, .27f, .18f), 8, 6f);
                     Material slabM = FilmRock(new Color(.46f, .45f, .42f), 13, 7f);
                     Material leafM = FilmMat(new Color(.24f, .42f, .18f), .1f);
-                    Material trunkM = FilmRock(new Color(.33f, .22f, .13f), FerryX, 3f);
+                    Material trunkM = FilmRock(new Color(.33f, .22f, .13f), 21, 3f);
                     Material leaf2 = FilmMat(new Color(.20f, .42f, .17f), .1f);
                     Material leaf3 = FilmMat(new Color(.30f, .52f, .20f), .1f);
                     Material boneM = FilmMat(new Color(.82f, .78f, .66f), .1f);
