@@ -250,7 +250,7 @@ namespace DragonWars
                         try
                         {
                             var rec = Unhex(sc.recs[i]);
-                            if (rec.Length == 23 && sc.qty[i] > 0) list.Add(new StashItem { rec = rec, qty = sc.qty[i] });
+                            if (rec.Length == ItemSize && sc.qty[i] > 0) list.Add(new StashItem { rec = rec, qty = sc.qty[i] });
                         }
                         catch (Exception) { }
                     // A chest with nothing valid left is not added, matching ChestsToSave, which
@@ -286,7 +286,7 @@ System.Collections.Generic.List<int> StowableSlots(DwVm v, int i, out int carrie
     carried = 0;
     var firstOf = new System.Collections.Generic.Dictionary<string, int>();
     var hero = i < party.Length ? party[i] : null;
-    for (int s = 0; s < 12; s++)
+    for (int s = 0; s < ItemSlots; s++)
     {
         int b = o + ItemOff + s * ItemSize;
         // Byte 11 of a record is zero only in an empty slot. Every pack scan here skips or counts
@@ -350,7 +350,7 @@ string ChestPut(ScriptHost host, DwVm v, string key)
     var slots = StowableSlots(v, habla, out var _);
     var asks = new System.Text.StringBuilder(MemberName(m, habla * MemberSize) + " puts in what?\n\n");
     string skeys = "";
-    for (int s = 0; s < 12; s++)
+    for (int s = 0; s < ItemSlots; s++)
     {
         int b = habla * MemberSize + ItemOff + s * ItemSize;
         if (m[b + 11] == 0) continue;
@@ -370,7 +370,7 @@ string ChestPut(ScriptHost host, DwVm v, string key)
     int want = which - 'A';
     // Lift it out of the party block and close up the gap behind it.
     int start = habla * MemberSize + ItemOff;
-    var rec = new byte[23];
+    var rec = new byte[ItemSize];
     Array.Copy(m, start + want * ItemSize, rec, 0, ItemSize);
     // Slots after the taken one each move down by one, so the filled slots stay packed from slot 0
     // and the pack keeps no hole. The last slot then holds a stale duplicate, which the next step
@@ -422,7 +422,7 @@ string ChestTake(ScriptHost host, DwVm v, string key)
     {
         // a carrier can accept it only if there is a free slot
         int free = 0;
-        for (int s = 0; s < 12; s++)
+        for (int s = 0; s < ItemSlots; s++)
             if (m[i * MemberSize + ItemOff + s * ItemSize + 11] == 0) free++;
         var ch = (char)('1' + i);
         if (free > 0) { carriersKeys += ch; name.Append(ch).Append(") ").Append(MemberName(m, i * MemberSize)).Append("   (").Append(free).Append(" free)\n"); }
@@ -447,7 +447,7 @@ string ChestTake(ScriptHost host, DwVm v, string key)
     // Drop it in the first free slot.
     var mm = v.PartyMem;
     int o = habla * MemberSize + ItemOff;
-    for (int s = 0; s < 12; s++)
+    for (int s = 0; s < ItemSlots; s++)
     {
         int b = o + s * ItemSize;
         // A free slot exists here, because only members with at least one free slot were offered.
