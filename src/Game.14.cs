@@ -12,7 +12,7 @@ namespace DragonWars
         {
             // Built only on map 70, and only while a dungeon exists to hang it from.
             if (map == null || map.id != 70 || dungeon == null) return;
-            Vector3 at = DungeonBuilder.CellCenter(FerryX, 12);
+            Vector3 at = DungeonBuilder.CellCenter(FerryX, FerryY);
             var raft = new GameObject("Ferry").transform;
             raft.SetParent(dungeon.transform, false);
             raft.position = at;

@@ -481,11 +481,11 @@ public partial class Game : MonoBehaviour {
         PutU16(m, b + 79, h.level);
         PutU32(m, b + 81, h.xp);
         // Gold is kept in member 0's record only.
-        PutU32(m, b + 85, i == 0 ? gold : 0);
+        PutU32(m, b + GoldOff, i == 0 ? gold : 0);
         m[b + 89] = (byte)h.BaseAv;
         m[b + 90] = (byte)h.BaseAv;
         m[b + 91] = (byte)h.Ac;
-        for (int k = 0; k < 12; k++) {
+        for (int k = 0; k < ItemSlots; k++) {
             int off = b + ItemOff + k * ItemSize;
             var rec = k < h.items.Count ? RecordFromItem(h.items[k]) : new byte[ItemSize];
             bool mine = k < h.items.Count && IsEquipped(h, h.items[k]);
@@ -522,7 +522,7 @@ public partial class Game : MonoBehaviour {
         else if ((m[b + StatusOff] & 0x01) != 0 && h.stun > 0) h.stun = 0;
         var before = new List<Item>(h.items);
         var after = new List<Item>();
-        for (int k = 0; k < 12; k++) {
+        for (int k = 0; k < ItemSlots; k++) {
             int off = b + ItemOff + k * ItemSize;
             // A zero first name byte marks an empty slot.
             if (m[off + 11] == 0) continue;
