@@ -63,11 +63,11 @@ namespace DragonWars
         private readonly float[] heroFlash = new float[8];
         private readonly List<Floater> floaters = new List<Floater>();
         private float foeK = 1f;
-        private float stageDepth = 2.9f;
+        private float stageDepth = FoeDepth;
         private int stageCapacity = 3;
         private readonly List<Vector2> plateSpots = new List<Vector2>();
         private readonly List<Renderer> hiddenOccluders = new List<Renderer>();
-        private float combatFov = 72f;
+        private float combatFov = BaseFov;
         private string fightTrack = "combat";
         private string allyName = "";
         private string allyFx = "Prefabs/Combat/Explosions/MagicSoftExplosion/MagicSoftExplosionFire";
