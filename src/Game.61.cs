@@ -156,13 +156,13 @@ namespace DragonWars
                 // Nine needles ring the tower at radius 1.9. Each is tilted 26 degrees about the
                 // axis that leans its tip away from the tower.
                 float aa = (i / 9f) * Mathf.PI * 2f;
-                GameObject sh = PitObj("Court crystal", FR, shapes[2], glows[i % tints.Length]);
-                sh.transform.localPosition = towerPos + new Vector3(Mathf.Sin(aa) * 1.9f, 0f,
+                GameObject needle = PitObj("Court crystal", FR, shapes[2], glows[i % tints.Length]);
+                needle.transform.localPosition = towerPos + new Vector3(Mathf.Sin(aa) * 1.9f, 0f,
                     Mathf.Cos(aa) * 1.9f);
-                sh.transform.localRotation = Quaternion.Euler(Mathf.Cos(aa) * 26f, 0f,
+                needle.transform.localRotation = Quaternion.Euler(Mathf.Cos(aa) * 26f, 0f,
                     -Mathf.Sin(aa) * 26f);
                 // Sizes cycle 0.9, 1.25, 1.6.
-                sh.transform.localScale = Vector3.one * (0.9f + (i % 3) * 0.35f);
+                needle.transform.localScale = Vector3.one * (0.9f + (i % 3) * 0.35f);
             }
             GameObject towerHalo = FilmHalo(towerPos + Vector3.up * 5.5f,
                 new Vector2(16f, 20f), new Color(0.85f, 0.93f, 1f, 0.5f), Vector3.zero);
@@ -197,11 +197,11 @@ namespace DragonWars
                 float inner = (v < 22f ? (34f - 14f * v / 22f) : (20f * (1f - (v - 22f) / 12f)))
                     * (0.55f + Rand() * 0.42f);
                 float sz = 0.25f + Rand() * 0.80f;
-                Color cc2 = tints[Pick()];
-                GameObject car = FilmHalo(new Vector3(Mathf.Sin(ang) * inner, v,
+                Color moteColor = tints[Pick()];
+                GameObject mote = FilmHalo(new Vector3(Mathf.Sin(ang) * inner, v,
                     Mathf.Cos(ang) * inner), new Vector2(sz, sz),
-                    new Color(cc2.r, cc2.g, cc2.b, 0.95f), Vector3.zero);
-                caveLives.Add(car.transform);
+                    new Color(moteColor.r, moteColor.g, moteColor.b, 0.95f), Vector3.zero);
+                caveLives.Add(mote.transform);
                 // caveLifeBase stays parallel to caveLives and keeps each mote's starting size.
                 caveLifeBase.Add(sz);
             }

@@ -65,7 +65,7 @@ namespace DragonWars
             return l.Length == 0 ? "" : char.ToUpperInvariant(l[0]) + l.Substring(1);
         }
 
-        bool reach0(Place p) => chartDist[p.y * map.width + p.x] != int.MaxValue;
+        bool ChartReachable(Place p) => chartDist[p.y * map.width + p.x] != int.MaxValue;
 
         void DrawChart()
         {
@@ -346,13 +346,13 @@ string ChestPut(ScriptHost host, DwVm v, string key)
     // When only one member can stow, no question is asked.
     char him = keys.Length == 1 ? keys[0] : ChestAsk(host, who.ToString(), keys);
     if (him == '\x1b' || him == '\r') return "";
-    int habla = him - '1';
-    var slots = StowableSlots(v, habla, out var _);
-    var asks = new System.Text.StringBuilder(MemberName(m, habla * MemberSize) + " puts in what?\n\n");
+    int member = him - '1';
+    var slots = StowableSlots(v, member, out var _);
+    var asks = new System.Text.StringBuilder(MemberName(m, member * MemberSize) + " puts in what?\n\n");
     string skeys = "";
     for (int s = 0; s < ItemSlots; s++)
     {
-        int b = habla * MemberSize + ItemOff + s * ItemSize;
+        int b = member * MemberSize + ItemOff + s * ItemSize;
         if (m[b + 11] == 0) continue;
         string name = RecordName(m, b);
         if (slots.Contains(s))
@@ -369,7 +369,7 @@ string ChestPut(ScriptHost host, DwVm v, string key)
     if (which == '\x1b' || which == '\r') return "";
     int want = which - 'A';
     // Lift it out of the party block and close up the gap behind it.
-    int start = habla * MemberSize + ItemOff;
+    int start = member * MemberSize + ItemOff;
     var rec = new byte[ItemSize];
     Array.Copy(m, start + want * ItemSize, rec, 0, ItemSize);
     // Slots after the taken one each move down by one, so the filled slots stay packed from slot 0
@@ -387,7 +387,7 @@ string ChestPut(ScriptHost host, DwVm v, string key)
         if (match != null) match.qty++; else list.Add(new StashItem { rec = rec, qty = 1 });
     }
     // The put is announced in the log and as a floating notice.
-    string said = MemberName(m, habla * MemberSize) + " puts the " + RecordName(rec, 0) + " in the chest.";
+    string said = MemberName(m, member * MemberSize) + " puts the " + RecordName(rec, 0) + " in the chest.";
     ChestNotice(said, "Put in the chest: " + RecordName(rec, 0));
     return said;
 }
@@ -413,9 +413,9 @@ string ChestTake(ScriptHost host, DwVm v, string key)
             asks.Append('\n');
         }
     if (keys.Length == 0) return "";
-    char him = ChestAsk(host, asks.ToString(), keys);
-    if (him == '\x1b' || him == '\r') return "";
-    int first = him - 'A';
+    char itemKey = ChestAsk(host, asks.ToString(), keys);
+    if (itemKey == '\x1b' || itemKey == '\r') return "";
+    int entry = itemKey - 'A';
     var name = new System.Text.StringBuilder("Who takes it?\n\n");
     string carriersKeys = "";
     for (int i = 0; i < carriers; i++)
@@ -432,21 +432,21 @@ string ChestTake(ScriptHost host, DwVm v, string key)
     // When only one member has room, that member takes the item without being asked.
     char who = carriersKeys.Length == 1 ? carriersKeys[0] : ChestAsk(host, name.ToString(), carriersKeys);
     if (who == '\x1b' || who == '\r') return "";
-    int habla = who - '1';
+    int member = who - '1';
     byte[] rec;
     lock (chestStash)
     {
         // The list was read under an earlier lock and can change while the dialogs wait. The index
         // is checked again here before anything is taken.
-        if (first >= list.Count) return "";
-        rec = (byte[])list[first].rec.Clone();
+        if (entry >= list.Count) return "";
+        rec = (byte[])list[entry].rec.Clone();
         // An entry leaves the list when its count reaches zero, so the stash never holds
         // zero-quantity entries.
-        if (--list[first].qty <= 0) list.RemoveAt(first);
+        if (--list[entry].qty <= 0) list.RemoveAt(entry);
     }
     // Drop it in the first free slot.
     var mm = v.PartyMem;
-    int o = habla * MemberSize + ItemOff;
+    int o = member * MemberSize + ItemOff;
     for (int s = 0; s < ItemSlots; s++)
     {
         int b = o + s * ItemSize;
@@ -454,7 +454,7 @@ string ChestTake(ScriptHost host, DwVm v, string key)
         if (mm[b + 11] == 0) { Array.Copy(rec, 0, mm, b, ItemSize); break; }
     }
     // Name it OUT LOUD, like the put: the taker, the piece, and that it left the chest.
-    string took = MemberName(mm, habla * MemberSize) + " takes the " + RecordName(rec, 0) + " from the chest.";
+    string took = MemberName(mm, member * MemberSize) + " takes the " + RecordName(rec, 0) + " from the chest.";
     ChestNotice(took, "Taken from the chest: " + RecordName(rec, 0));
     return took;
 }
