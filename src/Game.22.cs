@@ -30,7 +30,7 @@ namespace DragonWars
             // branch of the chain below sets them.
             Vector3 p0, p1, l0, l1;
 
-            if (id == EdgeExitSub)
+            if (id == 78)
             {
                 // Whitethorn Marsh at night — quag-lights over black water.
                 Color sky = new Color(0.36f, 0.42f, 0.34f);
@@ -75,7 +75,7 @@ namespace DragonWars
                     FilmLight(p, new Color(0.5f, 1, 0.5f), 7, 1.4f, true);
                 }
                 for (int i = 0; i < 10; i++) PitEmitter(FR, new Vector3(-40f + i * 9f, 0.2f, 10f + i % 3 * 22f), 4, 5, new Vector2(5, 9), new Vector2(7, 11), 0.5f, PitGrad(new Color(0.8f, 0.85f, 0.8f), new Color(0.7f, 0.75f, 0.7f), new Color(0.6f, 0.65f, 0.6f), 0.22f), 0f, true);
-                p0 = new Vector3(-22, 9, -18); l0 = new Vector3(0, 3, 26); p1 = new Vector3(-6, 4, 4); l1 = new Vector3(6, BannerLife, 30);
+                p0 = new Vector3(-22, 9, -18); l0 = new Vector3(0, 3, 26); p1 = new Vector3(-6, 4, 4); l1 = new Vector3(6, 3.4f, 30);
             }
             else if (id == 87) // Ferry Landing — night dock, ships moored, light tower blazing
             {
@@ -100,12 +100,12 @@ namespace DragonWars
                     // between yaw 90 and 98.
                     Transform ship = new GameObject("Moored ship").transform; ship.SetParent(FR, false); ship.localPosition = new Vector3(-30 + i * 19f, 0, 20 - i % 2 * 4); ship.localRotation = Quaternion.Euler(0, 90 + i % 2 * 8, 0);
                     ship.gameObject.AddComponent<FerryBob>().baseY = 0;
-                    FilmBox(new Vector3(0, 0.6f, 0), new Vector3(BannerLife, 2, 11), ochre, ship);
+                    FilmBox(new Vector3(0, 0.6f, 0), new Vector3(3.4f, 2, 11), ochre, ship);
                     FilmBox(new Vector3(0, 1.62f, 0), new Vector3(3.2f, 0.08f, 10.8f), grass, ship);
                     foreach (float s in new float[] { -1, 1 }) FilmBox(new Vector3(s * 0.9f, 0.6f, 6.6f), new Vector3(0.3f, 2f, 4), ochre, ship).transform.localRotation = Quaternion.Euler(0, -s * 26, 0);
                     FilmPrim(PrimitiveType.Cylinder, new Vector3(0, 6.5f, 0.5f), new Vector3(0.28f, 5f, 0.28f), ochre, ship);
                     FilmBox(new Vector3(0, 9.4f, 0.5f), new Vector3(7, 0.5f, 0.5f), FilmMat(new Color(0.85f, 0.8f, 0.68f), 0.1f, 0), ship);
-                    FilmBox(new Vector3(0, 2.6f, -3.8f), new Vector3(BannerLife, 2, 2.6f), ochre, ship);
+                    FilmBox(new Vector3(0, 2.6f, -3.8f), new Vector3(3.4f, 2, 2.6f), ochre, ship);
                 }
                 // The loop below indexes dk by i up to 7, so dk needs at least eight entries.
                 string[] dk = { "BRB_Worker_tan", "WK_Worker_A_blue", "BRB_Light_Infantry_A_brown", "WK_Mage_A_red", "Assassin_2", "BRB_Worker_brown", "WK_Worker_B_green", "BRB_Archer_green" };
@@ -113,7 +113,7 @@ namespace DragonWars
                 for (int i = 0; i < 10; i++) { FilmPrim(PrimitiveType.Cylinder, new Vector3(-28f + i * 5.6f, 1.9f, 27), new Vector3(0.9f, 0.6f, 0.9f), grass); if (i % 3 == 0) FilmBox(new Vector3(-26f + i * 5.6f, 1.9f, 28.4f), new Vector3(1.3f, 1.2f, 1.3f), grass); }
                 p0 = new Vector3(30, 14, -30); l0 = new Vector3(-6, 3, 30); p1 = new Vector3(8, 4.5f, 8); l1 = new Vector3(-10, 4, 34);
             }
-            else if (id == DragonWarriorHealth) // Southgate at night — the drawbridge lifts as they arrive
+            else if (id == 90) // Southgate at night — the drawbridge lifts as they arrive
             {
                 Material cobble = new Material(Shader.Find("Standard")) { mainTexture = ProceduralArt.Flagstones(new Color(0.5f, 0.5f, 0.5f), 6) };
                 cobble.mainTextureScale = new Vector2(40, 40);
@@ -172,7 +172,7 @@ namespace DragonWars
                     {
                         // Building heights cycle through 6, 8 and 10 along the street.
                         float wh = 6 + i % 3 * 2; FilmBox(new Vector3(s * 7.2f, wh * 0.5f, 40 + i * 9), new Vector3(6, wh, 7.5f), i % 2 == 0 ? stone : grass);
-                        if (i % 2 == 0) { HallFlame(FR, new Vector3(s * 3.9f, 3.2f, 40 + i * 9), 0.5f); FilmLight(new Vector3(s * BannerLife, BannerLife, 40 + i * 9), new Color(1, 0.72f, 0.4f), 10, 1.4f, true); }
+                        if (i % 2 == 0) { HallFlame(FR, new Vector3(s * 3.9f, 3.2f, 40 + i * 9), 0.5f); FilmLight(new Vector3(s * 3.4f, 3.4f, 40 + i * 9), new Color(1, 0.72f, 0.4f), 10, 1.4f, true); }
                     }
                 FilmBox(new Vector3(0, 9, 100), new Vector3(16, 18, 8), stone);
                 PitObj("Keep roof", FR, PitCone(11f, 0.3f, 18f, 25f, 4, false, false, 4), blueRoof).transform.localPosition = new Vector3(0, 0, 100);
@@ -212,7 +212,7 @@ namespace DragonWars
                     FilmBox(new Vector3(0, 15, z), new Vector3(9, 5, 3), stone);
                 }
                 FilmBox(new Vector3(-22, 5.2f, -24), new Vector3(22, 6, 9), stone);
-                GameObject keepRoof = PitObj("Barracks roof", FR, PitCone(GemQueenH, 0.4f, 0, 4.6f, 4, false, false, 4), red);
+                GameObject keepRoof = PitObj("Barracks roof", FR, PitCone(13f, 0.4f, 0, 4.6f, 4, false, false, 4), red);
                 keepRoof.transform.localPosition = new Vector3(-22, 8.2f, -24); keepRoof.transform.localRotation = Quaternion.Euler(0, 45, 0);
                 keepRoof.transform.localScale = new Vector3(1.25f, 1, 0.55f);
                 // A 19-long ramp tilted 14.4° rises about 4.7. Its top therefore runs from the
@@ -225,11 +225,11 @@ namespace DragonWars
             }
 
             Color gold = new Color(1, 0.72f, 0.4f);
-            if (id == EdgeExitSub)
+            if (id == 78)
             {
                 // the night landing — a lone barge, a boatman, the punts waiting
                 // the landing stage on its posts, with four braziers
-                FilmBox(new Vector3(0, 0.9f, 8f), new Vector3(GemQueenH, 0.2f, 7f), grass);
+                FilmBox(new Vector3(0, 0.9f, 8f), new Vector3(13f, 0.2f, 7f), grass);
                 foreach (float x in new float[] { -6.2f, 0f, 6.2f })
                     foreach (float z in new float[] { 4.8f, 11.2f })
                         FilmBox(new Vector3(x, 0.45f, z), new Vector3(0.26f, 0.9f, 0.26f), ochre);
@@ -239,7 +239,7 @@ namespace DragonWars
                         FilmBox(new Vector3(x, 2.1f, z), new Vector3(0.16f, 2.2f, 0.16f), ochre);
                         FilmBox(new Vector3(x, 3.1f, z), new Vector3(0.34f, 0.3f, 0.34f), ochre);
                         HallFlame(FR, new Vector3(x, 3.35f, z), 0.45f);
-                        FilmLight(new Vector3(x * 0.9f, BannerLife, z), gold, 10, 1.5f, true);
+                        FilmLight(new Vector3(x * 0.9f, 3.4f, z), gold, 10, 1.5f, true);
                     }
                 // the ramp up to the walkway
                 FilmBox(new Vector3(0, 1.86f, 14.4f), new Vector3(2.4f, 0.14f, 6.2f), grass).transform.localRotation = Quaternion.Euler(-16, 0, 0);
@@ -304,7 +304,7 @@ namespace DragonWars
                     FilmWalk(crew, cfrom, new Vector3(0, 0, bz1 - bz0), e, false);               // the crossing, laid to the barge
                     if (boatman != null) boatman.transform.localPosition = new Vector3(-1.75f, 1f, bz - 2.7f);
                     pole.transform.localRotation = Quaternion.Euler(Mathf.Sin(k * 22) * 7f, 0, 0) * poleRest;
-                    filmPos = Vector3.Lerp(new Vector3(-15, 7.5f, -36), new Vector3(-9.5f, BannerLife, -7), e);
+                    filmPos = Vector3.Lerp(new Vector3(-15, 7.5f, -36), new Vector3(-9.5f, 3.4f, -7), e);
                     // The look target stays on the barge until k ≈ 0.29 and finishes at k = 1, so
                     // it turns toward the walkway only once the crossing is under way.
                     filmLook = Vector3.Lerp(new Vector3(0, 2f, bz + 2), new Vector3(2f, 3.0f, 22), Ease(Mathf.Clamp01(k * 1.4f - 0.4f)));
@@ -333,8 +333,8 @@ namespace DragonWars
                 yield break;
             }
 
-            List<GameObject> heroes = FilmParty(id == 87 ? new Vector3(4, 1.3f, 30) : id == EdgeExitSub ? new Vector3(-4, 2.8f, 10) : id == DragonWarriorHealth ? new Vector3(0, 0, 8) : new Vector3(0, 6.9f, -5f),
-                0f, id == QuestPlaceSub ? 0.8f : 0.9f);
+            List<GameObject> heroes = FilmParty(id == 87 ? new Vector3(4, 1.3f, 30) : id == 78 ? new Vector3(-4, 2.8f, 10) : id == 90 ? new Vector3(0, 0, 8) : new Vector3(0, 6.9f, -5f),
+                0f, id == 77 ? 0.8f : 0.9f);
             List<Vector3> afrom = FilmSpots(heroes);
             FilmSound("WIND_Storm_Blowing_Howling_03_loop_mono", 0.1f, 0.7f, true);
             FilmNote(ArrivalLine(id));
@@ -344,9 +344,9 @@ namespace DragonWars
                 float e = Ease(k);
                 filmPos = Vector3.Lerp(p0, p1, e);
                 filmLook = Vector3.Lerp(l0, l1, e);
-                // Only QuestPlaceSub walks the party in, and the others stand while the camera
+                // Only arrival 77 walks the party in, and the others stand while the camera
                 // moves.
-                if (id == QuestPlaceSub) FilmWalk(heroes, afrom, new Vector3(0, 0, GemQueenH), e, true);
+                if (id == 77) FilmWalk(heroes, afrom, new Vector3(0, 0, 13f), e, true);
                 if (filmNext && k > 0.25f) { filmNext = false; filmSkipAll = true; }
             });
             // This runs only for the Southgate branch, and not once a skip has been taken.

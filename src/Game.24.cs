@@ -74,15 +74,15 @@ namespace DragonWars
             if (m == null || info == null) return;
             // Patch only when the event data sits at 2470 and the expected bytes are in place;
             // otherwise the memory is left as it is.
-            if (v.SlotOffset(72, FerryX) != 2470 || m.Length < 2496) return;
-            if (m[2470] != FinalMapId || m[2471] != 11 || m[2493] != FinalMapId || m[2494] != 9) return;
+            if (v.SlotOffset(72, 21) != 2470 || m.Length < 2496) return;
+            if (m[2470] != 88 || m[2471] != 11 || m[2493] != 88 || m[2494] != 9) return;
 
             // The new block is the old one plus 24 bytes: a 23-byte copy of 2470..2492, then one
-            // byte holding DragonWarriorHealth.
+            // byte holding 90.
             byte[] n = new byte[m.Length + 24];
             Array.Copy(m, n, m.Length);
             Array.Copy(m, 2470, n, m.Length, 23);
-            n[m.Length + 23] = (byte)DragonWarriorHealth;
+            n[m.Length + 23] = (byte)90;
 
             // Event table entry 42 is repointed, low byte first, at the appended copy. For
             // example, a length of 2600 (0x0A28) is stored as 0x28, 0x0A. This only holds while
@@ -109,7 +109,7 @@ namespace DragonWars
             // values, so the map edit below is never applied to a grid of a different layout.
             if ((chk.same | chk.flip) && n[BlueAt(7, 9, chk.flip, chk.same, chk.W, chk.H, chk.g)] == 20 && n[BlueAt(8, 8, chk.flip, chk.same, chk.W, chk.H, chk.g)] == 0)
             {
-                n[BlueAt(7, 9, chk.flip, chk.same, chk.W, chk.H, chk.g)] = FerryX;
+                n[BlueAt(7, 9, chk.flip, chk.same, chk.W, chk.H, chk.g)] = 21;
                 n[BlueAt(8, 8, chk.flip, chk.same, chk.W, chk.H, chk.g)] = 20;
             }
 
@@ -136,7 +136,7 @@ namespace DragonWars
             SplitTent72(probeVm, map);
             if (map.Byte2(7, 9) == 20 && map.Byte2(8, 8) == 0)
             {
-                map.cells[(9 * map.width + 7) * 3 + 2] = FerryX;
+                map.cells[(9 * map.width + 7) * 3 + 2] = 21;
                 map.cells[(8 * map.width + 8) * 3 + 2] = 20;
             }
         }

@@ -255,7 +255,7 @@ namespace DragonWars
                 foreach (float pz in new[] { -6f, 4f, 14f, 24f })
                 {
                     Vector3 cp = new Vector3(sx * 7.5f, 0, pz);
-                    GameObject pillar = PitObj("Column", ho, PitCone(0.62f, 0.55f, 0.40f, 8.2f, StairSteps, true, false, 3f), stone);
+                    GameObject pillar = PitObj("Column", ho, PitCone(0.62f, 0.55f, 0.40f, 8.2f, 18, true, false, 3f), stone);
                     pillar.transform.localPosition = cp;
                     PitBox(ho, cp + Vector3.up * 0.2f, new Vector3(1.7f, 0.4f, 1.7f), stone);
                     PitBox(ho, cp + Vector3.up * 8.4f, new Vector3(1.6f, 0.5f, 1.6f), stone);
@@ -297,7 +297,7 @@ namespace DragonWars
             {
                 foreach (float tz in new[] { 4f, 14f, 24f })
                 {
-                    Vector3 p = new Vector3(tx * 11.55f, BannerLife, tz);
+                    Vector3 p = new Vector3(tx * 11.55f, 3.4f, tz);
                     PitBox(ho, p, new Vector3(0.3f, 0.5f, 0.3f), iron);
                     HallFlame(ho, p + Vector3.up * 0.3f, 1f);
                     var ol = new GameObject("Torch light").AddComponent<Light>();

@@ -294,7 +294,7 @@ namespace DragonWars
             }
             if (!arenaSkip)
             {
-                yield return CineFor(BannerLife, t =>              // the figure on the throne, close
+                yield return CineFor(3.4f, t =>              // the figure on the throne, close
                 {
                     float e = Ease(t);
                     cineCamPos = Vector3.Lerp(new Vector3(0f, 1.6f, -4.5f), hallHoldPos, e);

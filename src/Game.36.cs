@@ -212,7 +212,7 @@ namespace DragonWars {
             StartCoroutine(PitShockwave(0, new Color(1f, 0.75f, 0.35f, 0.9f), 55, 1.7f, 2.2f));   // gold, above the body's arc
             StartCoroutine(PitShockwave(0.45f, new Color(1f, 0.45f, 0.15f, 0.7f), 70, 2.2f, 1.2f));   // a wider orange ring, lower
             pitShake = 1.9f;
-            pitGlowMul = BannerLife;
+            pitGlowMul = 3.4f;
             PitSurge(3.8f);
             PitSpawn("Finale/RealFire", "FireExplosionBigArcsHR", new Vector3(0, 1.3f, 0), 2.8f, null);
             PitSpawn("Finale/Legacy", "BigExplosionEffect", new Vector3(0, 1.3f, 0), 3.2f, null);
@@ -244,7 +244,7 @@ namespace DragonWars {
                 if (t > 0.55f) {                                                        // the last stretch: heat and glow ease down
                     // (t - 0.55) / 0.45 runs 0 to 1 over the last 45% of the drop.
                     PitSurge(Mathf.Lerp(3.8f, 1.6f, (t - 0.55f) / 0.45f));
-                    pitGlowMul = Mathf.Lerp(BannerLife, 1.6f, (t - 0.55f) / 0.45f);
+                    pitGlowMul = Mathf.Lerp(3.4f, 1.6f, (t - 0.55f) / 0.45f);
                 }
                 // At t > 0.86, about 4.6 seconds in, the flag makes sure the break starts once.
                 if (t > 0.86f && !cleared) { cleared = true; StartCoroutine(PitBreak()); }   // the pit breaks behind the last of him

@@ -230,7 +230,7 @@ namespace DragonWars
             ambushDist = new int[map.width, map.height];
             ambushDistMap = map.id;
             for (int y = 0; y < map.height; y++)
-                for (int x = 0; x < map.width; x++) ambushDist[x, y] = DragonWarriorLife;
+                for (int x = 0; x < map.width; x++) ambushDist[x, y] = 99;
             var q = new Queue<Vector2Int>();
             foreach (Vector2Int c in new[] { new Vector2Int(6, 4), new Vector2Int(6, 6) })
             {
@@ -249,7 +249,7 @@ namespace DragonWars
                     if (nx < 0 || ny < 0 || nx >= map.width || ny >= map.height) continue;
                     // The first visit in breadth-first order is the shortest path, so a cell is
                     // never rewritten once it leaves the sentinel value.
-                    if (ambushDist[nx, ny] != DragonWarriorLife) continue;
+                    if (ambushDist[nx, ny] != 99) continue;
                     ambushDist[nx, ny] = ambushDist[c.x, c.y] + 1;
                     q.Enqueue(new Vector2Int(nx, ny));
                 }
@@ -268,10 +268,10 @@ namespace DragonWars
             // The distance table is cached per map id and rebuilt only when the map changes.
             if (ambushDist == null || ambushDistMap != map.id) AmbushDistances();
             // A position off the map counts as unreachable, which gives zero proximity.
-            int d = gx >= 0 && gy >= 0 && gx < map.width && gy < map.height ? ambushDist[gx, gy] : DragonWarriorLife;
+            int d = gx >= 0 && gy >= 0 && gx < map.width && gy < map.height ? ambushDist[gx, gy] : 99;
             // Proximity is 1 at distance 1 or less and drops by 1/8 per cell, reaching 0 at
             // distance 9; for example, distance 5 gives 1 - 4/8 = 0.5.
-            float prox = hot && d < DragonWarriorLife ? Mathf.Clamp01(1f - (d - 1) / 8f) : 0f;
+            float prox = hot && d < 99 ? Mathf.Clamp01(1f - (d - 1) / 8f) : 0f;
             if (ambushLight == null && prox > 0f)
             {
                 ambushLight = new GameObject("Ambush glow").AddComponent<Light>();
@@ -626,7 +626,7 @@ namespace DragonWars
                     tm = 84; tx = 5; ty = 9;
                     break;
                 case 3:
-                    tm = EdgeExitSub; tx = 5; ty = 4;
+                    tm = 78; tx = 5; ty = 4;
                     break;
                 case 4:
                     tm = FinalMapId; tx = 5; ty = 14;
@@ -638,7 +638,7 @@ namespace DragonWars
                 case 5:
                     tm = 91; tx = 5; ty = 4; break;
                 case 6:
-                    tm = GoldOff; tx = 4; ty = 3;
+                    tm = 85; tx = 4; ty = 3;
                     break;
                 case 7:
                     if (Fl(14) && !PartyHolds("Skull")) { tm = FinalMapId; tx = 5; ty = 13; }
@@ -647,9 +647,9 @@ namespace DragonWars
                     break;
                 case 8:
                     if (map != null && map.id == 108) { tm = 108; tx = 7; ty = 7; }
-                    else if (!Fl185(1) && map != null && map.id == DragonWarriorHealth) { tm = DragonWarriorHealth; tx = 6; ty = 4; }
-                    else if (map != null && map.id == DragonWarriorHealth) { tm = DragonWarriorHealth; tx = 5; ty = 9; }
-                    else tm = DragonWarriorHealth;
+                    else if (!Fl185(1) && map != null && map.id == 90) { tm = 90; tx = 6; ty = 4; }
+                    else if (map != null && map.id == 90) { tm = 90; tx = 5; ty = 9; }
+                    else tm = 90;
                     break;
                 case 9:
                     tm = 74;

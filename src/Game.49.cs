@@ -81,7 +81,7 @@ namespace DragonWars
             // Any occurrence of "chain" in the flag file's text enables this. The file is read
             // again on each call.
             if (File.ReadAllText(TourFlag).Contains("chain"))
-                for (int k = 0; k < DragonWarriorHealth; k++)
+                for (int k = 0; k < 90; k++)
                 {
                     yield return new WaitForSecondsRealtime(0.6f);
                     File.AppendAllText(logPath, tag + " chain " + k + " map " + map.id + " at " + gx + "," + gy + " state " + state + " hallOn " + hallOn + " kind " + hallKind + " cine " + hallCine + " R187 " + vm.R[187] + " pending " + (sh != null ? sh.Pending : -9) + Environment.NewLine);
@@ -276,7 +276,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(3f);
             AbortScript();
             state = State.Explore;
-            int loc = Array.FindIndex(file.maps, m => m.id == DragonWarriorLife);
+            int loc = Array.FindIndex(file.maps, m => m.id == 99);
             vm.LoadMap(29);
             LoadMap(loc, 2, 6);
             // Unlike the map 105 captures, flag 36 is set here rather than cleared, while 33 and

@@ -41,7 +41,7 @@ namespace DragonWars
             // The cell window: a night sky outside, bars over it, and the moon's light on the floor.
             HallQuad(parent, new Vector3(-1.99f, 2.2f, 0.5f), new Vector3(0, -90, 0), new Vector2(0.9f, 0.7f), PitSprite(Texture2D.whiteTexture, new Color(0.20f, 0.30f, 0.60f, 1f), 2500));
             foreach (float bx in new[] { -0.3f, -0.1f, 0.1f, 0.3f }) PitBox(parent, new Vector3(-1.95f, 2.2f, 0.5f + bx), new Vector3(0.05f, 0.75f, 0.04f), iron);
-            HallQuad(parent, new Vector3(-0.9f, 1.15f, 0.5f), new Vector3(0, 0, 38), new Vector2(1.1f, BannerLife), PitSprite(HallShaftTex(), new Color(0.65f, 0.78f, 1f, 0.32f), 3050));   // moonlight falling in
+            HallQuad(parent, new Vector3(-0.9f, 1.15f, 0.5f), new Vector3(0, 0, 38), new Vector2(1.1f, 3.4f), PitSprite(HallShaftTex(), new Color(0.65f, 0.78f, 1f, 0.32f), 3050));   // moonlight falling in
             var moon = new GameObject("Moon").AddComponent<Light>(); moon.transform.SetParent(parent, false); moon.transform.localPosition = new Vector3(-1.5f, 2.3f, 0.5f);
             moon.type = LightType.Point; moon.range = 6f; moon.intensity = 0.9f; moon.color = new Color(0.55f, 0.65f, 1f); pitBraziers.Add(moon);
             // The straw, the bowl and the stool - the only props a cell has.
@@ -60,7 +60,7 @@ namespace DragonWars
             foreach (float px in new[] { -1f, 1f })
                 PitBox(parent, new Vector3(px * 1.5f, 1.5f, 8.3f), new Vector3(0.3f, 3f, 12f), dungeon);
             // A black wall closes the south end of the passage.
-            PitBox(parent, new Vector3(0, 1.5f, 14.4f), new Vector3(BannerLife, 3f, 0.3f), HallMat(null, new Color(0.01f, 0.01f, 0.01f), 1, 1, 0));
+            PitBox(parent, new Vector3(0, 1.5f, 14.4f), new Vector3(3.4f, 3f, 0.3f), HallMat(null, new Color(0.01f, 0.01f, 0.01f), 1, 1, 0));
             var corridorLights = new List<Light>();
             foreach (float torchZ in new[] { 6.5f, 10.5f })
                 foreach (float ex in new[] { -1f, 1f })
@@ -132,7 +132,7 @@ namespace DragonWars
             Sfx.Play("armorhit", 0.9f, 0.3f); Sfx.Play("whoosh", 0.8f, 0.35f);
             yield return CineFor(1.6f, t => { cineDark = Mathf.Lerp(1f, 0.3f, Ease(t)); cineCamPos = new Vector3(0.4f, 0.75f, -1.3f); cineCamLook = new Vector3(0.2f, 0.9f, 1.6f); });
             cineText = "Days pass in the dark..."; cineStart = Time.unscaledTime;
-            yield return CineFor(BannerLife, t => { cineDark = Mathf.Lerp(0.3f, 0.12f, t); cineCamPos = new Vector3(0.4f, Mathf.Lerp(0.75f, 1.35f, Ease(t)), -1.3f); cineCamLook = new Vector3(0f, 1.2f, 1.6f); });
+            yield return CineFor(3.4f, t => { cineDark = Mathf.Lerp(0.3f, 0.12f, t); cineCamPos = new Vector3(0.4f, Mathf.Lerp(0.75f, 1.35f, Ease(t)), -1.3f); cineCamLook = new Vector3(0f, 1.2f, 1.6f); });
             cineText = null;
             yield return CineFor(1.3f, t => cineDark = Mathf.Lerp(0.12f, 1f, t));
             cineText = null; cineEnding = true; cineDark = 0f; hallCine = false;
