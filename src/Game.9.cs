@@ -228,8 +228,8 @@ namespace DragonWars
 			float span = 1.7f * height;  // wing tip to wing tip once winged, plus a margin
 			float need = Mathf.Max(0f, span - stageDepth);
 			int back = 0;
-			int bx = gx, by = gy, back2 = (dir + 2) & 3;
-			while (back < 2 && !Blocked(bx, by, back2)) { bx += Dx[back2]; by += Dy[back2]; back++; }
+			int bx = gx, by = gy, backDir = (dir + 2) & 3;
+			while (back < 2 && !Blocked(bx, by, backDir)) { bx += Dx[backDir]; by += Dy[backDir]; back++; }
 			combatBack = Mathf.Min(need, back * 2f + 0.85f);
 			float distance = stageDepth + combatBack;
 			combatFov = distance >= span ? BaseFov
@@ -311,14 +311,14 @@ namespace DragonWars
 
 		private void GiveItem(Item it)
 		{
-			Hero best = null; float bs = float.MinValue;
+			Hero best = null; float bestScore = float.MinValue;
 			foreach (Hero h in party)
 				if (h.Alive && h.items.Count < 12)
 				{
 					// Non-weapons go to whoever carries the fewest items, the earliest hero on a
 					// tie. A full pack holds 12.
 					float s = it.isWeapon ? WeaponScore(it, h) : -h.items.Count;
-					if (s > bs) { best = h; bs = s; }
+					if (s > bestScore) { best = h; bestScore = s; }
 				}
 			if (best == null) { Say("Your packs are full; you leave the " + it.name + " behind."); return; }
 			best.items.Add(it);
