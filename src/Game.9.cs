@@ -313,7 +313,7 @@ namespace DragonWars
 		{
 			Hero best = null; float bestScore = float.MinValue;
 			foreach (Hero h in party)
-				if (h.Alive && h.items.Count < 12)
+				if (h.Alive && h.items.Count < PackSize)
 				{
 					// Non-weapons go to whoever carries the fewest items, the earliest hero on a
 					// tie. A full pack holds 12.
