@@ -67,7 +67,7 @@ IEnumerator FilmDwarves()
     FilmBox(new Vector3(0, .75f, 33.5f), new Vector3(9, .3f, 5), mStone);
     FilmBox(new Vector3(0, 1.6f, 35.6f), new Vector3(2.4f, 1.4f, 1.8f), mStone);    // the throne
     FilmBox(new Vector3(0, 4, 36.6f), new Vector3(2.8f, 5.4f, .5f), mStone);
-    FilmBox(new Vector3(0, 6.9f, 36.6f), new Vector3(BannerLife, .5f, .7f), mGold);
+    FilmBox(new Vector3(0, 6.9f, 36.6f), new Vector3(3.4f, .5f, .7f), mGold);
     var moon = FilmLight(new Vector3(0, 8, 4), new Color(.45f, .55f, .9f), 34f, 1.9f);
     var moon2 = FilmLight(new Vector3(0, 8, 26), new Color(.45f, .55f, .9f), 34f, 1.6f);
     // The clan, turned to stone.
@@ -202,7 +202,7 @@ IEnumerator FilmCamp()
         PitObj("Boulder", FR, PitCone(1.1f + (float)r.NextDouble(), .5f, -.5f, 1.2f + (float)r.NextDouble() * 1.4f, 6, true, false, 2f), mMount)
             .transform.localPosition = new Vector3(-7 + i * 2.4f + (float)r.NextDouble(), 14, -4.4f + (float)r.NextDouble() * .8f);
     // Far ridges in an arc around the valley.
-    for (int i = 0; i < StairSteps; i++)
+    for (int i = 0; i < 18; i++)
     {
         // Ridges are spaced 0.18 radians apart starting at -1.5, on an arc of radius 260 by 240
         // centred at z 60. For example, k=0 puts one at (0, 0, 300).
@@ -217,20 +217,20 @@ IEnumerator FilmCamp()
     // --- the sky: one bright star, its halo, and a field of stars ---
     FilmHalo(new Vector3(120, 110, 300), new Vector2(26, 26), new Color(.85f, .9f, 1f, .95f), Vector3.zero);  // that one star
     FilmHalo(new Vector3(120, 110, 301), new Vector2(90, 90), new Color(.5f, .6f, .9f, .3f), Vector3.zero);    // its halo
-    for (int i = 0; i < DragonWarriorHealth; i++)   // a field of stars
+    for (int i = 0; i < 90; i++)   // a field of stars
         FilmHalo(new Vector3(-280 + (float)r.NextDouble() * 560, 60 + (float)r.NextDouble() * 170, 320), Vector2.one * (.8f + (float)r.NextDouble() * 1.4f), new Color(1, 1, 1, .9f), Vector3.zero);
     // --- the camp proper: tents in rows, and campfires
     for (int row = 0; row < 7; row++)
         for (int i = 0; i < 10; i++)
         {
             // Tents are 9 apart, from x -40.5 to 40.5, plus up to 2 of jitter.
-            float x = (i - 4.5f) * 9f + (float)r.NextDouble() * 2f, zz = 34 + row * GemQueenH + (float)r.NextDouble() * 2;
+            float x = (i - 4.5f) * 9f + (float)r.NextDouble() * 2f, zz = 34 + row * 13f + (float)r.NextDouble() * 2;
             // In the first two rows, i=4 and i=5 fall within 7 of the centre and are dropped. That
             // also drops their fire and their rotation draw from the random sequence.
             if (Mathf.Abs(x) < 7f && row < 2) continue;     // leave the middle of the row for the road
             // Tents get 4 sides when (row+i) is a multiple of 3 and 6 otherwise. The light cloth
             // is used when (row+i) is a multiple of 4.
-            var tent = PitObj("Tent", FR, PitCone(2.3f, .08f, 0, FoeDepth, (row + i) % 3 == 0 ? 4 : 6, true, false, 2f),
+            var tent = PitObj("Tent", FR, PitCone(2.3f, .08f, 0, 2.9f, (row + i) % 3 == 0 ? 4 : 6, true, false, 2f),
                 (row + i) % 4 == 0 ? mTentL : mTent);
             tent.transform.localPosition = new Vector3(x, 0, zz);
             tent.transform.localRotation = Quaternion.Euler(0, (float)r.NextDouble() * 90, 0);
@@ -244,7 +244,7 @@ IEnumerator FilmCamp()
                 if (row < 3) FilmLight(fire + Vector3.up * 1.2f, new Color(1f, .55f, .25f), 16f, 1.8f, true);
             }
         }
-    foreach (float x in new[] { -13f, GemQueenH, -30f, 30f })
+    foreach (float x in new[] { -13f, 13f, -30f, 30f })
     {
         FilmBox(new Vector3(x, 3, 28), new Vector3(.14f, 6, .14f), mWood);     // banner poles
         HallQuad(FR, new Vector3(x + .8f, 4.9f, 28), Vector3.zero, new Vector2(1.5f, 2.2f), mFire);
