@@ -480,7 +480,7 @@ namespace DragonWars
         {
             // A finished ritual makes the next use return false once and clears the mark.
             if (ritualDone) { ritualDone = false; return false; }
-            if (ritualBusy || map == null || map.id != 74 || gx != 13 || gy != 4
+            if (ritualBusy || map == null || map.id != 74 || gx != ShrineX || gy != ShrineY
                 || heroIndex < 0 || heroIndex >= party.Length || slot < 0 || slot >= party[heroIndex].items.Count) return false;
             string name = party[heroIndex].items[slot].name;
             if (name == null || (!name.StartsWith("Freedom") && !name.StartsWith("Sword of Fr"))) return false;
