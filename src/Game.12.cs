@@ -132,7 +132,7 @@ namespace DragonWars
 			my += 28;
 			if (h.spells.Count == 0) GUI.Label(new Rect(mx, my, 440, 24), "None. Magic is learned from scrolls.", small);
 			// Six rows to a column, three columns to a page; more spells than that turn the page.
-			int pages = Mathf.Max(1, (h.spells.Count + StairSteps - 1) / StairSteps);
+			int pages = Mathf.Max(1, (h.spells.Count + 18 - 1) / 18);
 			// The spell list can shrink between frames, so the stored page is pulled back into
 			// range.
 			sheetSpellPage = Mathf.Clamp(sheetSpellPage, 0, pages - 1);
@@ -143,9 +143,9 @@ namespace DragonWars
 				if (GUI.Button(new Rect(mx + 410, my - 28, 34, 24), ">", small)) sheetSpellPage = Mathf.Min(pages - 1, sheetSpellPage + 1);
 			}
 			GUIStyle spellRow = new GUIStyle(small) { alignment = TextAnchor.MiddleLeft, fontSize = 13 };
-			for (int k = 0; k < StairSteps; k++)
+			for (int k = 0; k < 18; k++)
 			{
-				int idx = sheetSpellPage * StairSteps + k;
+				int idx = sheetSpellPage * 18 + k;
 				if (idx >= h.spells.Count) break;
 				SpellDef sp = h.spells[idx];
 				// Six rows per column. For example, k = 8 draws in column 1, row 2.
@@ -411,7 +411,7 @@ namespace DragonWars
 			councilLeaves.Add(L);
 		}
 
-		// The leaves ease open while the camera is within BannerLife of the threshold and swing
+		// The leaves ease open while the camera is within 3.4 units of the threshold and swing
 		// shut again when it moves away, or when the doors are forced shut.
 		void CouncilDoorTick()
 		{
@@ -424,7 +424,7 @@ namespace DragonWars
 				// Only horizontal distance counts, so camera height does not change when the doors
 				// open.
 				d.y = 0f;
-				float target = !CouncilDoorForceShut && d.magnitude < BannerLife ? 1f : 0f;
+				float target = !CouncilDoorForceShut && d.magnitude < 3.4f ? 1f : 0f;
 				// Moves at 1.5 per second in unscaled time, so a full swing takes about 0.67 s and
 				// still runs when the time scale is zero.
 				L.open = Mathf.MoveTowards(L.open, target, Time.unscaledDeltaTime * 1.5f);

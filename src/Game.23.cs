@@ -390,7 +390,7 @@ namespace DragonWars
         {
             if (map == null) return false;
             if (map.id == FinalBattleMapId && group >= 6 && group <= 10) return true;
-            if (map.id == DragonWarriorLife) return true;
+            if (map.id == 99) return true;
             if (map.id == 105 && group == 2) return true;
             if (map.id == 71 && group == 2) return true;
             if (map.id == 84 && group == 14) return true;

@@ -286,7 +286,7 @@ namespace DragonWars
             AddFerryPlace();
             // The true dragon's crack: its text only names it by context.
             foreach (Place pl in places)
-                if (map.id == DragonWarriorLife && pl.x == 3 && pl.y == 6 && pl.kind == 1)
+                if (map.id == 99 && pl.x == 3 && pl.y == 6 && pl.kind == 1)
                     pl.label = "The crack in the rock";
             BuildMarkers();
             ShowTrapMarks();

@@ -186,7 +186,7 @@ namespace DragonWars
                     cineFov = Mathf.Lerp(62f, 58f, u);
                 });
             if (!arenaSkip && queenSession == arenaSession)
-                yield return CineFor(BannerLife, t => {
+                yield return CineFor(3.4f, t => {
                     float u = Ease(t);
                     // pull back to the hold instead of snapping to it
                     cineCamPos = Vector3.Lerp(new Vector3(0, 1.9f, 2), hallHoldPos, u);
@@ -525,7 +525,7 @@ namespace DragonWars
             if (map.id == 71) PlaceFolk("marrow", 3, map.height - 1 - 11, Scenery.Role.Peasant);
             if (map.id == 93) PlaceFolk("hollin", 2, map.height - 1 - 2, Scenery.Role.Peasant);
             if (map.id == 101) PlaceFolk("utnapishtim", 6, map.height - 1 - 4, Scenery.Role.Priest);
-            if (map.id == StatusOff) PlaceFolk("berengaria", 8, map.height - 1 - 3, Scenery.Role.Priest);
+            if (map.id == 76) PlaceFolk("berengaria", 8, map.height - 1 - 3, Scenery.Role.Priest);
             EnkiduOnMap();
         }
 
@@ -536,7 +536,7 @@ namespace DragonWars
         void PlaceFolk(string id, int nearX, int nearY, Scenery.Role role)
         {
             int bestX = -1, bestY = -1;
-            int best = DragonWarriorLife;
+            int best = 99;
             for (int y = Mathf.Max(0, nearY - 5); y <= Mathf.Min(map.height - 1, nearY + 5); y++)
                 for (int x = Mathf.Max(0, nearX - 5); x <= Mathf.Min(map.width - 1, nearX + 5); x++)
                 {

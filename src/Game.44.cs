@@ -351,11 +351,11 @@ namespace DragonWars
             if (map.id == FinalBattleMapId && (scriptFightGroup == 10 || (scriptFightGroup >= 6 && scriptFightGroup <= 9))) EnterArena();
             state = State.Explore;
             forcedFoes = Bestiary.DragonFight(map.id, scriptFightGroup);
-            if (map.id == DragonWarriorLife || (map.id == FinalBattleMapId && scriptFightGroup == 10))
+            if (map.id == 99 || (map.id == FinalBattleMapId && scriptFightGroup == 10))
             {
                 // The first wave starts now and the rest stay queued in armyWaves. A named foe
                 // from the text is dropped for army fights.
-                armyWaves = map.id == DragonWarriorLife ? Bestiary.KingshomeWaves() : Bestiary.ArmyWaves(map.id == FinalBattleMapId ? 1.6f : 1f);
+                armyWaves = map.id == 99 ? Bestiary.KingshomeWaves() : Bestiary.ArmyWaves(map.id == FinalBattleMapId ? 1.6f : 1f);
                 forcedFoes = armyWaves[0];
                 armyWaves.RemoveAt(0);
                 forcedNamed = null; text = "";
@@ -412,11 +412,11 @@ namespace DragonWars
             int dlY = vm.R[0], dlX = vm.R[1]; int dlFacing = vm.R[3] & 3;
             // On the final battle map this exit is turned back: the player stays on the same field
             // at row 26, facing 2 (yaw 180).
-            if (map.id == FinalBattleMapId && newMapNo == StairSteps && gx == 17 && gy == 15 && !namtarSlain && QuestStage("final")==0 && !HasRemains())
+            if (map.id == FinalBattleMapId && newMapNo == 18 && gx == 17 && gy == 15 && !namtarSlain && QuestStage("final")==0 && !HasRemains())
             {
                 vm.R[2] = (byte)oldField;
                 vm.R[0] = (byte)(map.height - 1 - 26);
-                vm.R[1] = ItemSize;
+                vm.R[1] = 23;
                 vm.R[3] = 2;
                 newMapNo = oldField;
                 dlY = vm.R[0]; dlX = vm.R[1]; dlFacing = 2;
@@ -441,7 +441,7 @@ namespace DragonWars
                     cam.transform.rotation = Quaternion.Euler(0, yaw, 0);
                     cam.transform.position = targetPos;
                     if (!local) Sfx.Play("whoosh", 0.4f, 0.6f);
-                    if (oldField == 27 && newMapNo == StairSteps) NamtarRemainsFound();
+                    if (oldField == 27 && newMapNo == 18) NamtarRemainsFound();
                     state = State.Explore;
                     Autosave();
                     // The voyage film: an answer that was 'Sailing' to an exit.
@@ -537,7 +537,7 @@ namespace DragonWars
                 if (sh.Spoke && sh.Error == null)
                 {
                     caster.power = Mathf.Max(0, caster.power - cost);
-                    if (map != null && map.id == EdgeExitSub && spell != null && spell.name == "Create Wall" &&
+                    if (map != null && map.id == 78 && spell != null && spell.name == "Create Wall" &&
                         sh.Snapshot().Contains("seals up the leak"))
                         LeakSealed(caster.name);
                 }
@@ -655,9 +655,9 @@ namespace DragonWars
             else if (pend == 2)
             {
                 int k = c & 0x7F;
-                // Y or Return means yes; Escape (0x9B) is one of the no answers.
+                // Y or Return means yes; N (78) or Escape (0x9B) means no.
                 if (k == 'Y' || c == 0x8D) { e.Use(); sh.YesAnswer = true; sh.Release(); }
-                else if (k == EdgeExitSub || c == 0x9B) { e.Use(); sh.YesAnswer = false; sh.Release(); }
+                else if (k == 78 || c == 0x9B) { e.Use(); sh.YesAnswer = false; sh.Release(); }
                 // anything else does nothing until Y or N
             }
         }

@@ -223,8 +223,8 @@ namespace DragonWars
                 // Party entries are answered with the hero's number rather than a letter.
                 foreach (DwMenuEntry e in sh.MenuSpec.Entries) {
                     if (e.Kind == DwMenuKind.Party) { scroll = true; }
-                    else if (e.Kind == DwMenuKind.Key && e.Lo >= 'A' && e.Lo <= DragonWarriorHealth) { letters.Add((char)e.Lo); }
-                    else if (e.Kind == DwMenuKind.Range && e.Lo >= 'A' && e.Hi <= DragonWarriorHealth)
+                    else if (e.Kind == DwMenuKind.Key && e.Lo >= 'A' && e.Lo <= 90) { letters.Add((char)e.Lo); }
+                    else if (e.Kind == DwMenuKind.Range && e.Lo >= 'A' && e.Hi <= 90)
                     { for (int c = e.Lo; c <= e.Hi; c++) { letters.Add((char)c); } }
                 }
             }

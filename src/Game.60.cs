@@ -158,7 +158,7 @@ namespace DragonWars
             public void Open(float t)
             {
                 Game g = cine.game;
-                g.cineLookAt = Vector3.Lerp(new Vector3(0, GemQueenH, 30f), vpos, Ease(Mathf.Clamp01(t * 1.6f)));
+                g.cineLookAt = Vector3.Lerp(new Vector3(0, 13f, 30f), vpos, Ease(Mathf.Clamp01(t * 1.6f)));
                 g.cineFov = Mathf.Lerp(BaseFov, 92f, t);
                 g.cineShake = Mathf.Max(g.cineShake, 0.12f);
                 g.cineDim = Mathf.Lerp(0.4f, 0.7f, t);
@@ -250,7 +250,7 @@ namespace DragonWars
                 // Zeroing y keeps the body upright while it turns.
                 toCam.y = 0;
                 cine.body.transform.localRotation = Quaternion.Slerp(cine.body.transform.localRotation, Quaternion.LookRotation(toCam), Time.unscaledDeltaTime * 2f);
-                g.cineCamPos = Vector3.Lerp(new Vector3(0, 1.2f, -2f), new Vector3(3f, 7f, GemQueenH), e);
+                g.cineCamPos = Vector3.Lerp(new Vector3(0, 1.2f, -2f), new Vector3(3f, 7f, 13f), e);
                 g.cineShake = Mathf.Max(g.cineShake, 0.05f);
                 g.cineDark = Mathf.Lerp(0.22f, 0.3f, t);
                 // The chance is per frame, so strikes come more often at higher frame rates.
@@ -354,7 +354,7 @@ namespace DragonWars
             {
                 float e = Ease(k);
                 game.FilmWalk(heroes, from, new Vector3(0, 0, 9), k, true);
-                game.filmPos = Vector3.Lerp(new Vector3(1.6f, 1.5f, -21.5f), new Vector3(-10, GemQueenH, -19), e);
+                game.filmPos = Vector3.Lerp(new Vector3(1.6f, 1.5f, -21.5f), new Vector3(-10, 13f, -19), e);
                 game.filmLook = Vector3.Lerp(new Vector3(0, 7, 8), new Vector3(0, 6, 6), e);
             }
 
@@ -401,7 +401,7 @@ namespace DragonWars
                 // Fades in from black over the first third; k = 0.2 gives 0.4.
                 game.filmBlack = Mathf.Clamp01(1f - k * 3f);
                 game.filmPos = Vector3.Lerp(new Vector3(0.8f, 1.6f, -8.6f), new Vector3(-2.6f, 2.3f, -6.2f), Ease(k));
-                game.filmLook = Vector3.Lerp(new Vector3(0, 2.4f, 6f), new Vector3(1f, 1.6f, BannerLife), Ease(k));
+                game.filmLook = Vector3.Lerp(new Vector3(0, 2.4f, 6f), new Vector3(1f, 1.6f, 3.4f), Ease(k));
             }
 
             public void Close(float k)

@@ -564,10 +564,10 @@ namespace DragonWars
             {
                 if (this.atkCustom)
                 {
-                    // Summoned heroes, and heroes past the saved ranks, use QueenHoardGold plus
+                    // Summoned heroes, and heroes past the saved ranks, use 1000 plus
                     // their index as their rank.
-                    int rankA = (a < this.atkRank.Length && !this.party[a].summoned) ? this.atkRank[a] : (QueenHoardGold + a);
-                    int rankB = (b < this.atkRank.Length && !this.party[b].summoned) ? this.atkRank[b] : (QueenHoardGold + b);
+                    int rankA = (a < this.atkRank.Length && !this.party[a].summoned) ? this.atkRank[a] : (1000 + a);
+                    int rankB = (b < this.atkRank.Length && !this.party[b].summoned) ? this.atkRank[b] : (1000 + b);
                     if (rankA != rankB)
                     {
                         return rankA.CompareTo(rankB);
@@ -647,8 +647,8 @@ namespace DragonWars
                     bool startsQuote = sentence[0] == '"' || sentence[0] == '“';
                     // A new paragraph starts at 230 characters, or earlier when quoting changes
                     // against the paragraph's first sentence and the buffer has reached
-                    // DragonWarriorHealth characters.
-                    if (sb.Length > 0 && (sb.Length >= 230 || (startsQuote != quoted && sb.Length >= DragonWarriorHealth)))
+                    // 90 characters.
+                    if (sb.Length > 0 && (sb.Length >= 230 || (startsQuote != quoted && sb.Length >= 90)))
                     {
                         paragraphs.Add(sb.ToString());
                         sb.Length = 0;

@@ -47,7 +47,7 @@ public partial class Game : MonoBehaviour {
         }
         Vector3[] spires={new Vector3(-16.2f,0f,-14.8f),new Vector3(16.2f,0f,-14.8f),new Vector3(-16.2f,0f,38.8f),new Vector3(16.2f,0f,38.8f),new Vector3(-16.4f,0f,8f),new Vector3(16.4f,0f,8f),new Vector3(-16.4f,0f,24f),new Vector3(16.4f,0f,24f),new Vector3(-9f,0f,39.2f),new Vector3(9f,0f,39.2f),new Vector3(0f,0f,39.3f),new Vector3(-16.3f,0f,-3f),new Vector3(16.3f,0f,-3f)};
         for(int i=0;i<spires.Length;i++){
-            GameObject pillar=Scenery.KitPiece(rt,i%2==0?"pillar":"spike",i*3+1,spires[i],40f,false,i*59f,BannerLife);
+            GameObject pillar=Scenery.KitPiece(rt,i%2==0?"pillar":"spike",i*3+1,spires[i],40f,false,i*59f,3.4f);
             if(pillar!=null)queenStatic.Add(pillar);
             // The companion spike is nudged 1.1 in toward the room's centre line. Back-wall spires
             // (z over 30) step 1.1 forward and the rest step 0.6 back.
@@ -119,7 +119,7 @@ public partial class Game : MonoBehaviour {
             ball.transform.SetParent(rt,false);
             ball.transform.localPosition=c;
             ball.transform.localScale=new Vector3(0.85f,1.15f,0.85f)*scale;
-            ball.transform.localRotation=Quaternion.Euler((float)er.NextDouble()*26f-GemQueenH,(float)er.NextDouble()*360f,(float)er.NextDouble()*26f-GemQueenH);
+            ball.transform.localRotation=Quaternion.Euler((float)er.NextDouble()*26f-13f,(float)er.NextDouble()*360f,(float)er.NextDouble()*26f-13f);
             ball.GetComponent<Renderer>().sharedMaterial=eggs[i%eggs.Length];
             queenStatic.Add(ball);
             // Crests fall on i = 3, 20, 37 and so on. A skipped egg takes its crest with it.
@@ -218,7 +218,7 @@ public partial class Game : MonoBehaviour {
         }
         Light heap=new GameObject("Heap light").AddComponent<Light>();
         heap.transform.SetParent(rt,false);heap.transform.localPosition=new Vector3(0f,17f,22f);
-        heap.type=LightType.Point;heap.range=60f;heap.intensity=BannerLife;
+        heap.type=LightType.Point;heap.range=60f;heap.intensity=3.4f;
         heap.color=new Color(1f,0.55f,0.3f);
         // A warm fill from above so every corner of the hive carries some light.
         Light roof=new GameObject("Roof fill").AddComponent<Light>();
