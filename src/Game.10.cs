@@ -121,7 +121,7 @@ namespace DragonWars
             }
             // The party is capped at seven. On false, CastSpell falls back to a temporary ally
             // that strikes through AllyStrike instead.
-            if (party.Length >= 7) return false;
+            if (party.Length >= MaxParty) return false;
             // allyName is set by CastSpell before this call. SummonName never returns an empty
             // string, so the index 0 read has a character.
             string show = char.ToUpper(allyName[0]) + allyName.Substring(1);
@@ -173,10 +173,10 @@ namespace DragonWars
             var newOrder = new List<int>(); int newActor = -1;
             foreach (Hero h in keptOrder)
             {
-                int ni = System.Array.IndexOf(party, h);
-                if (ni < 0) continue;
+                int newIndex = System.Array.IndexOf(party, h);
+                if (newIndex < 0) continue;
                 if (h == acting) newActor = newOrder.Count;
-                newOrder.Add(ni);
+                newOrder.Add(newIndex);
             }
             order = newOrder.ToArray();
             // If the acting hero was removed, actor is clamped to the shortened order. It becomes
@@ -600,13 +600,13 @@ namespace DragonWars
                 Bar(new Rect(r.x + 12, r.y + 30, r.width - 24, G), h.health, h.maxHealth, hpFill, "Health " + h.health + "/" + h.maxHealth + "   Lv " + h.level);
                 Bar(new Rect(r.x + 12, r.y + 45, r.width - 24, 11), h.stun, h.maxStun, stunFill, "Stun " + h.stun + "/" + h.maxStun);
                 // Red flash over the card of a hero just hit.
-                int fi = System.Array.IndexOf(party, h);
-                // fi is -1 when the hero isn't in the party. That index must not reach heroFlash.
-                if (fi >= 0 && heroFlash[fi] > 0f)
+                int slot = System.Array.IndexOf(party, h);
+                // slot is -1 when the hero isn't in the party. That index must not reach heroFlash.
+                if (slot >= 0 && heroFlash[slot] > 0f)
                 {
                     // Alpha fades linearly with the flash timer. At 0.45 the overlay is 55%
                     // opaque.
-                    GUI.color = new Color(1f, 0.1f, 0.1f, heroFlash[fi] / 0.45f * 0.55f);
+                    GUI.color = new Color(1f, 0.1f, 0.1f, heroFlash[slot] / 0.45f * 0.55f);
                     GUI.DrawTexture(r, white);
                     GUI.color = Color.white;
                 }
@@ -620,10 +620,10 @@ namespace DragonWars
             Bar(new Rect(r.x + 12, r.y + 63, r.width - 24, 11), h.stun, h.maxStun, stunFill, "Stun " + h.stun + "/" + h.maxStun);
             Bar(new Rect(r.x + 12, r.y + 76, r.width - 24, 11), h.power, h.maxPower, mpFill, "Power " + h.power + "/" + h.maxPower);
             GUI.Label(new Rect(r.x + 12, r.y + 89, r.width - 16, 18), h.Weapon.Title + (h.WornCount == 1 ? ", " + h.WornText : h.WornCount > 1 ? ", " + h.WornCount + " armour pieces" : ""), tiny);
-            int fi2 = System.Array.IndexOf(party, h);
-            if (fi2 >= 0 && heroFlash[fi2] > 0f)
+            int heroSlot = System.Array.IndexOf(party, h);
+            if (heroSlot >= 0 && heroFlash[heroSlot] > 0f)
             {
-                GUI.color = new Color(1f, 0.1f, 0.1f, heroFlash[fi2] / 0.45f * 0.55f);
+                GUI.color = new Color(1f, 0.1f, 0.1f, heroFlash[heroSlot] / 0.45f * 0.55f);
                 GUI.DrawTexture(r, white);
                 GUI.color = Color.white;
             }

@@ -26,21 +26,21 @@ namespace DragonWars
             // without story interruptions.
             foreach (var b in Beats) beatsSeen.Add(b.id);
             beatOpenFlag = false;
-            int oi = Array.FindIndex(file.maps, m => m.id == 0x46);
-            LoadMap(oi, 20, 20);
+            int overworldIndex = Array.FindIndex(file.maps, m => m.id == 0x46);
+            LoadMap(overworldIndex, 20, 20);
             yield return new WaitForSecondsRealtime(1.5f);
             AbortScript();
             state = State.Explore;
             beatOpenFlag = false;
             if (filmOn) FilmEnd();
             // first cell of terrain class 2 without an event, for the rock shot
-            int rx = 20, ry = 20; bool fr = false;
+            int rx = 20, ry = 20; bool found = false;
             // The scan is row-major and takes the first match. If no cell qualifies, the rock stop
             // falls back to 20,20.
-            for (int yy = 0; yy < map.height && !fr; yy++)
-                for (int x = 0; x < map.width && !fr; x++)
+            for (int yy = 0; yy < map.height && !found; yy++)
+                for (int x = 0; x < map.width && !found; x++)
                     if (((map.Byte1(x, yy) >> 4) & 7) == 2 && map.Byte2(x, yy) == 0)
-                    { rx = x; ry = yy; fr = true; }
+                    { rx = x; ry = yy; found = true; }
             // one prop per shot, aimed close enough that the ASSET is not a pixel
             yield return AssetStop("spruce", 0x46, 20, 20, new[] { "spruce_02" }, 7f, 1.8f, logPath);
             yield return AssetStop("flowers", 0x46, 20, 20, new[] { "flower" }, 2.5f, 1f, logPath);
@@ -59,15 +59,15 @@ namespace DragonWars
             var ctr = DungeonBuilder.CellCenter(gx, gy); ctr.y = 0;
             for (int i = 0; i < 5; i++)
             {
-                var ch = new GameObject("chest" + i).transform;
-                ch.SetParent(root, false);
+                var chest = new GameObject("chest" + i).transform;
+                chest.SetParent(root, false);
                 // Five chests sit 3.2 ahead of the camera, spaced 0.9 apart across the view. Their
                 // side offsets are -1.8, -0.9, 0, 0.9 and 1.8, so the row is centred.
-                ch.position = ctr + fwd * 3.2f + side * (-1.8f + i * 0.9f);
-                ch.rotation = Quaternion.LookRotation(-fwd);
+                chest.position = ctr + fwd * 3.2f + side * (-1.8f + i * 0.9f);
+                chest.rotation = Quaternion.LookRotation(-fwd);
                 // The loop index is passed as the level, so the chests run from 0 to 4, left to
                 // right.
-                build.Invoke(null, new object[] { ch, i });
+                build.Invoke(null, new object[] { chest, i });
             }
             var pos = ctr + Vector3.up * 1.5f - fwd * 0.3f;
             var look = ctr + fwd * 3.2f + Vector3.up * 0.3f;
@@ -84,8 +84,8 @@ namespace DragonWars
             File.AppendAllText(logPath, "ASSET chests shot (five frames: old, old, old, stone, gold)" + Environment.NewLine);
             Destroy(root.gameObject);
             // the forge on map 86: the smith props, shot from two angles
-            int ti = Array.FindIndex(file.maps, m => m.id == 86);
-            LoadMap(ti, 5, 8);
+            int forgeIndex = Array.FindIndex(file.maps, m => m.id == 86);
+            LoadMap(forgeIndex, 5, 8);
             yield return new WaitForSecondsRealtime(1.5f);
             AbortScript();
             state = State.Explore;
@@ -115,7 +115,7 @@ namespace DragonWars
                 File.AppendAllText(logPath, "ASSET forge shot" + Environment.NewLine);
             }
             // back outside: reveal the whole map and shoot the chart
-            LoadMap(oi, 20, 20);
+            LoadMap(overworldIndex, 20, 20);
             yield return new WaitForSecondsRealtime(1.5f);
             AbortScript();
             state = State.Explore;
@@ -146,18 +146,18 @@ namespace DragonWars
         /// the cell, frame it from dist and height, shoot.
         IEnumerator AssetStop(string label, int mapId, int x, int y, string[] names, float dist, float height, string logPath)
         {
-            int mi = Array.FindIndex(file.maps, m => m.id == mapId);
-            if (mi < 0) { File.AppendAllText(logPath, "ASSET " + label + ": no map " + mapId + Environment.NewLine); yield break; }
+            int mapIndex = Array.FindIndex(file.maps, m => m.id == mapId);
+            if (mapIndex < 0) { File.AppendAllText(logPath, "ASSET " + label + ": no map " + mapId + Environment.NewLine); yield break; }
             // The map reloads only when it differs from the current one, so back-to-back stops on
             // the same map skip the 1.5 s load wait.
-            if (map == null || map.id != mapId) { LoadMap(mi, x, y); yield return new WaitForSecondsRealtime(1.5f); }
+            if (map == null || map.id != mapId) { LoadMap(mapIndex, x, y); yield return new WaitForSecondsRealtime(1.5f); }
             AbortScript(); state = State.Explore; beatOpenFlag = false;
             if (filmOn) FilmEnd();
             Pose(x, y, 0);
             tourHideHud = true;
             yield return new WaitForSecondsRealtime(0.4f);
             Vector3 cell = DungeonBuilder.CellCenter(x, y);
-            Transform best = null; float bd = 1e9f;
+            Transform best = null; float bestDist = 1e9f;
             foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
             {
                 if (!t.gameObject.activeInHierarchy) continue;
@@ -166,23 +166,23 @@ namespace DragonWars
                     if (t.name == n || t.name.StartsWith(n)) isProp = true;
                 if (!isProp) continue;
                 float d = (t.position - cell).sqrMagnitude;
-                if (d < bd) { bd = d; best = t; }
+                if (d < bestDist) { bestDist = d; best = t; }
             }
             if (best == null)
             {
                 File.AppendAllText(logPath, "ASSET " + label + ": nothing named " + string.Join("/", names) + " near " + x + "," + y + Environment.NewLine);
                 yield break;
             }
-            var tp = best.position;
-            var from = cell - tp; from.y = 0;
+            var propPos = best.position;
+            var from = cell - propPos; from.y = 0;
             // When the prop sits on the cell centre, the direction from it is near zero and cannot
             // be normalised. The fallback puts the camera on the back side.
             if (from.sqrMagnitude < 0.01f) from = Vector3.back;
             from.Normalize();
-            var pos = tp + from * dist + Vector3.up * height;
+            var pos = propPos + from * dist + Vector3.up * height;
             // The aim point is 0.6 of the camera height, but never below 0.4. At height 1.6 it
             // aims 0.96 up; at 1.0 it aims 0.6; below height 0.67 the 0.4 floor applies.
-            var look = tp + Vector3.up * Mathf.Max(0.4f, height * 0.6f);
+            var look = propPos + Vector3.up * Mathf.Max(0.4f, height * 0.6f);
             var rot = Quaternion.LookRotation(look - pos);
             float wantYaw = rot.eulerAngles.y;
             targetPos = pos; targetYaw = wantYaw; yaw = wantYaw;
@@ -192,7 +192,7 @@ namespace DragonWars
             // computed above.
             targetPos = pos; cam.transform.position = pos; cam.transform.rotation = rot;
             yield return ShotTo("E:/Unity/DragonWars/Tour/assets_" + (assetShot++).ToString("00") + "_" + label + ".png");
-            File.AppendAllText(logPath, "ASSET " + label + " shot of " + best.name + " at " + tp.ToString("0.0") + Environment.NewLine);
+            File.AppendAllText(logPath, "ASSET " + label + " shot of " + best.name + " at " + propPos.ToString("0.0") + Environment.NewLine);
         }
 
         /// The script host's current text on one line.
@@ -233,8 +233,8 @@ namespace DragonWars
         IEnumerator ByzRoute(string logPath)
         {
             string tag = "byzroute";
-            int[][] triads = { new[] { 6, 6 }, new[] { 13, 11 }, new[] { 9, 8 } };
-            foreach (var sp in triads)
+            int[][] cells = { new[] { 6, 6 }, new[] { 13, 11 }, new[] { 9, 8 } };
+            foreach (var sp in cells)
             {
                 // Every cell starts over from save9, so one run's flags and position never carry
                 // into the next.
