@@ -91,7 +91,7 @@ namespace DragonWars
             n[evt] = (byte)(m.Length & 0xff);
             n[evt + 1] = (byte)(m.Length >> 8);
 
-            ic chk = new ic();
+            GridMatch chk = new GridMatch();
             chk.W = info.Width;
             chk.H = info.Height;
             chk.g = info.GridOffset;

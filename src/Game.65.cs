@@ -11,21 +11,21 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
-        /// Foes marching into battle: the body is the state machine qw.
-        IEnumerator WaveWalkIn() { return new qw(0) { djn = this }; }
+        /// Foes marching into battle: the body is the state machine WaveWalkInRoutine.
+        IEnumerator WaveWalkIn() { return new WaveWalkInRoutine(0) { owner = this }; }
 
-        private sealed partial class qw : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class WaveWalkInRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int djl;
-            private object djm;
-            public Game djn;
-            private Game.gi djo;
-            private float djp;
+            private int position;
+            private object current;
+            public Game owner;
+            private Game.BridgeSet bridgeSet;
+            private float elapsed;
 
             [DebuggerHidden]
-            public qw(int state)
+            public WaveWalkInRoutine(int state)
             {
-                this.djl = state;
+                this.position = state;
             }
 
             [DebuggerHidden]
@@ -40,16 +40,16 @@ namespace DragonWars
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                int step = this.djl;
-                Game game = this.djn;
+                int step = this.position;
+                Game game = this.owner;
                 switch (step)
                 {
                     case 0:
-                        this.djl = -1;
+                        this.position = -1;
                         if (game.hallOn && game.hallKind == 3)
                         {
-                            this.djm = game.RidgeWalkIn();
-                            this.djl = 1;
+                            this.current = game.RidgeWalkIn();
+                            this.position = 1;
                             return true;
                         }
                         game.busy = true;
@@ -59,10 +59,10 @@ namespace DragonWars
                         Vector3 offset = game.cam.transform.forward;
                         offset.y = 0f;
                         offset = offset.normalized * 38f;
-                        this.djo.bridges = new List<GameObject>();
-                        this.djo.bridgeMats = new List<Material>();
-                        this.djo.bridgeA = new List<float>();
-                        Game.gj shape = default(Game.gj);
+                        this.bridgeSet.bridges = new List<GameObject>();
+                        this.bridgeSet.bridgeMats = new List<Material>();
+                        this.bridgeSet.bridgeA = new List<float>();
+                        Game.BridgeShape shape = default(Game.BridgeShape);
                         foreach (FoeActor foeActor in game.actors)
                         {
                             if (foeActor != null)
@@ -82,9 +82,9 @@ namespace DragonWars
                                 Vector3 side = Quaternion.Euler(0f, shape.yawB, 0f) * Vector3.right;
                                 // Render queues 3000, 3001 and 3002 draw the glow, then the rails,
                                 // then the pillar on top.
-                                Game.AddBridge(mid, 3f, new Color(1f, 0.85f, 0.5f, 0.45f), Game.PitGlowTex(), 3000, shape.yawB, shape.len, this.djo.bridges, this.djo.bridgeMats, this.djo.bridgeA);
-                                Game.AddBridge(mid + side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, shape.yawB, shape.len, this.djo.bridges, this.djo.bridgeMats, this.djo.bridgeA);
-                                Game.AddBridge(mid - side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, shape.yawB, shape.len, this.djo.bridges, this.djo.bridgeMats, this.djo.bridgeA);
+                                Game.AddBridge(mid, 3f, new Color(1f, 0.85f, 0.5f, 0.45f), Game.PitGlowTex(), 3000, shape.yawB, shape.len, this.bridgeSet.bridges, this.bridgeSet.bridgeMats, this.bridgeSet.bridgeA);
+                                Game.AddBridge(mid + side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, shape.yawB, shape.len, this.bridgeSet.bridges, this.bridgeSet.bridgeMats, this.bridgeSet.bridgeA);
+                                Game.AddBridge(mid - side * 1.2f, 0.12f, new Color(1f, 0.95f, 0.75f, 0.95f), Texture2D.whiteTexture, 3001, shape.yawB, shape.len, this.bridgeSet.bridges, this.bridgeSet.bridgeMats, this.bridgeSet.bridgeA);
                                 GameObject gameObject = GameObject.CreatePrimitive(PrimitiveType.Quad);
                                 // The pillar is purely visual, so its collider is removed.
                                 UnityEngine.Object.Destroy(gameObject.GetComponent<Collider>());
@@ -94,34 +94,34 @@ namespace DragonWars
                                 gameObject.transform.localScale = new Vector3(2.2f, 15f, 1f);
                                 Material material = Game.PitSprite(Game.PitGlowTex(), new Color(1f, 0.8f, 0.4f, 0.7f), 3002);
                                 gameObject.GetComponent<Renderer>().sharedMaterial = material;
-                                this.djo.bridges.Add(gameObject);
-                                this.djo.bridgeMats.Add(material);
+                                this.bridgeSet.bridges.Add(gameObject);
+                                this.bridgeSet.bridgeMats.Add(material);
                                 // bridgeA holds each material's base alpha, index-aligned with
                                 // bridgeMats.
-                                this.djo.bridgeA.Add(0.7f);
+                                this.bridgeSet.bridgeA.Add(0.7f);
                             }
                         }
                         Sfx.Play("mroar", 0.6f, 0.6f);
                         Sfx.Play("fireball", 0.5f, 0.6f);
-                        this.djp = 0f;
+                        this.elapsed = 0f;
                         // Falls through to the shared check below, so the first frame already sets
                         // the alphas.
                         break;
                     case 1:
-                        this.djl = -1;
+                        this.position = -1;
                         return false;
                     case 2:
-                        this.djl = -1;
-                        this.djp += Time.deltaTime;
+                        this.position = -1;
+                        this.elapsed += Time.deltaTime;
                         break;
                     default:
                         return false;
                 }
                 // Ends after 7.1 s or as soon as combat ends. Either way the pillars are destroyed
                 // and busy is cleared.
-                if (this.djp >= 7.1f || game.state != Game.State.Combat)
+                if (this.elapsed >= 7.1f || game.state != Game.State.Combat)
                 {
-                    foreach (GameObject bridge in this.djo.bridges)
+                    foreach (GameObject bridge in this.bridgeSet.bridges)
                     {
                         if (bridge != null)
                         {
@@ -133,16 +133,16 @@ namespace DragonWars
                 }
                 // Pulse swings 0.6..1.0. Over the last second fade runs from 1 to 0, e.g. 0.5 at
                 // 6.6 s.
-                float pulse = 0.8f + 0.2f * Mathf.Sin(this.djp * 6f);
-                float fade = (this.djp > 6.1f) ? Mathf.Clamp01(7.1f - this.djp) : 1f;
-                for (int i = 0; i < this.djo.bridgeMats.Count; i++)
+                float pulse = 0.8f + 0.2f * Mathf.Sin(this.elapsed * 6f);
+                float fade = (this.elapsed > 6.1f) ? Mathf.Clamp01(7.1f - this.elapsed) : 1f;
+                for (int i = 0; i < this.bridgeSet.bridgeMats.Count; i++)
                 {
-                    Color color = this.djo.bridgeMats[i].color;
-                    color.a = this.djo.bridgeA[i] * pulse * fade;
-                    this.djo.bridgeMats[i].color = color;
+                    Color color = this.bridgeSet.bridgeMats[i].color;
+                    color.a = this.bridgeSet.bridgeA[i] * pulse * fade;
+                    this.bridgeSet.bridgeMats[i].color = color;
                 }
-                this.djm = null;
-                this.djl = 2;
+                this.current = null;
+                this.position = 2;
                 return true;
             }
 
@@ -151,7 +151,7 @@ namespace DragonWars
                 [DebuggerHidden]
                 get
                 {
-                    return this.djm;
+                    return this.current;
                 }
             }
             [DebuggerHidden]
@@ -165,7 +165,7 @@ namespace DragonWars
                 [DebuggerHidden]
                 get
                 {
-                    return this.djm;
+                    return this.current;
                 }
             }
         }
@@ -201,7 +201,7 @@ namespace DragonWars
         {
             public string logPath;
         }
-        private struct gi
+        private struct BridgeSet
         {
             public List<GameObject> bridges;
 
@@ -209,14 +209,14 @@ namespace DragonWars
 
             public List<float> bridgeA;
         }
-        private struct gj
+        private struct BridgeShape
         {
 
             public float yawB;
 
             public float len;
         }
-        private struct ic
+        private struct GridMatch
         {
 
             public bool flip;
