@@ -247,7 +247,7 @@ namespace DragonWars
 					if (j == sheetHero) continue;    // not yourself
 					Hero other = party[j];
 					// Twelve items is the carry limit, matching the "/12" in the header.
-					bool full = other.items.Count >= 12;
+					bool full = other.items.Count >= PackSize;
 					GUI.enabled = !full && other.Alive;
 					if (GUI.Button(new Rect(gx, y, 86, 26), other.name + (full ? " (full)" : ""), small))
 					{

@@ -320,7 +320,7 @@ namespace DragonWars
             if (cell == lastFinalCell) return;
             lastFinalCell = cell;
             // The ledge is checked before the stations, so it wins if a station rect covers it.
-            if (gx == 20 && gy == 13) { StartCoroutine(FinaleRitual()); return; }
+            if (gx == FinalEdgeX && gy == FinalEdgeY) { StartCoroutine(FinaleRitual()); return; }
             // Only the first undone station containing the cell is hit.
             for (int i = 0; i < FinalStations.Length; i++)
             {
@@ -525,7 +525,7 @@ namespace DragonWars
                 finalePortal = Instantiate(prefab, dungeon.transform);
                 finalePortal.name = "Finale portal";
                 if (finaleTrail == null) FinaleTrailBuild();
-                finalePortal.transform.position = DungeonBuilder.CellCenter(20, 13) + new Vector3(0f, 1.2f, 0f);
+                finalePortal.transform.position = DungeonBuilder.CellCenter(FinalEdgeX, FinalEdgeY) + new Vector3(0f, 1.2f, 0f);
                 finalePortal.transform.localScale = Vector3.one * 0.8f;
                 var glow = new GameObject("Portal light").AddComponent<Light>();
                 glow.transform.SetParent(finalePortal.transform, false);

@@ -98,7 +98,7 @@ namespace DragonWars
             // The first matching branch decides the kind. Map- and text-specific overrides come
             // before the generic probe flags, and the door test comes before shop, loot and
             // speech.
-            if (map.id == 74 && x == 13 && y == 4)
+            if (map.id == 74 && x == ShrineX && y == ShrineY)
             { p.kind = 6; p.sub = 0; p.label = "Shrine of the Universal God"; p.hole = false; p.trap = false; }
             else if (said.StartsWith("Arr", StringComparison.Ordinal) && said.IndexOf("A Pit", StringComparison.Ordinal) >= 0)
             { p.hole = true; p.trap = true; p.kind = 0; p.label = ""; }

@@ -283,13 +283,13 @@ namespace DragonWars
               // qualifies, winner stays empty and its line is left out of the text.
               if (nm != null && CountItem("Dragon Tooth") == 0)
                   foreach (var h in party)
-                      if (h.Alive && h.items.Count < 12)
+                      if (h.Alive && h.items.Count < PackSize)
                       { h.items.Add(new Item { name = nm }); winner = h.name; break; } }
             string winner2 = "";
             { string nm = ChainTemplate("Dragon Gem");
               if (nm != null && CountItem("Dragon Gem") == 0)
                   foreach (var h in party)
-                      if (h.Alive && h.items.Count < 12)
+                      if (h.Alive && h.items.Count < PackSize)
                       { h.items.Add(new Item { name = nm }); winner2 = h.name; break; } }
             Sfx.Play("found", 0.9f, 1f);
             questDlg = new QuestDlg

@@ -200,7 +200,7 @@ namespace DragonWars
             for (int m = 0; m < n; m++)
             {
                 var db = new List<string>();
-                for (int q = 0; q < 12; q++)
+                for (int q = 0; q < ItemSlots; q++)
                 {
                     int o = m*MemberSize + ItemOff + q*ItemSize;
                     // A slot counts as holding an item when its byte at offset 11 is non-zero.

@@ -316,7 +316,7 @@ namespace DragonWars
                         int free = 0;
                         // Twelve slots per hero; a zero byte at offset 11 of a slot counts it
                         // free. Nine used shows "(3 free)".
-                        for (int s = 0; s < 12; s++) { if (vm.PartyMem[ownI * MemberSize + ItemOff + s * ItemSize + 11] == 0) { free++; } }
+                        for (int s = 0; s < ItemSlots; s++) { if (vm.PartyMem[ownI * MemberSize + ItemOff + s * ItemSize + 11] == 0) { free++; } }
                         lineText = ln.TrimEnd() + (free > 0 ? "   (" + free + " free)" : "   (pack is full)");
                     }
                 }
