@@ -32,15 +32,15 @@ namespace DragonWars
 
             // rock and stone materials
             pitRockMat = new Material(Shader.Find("Standard"))
-            { mainTexture = (Texture)PitRockTex(3), color = new Color(0.40f, 0.34f, 0.34f) };
+            { mainTexture = PitRockTex(3), color = new Color(0.40f, 0.34f, 0.34f) };
             pitStoneMat = new Material(Shader.Find("Standard"))
-            { mainTexture = (Texture)PitRockTex(21), color = new Color(0.22f, 0.19f, 0.20f) };
+            { mainTexture = PitRockTex(21), color = new Color(0.22f, 0.19f, 0.20f) };
             if (pitStoneMat.HasProperty("_Glossiness")) pitStoneMat.SetFloat("_Glossiness", 0.45f);
             pitFloorMat = pitStoneMat;
             Texture2D cr = ArenaCracksTex(4);
             arenaObsidian = new Material(Shader.Find("Standard"))
             {
-                mainTexture = (Texture)cr,
+                mainTexture = cr,
                 color = new Color(0.95f, 0.90f, 0.90f),   // nearly white: the crack pattern still reads
             };
             if (arenaObsidian.HasProperty("_Glossiness"))
@@ -50,7 +50,7 @@ namespace DragonWars
             // emissive cracks: the crack texture glows through the glass,
             // boosted past 1 so the seams read as glowing
             arenaObsidian.EnableKeyword("_EMISSION");
-            arenaObsidian.SetTexture("_EmissionMap", (Texture)cr);
+            arenaObsidian.SetTexture("_EmissionMap", cr);
             // Values above 1 push the crack emission past plain white.
             arenaObsidian.SetColor("_EmissionColor", new Color(1.3f, 1.0f, 0.9f));
             Texture2D tl = PitLavaTex(5, false);
