@@ -30,11 +30,11 @@ namespace DragonWars
             var nail = FilmMat(new Color(0.12f, 0.12f, 0.13f), 0.4f, 0.5f);
 
             // ---- outside: the city, and the sanctum at its end --------------------
-            var sq = FilmDisc(160f, 0f, 36, 0f);
+            var squareMesh = FilmDisc(160f, 0f, 36, 0f);
             // The square is sunk 0.02 below the sanctum floor's top (y 0) where the two overlap,
             // so the coplanar faces do not flicker.
-            var sqo = PitObj("Square", FR, sq, floor);
-            sqo.transform.localPosition = new Vector3(0f, -0.02f, -70f);
+            var square = PitObj("Square", FR, squareMesh, floor);
+            square.transform.localPosition = new Vector3(0f, -0.02f, -70f);
             for (int i = 0; i < 6; i++)
             {
                 // Six steps of 0.3 rise to 1.8, the height of the platform top.
@@ -149,9 +149,9 @@ namespace DragonWars
                 float r = i % 2 == 0 ? 4.6f : 4.2f;
                 // z 27.62 puts the rays just behind the disc plane. Rotating by -a lays each ray
                 // along its radius.
-                var x = FilmBox(new Vector3(Mathf.Sin(a) * r, 6.4f + Mathf.Cos(a) * r, 27.62f),
+                var ray = FilmBox(new Vector3(Mathf.Sin(a) * r, 6.4f + Mathf.Cos(a) * r, 27.62f),
                     new Vector3(0.3f, i % 2 == 0 ? 2.2f : 1.4f, 0.1f), templeSunMat);
-                x.transform.localRotation = Quaternion.Euler(0f, 0f, -a * Mathf.Rad2Deg);
+                ray.transform.localRotation = Quaternion.Euler(0f, 0f, -a * Mathf.Rad2Deg);
             }
             // The altar, and the cloth over it.
             FilmBox(new Vector3(0f, 0.2f, 16f), new Vector3(8f, 0.4f, 5f), stone);
@@ -242,8 +242,8 @@ namespace DragonWars
             TempleSet();
             TempleDoors(0f);
             FilmActor("Berengaria", "NPC_Character_female_02", new Vector3(3.9f, 1.8f, -45.6f), 200f, 1.75f);
-            var bact = FilmActing("Berengaria");
-            if (bact != null) { bact.sad = 0.4f; bact.smile = 0f; }
+            var berengaria = FilmActing("Berengaria");
+            if (berengaria != null) { berengaria.sad = 0.4f; berengaria.smile = 0f; }
             var heroes = FilmParty(new Vector3(0f, 0f, -72f), 0f, 1.15f);
             var from = FilmSpots(heroes);
             FilmNote("Phoebus. The Temple of the Sun, where the cult of Namtar prays in the dark below.", null);
@@ -255,11 +255,11 @@ namespace DragonWars
             });
             FilmNote(null, null);
             FilmCam(new Vector3(2.3f, 3.3f, -48.4f), new Vector3(3.9f, 3.25f, -45.6f), 36f);
-            if (bact != null) { bact.talk = true; }
+            if (berengaria != null) { berengaria.talk = true; }
             yield return FilmSay("BERENGARIA",
                 "\"They are below, in the lower sanctum, praying to something that is not the Sun. "
                 + "I will open the doors for you. I can do no more than that.\"");
-            if (bact != null) { bact.talk = false; }
+            if (berengaria != null) { berengaria.talk = false; }
             // The doors sweep open, and the camera goes through.
             FilmCam(new Vector3(0f, 3.4f, -62f), new Vector3(0f, 5f, -43f), 50f);
             FilmSound("FRICTION_Stone_Slide_Rumble_03_mono", 0.6f, 1.2f, false);
@@ -281,9 +281,9 @@ namespace DragonWars
             });
             // This must happen while filmBlack is at 1, before the interior fade-in starts.
             foreach (var h in heroes) { if (h != null) { h.SetActive(false); } }
-            if (hallCast.TryGetValue("Berengaria", out var bgone)
-                && bgone != null)
-            { bgone.SetActive(false); }
+            if (hallCast.TryGetValue("Berengaria", out var berengariaBody)
+                && berengariaBody != null)
+            { berengariaBody.SetActive(false); }
             TempleInside();
             var chant = FilmSound("DEMON_Deep_Voice_Chant_03_loop_mono", 0.45f, 1f, true);
             FilmNote("The lower sanctum. The sun's own altar is draped in black, and the wrong prayers rise from it.",
@@ -416,19 +416,19 @@ namespace DragonWars
             FilmFx("Prefabs/Interactive/Healing/HealOnce", new Vector3(1.2f, 0.2f, 8.3f), 1.2f, 4f);
             Sfx.Play("heal", 0.7f, 1f);
             FilmCam(new Vector3(-0.4f, 1.6f, 3.9f), new Vector3(-0.2f, 1.6f, 8f), 44f);
-            var wact = FilmActing("Berengaria");
-            if (wact != null)
+            var berengaria = FilmActing("Berengaria");
+            if (berengaria != null)
             {
-                wact.smile = 0.85f; wact.sad = 0f;
-                wact.talk = true; wact.lookAtPoint = true;
+                berengaria.smile = 0.85f; berengaria.sad = 0f;
+                berengaria.talk = true; berengaria.lookAtPoint = true;
                 // lookPoint is in world space. This is Mystalvision's local spot raised to head
                 // height 1.7, taken through FR.
-                wact.lookPoint = FR.TransformPoint(new Vector3(1.2f, 1.7f, 8.3f));
+                berengaria.lookPoint = FR.TransformPoint(new Vector3(1.2f, 1.7f, 8.3f));
             }
             yield return FilmSay("BERENGARIA",
                 "\"It is broken. Do you feel it? The whole house is breathing again. High Priest..."
                 + " Mystalvision, look at me. Do you know me?\"");
-            if (wact != null) { wact.talk = false; wact.smile = 0.6f; }
+            if (berengaria != null) { berengaria.talk = false; berengaria.smile = 0.6f; }
             yield return FilmSay(null,
                 "Under the burning disc of the Sun the High Priest stands blinking,"
                 + " like a man woken from a long and evil dream.");
