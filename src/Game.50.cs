@@ -23,11 +23,11 @@ namespace DragonWars
             foreach (Beat b in Beats) beatsSeen.Add(b.id);
             beatOpenFlag = false;
             // FindIndex gives -1 when no map has id 84. Nothing here checks for that.
-            int nrm = Array.FindIndex(file.maps, m => m.id == 84);
+            int nergalMap = Array.FindIndex(file.maps, m => m.id == 84);
             // Clears bits 0x20 and 0x10 (together the same as & ~0x30) before the load, so pass A
             // loads with both bits off. For example, 0x3F becomes 0x0F.
             vm.R[154] = (byte)(vm.R[154] & ~0x20); vm.R[154] = (byte)(vm.R[154] & ~0x10);
-            LoadMap(nrm); yield return new WaitForSecondsRealtime(1.5f);
+            LoadMap(nergalMap); yield return new WaitForSecondsRealtime(1.5f);
             AbortScript(); state = State.Explore;
             Pose(5, 9, 0); tourHideHud = false;
             RunStepScript(5, 9, 0);
@@ -45,14 +45,14 @@ namespace DragonWars
                         if (!smr.enabled || !smr.gameObject.activeInHierarchy) continue;
                         Bounds tb = NergalTrueBounds(smr.gameObject, out bool ok);
                         if (!ok) continue;
-                        float maj = Mathf.Max(tb.size.x, Mathf.Max(tb.size.y, tb.size.z));
+                        float largest = Mathf.Max(tb.size.x, Mathf.Max(tb.size.y, tb.size.z));
                         string chain = smr.name; Transform pt = smr.transform.parent;
                         // The chain names the part plus up to three ancestors, for example
                         // "A/B/C/part".
                         for (int h = 0; h < 3 && pt != null; h++, pt = pt.parent) chain = pt.name + "/" + chain;
                         // Only large parts are logged, those whose largest axis exceeds 2.6 and
                         // which lie within 25 units of the camera.
-                        if (maj > 2.6f && (tb.center - cam.transform.position).magnitude < 25f)
+                        if (largest > 2.6f && (tb.center - cam.transform.position).magnitude < 25f)
                             System.IO.File.AppendAllText(logPath, "NERGAL skinned BIG: " + chain
                                 + " true size " + tb.size.ToString("0.0") + " at " + tb.center.ToString("0.0") + " cam " + cam.transform.position.ToString("0.0") + Environment.NewLine);
                     }
@@ -106,7 +106,7 @@ namespace DragonWars
             // Pass B loads the same map with 0x20 set and 0x10 still clear. For example, 0x10
             // becomes 0x20.
             vm.R[154] = (byte)(vm.R[154] | 0x20); vm.R[154] = (byte)(vm.R[154] & ~0x10);
-            LoadMap(nrm); yield return new WaitForSecondsRealtime(1.5f);
+            LoadMap(nergalMap); yield return new WaitForSecondsRealtime(1.5f);
             AbortScript(); state = State.Explore;
             Pose(5, 9, 0);
             string mush = ChainTemplate("Mushroom");
@@ -169,8 +169,7 @@ namespace DragonWars
             // Clears the two low bits. Bit 0 is set again only when the revisit file exists.
             vm.R[185] = (byte)(vm.R[185] & ~3);
             if (System.IO.File.Exists("E:/Unity/DragonWars/Tour/revisit")) vm.R[185] |= 1;
-            int hol = Array.FindIndex(file.maps, m => m.id == 102);
-            LoadMap(hol, -1, -1);
+            LoadMap(Array.FindIndex(file.maps, m => m.id == 102), -1, -1);
             yield return new WaitForSecondsRealtime(1.5f);
             // Bit 0 is set again after the load so it holds whatever the load did with it.
             if (System.IO.File.Exists("E:/Unity/DragonWars/Tour/revisit")) vm.R[185] |= 1;
@@ -254,8 +253,7 @@ namespace DragonWars
             // film save: beats off
             foreach (Beat b in Beats) beatsSeen.Add(b.id);
             beatOpenFlag = false;
-            int hol = Array.FindIndex(file.maps, m => m.id == 102);
-            LoadMap(hol, 6, 5);
+            LoadMap(Array.FindIndex(file.maps, m => m.id == 102), 6, 5);
             yield return new WaitForSecondsRealtime(1.5f);
             AbortScript(); state = State.Explore;
             HallBegin(false, 5);
@@ -301,12 +299,12 @@ namespace DragonWars
             string gem = ChainTemplate("Dragon Gem");
             party[0].items.Add(new Item { name = gem });
             // The gem was just appended, so its slot is the last index.
-            int giSlot = party[0].items.Count - 1;
+            int gemSlot = party[0].items.Count - 1;
             // Sets the 0x40 bit that QueenLairTour clears and clears 0x80 of R[186] before the gem
             // is used.
             vm.R[170] = (byte)(vm.R[170] | 0x40);
             vm.R[186] = (byte)(vm.R[186] & ~0x80);
-            UseItemHere(0, giSlot);
+            UseItemHere(0, gemSlot);
             // Runs for at most 150 ticks of 0.7 s, about 105 s plus screenshot time.
             for (int k = 0; k < 150; k++)
             {
