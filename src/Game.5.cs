@@ -124,14 +124,14 @@ namespace DragonWars
             }
             // Namtar's eye: a burning glow at the throne's heart with a
             // brighter core in front of it
-            GameObject eq = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            GameObject eyeQuad = GameObject.CreatePrimitive(PrimitiveType.Quad);
             // The collider is dropped so the quad blocks nothing.
-            Destroy(eq.GetComponent<Collider>());
-            eq.name = "Eye of Namtar";
-            eq.transform.SetParent(T, false);
-            eq.transform.localPosition = new Vector3(0, 17, 31.8f);
-            eq.transform.localScale = new Vector3(10f, 10f, 1f);
-            eq.GetComponent<Renderer>().sharedMaterial = PitSprite(PitGlowTex(),
+            Destroy(eyeQuad.GetComponent<Collider>());
+            eyeQuad.name = "Eye of Namtar";
+            eyeQuad.transform.SetParent(T, false);
+            eyeQuad.transform.localPosition = new Vector3(0, 17, 31.8f);
+            eyeQuad.transform.localScale = new Vector3(10f, 10f, 1f);
+            eyeQuad.GetComponent<Renderer>().sharedMaterial = PitSprite(PitGlowTex(),
                 new Color(1, 0.28f, 0.1f, 1), 3040);
             GameObject core = GameObject.CreatePrimitive(PrimitiveType.Quad);
             Destroy(core.GetComponent<Collider>());
@@ -199,17 +199,17 @@ namespace DragonWars
                 pitFlames.Add(em); pitFlameRate.Add(80);
             }
             // lava sparks rising around the dais
-            ParticleSystem hv = PitEmitter(T, new Vector3(0, 0.2f, 0), 40, 160,
+            ParticleSystem sparks = PitEmitter(T, new Vector3(0, 0.2f, 0), 40, 160,
                 new Vector2(0.08f, 0.22f), new Vector2(4, 9), 3.2f,
                 PitGrad(new Color(1, 0.9f, 0.5f), new Color(1, 0.5f, 0.15f),
                     new Color(0.5f, 0.1f, 0.04f), 1), -0.01f, false);
-            pitFlames.Add(hv); pitFlameRate.Add(160);
+            pitFlames.Add(sparks); pitFlameRate.Add(160);
             // haze high over the lava
-            ParticleSystem hz = PitEmitter(T, new Vector3(0, 40, 0), 45, 40,
+            ParticleSystem haze = PitEmitter(T, new Vector3(0, 40, 0), 45, 40,
                 new Vector2(0.15f, 0.4f), new Vector2(8, 14), -1.2f,
                 PitGrad(new Color(0.3f, 0.2f, 0.2f), new Color(0.2f, 0.15f, 0.15f),
                     new Color(0.1f, 0.08f, 0.08f), 0.6f), 0, true);
-            pitFlames.Add(hz); pitFlameRate.Add(40);
+            pitFlames.Add(haze); pitFlameRate.Add(40);
             Light gl = new GameObject("Arena glow").AddComponent<Light>();
             gl.transform.SetParent(T, false);
             gl.transform.localPosition = new Vector3(0, 8, 4);
@@ -291,10 +291,10 @@ namespace DragonWars
                     36f + Mathf.Sin(arenaQueenT * 2.3f) * 4,
                     Mathf.Sin(arenaQueenT) * rr);
                 // This is the tangent of the circle in pp, so she faces along her path.
-                Vector3 ford = new Vector3(-Mathf.Sin(arenaQueenT), 0,
+                Vector3 heading = new Vector3(-Mathf.Sin(arenaQueenT), 0,
                     Mathf.Cos(arenaQueenT));
                 arenaQueen.transform.localPosition = pp;
-                arenaQueen.transform.localRotation = Quaternion.LookRotation(ford, Vector3.up)
+                arenaQueen.transform.localRotation = Quaternion.LookRotation(heading, Vector3.up)
                     * Quaternion.Euler(0,0,-14);  // relaxed bank, not a heel-over
             }
         }
@@ -467,12 +467,12 @@ namespace DragonWars
             // The bob swings ±0.3 over about 4.8 s.
             cineBody.localPosition = cineHoverBase + Vector3.up
                 * (Mathf.Sin(Time.unscaledTime * 1.3f) * 0.3f);
-            Vector3 den = cam.transform.position - pitOrigin - cineBody.localPosition;
+            Vector3 toCam = cam.transform.position - pitOrigin - cineBody.localPosition;
             // Flattening y makes the body turn only about its vertical axis.
-            den.y = 0;
-            if (den.sqrMagnitude > 0.01f)
+            toCam.y = 0;
+            if (toCam.sqrMagnitude > 0.01f)
                 cineBody.localRotation = Quaternion.Slerp(cineBody.localRotation,
-                    Quaternion.LookRotation(den), Time.unscaledDeltaTime * 2.5f);
+                    Quaternion.LookRotation(toCam), Time.unscaledDeltaTime * 2.5f);
         }
 
         /// <summary>
