@@ -585,7 +585,7 @@ namespace DragonWars
                 druid.gameObject.SetActive(false);
             }
             float yaw = Mathf.Atan2(-facing.x, -facing.z) * Mathf.Rad2Deg;
-            GameObject enkidu = Scenery.PersonModel(dungeon.transform, spot, yaw, ItemSize, Scenery.Role.Priest, "wizard", "BRB_Druid_A_green") ?? Scenery.Person(dungeon.transform, spot, yaw, ItemSize, Scenery.Role.Priest, "wizard");
+            GameObject enkidu = Scenery.PersonModel(dungeon.transform, spot, yaw, 23, Scenery.Role.Priest, "wizard", "BRB_Druid_A_green") ?? Scenery.Person(dungeon.transform, spot, yaw, 23, Scenery.Role.Priest, "wizard");
             if (enkidu == null)
             {
                 return;
@@ -664,8 +664,8 @@ namespace DragonWars
 
         private bool FerryStep(int x, int y, int d)
         {
-            // Only the ferry cell (FerryX, 12) on map 70 triggers the crossing; d is not used.
-            if (map == null || map.id != 70 || x != FerryX || y != 12)
+            // Only the ferry cell (FerryX, FerryY) on map 70 triggers the crossing; d is not used.
+            if (map == null || map.id != 70 || x != FerryX || y != FerryY)
             {
                 return false;
             }
@@ -680,13 +680,13 @@ namespace DragonWars
             {
                 return;
             }
-            int cell = 12 * map.width + FerryX;
+            int cell = FerryY * map.width + FerryX;
             // An existing place at this cell stops repeated calls from adding duplicates.
             if (placeAt.ContainsKey(cell))
             {
                 return;
             }
-            var ferry = new Place { x = FerryX, y = 12, ev = 0, kind = 1, sub = 0, label = "Ferry to the mainland", said = "", info = "" };
+            var ferry = new Place { x = FerryX, y = FerryY, ev = 0, kind = 1, sub = 0, label = "Ferry to the mainland", said = "", info = "" };
             places.Add(ferry);
             placeAt[cell] = ferry;
         }

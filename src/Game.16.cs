@@ -221,13 +221,13 @@ public partial class Game : MonoBehaviour
         // near z -3, which is the fallback below.
         from = FilmSpots(heroes);
         FilmNote("At the summit the Universal God waits, as it has always waited: without a face, and with open hands.", null);
-        FilmCam(new Vector3(-15f, 3f, -12f), new Vector3(0f, 6f, GemQueenH), 50f, true);
+        FilmCam(new Vector3(-15f, 3f, -12f), new Vector3(0f, 6f, 13f), 50f, true);
         yield return FilmRun(7.5f, k =>
         {
             float e = Ease(k);
             FilmWalk(heroes, from, new Vector3(0f, 0f, 11f), k, true);
-            filmPos = Vector3.Lerp(new Vector3(-15f, 3f, -12f), new Vector3(-9f, GemQueenH, -2f), e);
-            filmLook = Vector3.Lerp(new Vector3(0f, 6f, GemQueenH), head, e);
+            filmPos = Vector3.Lerp(new Vector3(-15f, 3f, -12f), new Vector3(-9f, 13f, -2f), e);
+            filmLook = Vector3.Lerp(new Vector3(0f, 6f, 13f), head, e);
         });
         FilmNote(null, null);
         // With 4 heroes the lead is index 2. An empty party uses the fallback position instead.

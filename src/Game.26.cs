@@ -27,9 +27,9 @@ namespace DragonWars
                 if (scriptFinishing) FinishScript();
                 // The explore pose and text apply only if the player still stands on that
                 // final-map tile in Explore state.
-                if (map != null && map.id == FinalBattleMapId && gx == ItemSize && gy == 29 && state == State.Explore)
+                if (map != null && map.id == FinalBattleMapId && gx == 23 && gy == 29 && state == State.Explore)
                 {
-                    Pose(ItemSize, 28, 2);
+                    Pose(23, 28, 2);
                     Say("The plain lies empty and smoking, and where Namtar burned there is only a scorched ring: the husk is gone, drawn up into the dark. Is he dead? Ahead, to the south, the portal still burns. Go through it and be sure.");
                 }
                 return;
@@ -387,11 +387,11 @@ namespace DragonWars
                                 gemPortal.SetActive(false);
                             }
                             gemNamtarLight.color = new Color(0.6f, 0.4f, 1f);
-                            GemCut(new Vector3(BannerLife, 1.2f, 70f), GemNamtarAt + new Vector3(0f, 0.8f, 0f), 50f);
+                            GemCut(new Vector3(3.4f, 1.2f, 70f), GemNamtarAt + new Vector3(0f, 0.8f, 0f), 50f);
                         }
                         // Only self-test and video runs set the close time here. Video waits for
-                        // GemQueenH plus the caption's reading time; self-test waits 15 s.
-                        if ((selfTestRun || videoRun) && t > (videoRun ? GemQueenH + ReadSecs(gemCapText, 8f, 24f) : 15f) && gemCloseT0 <= 0f) gemCloseT0 = now;
+                        // 13 s plus the caption's reading time; self-test waits 15 s.
+                        if ((selfTestRun || videoRun) && t > (videoRun ? 13f + ReadSecs(gemCapText, 8f, 24f) : 15f) && gemCloseT0 <= 0f) gemCloseT0 = now;
                         // This fades in from black over 1.5 s. After close it fades out over 1.5
                         // s.
                         fadeOut = t < 1.5f ? 1f - t / 1.5f : gemCloseT0 > 0f ? Mathf.Clamp01((now - gemCloseT0) / 1.5f) : 0f;
@@ -438,7 +438,7 @@ namespace DragonWars
                         if (gemNamtarFire != null) { gemNamtarFire.transform.localPosition = body; var em = gemNamtarFire.emission; em.rateOverTime = gemStep < 3 ? 30f : 0f; }
                         gemNamtarLight.transform.localPosition = body + new Vector3(2f, 2f, -3f);
                         gemNamtarLight.intensity = gemStep < 3 ? 1.2f + 1.5f * lift : 0f;
-                        hallHoldPos = new Vector3(BannerLife, 1.2f, 70f); hallHoldLook = body + new Vector3(0f, 0.8f, 0f);
+                        hallHoldPos = new Vector3(3.4f, 1.2f, 70f); hallHoldLook = body + new Vector3(0f, 0.8f, 0f);
                         // Lightning is capped at 0.5 while he is drawn up. Once he is gone the cap
                         // rises to 9, allowing the flash spikes.
                         gemLightning.intensity = Mathf.Min(gemLightning.intensity, gemStep >= 3 ? 9f : 0.5f);

@@ -426,10 +426,10 @@ namespace DragonWars
                 case "gemcall":
                 {
                     vm.LoadMap(27);
-                    LoadMap(ReelMap(FinalBattleMapId), ItemSize, 26);
+                    LoadMap(ReelMap(FinalBattleMapId), 23, 26);
                     yield return ReelSettle(1.5f);
                     ReelFreshScript(FinalBattleMapId);
-                    Pose(ItemSize, 26, 2);
+                    Pose(23, 26, 2);
                     yield return new WaitForSecondsRealtime(0.4f);
                     var gem = ChainTemplate("Dragon Gem");
                     party[0].items.RemoveAll(it => it.name == gem);
@@ -446,10 +446,10 @@ namespace DragonWars
                     if (!carryOn)
                     {
                         vm.LoadMap(27);
-                        LoadMap(ReelMap(FinalBattleMapId), ItemSize, 28);
+                        LoadMap(ReelMap(FinalBattleMapId), 23, 28);
                         yield return ReelSettle(1.5f);
                         ReelFreshScript(FinalBattleMapId);
-                        Pose(ItemSize, 28, 2);
+                        Pose(23, 28, 2);
                         vm.R[185] = 1;
                         vm.R[186] = 128;
                         vm.R[187] = 0;

@@ -264,7 +264,7 @@ namespace DragonWars
             AbortScript();
             state = Game.State.Explore;
             yield return new WaitForSecondsRealtime(4f);
-            Pose(26, StairSteps, 0);
+            Pose(26, 18, 0);
             yield return new WaitForSecondsRealtime(0.8f);
             yield return ShotTo(@"E:/Unity/DragonWars/Tour/pocket88_hall.png");
             Pose(26, 16, 0);
@@ -280,7 +280,7 @@ namespace DragonWars
             }
             AbortScript();
             state = Game.State.Explore;
-            Pose(26, StairSteps, 0);
+            Pose(26, 18, 0);
             yield return new WaitForSecondsRealtime(0.8f);
             for (int i = 0; i < 6; i++)
             {
