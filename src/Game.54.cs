@@ -70,8 +70,7 @@ namespace DragonWars
             AbortScript();
             state = State.Explore;
             tourHideHud = false;
-            int npcQ = Array.FindIndex(@file.maps, m => m.id == 71);
-            LoadMap(npcQ, 19, 7);
+            LoadMap(Array.FindIndex(@file.maps, m => m.id == 71), 19, 7);
             yield return new WaitForSecondsRealtime(3f);
             AbortScript();
             state = State.Explore;
@@ -101,8 +100,7 @@ namespace DragonWars
                 yield return new WaitForSecondsRealtime(0.11f);
                 yield return ShotTo(TourDir + "walk_" + i + ".png");
             }
-            int inn = System.Array.FindIndex(@file.maps, m => m.id == 72);
-            LoadMap(inn, 10, 14);
+            LoadMap(System.Array.FindIndex(@file.maps, m => m.id == 72), 10, 14);
             yield return new WaitForSecondsRealtime(3f);
             AbortScript();
             state = State.Explore;
@@ -136,10 +134,10 @@ namespace DragonWars
                                 q => q.x + "," + q.y + " " + q.kind + " " + q.label)
                             .ToArray())
                     + Environment.NewLine);
-                var asrs = UnityEngine.Object.FindObjectsOfType<SkinnedMeshRenderer>();
-                for (int a = 0; a < asrs.Length; a++)
+                var skinned = UnityEngine.Object.FindObjectsOfType<SkinnedMeshRenderer>();
+                for (int a = 0; a < skinned.Length; a++)
                 {
-                    var r = asrs[a];
+                    var r = skinned[a];
                     // Only meshes with blend shapes are listed. Meshes without a shared mesh are
                     // skipped here but still log their materials below.
                     if (r.sharedMesh != null && r.sharedMesh.blendShapeCount > 0)
@@ -220,19 +218,19 @@ namespace DragonWars
                 placesOpen = false;
                 LoadMap(mi, -1, -1);
                 yield return new WaitForSecondsRealtime(1.2f);
-                Place h = null;
+                Place healer = null;
                 foreach (var q in places)
                 {
                     // A healer is taken to be a place of kind 2 with sub 1; the first match is
                     // used.
                     if (q.kind == 2 && q.sub == 1)
                     {
-                        h = q;
+                        healer = q;
                         break;
                     }
                 }
 
-                if (h == null)
+                if (healer == null)
                 {
                     File.AppendAllText(logPath, "map " + mid + ": no healer" + Environment.NewLine);
                     continue;
@@ -251,14 +249,14 @@ namespace DragonWars
 
                 File.AppendAllText(
                     logPath,
-                    "map " + mid + " healer '" + h.label + "' ev " + h.ev + " hp before "
+                    "map " + mid + " healer '" + healer.label + "' ev " + healer.ev + " hp before "
                     + party[0].health + "/" + party[0].maxHealth + " gold " + gold
                     + Environment.NewLine);
                 // The party is posed on the healer's square, then walked onto it so its event
                 // runs.
-                Pose(h.x, h.y, 0);
+                Pose(healer.x, healer.y, 0);
                 yield return new WaitForSecondsRealtime(0.4f);
-                WalkTo(h, false);
+                WalkTo(healer, false);
                 // At most nine prompts are answered. The loop ends sooner once no prompt is
                 // pending.
                 for (int step = 0; step < 9; step++)
