@@ -172,7 +172,7 @@ namespace DragonWars
         private void PitCamPlace()
         {
             cam.transform.position = pitOrigin + pitPos +
-                (pitShake > 0f ? (Vector3)UnityEngine.Random.insideUnitSphere * pitShake : Vector3.zero);
+                (pitShake > 0f ? UnityEngine.Random.insideUnitSphere * pitShake : Vector3.zero);
             cam.transform.rotation = Quaternion.Euler(pitPitch, pitYaw, 0f);
         }
 

@@ -553,9 +553,8 @@ namespace DragonWars
             if (p.kind == 5 && p.label == "Treasure")
             {
                 p.sub = 9; p.label = "Chest";
-                // The cast to UnityEngine.Object uses Unity's equality, so a destroyed object also
-                // counts as null.
-                if ((UnityEngine.Object)p.marker != (UnityEngine.Object)null) { Destroy(p.marker); p.marker = null; }
+                // Unity's equality makes a destroyed object also count as null.
+                if (p.marker != null) { Destroy(p.marker); p.marker = null; }
                 hotDirty = true;
                 RebuildMinimap();
                 return;
@@ -564,14 +563,14 @@ namespace DragonWars
             placeAt.Remove(p.y * map.width + p.x);
             // Chests are never added to quietPlaces.
             if (p.kind != 5) quietPlaces.Add(p);
-            if ((UnityEngine.Object)p.marker != (UnityEngine.Object)null) { Destroy(p.marker); p.marker = null; }
-            if ((UnityEngine.Object)p.root != (UnityEngine.Object)null)
+            if (p.marker != null) { Destroy(p.marker); p.marker = null; }
+            if (p.root != null)
             {
                 // Chests and clam places lose their whole object. Others keep it and lose only
                 // their text labels.
-                if (p.kind == 5 || (UnityEngine.Object)p.root.GetComponentInChildren<ShellClam>() != (UnityEngine.Object)null)
+                if (p.kind == 5 || p.root.GetComponentInChildren<ShellClam>() != null)
                 { Destroy(p.root); p.root = null; }
-                else foreach (TextMesh tmG in p.root.GetComponentsInChildren<TextMesh>()) if ((UnityEngine.Object)tmG != (UnityEngine.Object)null) Destroy(((Component)tmG).gameObject);
+                else foreach (TextMesh tmG in p.root.GetComponentsInChildren<TextMesh>()) if (tmG != null) Destroy(tmG.gameObject);
             }
             if (say && p.kind == 4) Say("The "+p.label.ToLowerInvariant()+" has nothing more to say.");
             hotDirty = true;
