@@ -371,15 +371,15 @@ namespace DragonWars {
 
             // the Jade Eyes rise into their sockets, the king sees again,
             // the doors open
-            var lp = heroes.Count > 0 ? heroes[heroes.Count / 2].transform.localPosition : new Vector3(7f, 0f, 10f);
-            FilmCam(lp + new Vector3(-2.6f, 1.6f, -3.2f), lp + new Vector3(0.6f, 1.9f, 1.5f), 46f, true);
+            var heroPos = heroes.Count > 0 ? heroes[heroes.Count / 2].transform.localPosition : new Vector3(7f, 0f, 10f);
+            FilmCam(heroPos + new Vector3(-2.6f, 1.6f, -3.2f), heroPos + new Vector3(0.6f, 1.9f, 1.5f), 46f, true);
             yield return FilmSay(null, FilmHeroName() +
                 " holds up the Jade Eyes. In the stone face above, two empty sockets wait.");
             var eyes = new GameObject[2];
             var eyeLights = new Light[2];
             for (int i = 0; i < 2; i++) {
                 eyes[i] = FilmPrim(PrimitiveType.Sphere,
-                    lp + new Vector3(i * 0.3f - 0.15f, 1.5f, 0.5f), Vector3.one * 0.3f, jade, null);
+                    heroPos + new Vector3(i * 0.3f - 0.15f, 1.5f, 0.5f), Vector3.one * 0.3f, jade, null);
                 eyeLights[i] = FilmLight(Vector3.zero, new Color(0.3f, 1f, 0.5f), 8f, 1.2f, false);
                 eyeLights[i].transform.SetParent(eyes[i].transform, false);
             }
@@ -391,13 +391,13 @@ namespace DragonWars {
                     // exactly on its socket. This start point must match the spawn point used
                     // above.
                     eyes[i].transform.localPosition = Vector3.Lerp(
-                        lp + new Vector3(i * 0.3f - 0.15f, 1.5f, 0.5f), sockets[i], p)
+                        heroPos + new Vector3(i * 0.3f - 0.15f, 1.5f, 0.5f), sockets[i], p)
                         + new Vector3(Mathf.Sin(t * 9f + i * 3.1f) * 0.5f,
                             Mathf.Sin(t * Mathf.PI) * 1.5f, 0f) * (1f - p);
                     eyes[i].transform.localScale = Vector3.one * Mathf.Lerp(0.3f, 0.5f, p);
                 }
                 filmLook = (eyes[0].transform.localPosition + eyes[1].transform.localPosition) * 0.5f;
-                filmPos = Vector3.Lerp(lp + new Vector3(-2.6f, 1.6f, -3.2f), new Vector3(5.4f, 5.6f, 12.6f), p);
+                filmPos = Vector3.Lerp(heroPos + new Vector3(-2.6f, 1.6f, -3.2f), new Vector3(5.4f, 5.6f, 12.6f), p);
                 filmFov = Mathf.Lerp(46f, 40f, p);
             });
             Sfx.Play("found", 1f, 0.7f);

@@ -108,14 +108,14 @@ namespace DragonWars
                     t.transform.localPosition = new Vector3(tx, RidgeH(tx, tz), tz);
                     t.transform.localRotation = Quaternion.Euler(0, (float)rng.NextDouble() * 45f, 0);
                 }
-            int br = 0;
+            int lit = 0;
             for (int i = 0; i < 18; i++)                        // cookfires
             {
                 float x = (float)(rng.NextDouble() - 0.5) * 130f, z = 52f + (float)rng.NextDouble() * 70f;
                 Vector3 p = new Vector3(x, RidgeH(x, z) + 0.1f, z);
                 HallFlame(r, p, 4.5f);
                 // Only the first seven cookfires get a light; the rest are flame only.
-                if (br++ < 7) { var l = new GameObject("Cookfire light").AddComponent<Light>(); l.transform.SetParent(r, false); l.transform.localPosition = p + Vector3.up * 3f; l.type = LightType.Point; l.range = 26f; l.intensity = 2.6f; l.color = new Color(1f, 0.5f, 0.2f); pitBraziers.Add(l); }
+                if (lit++ < 7) { var l = new GameObject("Cookfire light").AddComponent<Light>(); l.transform.SetParent(r, false); l.transform.localPosition = p + Vector3.up * 3f; l.type = LightType.Point; l.range = 26f; l.intensity = 2.6f; l.color = new Color(1f, 0.5f, 0.2f); pitBraziers.Add(l); }
             }
             for (int i = -80; i <= 80; i += 4)                          // picket of spears along the crest: dark, ragged
                 PitBox(r, new Vector3(i, RidgeH(i, 58f) + 1.2f, 58f), new Vector3(0.5f, 2.6f + (float)rng.NextDouble() * 0.6f, 0.5f), HallMat(null, new Color(0.3f, 0.2f, 0.1f), 1f, 1f, 0f));
@@ -145,8 +145,8 @@ namespace DragonWars
             }
             // Only the built-in cube mesh is wanted. The throwaway object is destroyed, and its
             // shared mesh feeds every CombineInstance below.
-            GameObject cap = GameObject.CreatePrimitive(PrimitiveType.Cube); Mesh capM = cap.GetComponent<MeshFilter>().sharedMesh;
-                Destroy(cap);
+            GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube); Mesh cubeMesh = cube.GetComponent<MeshFilter>().sharedMesh;
+                Destroy(cube);
             List<CombineInstance> ridge = new List<CombineInstance>(), escort = new List<CombineInstance>(), spearsL = new List<CombineInstance>();
             for (int i = 0; i < 16; i++)                                // sixteen blocks of ranked men, some with spears
             {
@@ -158,14 +158,14 @@ namespace DragonWars
                 var list = i % 3 == 0 ? escort : ridge;     // dark ranks / red ranks
                 // Even blocks carry spears, one on every other column, so 6 per row.
                 bool spears = (i % 2 == 0);
-                for (int rw = 0; rw < 9; rw++)
+                for (int row = 0; row < 9; row++)
                     for (int col = 0; col < 12; col++)
                     {
-                        float x = ox + col * 1.5f, z = oz + rw * 1.7f; float y = RidgeH(x, z);
+                        float x = ox + col * 1.5f, z = oz + row * 1.7f; float y = RidgeH(x, z);
                         // Centred 0.9 up with height 1.8, each man stands on the ground.
-                        list.Add(new CombineInstance { mesh = capM, transform = Matrix4x4.TRS(new Vector3(x, y + 0.9f, z), Quaternion.identity, new Vector3(0.55f, 1.8f, 0.45f)) });
+                        list.Add(new CombineInstance { mesh = cubeMesh, transform = Matrix4x4.TRS(new Vector3(x, y + 0.9f, z), Quaternion.identity, new Vector3(0.55f, 1.8f, 0.45f)) });
                         // The spear spans 0.8 to 4.4 above the ground.
-                        if (spears && col % 2 == 0) spearsL.Add(new CombineInstance { mesh = capM, transform = Matrix4x4.TRS(new Vector3(x + 0.3f, y + 2.6f, z), Quaternion.identity, new Vector3(0.06f, 3.6f, 0.06f)) });
+                        if (spears && col % 2 == 0) spearsL.Add(new CombineInstance { mesh = cubeMesh, transform = Matrix4x4.TRS(new Vector3(x + 0.3f, y + 2.6f, z), Quaternion.identity, new Vector3(0.06f, 3.6f, 0.06f)) });
                     }
             }
             Action3(r, ridge, HallMat(null, new Color(0.5f, 0.1f, 0.09f), 1f, 1f, 0f), "Red ranks");
@@ -219,11 +219,11 @@ namespace DragonWars
             { float sx = i % 2 == 0 ? -1f : 1f, x = sx * (5.5f + (i / 2) * 1.9f), z = 1.0f - (i / 2) * 0.35f;
               HallActor(r, "Ally" + i, blue[i % blue.Length], new Vector3(x, 0, z), sx * -12f, 1.95f); }
             var reds = new[] {"WK_Light_Infantry_A_red", "WK_Spearman_A_red", "WK_Heavy_Infantry_A_red", "WK_Spearman_B_red", "WK_Light_Infantry_B_red", "WK_Archer_B_red"};
-            int cr = 0;
+            int rankNo = 0;
             for (int row = 0; row < 3; row++)                       // ranks of the red men on the slope, as far as the mist
                 for (int i = -4; i <= 4; i++)
                     if (rng.Next(4) != 0) { float x = i * 3.4f + (float)(rng.NextDouble() - 0.5) * 1.2f, z = 56f + row * 4.2f;
-                        HallActor(r, "Rank" + (cr++), reds[rng.Next(reds.Length)], new Vector3(x, RidgeH(x, z), z), 180 + (float)(rng.NextDouble() - 0.5) * 12f, 1.9f); }
+                        HallActor(r, "Rank" + (rankNo++), reds[rng.Next(reds.Length)], new Vector3(x, RidgeH(x, z), z), 180 + (float)(rng.NextDouble() - 0.5) * 12f, 1.9f); }
             for (int i = 0; i < 5; i++)                             // catapults on the slope
                 HallActor(r, "Engine" + i, "WK_Catapult_red", new Vector3(-34f + i * 17f, RidgeH(-34f + i * 17f, 66f), 66f), 180, 3.4f);
             for (int i = 0; i < 7; i++)                             // drilling pairs, sparring

@@ -211,8 +211,8 @@ namespace DragonWars {
             yield return new WaitForSecondsRealtime(0.5f);
             File.AppendAllText(logPath, "beats seen: " + string.Join(",", beatsSeen) + "; reopened: " + beatOpenFlag + "\n");
             // the beats seen travel in the save file.
-            var sv = Capture();
-            File.AppendAllText(logPath, "saved beats: " + (sv.beats == null ? "none" : string.Join(",", sv.beats)) + "\n");
+            var save = Capture();
+            File.AppendAllText(logPath, "saved beats: " + (save.beats == null ? "none" : string.Join(",", save.beats)) + "\n");
             // ban is dropped and dilmun added, so map 72's ban card is due again.
             beatsSeen.Remove("ban");
             beatsSeen.Add("dilmun");
