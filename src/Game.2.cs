@@ -282,7 +282,7 @@ namespace DragonWars
                         for (int xx = 0; xx < map.width; xx++)
                             if (Blocked(xx, yy, 0)) { wx = xx; wy = yy; break; }
                     var wasDungeon = dungeon;
-                    bool wasW = Blocked(wx, wy, 0);
+                    bool wasWall = Blocked(wx, wy, 0);
                     // Cells are stored row-major with three bytes per cell; at width 32, cell
                     // (4,2) starts at (2*32+4)*3 = 204.
                     int idx = (wy * map.width + wx) * 3;
@@ -295,20 +295,20 @@ namespace DragonWars
                     // rebuilt the map.
                     bool overlay = ApplyCellChanges();
                     File.AppendAllText(logPath, "cell change test: cell " + wx + "," + wy
-                        + " wall ahead " + wasW + " -> " + Blocked(wx, wy, 0)
+                        + " wall ahead " + wasWall + " -> " + Blocked(wx, wy, 0)
                         + ", map rebuilt " + (dungeon != wasDungeon)
                         + ", visible " + overlay + "\n");
                 }
                 var p0 = party[0];
                 int lvlBefore = p0.level;
-                bool joined = p0.GainXp(450);
+                bool levelled = p0.GainXp(450);
                 var blurb = new StringBuilder();
                 foreach (var h in party)
                     blurb.Append("\n   " + h.name + (h.companion ? " (companion)" : "") + " lv" + h.level
                         + " hp " + h.health + "/" + h.maxHealth + " str" + h.str + " dex" + h.dex
                         + " pts " + h.charPoints + " items " + h.items.Count);
                 File.AppendAllText(logPath, "party now " + party.Length + ": level " + lvlBefore
-                    + " -> " + p0.level + " (levelled " + joined + ", xp left " + p0.xp + ", points " + p0.charPoints + ")" + blurb + "\n");
+                    + " -> " + p0.level + " (levelled " + levelled + ", xp left " + p0.xp + ", points " + p0.charPoints + ")" + blurb + "\n");
                 state = State.Explore; sheetOpen = false;
                 yield return new WaitForSecondsRealtime(0.4f);
                 yield return Shot("15_companions");
@@ -322,20 +322,19 @@ namespace DragonWars
             {
                 state = State.Explore; SetPaused(false); sheetOpen = false;
                 LoadMap(1, -1, -1);
-                // evId holds the found column here and cy the row; the event number searched for
-                // is 0x07.
-                int evId = -1, cy = -1;
-                for (int y = 0; y < map.height && evId < 0; y++)
+                // cx and cy hold the found cell; the event number searched for is 0x07.
+                int cx = -1, cy = -1;
+                for (int y = 0; y < map.height && cx < 0; y++)
                     for (int x = 0; x < map.width; x++)
-                        if (map.Byte2(x, y) == 0x07) { evId = x; cy = y; break; }
+                        if (map.Byte2(x, y) == 0x07) { cx = x; cy = y; break; }
                 // Each pass reloads map 1 and takes the first event-7 cell still there, so the
                 // loop ends early once none are left.
-                if (evId < 0) { File.AppendAllText(logPath, "ambush test: no event-7 cell left on this map\n"); break; }
+                if (cx < 0) { File.AppendAllText(logPath, "ambush test: no event-7 cell left on this map\n"); break; }
                 // Health and stun are refilled so each ambush starts from full.
                 foreach (var hh in party) { hh.health = hh.maxHealth; hh.stun = hh.maxStun; }
-                gx = evId; gy = cy; targetPos = EyePos(gx, gy);
+                gx = cx; gy = cy; targetPos = EyePos(gx, gy);
                 cam.transform.position = targetPos;
-                RunStepScript(evId, cy, 0);
+                RunStepScript(cx, cy, 0);
                 float w = 0;
                 bool fought = false;
                 // Runs for at most 90 unscaled seconds, answering prompts and switching autoFight
@@ -351,8 +350,8 @@ namespace DragonWars
                     { sh.KeyAnswer = 0x8D; sh.Release(); }
                     yield return null;
                 }
-                File.AppendAllText(logPath, "ambush test " + i + ": cell " + evId + "," + cy + " fought=" + fought
-                    + " event byte now " + map.Byte2(evId, cy) + " (0 = used up), state " + state + ", " + w.ToString("0.0") + "s\n");
+                File.AppendAllText(logPath, "ambush test " + i + ": cell " + cx + "," + cy + " fought=" + fought
+                    + " event byte now " + map.Byte2(cx, cy) + " (0 = used up), state " + state + ", " + w.ToString("0.0") + "s\n");
             }
             state = State.Explore; SetPaused(false); sheetOpen = false;
             // Out to the sea on the overworld.
