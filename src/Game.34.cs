@@ -141,21 +141,21 @@ namespace DragonWars
         private GameObject PitRock(string prefix, Vector3 p, float scale, float yaw,
             Transform parent, float sink)
         {
-            List<GameObject> made = new List<GameObject>();
+            List<GameObject> prefabs = new List<GameObject>();
             foreach (GameObject pr in Resources.LoadAll<GameObject>("Finale/Nature"))
             {
                 if (pr.name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
                     && pr.name.IndexOf("Desert", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    made.Add(pr);
+                    prefabs.Add(pr);
                 }
             }
 
-            GameObject o = made.Count > 0
-                ? Instantiate(made[(int)(Mathf.Abs(p.x * 7.3f + p.z * 3.1f) + 0.5f) % made.Count], parent)
+            GameObject o = prefabs.Count > 0
+                ? Instantiate(prefabs[(int)(Mathf.Abs(p.x * 7.3f + p.z * 3.1f) + 0.5f) % prefabs.Count], parent)
                 : GameObject.CreatePrimitive(prefix.StartsWith("Rock") || prefix.StartsWith("Pebble")
                     ? PrimitiveType.Sphere : PrimitiveType.Capsule);
-            if (made.Count == 0)
+            if (prefabs.Count == 0)
             {
                 Destroy(o.GetComponent<Collider>());
                 o.transform.SetParent(parent, false);
@@ -274,8 +274,8 @@ namespace DragonWars
                 }
 
                 // Never placed below height 0.
-                float hp = Mathf.Max(0f, PitTerrain(ax, az));
-                PitRock(i % 4 == 0 ? "Pebble_Round" : "Rock_Medium", new Vector3(ax, hp, az),
+                float ground = Mathf.Max(0f, PitTerrain(ax, az));
+                PitRock(i % 4 == 0 ? "Pebble_Round" : "Rock_Medium", new Vector3(ax, ground, az),
                     (0.7f + (float)r.NextDouble() * 2.2f) * size, (float)r.NextDouble() * 360f, root, 0.2f);
             }
 
@@ -290,8 +290,8 @@ namespace DragonWars
                     continue;
                 }
 
-                float th = Mathf.Max(0f, PitTerrain(ax, az));
-                PitRock(i % 3 == 0 ? "TwistedTree" : "DeadTree", new Vector3(ax, th, az),
+                float ground = Mathf.Max(0f, PitTerrain(ax, az));
+                PitRock(i % 3 == 0 ? "TwistedTree" : "DeadTree", new Vector3(ax, ground, az),
                     (6f + (float)r.NextDouble() * 5f) * size, (float)r.NextDouble() * 360f, root, 0.05f);
             }
         }
@@ -301,7 +301,7 @@ namespace DragonWars
         // The named figures round the court, a ring of guards and a crowd beyond them.
         private void PitPopulate(Transform root)
         {
-            System.Random pr = new System.Random(11);
+            System.Random crowdRng = new System.Random(11);
             PitNpc[] named = new PitNpc[]
             {
                 new PitNpc { name = "Marrow", role = Scenery.Role.Priest },
@@ -479,8 +479,8 @@ namespace DragonWars
             // index, so a skip does not change the others.
             for (int i = 0; i < extra; i++)
             {
-                float ang = (float)pr.NextDouble() * Mathf.PI * 2f;
-                float dist = 17.5f + (float)pr.NextDouble() * 14f;
+                float ang = (float)crowdRng.NextDouble() * Mathf.PI * 2f;
+                float dist = 17.5f + (float)crowdRng.NextDouble() * 14f;
                 float ax = Mathf.Sin(ang) * dist;
                 float az = Mathf.Cos(ang) * dist;
                 if (az < -12f && Mathf.Abs(ax) < 8.5f)
@@ -490,7 +490,7 @@ namespace DragonWars
 
                 int seed = 500 + i * 3;
                 PitPerson(root, new Vector3(ax, 0f, az), Vector3.zero, seed,
-                    poses[pr.Next(poses.Length)], null);
+                    poses[crowdRng.Next(poses.Length)], null);
             }
         }
 
