@@ -161,13 +161,13 @@ namespace DragonWars
             Box(new Rect(mm.x - 6, mm.y - 6, mm.width + 12, mm.height + 12));
             // The chart texture has a 9-cell margin on every side, so the 15-cell window around
             // the party never samples outside it.
-            int pad = map.width + 18;
-            int api_h = map.height + 18;
+            int padW = map.width + 18;
+            int padH = map.height + 18;
             int view = 7;
             int span = 2 * view + 1;
             GUI.DrawTextureWithTexCoords(mm, miniTex,
-                new Rect((gx + 9 - view) / (float)pad, 1 - (gy + 9 + view + 1) / (float)api_h,
-                         span / (float)pad, span / (float)api_h));
+                new Rect((gx + 9 - view) / (float)padW, 1 - (gy + 9 + view + 1) / (float)padH,
+                         span / (float)padW, span / (float)padH));
             DrawFinaleBeacon(mm);
             // Hover readout: the cell under the pointer on the chart.
             if (mm.Contains(Event.current.mousePosition) && !journalOpen && !sheetOpen)
@@ -359,13 +359,12 @@ namespace DragonWars
                 // List.Sort is not stable, so the original position is the last tiebreak and equal
                 // items keep their relative order.
                 for (int i = 0; i < h.items.Count; i++) order[h.items[i]] = i;
-                Hero hh = h;
                 var sorted = new List<Item>(h.items);
                 sorted.Sort((a, b) =>
                 {
                     // The arguments are swapped so equipped items (true) sort before unequipped
                     // ones.
-                    int c = IsEquipped(hh, b).CompareTo(IsEquipped(hh, a));
+                    int c = IsEquipped(h, b).CompareTo(IsEquipped(h, a));
                     if (c == 0) c = SortRank(a).CompareTo(SortRank(b));
                     if (c == 0 && a.isArmor && b.isArmor) c = a.ArmorSlot.CompareTo(b.ArmorSlot);
                     if (c == 0) c = string.Compare(a.Title, b.Title, StringComparison.OrdinalIgnoreCase);
@@ -440,10 +439,10 @@ namespace DragonWars
             while (true)
             {
                 Item best = null;
-                int bw = -1;
+                int bestHero = -1;
                 // Starting at 0.01 means a weapon must beat bare fists by more than that to be
                 // handed out at all.
-                float bv = 0.01f;
+                float bestGain = 0.01f;
                 foreach (Item it in weapons)
                 {
                     if (dest.ContainsKey(it)) continue;
@@ -452,13 +451,13 @@ namespace DragonWars
                         if (armed[i] || !party[i].Alive || !FitsPack(i)) continue;
                         // Casters gain less from a weapon.
                         float v = (WeaponScore(it, party[i]) - WeaponScore(Items.Fists, party[i])) * (party[i].maxPower > 0 ? 0.6f : 1f);
-                        if (v > bv) { bv = v; best = it; bw = i; }
+                        if (v > bestGain) { bestGain = v; best = it; bestHero = i; }
                     }
                 }
                 if (best == null) break;
-                take(best, bw);
-                weaponWinner[best] = bw;
-                armed[bw] = true;
+                take(best, bestHero);
+                weaponWinner[best] = bestHero;
+                armed[bestHero] = true;
                 wMoved++;
             }
             // Armour: each slot's best pieces to the front rank first.
