@@ -258,47 +258,46 @@ namespace DragonWars
 
             // Seeded with the map id, so the army stands in the same places every time the scene
             // is built.
-            System.Random ga = new System.Random(FinalBattleMapId);
-            string[] togList = new[] { "orc_01", "orc_02", "goblin_01", "Goblin_5", "Goblin_6", "skeleton_01", "Goblin_2" };   // the clan models of the middle
-            int gri = 0;
-            for (int rw = 0; rw < 40; rw++)
+            System.Random armyRng = new System.Random(FinalBattleMapId);
+            string[] clanModels = new[] { "orc_01", "orc_02", "goblin_01", "Goblin_5", "Goblin_6", "skeleton_01", "Goblin_2" };   // the clan models of the middle
+            int soldierNo = 0;
+            for (int row = 0; row < 40; row++)
             {
-                float along = rw * 4.2f;
+                float along = row * 4.2f;
                 for (int q = 0; q < 26; q++)
                 {
                     // Columns centred on zero: (q - 12.5) * 3.6, so q = 0 sits at -45 and q = 25
                     // at +45, each jittered by up to ±0.7.
-                    float x = (q - 12 - 0.5f) * 3.6f + ((float)ga.NextDouble() - 0.5f) * 1.4f;
-                    float z = 22f + along + ((float)ga.NextDouble() - 0.5f) * 1.4f;
+                    float x = (q - 12 - 0.5f) * 3.6f + ((float)armyRng.NextDouble() - 0.5f) * 1.4f;
+                    float z = 22f + along + ((float)armyRng.NextDouble() - 0.5f) * 1.4f;
                     // Keeps the middle lane clear. Columns 11 to 14 sit at x = ±1.8 and ±5.4 (±0.7
                     // jitter), always inside 7. Rows 11 on start at z = 68.2, so the lane opens
                     // from there.
                     if (Mathf.Abs(x) < 7f && z > 66f) continue;   // keeps the middle lane clear
                     Vector3 at = new Vector3(x, 0f, z);
-                    float tss = (float)ga.NextDouble() * 3f;   // they do not arrive together
+                    float startDelay = (float)armyRng.NextDouble() * 3f;   // they do not arrive together
                     // THE MIDDLE: the front rows get the clan models
-                    if (rw < 9 && q >= 6 && q < 20)
+                    if (row < 9 && q >= 6 && q < 20)
                     {
                         // Counted before the model is known to load, so every key is unique even
                         // when a load fails and a capsule takes its place.
-                        int win = gri++;
-                        string mk = "S" + win;
-                        GameObject mo = HallActor(root, mk, togList[(rw * 3 + q) % togList.Length], at, 180f + ((float)ga.NextDouble() - 0.5f) * 40f, 1.9f + (float)ga.NextDouble() * 0.5f);
-                        if (mo != null)
+                        string modelKey = "S" + soldierNo++;
+                        GameObject model = HallActor(root, modelKey, clanModels[(row * 3 + q) % clanModels.Length], at, 180f + ((float)armyRng.NextDouble() - 0.5f) * 40f, 1.9f + (float)armyRng.NextDouble() * 0.5f);
+                        if (model != null)
                         {
                             // Renderers named for the second and third levels of detail are
                             // switched off, so only the base mesh shows.
-                            foreach (Renderer rrr in mo.GetComponentsInChildren<Renderer>(true)) { string nm = rrr.name.ToLowerInvariant(); if (nm.EndsWith("lod1") || nm.EndsWith("lod2")) rrr.enabled = false; }
-                            FoeModel mfm; hallModels.TryGetValue(mk, out mfm);
-                            gemArmy.Add(new GemSoldier { t = mo.transform, delay = tss, fm = mfm });
+                            foreach (Renderer rend in model.GetComponentsInChildren<Renderer>(true)) { string rendName = rend.name.ToLowerInvariant(); if (rendName.EndsWith("lod1") || rendName.EndsWith("lod2")) rend.enabled = false; }
+                            FoeModel modelFm; hallModels.TryGetValue(modelKey, out modelFm);
+                            gemArmy.Add(new GemSoldier { t = model.transform, delay = startDelay, fm = modelFm });
                             // Skips the capsule. A model that failed to load falls through and
                             // gets one instead.
                             continue;
                         }
                     }
-                    // Every ninth (rw + q) body takes the glowing material.
-                    GameObject body = GemBox(root, PrimitiveType.Capsule, at + new Vector3(0, 0.9f, 0), new Vector3(0.55f, 0.9f, 0.55f), (rw + q) % 9 == 0 ? eye : gob);
-                    gemArmy.Add(new GemSoldier { t = body.transform, delay = tss });
+                    // Every ninth (row + q) body takes the glowing material.
+                    GameObject body = GemBox(root, PrimitiveType.Capsule, at + new Vector3(0, 0.9f, 0), new Vector3(0.55f, 0.9f, 0.55f), (row + q) % 9 == 0 ? eye : gob);
+                    gemArmy.Add(new GemSoldier { t = body.transform, delay = startDelay });
                 }
             }
             // NAMTAR, upright at his own spot.
@@ -353,17 +352,17 @@ namespace DragonWars
             }
             // Her fire stream (a beam of her own making, as on the dragon mount)
             Material hot = new Material(Shader.Find("Sprites/Default")) { color = new Color(1f, 0.85f, 0.5f, 0.95f) };
-            Material eye2 = new Material(Shader.Find("Sprites/Default")) { color = new Color(1f, 0.4f, 0.1f, 0.4f) };
+            Material outerGlow = new Material(Shader.Find("Sprites/Default")) { color = new Color(1f, 0.4f, 0.1f, 0.4f) };
             gemBeam = GemBox(root, PrimitiveType.Cylinder, Vector3.zero, Vector3.one, hot);
-            gemBeamOuter = GemBox(root, PrimitiveType.Cylinder, Vector3.zero, Vector3.one, eye2);
+            gemBeamOuter = GemBox(root, PrimitiveType.Cylinder, Vector3.zero, Vector3.one, outerGlow);
             gemBeam.SetActive(false); gemBeamOuter.SetActive(false);
             // Her mouth fire, and the worm's: her stream is positioned at her head every frame, aimed by her pose.
             gemMouthFire = PitEmitter(root, gemQueenPos, 0.6f, 0f, new Vector2(2.5f, 6f), new Vector2(0.8f, 1.6f), 26f,
                 PitGrad(new Color(1f, 0.95f, 0.6f), new Color(1f, 0.5f, 0.1f), new Color(0.4f, 0.05f, 0.02f), 0.9f), 0f, false);
-            ParticleSystem.ShapeModule sha = gemMouthFire.shape; sha.angle = 14f; sha.rotation = new Vector3(32f, 0f, 0f);
+            ParticleSystem.ShapeModule mouthShape = gemMouthFire.shape; mouthShape.angle = 14f; mouthShape.rotation = new Vector3(32f, 0f, 0f);
             gemNamtarFire = PitEmitter(root, GemNamtarAt + new Vector3(0, 0.2f, 0), 0.9f, 0f, new Vector2(1.4f, 3.2f), new Vector2(0.8f, 1.6f), 4.5f,
                 PitGrad(new Color(1f, 0.9f, 0.5f), new Color(1f, 0.45f, 0.1f), new Color(0.3f, 0.04f, 0.02f), 0.9f), -0.02f, false);
-            ParticleSystem.ShapeModule shb = gemNamtarFire.shape; shb.angle = 10f;
+            ParticleSystem.ShapeModule namtarShape = gemNamtarFire.shape; namtarShape.angle = 10f;
             // The gathering's light, and the scripted camera at hall scale
             cam.backgroundColor = new Color(0.10f, 0.04f, 0.03f);
             // A STILL camera for the wait
@@ -386,8 +385,8 @@ namespace DragonWars
                 // The glow sits 24 toward the hold camera and 16 up. With her at (0, 150, 60) and
                 // the camera at (0, 2.2, -40) it lands near (0, 146.1, 46.6). Closer than 1 unit,
                 // it falls back to straight behind.
-                Vector3 gb = hallHoldPos - gemQueenPos; if (gb.sqrMagnitude < 1f) gb = Vector3.back;
-                gemQueenLight.transform.localPosition = gemQueenPos + gb.normalized * 24f + Vector3.up * 16f;
+                Vector3 toCam = hallHoldPos - gemQueenPos; if (toCam.sqrMagnitude < 1f) toCam = Vector3.back;
+                gemQueenLight.transform.localPosition = gemQueenPos + toCam.normalized * 24f + Vector3.up * 16f;
             }
             if (gemMouthFire != null)
             {
