@@ -272,18 +272,18 @@ namespace DragonWars
                 // Exponential approach rather than a fixed-time tween. Each frame closes
                 // dt*filmEase of the gap, so at 60 fps with filmEase 2.2 that is about 3.7% per
                 // frame, and the camera never quite lands unless a cut snaps it.
-                Vector3 tp = filmCutNow ? filmPos :
+                Vector3 eased = filmCutNow ? filmPos :
                     Vector3.Lerp(cur, filmPos, Mathf.Clamp01(dt * filmEase));
                 // Ease any subtitle tilt in and out so it reads as a camera
                 // choice, not a half-second snap.
                 filmCapTilt = Mathf.MoveTowards(filmCapTilt,
                     filmCap != null ? 1f : 0f, dt * 1.5f);
-                Vector3 lk = filmLook - tp;
+                Vector3 look = filmLook - eased;
                 // LookRotation needs a non-zero direction, so a look point sitting on the camera
                 // falls back to forward.
-                if (lk.sqrMagnitude < 0.0001f) lk = Vector3.forward;
+                if (look.sqrMagnitude < 0.0001f) look = Vector3.forward;
                 // A nod toward the eye line while a subtitle is up.
-                Quaternion tr = Quaternion.LookRotation(lk)
+                Quaternion tr = Quaternion.LookRotation(look)
                     * Quaternion.Euler(filmFovNow * 0.14f * filmCapTilt, 0f, 0f);
                 filmRot = filmCutNow ? tr :
                     Quaternion.Slerp(filmRot, tr,
@@ -294,22 +294,22 @@ namespace DragonWars
                 filmCutNow = false;
                 // Shake is a random offset up to filmShake in any direction. It decays by 0.25 per
                 // second below, so a shake of 0.5 dies out in 2 s.
-                Vector3 sh = filmShake > 0.0005f ? Random.insideUnitSphere * filmShake : Vector3.zero;
-                cam.transform.position = filmBase + tp + sh;
+                Vector3 shake = filmShake > 0.0005f ? Random.insideUnitSphere * filmShake : Vector3.zero;
+                cam.transform.position = filmBase + eased + shake;
                 cam.transform.rotation = filmRot;
                 cam.fieldOfView = filmFovNow;
                 // The base position is stored without the shake offset, so the jitter never feeds
                 // back into the eased path.
-                targetPos = filmBase + tp;          // keep the base honest
+                targetPos = filmBase + eased;          // keep the base honest
                 filmShake = Mathf.MoveTowards(filmShake, 0f, dt * 0.25f);
                 filmBars = Mathf.MoveTowards(filmBars, 1f, dt * 1.6f);
                 filmWhite = Mathf.MoveTowards(filmWhite, 0f, dt * 1.1f);
 
-                float tn = Time.unscaledTime;
+                float now = Time.unscaledTime;
                 for (int i = 0; i < filmFlicker.Count; i++)
                     if (filmFlicker[i] != null)
                         filmFlicker[i].intensity = filmFlickerBase[i] *
-                            (0.78f + Mathf.PerlinNoise(tn * 4.5f + i * 3.1f, 0.4f) * 0.44f);
+                            (0.78f + Mathf.PerlinNoise(now * 4.5f + i * 3.1f, 0.4f) * 0.44f);
                 yield return null;
             }
         }
@@ -439,11 +439,11 @@ namespace DragonWars
                 capSt.normal.textColor = new Color(0.95f, 0.92f, 0.85f);
                 float w = 900f;
                 // Measured at the same width the caption label is drawn with, so wrapping matches.
-                float th = capSt.CalcHeight(new GUIContent(filmCap), w - 48f);
+                float textH = capSt.CalcHeight(new GUIContent(filmCap), w - 48f);
                 // Panel height is the text plus 30, 30 more for a speaker name and 24 more for the
                 // "go on" prompt.
-                float pw = th + (filmWho != null ? 60f : 30f) + (filmCapHold ? 24f : 0f);
-                var panel = new Rect(640f - w * 0.5f, 652f - pw, w, pw);
+                float panelH = textH + (filmWho != null ? 60f : 30f) + (filmCapHold ? 24f : 0f);
+                var panel = new Rect(640f - w * 0.5f, 652f - panelH, w, panelH);
                 GUI.color = new Color(0.04f, 0.03f, 0.05f, 0.84f);
                 GUI.DrawTexture(panel, white);
                 GUI.color = new Color(0.85f, 0.65f, 0.3f, 0.9f);
@@ -459,7 +459,7 @@ namespace DragonWars
                     GUI.Label(new Rect(panel.x, y, w, 30), filmWho, who);
                     y += 32f;
                 }
-                GUI.Label(new Rect(panel.x + 24f, y, w - 48f, th + 6f),
+                GUI.Label(new Rect(panel.x + 24f, y, w - 48f, textH + 6f),
                           filmCap.Substring(0, FilmShown()), capSt);
                 // The prompt appears only once typing is done, and blinks on for 0.95 s of every
                 // 1.4 s.
