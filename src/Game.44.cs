@@ -199,7 +199,7 @@ namespace DragonWars
             int n = Mathf.Clamp((int)vm.R[31], 1, 7);
             for (int m = 0; m < n; m++)
             {
-                var db = new List<string>();
+                var itemNames = new List<string>();
                 for (int q = 0; q < ItemSlots; q++)
                 {
                     int o = m*MemberSize + ItemOff + q*ItemSize;
@@ -209,11 +209,11 @@ namespace DragonWars
                     {
                         var r = new byte[ItemSize];
                         Array.Copy(vm.PartyMem, o, r, 0, ItemSize);
-                        db.Add(RecordName(r, 0));
+                        itemNames.Add(RecordName(r, 0));
                     }
                 }
                 // Keyed by name, so a later member with the same name replaces the earlier one.
-                snap[MemberName(vm.PartyMem, m*MemberSize)] = new KeyValuePair<long, List<string>>(GetU32(vm.PartyMem, m*MemberSize + GoldOff), db);
+                snap[MemberName(vm.PartyMem, m*MemberSize)] = new KeyValuePair<long, List<string>>(GetU32(vm.PartyMem, m*MemberSize + GoldOff), itemNames);
             }
             return snap;
         }
@@ -249,27 +249,27 @@ namespace DragonWars
                     // A member missing from the last look has newly joined; their changes were
                     // their own.
                     if (!shopSnap.TryGetValue(kv.Key, out was)) continue;   // newly joined; changes were their own
-                    long gd = kv.Value.Key - was.Key;
+                    long goldDiff = kv.Value.Key - was.Key;
                     // These are multiset differences, each removal taking one copy. Before [Rope,
                     // Rope] and now [Rope] gives gone = [Rope].
-                    var new_ = new List<string>(kv.Value.Value);
-                    foreach (string i in was.Value) new_.Remove(i);
+                    var gained = new List<string>(kv.Value.Value);
+                    foreach (string i in was.Value) gained.Remove(i);
                     var gone = new List<string>(was.Value);
                     foreach (string i in kv.Value.Value) gone.Remove(i);
                     string said = null; bool coin = false;
                     // A purchase means items were gained, none lost, and gold went down. Only the
                     // first new item is named.
-                    if (new_.Count > 0 && gone.Count == 0 && gd < 0)
-                    { said = kv.Key + " bought the " + ShopItemName(new_[0]) + " for " + (-gd) + " gold."; coin = true; }
-                    else if (gone.Count > 0 && new_.Count == 0 && gd > 0)
-                    { said = kv.Key + " sold the " + ShopItemName(gone[0]) + " for " + gd + " gold."; coin = true; }
-                    else if (gd == 0 && new_.Count > 0 != gone.Count > 0 &&
+                    if (gained.Count > 0 && gone.Count == 0 && goldDiff < 0)
+                    { said = kv.Key + " bought the " + ShopItemName(gained[0]) + " for " + (-goldDiff) + " gold."; coin = true; }
+                    else if (gone.Count > 0 && gained.Count == 0 && goldDiff > 0)
+                    { said = kv.Key + " sold the " + ShopItemName(gone[0]) + " for " + goldDiff + " gold."; coin = true; }
+                    else if (goldDiff == 0 && gained.Count > 0 != gone.Count > 0 &&
                              Time.unscaledTime - chestNoticedAt > 1f)
                     {
-                        string wl = sh.SeenSoFar().ToLowerInvariant();
-                        bool into = wl.Contains("chest") || wl.Contains("who will get loot");
-                        if (new_.Count > 0)
-                            said = kv.Key + (into ? " takes the " : " gets the ") + new_[0].Replace("@", "").Replace("$", "").Trim() + (into ? " out of the chest." : ".");
+                        string seenLow = sh.SeenSoFar().ToLowerInvariant();
+                        bool into = seenLow.Contains("chest") || seenLow.Contains("who will get loot");
+                        if (gained.Count > 0)
+                            said = kv.Key + (into ? " takes the " : " gets the ") + gained[0].Replace("@", "").Replace("$", "").Trim() + (into ? " out of the chest." : ".");
                         else
                             said = kv.Key + (into ? " puts the " + gone[0].Replace("@", "").Replace("$", "").Trim() + " in the chest." : " gives up the " + gone[0].Replace("@", "").Replace("$", "").Trim() + ".");
                     }

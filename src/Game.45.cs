@@ -36,7 +36,7 @@ namespace DragonWars
             if (id == null) { return null; }
             // One drawing per ROLE, shared everywhere the role appears, but a figure standing in the
             // scenery wins: the key is the role plus that figure's model name.
-            Speaker s; string nk = null;
+            Speaker s; string figureModel = null;
             if (scriptPlace != null && scriptPlace.root != null) {
                 Scenery.Folk f = scriptPlace.root.GetComponentInChildren<Scenery.Folk>(true);
                 if (f != null) {
@@ -44,18 +44,18 @@ namespace DragonWars
                     // fewer words give no figure key.
                     string[] parts = f.gameObject.name.Split(' ');                          // "Folk NPC_Guard SK_NPC_Base_000 Broadsword"
                     if (parts.Length >= 3 && (parts[2].StartsWith("NPC_") || parts[2].StartsWith("SK_NPC")
-                                           || parts[2].StartsWith("WK_") || parts[2].StartsWith("BRB_"))) { nk = parts[2]; }
+                                           || parts[2].StartsWith("WK_") || parts[2].StartsWith("BRB_"))) { figureModel = parts[2]; }
                 }
             }
-            if (nk != null) {
+            if (figureModel != null) {
                 // Example key "guard:NPC_Guard": the same role over different scene figures gets
                 // separate cached portraits.
-                string key = id + ":" + nk;
+                string key = id + ":" + figureModel;
                 if (!speakers.TryGetValue(key, out s)) {
                     s = new Speaker { name = role, look = Look(role, col, kind, size) };
                     s.art = ProceduralArt.MonsterPortrait(s.look);
                     try {
-                        Texture2D e = Scenery.Portrait(Scenery.Role.Merchant, "", 0, nk);
+                        Texture2D e = Scenery.Portrait(Scenery.Role.Merchant, "", 0, figureModel);
                         if (e != null) { s.art = e; }
                     } catch (Exception ex) { Debug.LogWarning("[Portrait] " + ex.Message); }
                     // Cached even when the lookup threw, so the fallback drawing is kept and the
@@ -144,29 +144,29 @@ namespace DragonWars
                 foreach (KeyValuePair<string, byte[]> k in itemTemplates) { if (k.Key.Replace(" ", "").ToLowerInvariant() == w) { raw = k.Value; break; } }
                 if (raw == null) { return; }
             }
-            Item wnd = ItemFromRecord(raw, 0);
-            if (wnd == null) { return; }
-            stats = wnd.Blurb;
+            Item wareItem = ItemFromRecord(raw, 0);
+            if (wareItem == null) { return; }
+            stats = wareItem.Blurb;
             // whose pack is it going into?
             Match wm = WhoHas.Match(text);
             // Blank names are skipped since an empty name would match any text; the first party
             // member whose name appears wins.
             Hero who = wm.Success ? Array.Find(party, (Hero p) => p.name.Trim().Length > 0 && wm.Groups[1].Value.IndexOf(p.name.Trim(), StringComparison.Ordinal) >= 0) : null;
             if (who == null) { return; }
-            if (wnd.isWeapon) {
+            if (wareItem.isWeapon) {
                 // Compares average damage: a 2-8 weapon against a 1-4 one gives "+2.5". Reads
                 // who.Weapon, so the hero is expected to hold one.
-                float d = (wnd.dmin + wnd.dmax) * 0.5f - (who.Weapon.dmin + who.Weapon.dmax) * 0.5f;
+                float d = (wareItem.dmin + wareItem.dmax) * 0.5f - (who.Weapon.dmin + who.Weapon.dmax) * 0.5f;
                 stats += "   " + (d >= 0 ? "+" : "") + d.ToString("0.#") + " vs " + who.Weapon.Title;
                 // A 0.05 band keeps near-equal weapons in the neutral colour.
                 col = d > 0.05f ? new Color(0.55f, 0.9f, 0.55f) : (d < -0.05f ? new Color(0.95f, 0.6f, 0.5f) : col);
                 // Too little strength turns the line red whatever the damage.
-                if (who.str < wnd.strReq) { stats += "  (too heavy)"; col = new Color(0.95f, 0.6f, 0.5f); }
-            } else if (wnd.isArmor) {
-                Item cur = who.WornIn(wnd.ArmorSlot);
+                if (who.str < wareItem.strReq) { stats += "  (too heavy)"; col = new Color(0.95f, 0.6f, 0.5f); }
+            } else if (wareItem.isArmor) {
+                Item cur = who.WornIn(wareItem.ArmorSlot);
                 // An empty slot counts as 0, shown as "no" plus the slot name.
-                int da = wnd.ac - (cur != null ? cur.ac : 0);
-                stats += "   " + (da >= 0 ? "+" : "") + da.ToString() + " vs " + (cur != null ? cur.Title : "no " + Item.SlotNames[wnd.ArmorSlot]);
+                int da = wareItem.ac - (cur != null ? cur.ac : 0);
+                stats += "   " + (da >= 0 ? "+" : "") + da.ToString() + " vs " + (cur != null ? cur.Title : "no " + Item.SlotNames[wareItem.ArmorSlot]);
                 col = da > 0 ? new Color(0.55f, 0.9f, 0.55f) : (da < 0 ? new Color(0.95f, 0.6f, 0.5f) : col);
             }
         }

@@ -283,8 +283,8 @@ namespace DragonWars {
                 for (int k = 0; k < mobs.Count; k++) {
                     // Minions alternate sides and step outward in pairs: k 0..3 give x -4.2, 4.2,
                     // -5.7, 5.7.
-                    float ang = (k % 2 == 0 ? -1f : 1f) * (4.2f + 1.5f * (k / 2));
-                    var at = spot + new Vector3(ang, 0, -.8f);
+                    float sideX = (k % 2 == 0 ? -1f : 1f) * (4.2f + 1.5f * (k / 2));
+                    var at = spot + new Vector3(sideX, 0, -.8f);
                     FoeModel fm2; List<Material> mats2;
                     var mob = PitMakeBody(out fm2, out mats2, 3.2f, mobs[k]);
                     // Starts 2 below its mark, matching the lerp start of minionRise - 3.7 used

@@ -303,7 +303,7 @@ namespace DragonWars
             Sfx.Play("splat", 0.9f, 0.8f);
         }
 
-        private IEnumerator NergalBite(int hi)
+        private IEnumerator NergalBite(int heroIndex)
         {
             this.nergalSkip = false;
             if (!this.hallHold)
@@ -338,8 +338,8 @@ namespace DragonWars
             };
             UnityEngine.Vector3 spot = new UnityEngine.Vector3(0f, 0f, 17.2f);
             UnityEngine.Vector3 start = new UnityEngine.Vector3(0f, 0f, 4.8f);
-            // hi % 6 keeps any hero index inside the model list.
-            GameObject vol = this.HallActor(this.hallRoot.transform, "Volunteer", models[hi % models.Length], start, 0f, 1.85f);
+            // heroIndex % 6 keeps any hero index inside the model list.
+            GameObject vol = this.HallActor(this.hallRoot.transform, "Volunteer", models[heroIndex % models.Length], start, 0f, 1.85f);
             this.nergalVol = vol;
             Transform vt = (vol != null) ? vol.transform : null;
             FoeModel vfm = null;
