@@ -84,11 +84,11 @@ namespace DragonWars
                     // counts as unreachable.
                     if (IsSplash(nx, ny)) continue;
                     // a cell holding an event costs extra unless it is the goal
-                    int Cost = 10 + (map.Byte2(nx, ny) != 0 && (nx != goalX || ny != goalY) ? 250 : 0);
+                    int stepCost = 10 + (map.Byte2(nx, ny) != 0 && (nx != goalX || ny != goalY) ? 250 : 0);
                     // A step costs 10, or 260 onto an event cell that is not the goal. With no
                     // goal (-1, -1), three steps whose last lands on an event cost 10 + 10 + 260 =
                     // 280.
-                    int nd = d + Cost, ni = ny * w + nx;
+                    int nd = d + stepCost, ni = ny * w + nx;
                     if (nd < dist[ni]) { dist[ni] = nd; from[ni] = dir; q.Add((long)nd << 32 | (uint)ni); }
                 }
             }
@@ -288,10 +288,10 @@ namespace DragonWars
                 if (steps > 9) continue;
                 if (p.kind == 6) continue;          // edge steps are for walking
                 // a place in front of the party wins close ties
-                int gxs = p.x - gx, gys = p.y - gy;
+                int offX = p.x - gx, offY = p.y - gy;
                 // A positive dot product of the offset with the facing vector means the place lies
                 // in the half-plane ahead of the party.
-                bool inFront = gxs * Dx[dir] + gys * Dy[dir] > 0;
+                bool inFront = offX * Dx[dir] + offY * Dy[dir] > 0;
                 // The 12-point bonus for being in front is worth more than one step. Three steps
                 // ahead score 30 - 12 = 18, which beats two steps behind at 20.
                 int adjusted = steps * 10 - (inFront ? 12 : 0);
@@ -315,7 +315,7 @@ namespace DragonWars
             GUIStyle b = bold;
             // bold is a shared style changed in place below, so its colour and alignment are saved
             // here and put back at the end.
-            Color ic = b.normal.textColor; TextAnchor ia = b.alignment;
+            Color savedColor = b.normal.textColor; TextAnchor savedAlign = b.alignment;
             // The width allows about 9.2 pixels per character plus room for the key cap. A
             // 30-character hint comes to 396.
             float w = Mathf.Clamp(text.Length * 9.2f + (walking ? 40f : 120f), 280f, 800f);
@@ -336,7 +336,7 @@ namespace DragonWars
             }
             b.alignment = TextAnchor.MiddleLeft; b.normal.textColor = col;
             GUI.Label(new Rect(textX, r.y, r.xMax - textX - 8, r.height), text, b);
-            b.normal.textColor = ic; b.alignment = ia;
+            b.normal.textColor = savedColor; b.alignment = savedAlign;
         }
 
         // The same things on screen: a clickable area over everything worth walking to.

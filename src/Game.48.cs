@@ -146,11 +146,11 @@ namespace DragonWars
         /// the cell, frame it from dist and height, shoot.
         IEnumerator AssetStop(string label, int mapId, int x, int y, string[] names, float dist, float height, string logPath)
         {
-            int mapIndex = Array.FindIndex(file.maps, m => m.id == mapId);
-            if (mapIndex < 0) { File.AppendAllText(logPath, "ASSET " + label + ": no map " + mapId + Environment.NewLine); yield break; }
+            int index = Array.FindIndex(file.maps, m => m.id == mapId);
+            if (index < 0) { File.AppendAllText(logPath, "ASSET " + label + ": no map " + mapId + Environment.NewLine); yield break; }
             // The map reloads only when it differs from the current one, so back-to-back stops on
             // the same map skip the 1.5 s load wait.
-            if (map == null || map.id != mapId) { LoadMap(mapIndex, x, y); yield return new WaitForSecondsRealtime(1.5f); }
+            if (map == null || map.id != mapId) { LoadMap(index, x, y); yield return new WaitForSecondsRealtime(1.5f); }
             AbortScript(); state = State.Explore; beatOpenFlag = false;
             if (filmOn) FilmEnd();
             Pose(x, y, 0);

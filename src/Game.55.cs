@@ -180,7 +180,7 @@ namespace DragonWars {
             // beatsSeen is emptied so the beat card on map 70 counts as new.
             beatsSeen.Clear();
             beatOpenFlag = false;
-            int m70 = System.Array.FindIndex(file.maps, m => m.id == 70);
+            int overworldIndex = System.Array.FindIndex(file.maps, m => m.id == 70);
             state = State.Explore;
             SetPaused(false);
             sheetOpen = false;
