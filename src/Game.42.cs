@@ -190,7 +190,7 @@ namespace DragonWars
             // Each attribute costs its points above 10 times AttrCost. For example, STR 14 at cost
             // 1 adds 4 and DEX 12 at cost 2 adds 4. The minus buttons keep every attribute at 10
             // or more, so no term goes negative.
-            for (int i = 0; i < 4; i++) spent += (newAttr[i] - 10) * AttrCost[i];
+            for (int i = 0; i < 4; i++) spent += (newAttr[i] - NewMin) * AttrCost[i];
             spent += newHealth * 2;
             foreach (var kv in newSkill)
                 for (int lv = 0; lv < kv.Value; lv++) spent += Rules.SkillCost(kv.Key, lv);
@@ -205,7 +205,7 @@ namespace DragonWars
             {
                 // A fresh form: a suggested name, every attribute at 10, no skills and no extra health.
                 newName = SuggestedNames[UnityEngine.Random.Range(0, SuggestedNames.Length)];
-                for (int i = 0; i < 4; i++) newAttr[i] = 10;
+                for (int i = 0; i < 4; i++) newAttr[i] = NewMin;
                 newSkill.Clear();
                 newHealth = 0;
             }
@@ -224,7 +224,7 @@ namespace DragonWars
                 sy = Mathf.Max(8f, scriptTop - 54f);
                 if (GUI.Button(new Rect(310f, sy, 320f, 44f), "Dismiss a character", button)) OpenRoster(RosterMode.Dismiss);
                 // Create is disabled at 7 heroes, and CreateHero also refuses then.
-                GUI.enabled = party.Length < 7;
+                GUI.enabled = party.Length < MaxParty;
                 if (GUI.Button(new Rect(650f, sy, 320f, 44f), "Create a new character", button)) OpenRoster(RosterMode.Create);
                 GUI.enabled = true;
                 return; // no window
@@ -279,7 +279,7 @@ namespace DragonWars
             var sub = new GUIStyle(body) { fontSize = 19, wordWrap = true, alignment = TextAnchor.MiddleCenter };
             GUI.Label(new Rect(r.x + 30f, r.y + 62f, r.width - 60f, 70f), "Nobody here is looking to join you, but you can still change who travels with you.", sub);
             if (GUI.Button(new Rect(r.x + 100f, r.y + 140f, r.width - 200f, 44f), "Send a character away", button)) OpenRoster(RosterMode.Dismiss);
-            GUI.enabled = party.Length < 7;
+            GUI.enabled = party.Length < MaxParty;
             if (GUI.Button(new Rect(r.x + 100f, r.y + 192f, r.width - 200f, 44f), "Create a new character", button)) OpenRoster(RosterMode.Create);
             GUI.enabled = true;
             if (GUI.Button(new Rect(r.x + 100f, r.y + 258f, r.width - 200f, 44f), "Leave", button)) rosterHub = false;
@@ -354,9 +354,9 @@ namespace DragonWars
                     GUI.Label(new Rect(r.x + 40f, ay, 170f, 34f), AttrNames[i], bold);
                     // Each attribute stays between 10 and 20. With 1 point left, DEX (cost 2)
                     // cannot rise.
-                    if (GUI.Button(new Rect(r.x + 215f, ay, 40f, 34f), "-", button) && newAttr[i] > 10) newAttr[i]--;
+                    if (GUI.Button(new Rect(r.x + 215f, ay, 40f, 34f), "-", button) && newAttr[i] > NewMin) newAttr[i]--;
                     GUI.Label(new Rect(r.x + 262f, ay, 50f, 34f), "" + newAttr[i], bold);
-                    if (GUI.Button(new Rect(r.x + 315f, ay, 40f, 34f), "+", button) && newAttr[i] < 20 && left >= AttrCost[i]) newAttr[i]++;
+                    if (GUI.Button(new Rect(r.x + 315f, ay, 40f, 34f), "+", button) && newAttr[i] < NewMax && left >= AttrCost[i]) newAttr[i]++;
                 }
                 float hy = r.y + 176f + 4 * 46f;
                 GUI.Label(new Rect(r.x + 40f, hy, 170f, 34f), "Health", bold);
@@ -368,7 +368,7 @@ namespace DragonWars
                 GUI.Label(new Rect(r.x + 40f, r.y + 430f, 400f, 80f), "Level 1. Leftover points are kept to spend later (press C).", small);
 
                 // Right: every skill.
-                GUI.Label(new Rect(r.x + 480f, r.y + 70f, 480f, 26f), "Skills  (level up to " + 3 + ";  first level / each further)", bold);
+                GUI.Label(new Rect(r.x + 480f, r.y + 70f, 480f, 26f), "Skills  (level up to " + NewSkillMax + ";  first level / each further)", bold);
                 var box = new Rect(r.x + 480f, r.y + 102f, 480f, 450f);
                 const float rowH = 36f; int nSk = AllSkills.Length;
                 newScroll = GUI.BeginScrollView(box, newScroll, new Rect(0, 0, 450f, nSk * rowH));
@@ -389,7 +389,7 @@ namespace DragonWars
                     GUI.Label(new Rect(312f, y, 40f, 32f), "" + cur, bold);
                     // Plus needs a level below 3, enough points left for the next level's own
                     // cost, and Low Magic first for the three dependent magics.
-                    GUI.enabled = cur < 3 && left >= Rules.SkillCost(s, cur) && (!magic || NewLv(Skill.LowMagic) > 0);
+                    GUI.enabled = cur < NewSkillMax && left >= Rules.SkillCost(s, cur) && (!magic || NewLv(Skill.LowMagic) > 0);
                     if (GUI.Button(new Rect(356f, y, 36f, 30f), "+", button)) newSkill[s] = cur + 1;
                     GUI.enabled = true;
                 }
@@ -398,7 +398,7 @@ namespace DragonWars
 
                 // A name that is blank or only spaces cannot be created, because every name is
                 // trimmed.
-                GUI.enabled = newName.Trim().Length > 0 && party.Length < 7;
+                GUI.enabled = newName.Trim().Length > 0 && party.Length < MaxParty;
                 if (GUI.Button(new Rect(r.x + 40f, r.yMax - 56f, 220f, 40f), "Create and join", button)) createConfirm = true;
                 GUI.enabled = true;
             }
@@ -425,7 +425,7 @@ namespace DragonWars
         }
         private void CreateHero(string name, int str, int dex, int intel, int spr, int spare, int healthBonus = 0)
         {
-            if (party.Length >= 7) return;
+            if (party.Length >= MaxParty) return;
             // Colours cycle through the palette by party size.
             var h = Hero.Make(name, CompanionColors[party.Length % CompanionColors.Length], str, dex, intel, spr);
             // Skills come from the create form's newSkill, not from the parameters. The form has
