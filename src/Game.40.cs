@@ -23,7 +23,7 @@ namespace DragonWars
         {
             var it = new Item { name = name, scroll = name };
             foreach (var h in party)
-                if (h.Alive && h.SkillLv(Skill.LowMagic) > 0 && h.items.Count < 12)
+                if (h.Alive && h.SkillLv(Skill.LowMagic) > 0 && h.items.Count < PackSize)
                 {
                     h.items.Add(it);
                     Say(h.name + " gets " + name + ".");
