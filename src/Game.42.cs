@@ -116,8 +116,8 @@ namespace DragonWars
             // maximum.
             for (int i = 0; i < 16 && hallOn && ridgeBeat == 4; i++)
             {
-                var f2 = RidgeModel(i % 3 == 0 ? "Buck" : "Esc" + UnityEngine.Random.Range(0, 6));
-                if (f2 != null) f2.Attack();
+                var striker = RidgeModel(i % 3 == 0 ? "Buck" : "Esc" + UnityEngine.Random.Range(0, 6));
+                if (striker != null) striker.Attack();
                 yield return new WaitForSecondsRealtime(0.55f);
             }
         }
@@ -130,8 +130,8 @@ namespace DragonWars
             {
                 // A quarter of the strikes go to Jordan and the rest to a random Ally0 to Ally11.
                 // A name with no model gives null and is skipped.
-                var f2 = UnityEngine.Random.value < 0.25f ? RidgeModel("Jordan") : RidgeModel("Ally" + UnityEngine.Random.Range(0, 12));
-                if (f2 != null) f2.Attack();
+                var striker = UnityEngine.Random.value < 0.25f ? RidgeModel("Jordan") : RidgeModel("Ally" + UnityEngine.Random.Range(0, 12));
+                if (striker != null) striker.Attack();
                 yield return new WaitForSecondsRealtime(0.35f);
             }
         }
@@ -323,14 +323,14 @@ namespace DragonWars
             int left = NewPool - NewSpent();
             if (createConfirm)
             {
-                var small = new GUIStyle(body) { fontSize = 22, wordWrap = true, alignment = TextAnchor.MiddleCenter };
+                var confirmStyle = new GUIStyle(body) { fontSize = 22, wordWrap = true, alignment = TextAnchor.MiddleCenter };
                 var skillNote = new StringBuilder();
                 foreach (var s in AllSkills) if (NewLv(s) > 0) skillNote.Append((skillNote.Length > 0 ? ", " : "") + Rules.SkillName(s) + " " + NewLv(s));
                 string descr = "Add " + newName.Trim() + " to the party?\n\n" +
                     "STR " + newAttr[0] + "   DEX " + newAttr[1] + "   INT " + newAttr[2] + "   SPR " + newAttr[3] + "   Health " + (10 + newHealth) + "\n" +
                     (skillNote.Length > 0 ? skillNote.ToString() : "No skills") +
                     (left > 0 ? "\n" + left + " point" + (left == 1 ? "" : "s") + " kept for later (press C)." : "");
-                GUI.Label(new Rect(r.x + 60f, r.y + 90f, r.width - 120f, 300f), descr, small);
+                GUI.Label(new Rect(r.x + 60f, r.y + 90f, r.width - 120f, 300f), descr, confirmStyle);
                 if (GUI.Button(new Rect(r.center.x - 160f, r.y + 420f, 150f, 48f), "Yes, Create", button))
                 {
                     CreateHero(newName.Trim(), newAttr[0], newAttr[1], newAttr[2], newAttr[3], left, newHealth);
