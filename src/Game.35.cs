@@ -241,10 +241,10 @@ namespace DragonWars
         private void PitTalkTick()
         {
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetMouseButtonDown(0) || Input.GetKeyDown(KeyCode.KeypadEnter))
-                PitTalkTick2();
+                PitTalkFaced();
         }
 
-        private void PitTalkTick2()
+        private void PitTalkFaced()
         {
             Vector3 fwd = new Vector3(Mathf.Sin(pitYaw * Mathf.Deg2Rad), 0f, Mathf.Cos(pitYaw * Mathf.Deg2Rad));
             // 14.44 is 3.8 squared. Only people within 3.8 and within about 57° of your facing
