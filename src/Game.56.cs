@@ -286,21 +286,21 @@ namespace DragonWars {
         }
 
         bool MapHasSpellTrigger(int id) {
-            var slot1 = vm.Mem(map.id);
+            var mem = vm.Mem(map.id);
             int off = vm.SlotOffset(map.id, 1);
-            if (slot1 == null || off < 0) {
+            if (mem == null || off < 0) {
                 return false;
             }
-            for (int guard = 0; off < slot1.Length && guard < 256; guard++) {
-                int id2 = slot1[off];
-                if (id2 == 255) {
+            for (int guard = 0; off < mem.Length && guard < 256; guard++) {
+                int entryId = mem[off];
+                if (entryId == 255) {
                     break;
                 }
                 // An entry with id 0x80 is four bytes long and every other entry is three. Id 255
                 // ends the list, and the guard stops the scan after 256 entries even if no end
                 // mark is found.
-                off += id2 == 0x80 ? 4 : 3;
-                if (id2 == id) {
+                off += entryId == 0x80 ? 4 : 3;
+                if (entryId == id) {
                     return true;
                 }
             }
