@@ -97,9 +97,9 @@ public partial class Game : MonoBehaviour
         // The hemisphere shape gets a default rotation of -90 on X, which points its open side
         // upward.
         ParticleSystem ps = FilmMotes(pos, c, 0f, 0.08f, speed, size, life, gravity);
-        var sh = ps.shape;
-        sh.shapeType = ParticleSystemShapeType.Hemisphere;
-        sh.rotation = new Vector3(-90f, 0f, 0f);
+        var shape = ps.shape;
+        shape.shapeType = ParticleSystemShapeType.Hemisphere;
+        shape.rotation = new Vector3(-90f, 0f, 0f);
         return ps;
     }
 
@@ -200,9 +200,9 @@ public partial class Game : MonoBehaviour
                                     new Vector3(0.9f, 1.8f, 0.6f), ice, null);
             ob.transform.localRotation = Quaternion.Euler(0f, a * Mathf.Rad2Deg, 0f);
         }
-        GameObject aq = PitObj("Shrine ring", FR, PitRing(8.4f, 8.7f, 0f, 64), haloMat);
-        aq.transform.localPosition = new Vector3(0f, 0.04f, 2f);
-        aq.transform.localRotation = Quaternion.Euler(180f, 0f, 0f);
+        GameObject shrineRing = PitObj("Shrine ring", FR, PitRing(8.4f, 8.7f, 0f, 64), haloMat);
+        shrineRing.transform.localPosition = new Vector3(0f, 0.04f, 2f);
+        shrineRing.transform.localRotation = Quaternion.Euler(180f, 0f, 0f);
         FilmColossus(new Vector3(0f, 0f, 15f), 1.55f, ice, haloMat, out Vector3 head);
         FilmSun(new Vector3(38f, 200f, 0f), new Color(0.55f, 0.62f, 0.85f), 0.55f);
         Light godLight = FilmLight(new Vector3(0f, 9f, 6f), new Color(0.6f, 0.72f, 1f), 40f, 0.5f, false);
@@ -231,8 +231,8 @@ public partial class Game : MonoBehaviour
         });
         FilmNote(null, null);
         // With 4 heroes the lead is index 2. An empty party uses the fallback position instead.
-        int hi = heroes.Count / 2;                                           // the lead: the middle of the party
-        Vector3 lp = heroes.Count > 0 ? heroes[hi].transform.localPosition : new Vector3(0f, 0f, -3f);
+        int lead = heroes.Count / 2;                                         // the lead: the middle of the party
+        Vector3 lp = heroes.Count > 0 ? heroes[lead].transform.localPosition : new Vector3(0f, 0f, -3f);
         FilmCam(new Vector3(lp.x + 2.6f, 1.5f, lp.z - 4.2f), lp + new Vector3(0f, 2.2f, 1f), 48f, true);
         yield return FilmSay(null, FilmHeroName() + " draws the Sword of Freedom and lifts it before the faceless god.");
         GameObject sword = MakeRitualSword(FR);
@@ -302,9 +302,9 @@ public partial class Game : MonoBehaviour
         FilmBolt(head + new Vector3(3f, 120f, 8f), head + new Vector3(0f, 3.5f, 1.2f), 2.6f, 9f, 1f, 40f, true);
         FilmBolt(head + new Vector3(0f, 3.5f, 1.2f), tip, 2.2f, 2.5f, 1f, 60f, true);
         // Angles in radians at radius 22, inside the spire rim of 21 to 25.
-        foreach (float sd in new[] { 0.9f, 2.4f, 3.9f, 5.2f })           // the mountain's peaks answer
+        foreach (float peakAngle in new[] { 0.9f, 2.4f, 3.9f, 5.2f })    // the mountain's peaks answer
         {
-            Vector3 pk = new Vector3(Mathf.Sin(sd) * 22f, 5f, Mathf.Cos(sd) * 22f);
+            Vector3 pk = new Vector3(Mathf.Sin(peakAngle) * 22f, 5f, Mathf.Cos(peakAngle) * 22f);
             FilmBolt(pk + new Vector3(0f, 90f, 0f), pk, 0.9f, 7f, 0.6f, 20f, true);
         }
         filmWhite = 1f;
