@@ -81,10 +81,10 @@ namespace DragonWars
                 for (int k = 0; k < 3; k++)
                 {
                     yield return new WaitForSecondsRealtime(k == 0 ? 2f : 6f);
-                    var sbq = new StringBuilder("viewat wake " + k + ": film " + filmOn + " dwarves " + clanDwarves.Count + " |");
+                    var line = new StringBuilder("viewat wake " + k + ": film " + filmOn + " dwarves " + clanDwarves.Count + " |");
                     // Null entries are skipped. Position is world x,z to one decimal.
-                    foreach (var q in clanDwarves) if (q != null) sbq.Append(" " + (q.IsStone ? "STONE" : "alive") + "@" + q.transform.position.x.ToString("0.0") + "," + q.transform.position.z.ToString("0.0"));
-                    File.AppendAllText(logPath, sbq + Environment.NewLine);
+                    foreach (var q in clanDwarves) if (q != null) line.Append(" " + (q.IsStone ? "STONE" : "alive") + "@" + q.transform.position.x.ToString("0.0") + "," + q.transform.position.z.ToString("0.0"));
+                    File.AppendAllText(logPath, line + Environment.NewLine);
                     yield return ShotTo("E:/Unity/DragonWars/Tour/viewat" + tag + "_" + k + ".png");
                 }
             }
@@ -188,7 +188,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(1.5f);
             AbortScript(); state = State.Explore; tourHideHud = true;
             L("holes on 74: " + holeCells.Count + " places on 74: " + places.Count);
-            int hn = 0;
+            int holesShot = 0;
             foreach (int hc in holeCells)
             {
                 // Cells are stored row-major, so with width 32 the value 70 is cell 6,2.
@@ -203,15 +203,14 @@ namespace DragonWars
                     Pose(px, py, b);
                     yield return new WaitForSecondsRealtime(0.6f);
                     yield return ShotTo("E:/Unity/DragonWars/Tour/signs/hole_" + hx + "_" + hy + ".png");
-                    hn++;
+                    holesShot++;
                     break;
                 }
-                if (hn >= 3) break;
+                if (holesShot >= 3) break;
             }
             foreach (MapData m in file.maps)
             {
-                int mi = Array.IndexOf(file.maps, m);
-                LoadMap(mi, -1, -1);
+                LoadMap(Array.IndexOf(file.maps, m), -1, -1);
                 yield return new WaitForSecondsRealtime(0.7f);
                 AbortScript(); state = State.Explore; tourHideHud = true;
                 float ceilY = DungeonBuilder.Indoor(m.id) ? 2.5f : 1000f;
@@ -283,8 +282,7 @@ namespace DragonWars
             StringBuilder sb = new StringBuilder();
             foreach (MapData m in file.maps)
             {
-                int mi = Array.IndexOf(file.maps, m);
-                LoadMap(mi, -1, -1);
+                LoadMap(Array.IndexOf(file.maps, m), -1, -1);
                 // One frame is enough here, since nothing is shot.
                 yield return null;
                 AbortScript(); state = State.Explore;
@@ -309,8 +307,7 @@ namespace DragonWars
             var rx = new System.Text.RegularExpressions.Regex(string.Join("|", fall), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (MapData m in file.maps)
             {
-                int mi = Array.IndexOf(file.maps, m);
-                LoadMap(mi, -1, -1);
+                LoadMap(Array.IndexOf(file.maps, m), -1, -1);
                 yield return null;
                 AbortScript(); state = State.Explore;
                 for (int y = 0; y < map.height; y++)
