@@ -26,8 +26,8 @@ namespace DragonWars {
             var still = new List<Monster>();
             foreach (var m in foes) {
                 if (!m.Alive) continue;
-                var actor = ActorOf(m);
-                if (actor != null && actor.Walking) continue;
+                var foeActor = ActorOf(m);
+                if (foeActor != null && foeActor.Walking) continue;
                 still.Add(m);
             }
             // Numbering follows screen order left to right, not list order, so key 1 is always the
@@ -37,8 +37,8 @@ namespace DragonWars {
             for (int i = 0; i < foes.Count; i++) {
                 var m = foes[i];
                 if (!m.Alive) continue;
-                var actor = ActorOf(m);
-                if (actor != null && actor.Walking) continue;   // a walking monster is ineligible until it arrives
+                var foeActor = ActorOf(m);
+                if (foeActor != null && foeActor.Walking) continue;   // a walking monster is ineligible until it arrives
                 var top = FoeGui(m, -0.725f * m.type.size);
                 // The plate sits 52 px above the head point, but never above y = 6, so it stays on
                 // screen.
