@@ -274,14 +274,14 @@ namespace DragonWars
                 // before moving him.
                 hallCast.TryGetValue("Boatman", out GameObject boatman);
                 // the marsh folk waiting at the landing and on the walkway
-                string[] qq = { "BRB_Worker_green", "BRB_Worker_tan", "BRB_Worker_brown", "BRB_Worker_white", "BRB_Worker_green" };
-                FilmActor("Quag0", qq[0], new Vector3(-5.2f, 1f, 9.8f), 140f, 1.72f);
-                FilmActor("Quag1", qq[1], new Vector3(5.4f, 1f, 10.2f), 215f, 1.78f);
-                FilmActor("Quag2", qq[2], new Vector3(-7, 2.79f, 17.8f), 160, 1.7f);
-                FilmActor("Quag3", qq[3], new Vector3(8.5f, 2.79f, 17.8f), 200, 1.75f);
+                string[] quagFolk = { "BRB_Worker_green", "BRB_Worker_tan", "BRB_Worker_brown", "BRB_Worker_white", "BRB_Worker_green" };
+                FilmActor("Quag0", quagFolk[0], new Vector3(-5.2f, 1f, 9.8f), 140f, 1.72f);
+                FilmActor("Quag1", quagFolk[1], new Vector3(5.4f, 1f, 10.2f), 215f, 1.78f);
+                FilmActor("Quag2", quagFolk[2], new Vector3(-7, 2.79f, 17.8f), 160, 1.7f);
+                FilmActor("Quag3", quagFolk[3], new Vector3(8.5f, 2.79f, 17.8f), 200, 1.75f);
                 // This stops at three spots or fewer. The folk face 155, 180 and 205, with models
-                // from qq[4], qq[0] and qq[1].
-                for (int i = 0; i < torchFlames.Count && i < 3; i++) FilmActor("QuagW" + i, qq[(i + 4) % qq.Length], torchFlames[i], 180f + (i - 1) * 25, 1.72f);
+                // from quagFolk[4], quagFolk[0] and quagFolk[1].
+                for (int i = 0; i < torchFlames.Count && i < 3; i++) FilmActor("QuagW" + i, quagFolk[(i + 4) % quagFolk.Length], torchFlames[i], 180f + (i - 1) * 25, 1.72f);
 
                 // The barge travels 30.6 along z, from open water to the landing stage.
                 float bz0 = -30f, bz1 = 0.6f;

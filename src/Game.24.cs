@@ -41,19 +41,19 @@ namespace DragonWars
             foreach (string raw in CreditLines)
             {
                 string s = raw;
-                GUIStyle gst = hdr;
+                GUIStyle lineStyle = hdr;
                 float h = 34;
                 Color c = new Color(0.93f, 0.9f, 0.82f);
                 // A '#' line is a heading and uses the smaller big style when longer than 12
                 // characters. A '~' line is dimmed, and a '^' line is the italic closing line.
-                if (s.StartsWith("#")) { s = s.Substring(1); gst = s.Length > 12 ? bigHdr : biggest; h = 64; c = new Color(0.95f, 0.8f, 0.45f); }
-                else if (s.StartsWith("~")) { s = s.Substring(1); gst = dim; c = new Color(0.7f, 0.7f, 0.72f); }
-                else if (s.StartsWith("^")) { s = s.Substring(1); gst = final; h = 52; c = new Color(0.95f, 0.8f, 0.45f); }
+                if (s.StartsWith("#")) { s = s.Substring(1); lineStyle = s.Length > 12 ? bigHdr : biggest; h = 64; c = new Color(0.95f, 0.8f, 0.45f); }
+                else if (s.StartsWith("~")) { s = s.Substring(1); lineStyle = dim; c = new Color(0.7f, 0.7f, 0.72f); }
+                else if (s.StartsWith("^")) { s = s.Substring(1); lineStyle = final; h = 52; c = new Color(0.95f, 0.8f, 0.45f); }
                 GUI.color = new Color(c.r, c.g, c.b, fade);
                 // Lines are drawn only near the visible band, but every line still advances ty so
                 // that end tracks the bottom of the list.
                 if (ty > -70 && ty < 740)
-                    GUI.Label(new Rect(140, ty, 1000, h + 6), s, gst);
+                    GUI.Label(new Rect(140, ty, 1000, h + 6), s, lineStyle);
                 ty += h;
                 end = ty;
             }
@@ -178,7 +178,7 @@ namespace DragonWars
             oakM.SetFloat("_Glossiness", 0.12f);
             Material steelM = FilmMat(new Color(0.50f, 0.52f, 0.56f), 0.5f, 0.25f);
             Material voidM = FilmMat(new Color(0.03f, 0.03f, 0.03f), 0.1f, 0f);
-            Material nihM = FilmMat(new Color(0.55f, 0.12f, 0.10f), 0.1f, 0f);
+            Material redM = FilmMat(new Color(0.55f, 0.12f, 0.10f), 0.1f, 0f);
             Material brassM = FilmMat(new Color(0.8f, 0.62f, 0.2f), 0.5f, 0.6f);
 
             bool gateOpen = MainGateOpen;
@@ -256,8 +256,8 @@ namespace DragonWars
             }
 
             ShrinePrim(PrimitiveType.Cube, g, new Vector3(-0.35f, 4.85f, 0), new Vector3(0.03f, 0.05f, 1f), brassM);
-            ShrinePrim(PrimitiveType.Cube, g, new Vector3(-0.35f, 4.35f, -0.2f), new Vector3(0.02f, 1f, 0.5f), nihM, Quaternion.Euler(3, 0, 0));
-            ShrinePrim(PrimitiveType.Cube, g, new Vector3(-0.35f, 4.55f, 0.28f), new Vector3(0.02f, 0.6f, 0.36f), nihM, Quaternion.Euler(-6, 0, 0));
+            ShrinePrim(PrimitiveType.Cube, g, new Vector3(-0.35f, 4.35f, -0.2f), new Vector3(0.02f, 1f, 0.5f), redM, Quaternion.Euler(3, 0, 0));
+            ShrinePrim(PrimitiveType.Cube, g, new Vector3(-0.35f, 4.55f, 0.28f), new Vector3(0.02f, 0.6f, 0.36f), redM, Quaternion.Euler(-6, 0, 0));
 
             // The way out has no guard of its own. It depends on GateBuild's checks for map 79, a
             // non-null dungeon and a gate not yet built.

@@ -89,11 +89,11 @@ namespace DragonWars
             if (hallKind == 3)
             {
                 if (t.Contains("cowering in the shadows") || t.Contains("final defeat of Jordan"))
-                    return hallSpeakers.TryGetValue("Buck", out var bu) ? bu : null;
-                return hallSpeakers.TryGetValue("Jordan", out var tg) && (t.StartsWith("\"") || t.Contains("Prince Jordan is here")) ? tg : null;
+                    return hallSpeakers.TryGetValue("Buck", out var buck) ? buck : null;
+                return hallSpeakers.TryGetValue("Jordan", out var jordan) && (t.StartsWith("\"") || t.Contains("Prince Jordan is here")) ? jordan : null;
             }
             if (hallKind >= 1)
-                return hallSpeakers.TryGetValue("Myrilla", out var mt) && (t.Contains("woman") || t.StartsWith("\"") || t.Contains("Myrolla")) ? mt : null;
+                return hallSpeakers.TryGetValue("Myrilla", out var myrilla) && (t.Contains("woman") || t.StartsWith("\"") || t.Contains("Myrolla")) ? myrilla : null;
             return hallSpeakers.TryGetValue("Jordan", out var spk) && (t.StartsWith("\"") || t.Contains("Prince Jordan awaits")) ? spk : null;
         }
 

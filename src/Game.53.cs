@@ -37,9 +37,9 @@ namespace DragonWars
             // Three maps times five sets makes fifteen fights. shotN runs on across maps, so the
             // crowd_ files are numbered 0 to 14 without repeats.
             int[] mapsToTry = { 71, 76, 84 };
-            foreach (int mid_ in mapsToTry)
+            foreach (int mapId in mapsToTry)
             {
-                LoadMap(Array.FindIndex(file.maps, m => m.id == mid_), -1, -1);
+                LoadMap(Array.FindIndex(file.maps, m => m.id == mapId), -1, -1);
                 yield return new UnityEngine.WaitForSecondsRealtime(1.5f);
                 // Aborted again after each map load so no script carries into the fights.
                 AbortScript(); state = State.Explore;
@@ -55,12 +55,12 @@ namespace DragonWars
                     yield return new UnityEngine.WaitForSecondsRealtime(1.2f);
                     // foes.Count against set.Length shows how many of the asked foes the stage
                     // actually placed.
-                    L("map " + mid_ + " cell " + gx + "," + gy + " capacity " + stageCapacity
+                    L("map " + mapId + " cell " + gx + "," + gy + " capacity " + stageCapacity
                       + " foes " + foes.Count + " (" + set.Length + " asked) first " + set[0].name);
                     // Spaces in the first foe's name become underscores: shot 3 on map 76 with
                     // three foes led by "a b" gives crowd_3_m76_3a_b.png.
                     yield return ShotTo("E:/Unity/DragonWars/Tour/crowd_" + (shotN++)
-                        + "_m" + mid_ + "_" + set.Length + set[0].name.Replace(' ', '_') + ".png");
+                        + "_m" + mapId + "_" + set.Length + set[0].name.Replace(' ', '_') + ".png");
                     // Foes and actors are cleared and exploring restored, so each set starts from
                     // an empty stage.
                     foes.Clear(); ClearActors(); state = State.Explore;

@@ -65,11 +65,11 @@ namespace DragonWars
             foreach (float torchZ in new[] { 6.5f, 10.5f })
                 foreach (float ex in new[] { -1f, 1f })
                 {
-                    Vector3 swp = new Vector3(ex * 1.3f, 2.3f, torchZ);
-                    PitBox(parent, swp, new Vector3(0.2f, 0.34f, 0.2f), iron);     // the bracket
-                    HallFlame(parent, swp + Vector3.up * 0.25f, 0.9f);             // and its flame
+                    Vector3 sconce = new Vector3(ex * 1.3f, 2.3f, torchZ);
+                    PitBox(parent, sconce, new Vector3(0.2f, 0.34f, 0.2f), iron);     // the bracket
+                    HallFlame(parent, sconce + Vector3.up * 0.25f, 0.9f);             // and its flame
                     var tl = new GameObject("Passage torch").AddComponent<Light>();
-                    tl.transform.SetParent(parent, false); tl.transform.localPosition = swp + new Vector3(-ex * 0.6f, 0.5f, 0); // toward the middle of the passage
+                    tl.transform.SetParent(parent, false); tl.transform.localPosition = sconce + new Vector3(-ex * 0.6f, 0.5f, 0); // toward the middle of the passage
                     // Every torch starts at zero intensity; CellEstablish raises it as the view
                     // rises.
                     tl.type = LightType.Point; tl.range = 6f; tl.intensity = 0f; tl.color = new Color(1f, 0.62f, 0.30f); corridorLights.Add(tl);
