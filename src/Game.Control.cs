@@ -14,26 +14,26 @@ namespace DragonWars
         {
             int tm, tx, ty;
             if (map == null || !GuideTarget(out tm, out tx, out ty)) return null;
-            string go = Guide[GuideCurrent()].title;
+            string goal = Guide[GuideCurrent()].title;
             // A sea lead replaces all the routing text below.
-            if (seaLead != null) return "★ Next: " + go + ". " + seaLead;
+            if (seaLead != null) return "★ Next: " + goal + ". " + seaLead;
             if (map.id == tm)
-                return "★ Next: " + go + (tx >= 0 ? " - the spot is on this map."
+                return "★ Next: " + goal + (tx >= 0 ? " - the spot is on this map."
                                                    : " - you are in the right place.");
             string what;
             int hop = GuideNextHop(map.id, tm);
             if (hop < 0) hop = tm;
             string next = DestNames.TryGetValue(hop, out what) ? what : "map " + hop;
             if (map.id == 80 && hop == 84 || map.id == 80 && hop == 87 || map.id == 80 && hop == 91)
-                return "★ Next: " + go + ". Bribe the pirates if they bar the way, then speak "
+                return "★ Next: " + goal + ". Bribe the pirates if they bar the way, then speak "
                      + "to the harbour master at the dock and sail to " + next + ".";
             var path = FindEdge(map.id);
             // The walk-off-the-edge hint is given only when no green row is on screen and the edge
             // exit goes to the next hop.
             if (!rowShown && path != null && path.to == hop)
-                return "★ Next: " + go + ". Leave by walking off the edge of this map, towards "
+                return "★ Next: " + goal + ". Leave by walking off the edge of this map, towards "
                      + next + ".";
-            return "★ Next: " + go + ". Head for " + next + (rowShown ? " (the green row)." : ".");
+            return "★ Next: " + goal + ". Head for " + next + (rowShown ? " (the green row)." : ".");
         }
 
         string GuideSpotName()
@@ -293,7 +293,7 @@ namespace DragonWars
             {
                 // The grate stays visible while Fl185(1) is clear, and the lock message plays at
                 // (5,9) only then. This and the plain hint below run in Classic mode too.
-                var locked = 1 == (Fl185(1) ? 1 : 0);
+                var locked = Fl185(1);
                 if (Scenery.StairGrate != null && Scenery.StairGrate.activeSelf == locked) Scenery.StairGrate.SetActive(!locked);
                 if (!locked && gx == 5 && gy == 9)
                     Say("An iron grate is locked across the stairs, and it bears the seal of the "
@@ -356,8 +356,8 @@ namespace DragonWars
         IEnumerator TransferFade(Transfer t, int facing)
         {
             transferBusy = true;
-            string pr = (t.prompt ?? "").ToLowerInvariant();
-            if (pr.Contains("stair"))
+            string prompt = (t.prompt ?? "").ToLowerInvariant();
+            if (prompt.Contains("stair"))
             {
                 Sfx.Play("step_stone", 0.7f, 0.8f);
             }
@@ -385,11 +385,11 @@ namespace DragonWars
             bool aboard = t == ferryTransfer;
             // Boat trips play the voyage film, then the banner of the map they
             // land on.
-            bool boat = aboard || pr.Contains("boat") || pr.Contains("ship")
-                        || pr.Contains("ferry") || pr.Contains("sail");
+            bool boat = aboard || prompt.Contains("boat") || prompt.Contains("ship")
+                        || prompt.Contains("ferry") || prompt.Contains("sail");
             if (boat && FilmsAllowed() && state == State.Explore)
                 StartCoroutine(FilmThen(
-                    FilmVoyage(aboard ? "the mainland shore" : PlaceTitle(map.id), aboard || pr.Contains("boat") || pr.Contains("ferry")),
+                    FilmVoyage(aboard ? "the mainland shore" : PlaceTitle(map.id), aboard || prompt.Contains("boat") || prompt.Contains("ferry")),
                     () => BannerFor(map.id)));
         }
 
