@@ -89,7 +89,7 @@ namespace DragonWars
                         // are drawn before the glow so the glow adds over them.
                         for (int dy = 0; dy < tall; dy++)
                         {
-                            int span = Mathf.RoundToInt(half * (1f - (float)dy / (float)tall));
+                            int span = Mathf.RoundToInt(half * (1f - (float)dy / tall));
                             for (int dx = -span; dx <= span; dx++)
                             {
                                 int fx = sx + dx;
@@ -112,7 +112,7 @@ namespace DragonWars
                             int qy = cy + oy;
                             if (qx >= 0 && qx < 192 && qy >= 0 && qy < 384)
                             {
-                                float dist = Mathf.Sqrt((float)(ox * ox + oy * oy)) / size;
+                                float dist = Mathf.Sqrt(ox * ox + oy * oy) / size;
                                 float core = Mathf.Clamp01(1.2f - dist);
                                 float halo = Mathf.Exp(-dist * dist * 0.45f) * 0.5f;
                                 Color c = pixels[qy * 192 + qx];
@@ -458,7 +458,7 @@ namespace DragonWars
                 }
             }
             // Both refusals return before the charge is spent.
-            if (party.Length >= 7)
+            if (party.Length >= MaxParty)
             {
                 Say("There is no room in the party for another ally.");
                 Sfx.Play("miss", 0.6f, 1f);
@@ -467,7 +467,7 @@ namespace DragonWars
             // Charges never go below 0.
             eye.charges = Mathf.Max(0, eye.charges - 1);
             allyName = "dragon warrior";
-            allyMax = 20;
+            allyMax = DragonWarriorStrike;
             allyFx = "Prefabs/Combat/Explosions/MagicSoftExplosion/MagicSoftExplosionFire";
             Hero ally = Hero.Make("Dragon Warrior", new Color(0.85f, 0.3f, 0.2f), 14, 10, 4, 4);
             ally.summoned = true;
