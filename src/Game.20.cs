@@ -208,9 +208,9 @@ namespace DragonWars {
       FilmActor("Irkalla", "NPC_Character_female_03", new Vector3(0f, 0.3f, 5f), 180f, 1.82f);
       // irk stays null if she is not in hallCast. Every later use checks for that.
       hallCast.TryGetValue("Irkalla", out var irk);
-      var ifm = FilmModel("Irkalla");
-      var iact = irk != null ? irk.GetComponentInChildren<NpcHands>() : null;
-      if (iact != null) { iact.bound = 1f; iact.sad = 1f; iact.smile = 0f; }
+      var irkModel = FilmModel("Irkalla");
+      var irkHands = irk != null ? irk.GetComponentInChildren<NpcHands>() : null;
+      if (irkHands != null) { irkHands.bound = 1f; irkHands.sad = 1f; irkHands.smile = 0f; }
       var irkLight = FilmLight(new Vector3(0f, 2.6f, 3.6f), new Color(1f, 0.75f, 0.6f), 8f, 1.2f, false);
       var heroes = FilmParty(new Vector3(0f, 0f, -1.2f), 0f, 1f);
 
@@ -223,7 +223,7 @@ namespace DragonWars {
       FilmNote(null);
 
       // -- the silver key --
-      var lp = heroes.Count > 0 ? heroes[heroes.Count / 2].transform.localPosition : Vector3.zero;
+      var midHeroPos = heroes.Count > 0 ? heroes[heroes.Count / 2].transform.localPosition : Vector3.zero;
       var key = new GameObject("Silver Key").transform; key.SetParent(FR, false);
       var silver = FilmGlow(new Color(0.85f, 0.9f, 1f), 0.35f);
       key.localScale = Vector3.one * 0.6f;
@@ -238,7 +238,7 @@ namespace DragonWars {
       yield return FilmRun(3f, k => { float e = Ease(k);
         // The key ends at (0.45, 1.55, 4.85), just by the right chain's end point (0.45, 1.55,
         // 4.9). It hops 0.5 at mid-flight and spins 500 degrees over the 3 seconds.
-        key.localPosition = Vector3.Lerp(lp + new Vector3(0.2f, 1.35f, 0.5f), new Vector3(0.45f, 1.55f, 4.85f), e) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.5f;
+        key.localPosition = Vector3.Lerp(midHeroPos + new Vector3(0.2f, 1.35f, 0.5f), new Vector3(0.45f, 1.55f, 4.85f), e) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.5f;
         key.localRotation = Quaternion.Euler(0f, k * 500f, 20f); });
 
       // -- the chains break --
@@ -254,37 +254,37 @@ namespace DragonWars {
 
       // -- she rises and steps forward --
       FilmCam(new Vector3(-1.4f, 1.3f, 1.6f), new Vector3(0f, 1.6f, 5f), 50f);
-      if (iact != null) { iact.bound = 0f; iact.sad = 0.35f; }
+      if (irkHands != null) { irkHands.bound = 0f; irkHands.sad = 0.35f; }
       // Stepping the chain in both runs keeps the links moving while she rises and steps forward.
       yield return FilmRun(2.4f, k => { chain.Step(Time.unscaledDeltaTime); irkLight.intensity = 1.2f + 2f * k; });
-      if (iact != null) { iact.sad = 0f; iact.smile = 0.9f; }
+      if (irkHands != null) { irkHands.sad = 0f; irkHands.smile = 0.9f; }
       yield return FilmRun(1.6f, k => { chain.Step(Time.unscaledDeltaTime);
         if (irk != null) irk.transform.localPosition = Vector3.Lerp(new Vector3(0f, 0.3f, 5f), new Vector3(0f, 0.3f, 3.9f), Ease(k));
         // She stops walking for the last tenth of the step, before she reaches 3.9.
-        if (ifm != null) ifm.SetWalking(k < 0.9f); });
+        if (irkModel != null) irkModel.SetWalking(k < 0.9f); });
 
       // -- she speaks --
       FilmCam(new Vector3(0.9f, 1.75f, 1.4f), new Vector3(0f, 1.75f, 3.9f), 38f);
       yield return FilmWait(1.4f);
-      if (iact != null) { iact.talk = true; iact.smile = 0.3f; iact.evil = 0.7f; }
+      if (irkHands != null) { irkHands.talk = true; irkHands.smile = 0.3f; irkHands.evil = 0.7f; }
       yield return FilmSay("IRKALLA", "\"Free. After an age of his steam and his silence: free. Namtar will answer for every hour of it.\"");
-      if (iact != null) { iact.talk = false; iact.evil = 0f; iact.smile = 0.6f; }
+      if (irkHands != null) { irkHands.talk = false; irkHands.evil = 0f; irkHands.smile = 0.6f; }
 
       // -- the glowing vial floats over to the party --
       var vial = FilmPrim(PrimitiveType.Capsule, new Vector3(0.3f, 1.5f, 3.5f), new Vector3(0.05f, 0.08f, 0.05f),
         FilmGlow(new Color(0.3f, 0.7f, 1f), 0.9f));
       FilmLight(Vector3.zero, new Color(0.35f, 0.7f, 1f), 5f, 1.2f, false).transform.SetParent(vial.transform, false);
       Sfx.Play("heal", 0.6f, 1.2f);
-      yield return FilmRun(2.6f, k => { vial.transform.localPosition = Vector3.Lerp(new Vector3(0.3f, 1.5f, 3.5f), lp + new Vector3(0.1f, 1.4f, 0.5f), Ease(k)) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.3f; });
-      if (iact != null) iact.talk = true;
+      yield return FilmRun(2.6f, k => { vial.transform.localPosition = Vector3.Lerp(new Vector3(0.3f, 1.5f, 3.5f), midHeroPos + new Vector3(0.1f, 1.4f, 0.5f), Ease(k)) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.3f; });
+      if (irkHands != null) irkHands.talk = true;
       yield return FilmSay("IRKALLA", "\"Take this. It is the breath of the deep: drink it, and the sea will not drown you. Under the waves lies a drowned city, and in it the skull of one who loved freedom more than life. A smith has been waiting for that skull.\"");
-      if (iact != null) { iact.talk = false; iact.smile = 0.35f; }
+      if (irkHands != null) { irkHands.talk = false; irkHands.smile = 0.35f; }
       vial.SetActive(false);
       Sfx.Play("found", 0.7f, 1f);
 
       // -- she walks away over the ash --
       FilmCam(new Vector3(6f, 3f, -4f), new Vector3(-4f, 1.4f, 4f), 55f);
-      if (ifm != null) ifm.SetWalking(true);
+      if (irkModel != null) irkModel.SetWalking(true);
       FilmNote("She walks out over the ash as if it were a road, and does not look back.");
       yield return FilmRun(6.5f, k => {
         if (irk != null) {
