@@ -15,9 +15,9 @@ public partial class Game : MonoBehaviour
         nergalBusy = nergalBitten = nergalFightOn = nergalSawCombat = nergalSkip = false; nergalVol = null; nergalFlash = null;
         hallRoot = new GameObject("Nergal's court"); hallRoot.transform.position = pitOrigin;
         Transform H = hallRoot.transform;
-        Color cyan = new(0.78f, .76f, .62f);
+        Color glowTint = new(0.78f, .76f, .62f);
         Material wallMat = HallMat(ProceduralArt.Bricks(new Color(0.42f, .44f, .36f), 9), Color.white, 22f, 4.5f, 0.05f);
-        Material glowMat = NergalMat(cyan, 0.22f), stoneMat = NergalMat(new Color(0.5f, .48f, .4f), 0.15f);
+        Material glowMat = NergalMat(glowTint, 0.22f), stoneMat = NergalMat(new Color(0.5f, .48f, .4f), 0.15f);
         Material floorMat = HallMat(HallFloorTex(), new Color(0.62f, .72f, .6f), 8f, 15f, 0.22f);
         Material ceilMat = NergalMat(new Color(0.05f, .06f, .05f), 0.1f), goldMat = NergalMat(new Color(0.34f, 0.28f, 0.18f), 0.2f);
         Material woodMat = NergalMat(new Color(0.18f, 0.28f, 0.16f), 0.05f), boneMat = NergalMat(new Color(0.85f, .82f, .7f), 0.3f);
@@ -47,11 +47,11 @@ public partial class Game : MonoBehaviour
                     // The arc is a quarter ellipse, running from x = ±11.6, y = 2.4 by the wall up
                     // to x ≈ 0, y ≈ 8.9, just under the ceiling at 9.
                     float x = side * 11.6f * Mathf.Cos(t), y = 2.4f + 6.5f * Mathf.Sin(t);
-                    float fy = -side * 11.6f * Mathf.Sin(t), fx = 6.5f * Mathf.Cos(t);
-                    // fy and fx hold the arc's tangent (dx/dt and dy/dt) under swapped names.
+                    float dx = -side * 11.6f * Mathf.Sin(t), dy = 6.5f * Mathf.Cos(t);
+                    // dx and dy hold the arc's tangent (dx/dt and dy/dt).
                     // Turning about Z by atan2(-dx, dy) lays each box's long Y axis along that
                     // tangent, so the nine boxes follow the curve.
-                    float ang = Mathf.Atan2(-fy, fx) * Mathf.Rad2Deg;
+                    float ang = Mathf.Atan2(-dx, dy) * Mathf.Rad2Deg;
                     var s = PitBox(H, new Vector3(x, y, z), new Vector3(0.34f, 1.9f, 0.34f), glowMat);
                     s.transform.localRotation = Quaternion.Euler(0, 0, ang);
                 }
@@ -132,12 +132,12 @@ public partial class Game : MonoBehaviour
                 27.4f + Mathf.Sin(a) * d * .45f + .8f);
             if (p.z < 25.2f && Mathf.Abs(p.x) < 2.6f) continue;         // clear of the throne dais
             if (NergalSkull(H, p, (.5f + (float)rng.NextDouble() * .45f) * (d < 2.6f ? 1.25f : 1f), Quaternion.Euler((float)rng.NextDouble() * 360, (float)rng.NextDouble() * 360, (float)rng.NextDouble() * 360), i * 7 + 3, i % 13 == 5) != null) continue;
-            var sb = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            Destroy(sb.GetComponent<Collider>());
-            sb.transform.SetParent(H, false);
-            sb.transform.localPosition = p; sb.transform.localScale = new Vector3(.52f, .58f, .52f) * (.8f + (float)rng.NextDouble() * .5f);
-            sb.transform.localRotation = Quaternion.Euler((float)rng.NextDouble() * 360, (float)rng.NextDouble() * 360, 0);
-            sb.GetComponent<Renderer>().sharedMaterial = boneMat;
+            var bone = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            Destroy(bone.GetComponent<Collider>());
+            bone.transform.SetParent(H, false);
+            bone.transform.localPosition = p; bone.transform.localScale = new Vector3(.52f, .58f, .52f) * (.8f + (float)rng.NextDouble() * .5f);
+            bone.transform.localRotation = Quaternion.Euler((float)rng.NextDouble() * 360, (float)rng.NextDouble() * 360, 0);
+            bone.GetComponent<Renderer>().sharedMaterial = boneMat;
         }
         for (int i = -4; i <= 4; i++)
         {
