@@ -179,7 +179,7 @@ namespace DragonWars
                         // The key sent is that letter with its high bit set. For example, a match
                         // on "C) Dead Body" gives 0x80 | 0x43 = 0xC3. With no match, the fallback
                         // key is sent and put is still set.
-                        sh.KeyAnswer = m.Success ? (char)(0x80 | m.Groups[1].Value[0]) : (char)'\x9b';
+                        sh.KeyAnswer = m.Success ? (char)(0x80 | m.Groups[1].Value[0]) : '\x9b';
                         put = true;
                     }
                     else if (snap.Contains("A chest") || snap.Contains("An empty chest"))
