@@ -281,17 +281,17 @@ public partial class Game : MonoBehaviour
             nergalDragonBase = boss.transform.localPosition;
             nergalDragonScale = boss.transform.localScale;
             // find his mouth from his bounds
-            var jb = new Bounds(); bool jbOk = false;
+            var bounds = new Bounds(); bool hasBounds = false;
             foreach (var r in boss.GetComponentsInChildren<Renderer>())
             {
-                if (!jbOk) { jb = r.bounds; jbOk = true; } else jb.Encapsulate(r.bounds);
+                if (!hasBounds) { bounds = r.bounds; hasBounds = true; } else bounds.Encapsulate(r.bounds);
             }
             // The mouth sits 0.8 of the z half-extent ahead of the bounds centre, at half the
             // height between his pivot and his top. Without renderers, a fixed offset is used
             // instead.
-            var mouth = jbOk ? jb.center + boss.transform.forward * jb.extents.z * .8f
+            var mouth = hasBounds ? bounds.center + boss.transform.forward * bounds.extents.z * .8f
                 : boss.transform.position + new Vector3(0, 2.6f, -1.5f);
-            if (jbOk) mouth.y = boss.transform.position.y + (jb.max.y - boss.transform.position.y) * .5f;
+            if (hasBounds) mouth.y = boss.transform.position.y + (bounds.max.y - boss.transform.position.y) * .5f;
             // It is kept in hall-local space, and NergalPortrait turns it back into world space.
             nergalMouth = root.InverseTransformPoint(mouth);
             var portL = new GameObject("Nergal glow").AddComponent<Light>();
@@ -301,19 +301,19 @@ public partial class Game : MonoBehaviour
         }
         else nergalMouth = new Vector3(0, 2.6f, 24.2f);
         // eight goblins of his court on the carpet before him
-        string[] tall = { "Goblin_1", "Goblin_2", "Goblin_3", "Goblin_4", "Goblin_5", "Goblin_6", "Goblin_7", "Goblin_8" };
+        string[] goblins = { "Goblin_1", "Goblin_2", "Goblin_3", "Goblin_4", "Goblin_5", "Goblin_6", "Goblin_7", "Goblin_8" };
         for (int i = 0; i < 8; i++)
         {
             // i / 2 is integer division, so pairs share a distance: i = 0 and 1 sit at 2.2, i = 6
             // and 7 at 5.2, on alternate sides.
             var at = new Vector3((i % 2 == 0 ? -1f : 1f) * (2.2f + i / 2 * 1.0f), 0, 12.5f + i % 3 * 1.1f);
-            NergalPerson(root, "CourtGob" + i, tall[i % tall.Length], at, 180f + (at.x < 0 ? -15f : 15f), 1.9f, .12f, true);
+            NergalPerson(root, "CourtGob" + i, goblins[i % goblins.Length], at, 180f + (at.x < 0 ? -15f : 15f), 1.9f, .12f, true);
         }
         // the crowd along both walls, facing the carpet
         for (int i = 0; i < 12; i++)
         {
             var at = new Vector3((i % 2 == 0 ? -1f : 1f) * (8.6f + i % 3 * .2f), 0, 3f + i / 2 * 3.2f);
-            NergalPerson(root, "Crowd" + i, tall[(i * 5 + 3) % tall.Length], at,
+            NergalPerson(root, "Crowd" + i, goblins[(i * 5 + 3) % goblins.Length], at,
                 (at.x > 0 ? -90f : 90f) + i % 3 * 10f, 1.75f + i % 4 * .14f, .2f, false);
         }
         // what shares the dais with him: the simps at the base of the steps
