@@ -252,7 +252,7 @@ namespace DragonWars {
 
         // The map's cells plus a ring of margin around them, so edge-of-map doors are visible too.
         private void RebuildMinimap() {
-            int cellPx = 9, margin = 9;
+            int cellPx = MiniScale, margin = MiniPad;
             // With cellPx 9 and margin 9, a 16×16 map makes 34 cells, a 306-pixel square. The
             // texture is reallocated only when that size changes.
             int w = map.width + 2 * margin, h = map.height + 2 * margin;
@@ -277,10 +277,10 @@ namespace DragonWars {
                             int k = 0;
                             // Each edge is a 2-pixel band. Max makes a wall win over a door, and a
                             // door over open, where bands meet at corners.
-                            if (py2 < 2) k = Mathf.Max(k, KindAt(x, y, 0));
-                            if (px2 < 2) k = Mathf.Max(k, KindAt(x, y, 3));
-                            if (py2 >= cellPx - 2) k = Mathf.Max(k, KindAt(x, y, 2));
-                            if (px2 >= cellPx - 2) k = Mathf.Max(k, KindAt(x, y, 1));
+                            if (py2 < MiniWall) k = Mathf.Max(k, KindAt(x, y, 0));
+                            if (px2 < MiniWall) k = Mathf.Max(k, KindAt(x, y, 3));
+                            if (py2 >= cellPx - MiniWall) k = Mathf.Max(k, KindAt(x, y, 2));
+                            if (px2 >= cellPx - MiniWall) k = Mathf.Max(k, KindAt(x, y, 1));
                             // Texture row 0 is the bottom, so rows are flipped to draw map y
                             // downwards.
                             pix[(py - 1 - ((y + margin) * cellPx + py2)) * px + (x + margin) * cellPx + px2] =
