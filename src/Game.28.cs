@@ -560,7 +560,7 @@ namespace DragonWars
                     // case.
                     try { probe.RunSlot(3); } catch (System.Exception ex) { wrap = " <" + ex.Message + ">"; }
                     for (int i = 0; i < 4; i++) after += U16(probe.PartyMem, i * MemberSize + 20);
-                    File_Append(logPath, "campfire on the real save: facing " + facing + " armed " + u + ": health " + before + "->" + after
+                    AppendLogLine(logPath, "campfire on the real save: facing " + facing + " armed " + u + ": health " + before + "->" + after
                         + " | " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + wrap);
                 }
             }
@@ -582,7 +582,7 @@ namespace DragonWars
         /// <summary>
         /// Creates the file when missing; each call adds one line.
         /// </summary>
-        static void File_Append(string path, string line) => File.AppendAllText(path, line + Environment.NewLine);
+        static void AppendLogLine(string path, string line) => File.AppendAllText(path, line + Environment.NewLine);
 
         // ------------------------------------------------------------------ the hall help overlay
         void HelpInput()
