@@ -20,7 +20,7 @@ namespace DragonWars
         {
             public string key;
             public GameObject prefab;
-            public AnimationClip[] idles;
+            public AnimationClip[] clips;
             /// <summary>True for a blank model, made because no model ships for the key.</summary>
             public bool placeholder;
         }
@@ -56,7 +56,7 @@ namespace DragonWars
                     {
                         key = key,
                         prefab = prefab,
-                        idles = Resources.LoadAll<AnimationClip>(Folder + key),
+                        clips = Resources.LoadAll<AnimationClip>(Folder + key),
                     };
                 else
                     entry = new Entry
@@ -64,7 +64,7 @@ namespace DragonWars
                         key = key,
                         prefab = look != null ? Blank(key, look.shape, ManHeight * look.size, look.color, true)
                             : Blank(key, ShapeOf(key), HeightOf(key), ColourOf(key), false),
-                        idles = new AnimationClip[0],
+                        clips = new AnimationClip[0],
                         placeholder = true,
                     };
                 entries[key] = entry;

@@ -179,8 +179,8 @@ namespace DragonWars
         // them, bite, or burn.
         AnimationClip GemClip(FoeModels.Entry e, string name)
         {
-            if (e == null || e.idles == null) return null;
-            foreach (AnimationClip c in e.idles)
+            if (e == null || e.clips == null) return null;
+            foreach (AnimationClip c in e.clips)
                 if (c != null && c.name.Trim().ToLowerInvariant() == name) return c;
             return null;
         }
