@@ -147,7 +147,7 @@ public partial class Game : MonoBehaviour {
   mn.startSpeed = new ParticleSystem.MinMaxCurve(speed*0.4f, speed); mn.startSize = new ParticleSystem.MinMaxCurve(size*0.5f, size);
   mn.startColor = c; mn.simulationSpace = ParticleSystemSimulationSpace.World; mn.gravityModifier = gravity; mn.maxParticles = 1500;
   var em = ps.emission; em.rateOverTime = new ParticleSystem.MinMaxCurve(rate);
-  var sh = ps.shape; sh.shapeType = ParticleSystemShapeType.Sphere; sh.radius = radius;
+  var scriptHost = ps.shape; scriptHost.shapeType = ParticleSystemShapeType.Sphere; scriptHost.radius = radius;
   var col = ps.colorOverLifetime; col.enabled = true;
   var grad = new Gradient();
   // Alpha rises to full at 15% of life and fades to zero at the end.

@@ -193,50 +193,50 @@ namespace DragonWars
                 {
                     yield return new WaitForSecondsRealtime(0.3f);
                     // Newlines are replaced so each log entry stays on one line.
-                    File.AppendAllText(logPath, "text only: " + sh.Snapshot().Replace("\n", " | ") + "\n");
+                    File.AppendAllText(logPath, "text only: " + scriptHost.Snapshot().Replace("\n", " | ") + "\n");
                     yield return Shot("13_text_" + evId.ToString());
                     FinishScript();
                 }
                 // At most nine prompts are answered; type 2 gets yes, type 3 the first offered
                 // key, type 4 the line "1", and any other the key 0x8D.
-                for (int i = 0; i < 9 && (ScriptRunning || sh.Pending > 0); i++)
+                for (int i = 0; i < 9 && (ScriptRunning || scriptHost.Pending > 0); i++)
                 {
                     // Wait for the next question.
                     float w = 0;
                     // Waits up to three unscaled seconds for a prompt; if none appears the loop
                     // ends.
-                    while (w < 3 && sh.Pending <= 0 && ScriptRunning)
+                    while (w < 3 && scriptHost.Pending <= 0 && ScriptRunning)
                     { w += Time.unscaledDeltaTime; yield return null; }
-                    if (sh.Pending <= 0) break;
+                    if (scriptHost.Pending <= 0) break;
                     yield return new WaitForSecondsRealtime(0.2f);
-                    File.AppendAllText(logPath, "prompt " + i + " type " + sh.Pending + ": " + sh.Snapshot().Replace("\n", " | ") + "\n");
+                    File.AppendAllText(logPath, "prompt " + i + " type " + scriptHost.Pending + ": " + scriptHost.Snapshot().Replace("\n", " | ") + "\n");
                     yield return Shot("13_shop_" + evId + "_" + i);
-                    if (sh.Pending == 2)
+                    if (scriptHost.Pending == 2)
                     {
-                        sh.YesAnswer = true;
-                        sh.Release();
+                        scriptHost.YesAnswer = true;
+                        scriptHost.Release();
                     }
-                    else if (sh.Pending == 3)
+                    else if (scriptHost.Pending == 3)
                     {
                         // The first thing offered.
                         int firstKey = 0x8D;
                         // A menu key is the entry's character with bit 7 set, so Lo 0x31 gives
                         // 0xB1, the same code used for a Party entry.
-                        foreach (var en in sh.MenuSpec.Entries)
+                        foreach (var en in scriptHost.MenuSpec.Entries)
                             if (en.Kind == DwMenuKind.Items || en.Kind == DwMenuKind.Range) { firstKey = 0x80 | en.Lo; break; }
                             else if (en.Kind == DwMenuKind.Party) { firstKey = 0xB1; break; }
-                        sh.KeyAnswer = firstKey;
-                        sh.Release();
+                        scriptHost.KeyAnswer = firstKey;
+                        scriptHost.Release();
                     }
-                    else if (sh.Pending == 4)
+                    else if (scriptHost.Pending == 4)
                     {
-                        sh.LineAnswer = "1";
-                        sh.Release();
+                        scriptHost.LineAnswer = "1";
+                        scriptHost.Release();
                     }
                     else
                     {
-                        sh.KeyAnswer = 0x8D;
-                        sh.Release();
+                        scriptHost.KeyAnswer = 0x8D;
+                        scriptHost.Release();
                     }
                     yield return new WaitForSecondsRealtime(0.2f);
                 }
@@ -345,9 +345,9 @@ namespace DragonWars
                     if (state == State.Combat) { fought = true; if (!autoFight) autoFight = true; }
                     // A finishing script is closed before any pending prompt is looked at.
                     if (scriptFinishing) FinishScript();
-                    else if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                    else if (sh.Pending == 1 || sh.Pending == 3)
-                    { sh.KeyAnswer = 0x8D; sh.Release(); }
+                    else if (scriptHost.Pending == 2) { scriptHost.YesAnswer = true; scriptHost.Release(); }
+                    else if (scriptHost.Pending == 1 || scriptHost.Pending == 3)
+                    { scriptHost.KeyAnswer = 0x8D; scriptHost.Release(); }
                     yield return null;
                 }
                 File.AppendAllText(logPath, "ambush test " + i + ": cell " + cx + "," + cy + " fought=" + fought
@@ -391,8 +391,8 @@ namespace DragonWars
                     int ph0 = 0;
                     foreach (var h in party) ph0 += h.health;
                     File.AppendAllText(logPath, "sea watch " + w2.ToString("0.0") + "s: state " + state
-                        + " pending " + (ScriptsOn ? sh.Pending : -1) + " running " + ScriptRunning + " finishing " + scriptFinishing
-                        + " cell " + gx + " partyHP " + ph0 + " text [" + (ScriptsOn ? sh.Snapshot().Replace("\n", "|") : "") + "]\n");
+                        + " pending " + (ScriptsOn ? scriptHost.Pending : -1) + " running " + ScriptRunning + " finishing " + scriptFinishing
+                        + " cell " + gx + " partyHP " + ph0 + " text [" + (ScriptsOn ? scriptHost.Snapshot().Replace("\n", "|") : "") + "]\n");
                 }
                 // Only one shot, and only once a prompt is up after the first second.
                 if (state == State.Script && i < 1 && w2 > 1) { i++; yield return Shot("19_sea_prompt"); }
@@ -422,7 +422,7 @@ namespace DragonWars
                     + " cell " + gx + "," + gy + " dir " + dir
                     + " moving " + Moving() + " (pos " + (cam.transform.position - targetPos).magnitude.ToString("0.00")
                     + ", yaw " + Mathf.DeltaAngle(yaw, targetYaw).ToString("0.0") + ") encPending " + encounterPending
-                    + " paused " + paused + " script " + ScriptRunning + " pending " + (ScriptsOn ? sh.Pending : -1) + "\n");
+                    + " paused " + paused + " script " + ScriptRunning + " pending " + (ScriptsOn ? scriptHost.Pending : -1) + "\n");
             }
         }
 
@@ -433,17 +433,17 @@ namespace DragonWars
             float t = 0;
             // Gives up after five seconds; with scripts on it waits for a script prompt, otherwise
             // for a pending transfer.
-            while (t < 5f && !(ScriptsOn ? sh.Pending > 0 : pendingTransfer != null))
+            while (t < 5f && !(ScriptsOn ? scriptHost.Pending > 0 : pendingTransfer != null))
             { t += Time.unscaledDeltaTime; yield return null; }
-            string prompt = ScriptsOn ? sh.Snapshot().Replace("\n", " ").Trim()
+            string prompt = ScriptsOn ? scriptHost.Snapshot().Replace("\n", " ").Trim()
                 : pendingTransfer != null ? pendingTransfer.prompt : "NONE";
             // -9 in the log means no script host is in use.
-            File.AppendAllText(logPath, label + ": [" + prompt + "] pending=" + (ScriptsOn ? sh.Pending : -9) + "\n");
+            File.AppendAllText(logPath, label + ": [" + prompt + "] pending=" + (ScriptsOn ? scriptHost.Pending : -9) + "\n");
             yield return Shot(shot);
             if (ScriptsOn)
             {
-                if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                else if (sh.Pending == 1 || sh.Pending == 3) { sh.KeyAnswer = 0x8D; sh.Release(); }
+                if (scriptHost.Pending == 2) { scriptHost.YesAnswer = true; scriptHost.Release(); }
+                else if (scriptHost.Pending == 1 || scriptHost.Pending == 3) { scriptHost.KeyAnswer = 0x8D; scriptHost.Release(); }
             }
             else AcceptTransfer();
         }
@@ -496,35 +496,35 @@ namespace DragonWars
             if (scriptFinishing)
             {
                 yield return new WaitForSecondsRealtime(0.2f);
-                File.AppendAllText(logPath, "  text: " + sh.Snapshot().Replace("\n", " | ") + "\n");
+                File.AppendAllText(logPath, "  text: " + scriptHost.Snapshot().Replace("\n", " | ") + "\n");
                 FinishScript();
             }
-            for (int i = 0; i < 14 && (ScriptRunning || sh.Pending > 0); i++)
+            for (int i = 0; i < 14 && (ScriptRunning || scriptHost.Pending > 0); i++)
             {
                 float w = 0;
-                while (w < 3 && sh.Pending <= 0 && ScriptRunning)
+                while (w < 3 && scriptHost.Pending <= 0 && ScriptRunning)
                 { w += Time.unscaledDeltaTime; yield return null; }
-                if (sh.Pending <= 0) break;
+                if (scriptHost.Pending <= 0) break;
                 yield return new WaitForSecondsRealtime(0.15f);
-                File.AppendAllText(logPath, "  prompt " + i + " type " + sh.Pending + ": " + sh.Snapshot().Replace("\n", " | ") + "\n");
-                if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                else if (sh.Pending == 3)
+                File.AppendAllText(logPath, "  prompt " + i + " type " + scriptHost.Pending + ": " + scriptHost.Snapshot().Replace("\n", " | ") + "\n");
+                if (scriptHost.Pending == 2) { scriptHost.YesAnswer = true; scriptHost.Release(); }
+                else if (scriptHost.Pending == 3)
                 {
                     int first = 0x8D;
-                    foreach (var en in sh.MenuSpec.Entries)
+                    foreach (var en in scriptHost.MenuSpec.Entries)
                         if (en.Kind == DwMenuKind.Items || en.Kind == DwMenuKind.Range) { first = 0x80 | en.Lo; if (!lastKey) break; }
                         else if (en.Kind == DwMenuKind.Party) { first = 0xB1; if (!lastKey) break; }
                     // force replaces only the answer to the first prompt; later menus fall back to
                     // the listed keys.
                     if (force != '\0' && i == 0) first = 0x80 | force;
-                    File.AppendAllText(logPath, "    (menu keys: " + string.Join(",", sh.MenuSpec.Entries.ConvertAll(en => en.Kind + ":" + (char)en.Lo))
+                    File.AppendAllText(logPath, "    (menu keys: " + string.Join(",", scriptHost.MenuSpec.Entries.ConvertAll(en => en.Kind + ":" + (char)en.Lo))
                         + "; answering " + (char)(first & 0x7F) + ")\n");
-                    sh.KeyAnswer = first; sh.Release();
+                    scriptHost.KeyAnswer = first; scriptHost.Release();
                 }
-                else if (sh.Pending == 4)
-                { sh.LineAnswer = "1"; sh.Release(); }
+                else if (scriptHost.Pending == 4)
+                { scriptHost.LineAnswer = "1"; scriptHost.Release(); }
                 else
-                { sh.KeyAnswer = 0x8D; sh.Release(); }
+                { scriptHost.KeyAnswer = 0x8D; scriptHost.Release(); }
                 yield return new WaitForSecondsRealtime(0.15f);
             }
             if (ScriptRunning) AbortScript();

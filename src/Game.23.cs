@@ -183,7 +183,7 @@ namespace DragonWars
             scriptFilmWanted = id;
             while (!scriptFilmDone.Wait(100))
             {
-                if (sh == null || sh.Cancel)
+                if (scriptHost == null || scriptHost.Cancel)
                 {
                     // The request is withdrawn before throwing, so a later tick will not play a
                     // film nobody waits for.

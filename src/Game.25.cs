@@ -78,7 +78,7 @@ namespace DragonWars
         // Beat, from the words the host has written: 1 worm, 2 fire, 3 breath, 4 predicts Namtar, 5 kills him.
         int GemBeatNow()
         {
-            string t = sh != null ? sh.Snapshot() : "";
+            string t = scriptHost != null ? scriptHost.Snapshot() : "";
             // Tested from the last beat back, so once later words appear they win even while
             // earlier ones are still in the snapshot. A null host gives an empty string and beat
             // 1.
@@ -92,9 +92,9 @@ namespace DragonWars
         bool GemCaption()
         {
             if (!hallOn || hallKind != 6) return false;
-            if (sh == null || (sh.Pending != 1 && !scriptFinishing)) return false;
+            if (scriptHost == null || (scriptHost.Pending != 1 && !scriptFinishing)) return false;
             // A beat's own words last as long as it has, so none flashes past: the watcher reads one beat at a time.
-            string caption = gemBeat >= 6 ? GemEpilogueText : sh.Snapshot().Trim();
+            string caption = gemBeat >= 6 ? GemEpilogueText : scriptHost.Snapshot().Trim();
             // The hold timer restarts whenever the words change, so each beat's hold counts from
             // the moment its own words first appear.
             if (caption != gemCapText) { gemCapText = caption; gemCapT0 = Time.unscaledTime; }
@@ -140,7 +140,7 @@ namespace DragonWars
             if (Time.unscaledTime - gemCapT0 > hold)
             {
                 if (scriptFinishing) { if (gemBeat < 6) gemEpilogue = true; }   // the last words have been read: the epilogue follows
-                else { sh.KeyAnswer = 141; sh.Release(); }
+                else { scriptHost.KeyAnswer = 141; scriptHost.Release(); }
             }
             return true;
         }
@@ -151,9 +151,9 @@ namespace DragonWars
         {
             // Runs only on the final battle map during a script, with no hall or arena open, and
             // only once.
-            if (gemStarted || hallOn || arenaOn || map == null || map.id != FinalBattleMapId || state != State.Script || sh == null) return;
+            if (gemStarted || hallOn || arenaOn || map == null || map.id != FinalBattleMapId || state != State.Script || scriptHost == null) return;
             // The first thing said of being called.
-            if (!sh.Snapshot().Contains("Riding across the dimensions")) return;
+            if (!scriptHost.Snapshot().Contains("Riding across the dimensions")) return;
             // Set before anything else, so later frames cannot start the calling twice.
             gemStarted = true;
             HallBegin(false, 6);

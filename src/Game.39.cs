@@ -232,12 +232,12 @@ namespace DragonWars
                 // Once the tooth is announced, item and loot prompts are answered and released
                 // automatically. The first answer waits 0.9s so the notice can show, and each
                 // later one waits another 0.6s.
-                if (told && Time.unscaledTime > closeAt && sh != null
-                    && state == State.Script && sh.Pending != 0)
+                if (told && Time.unscaledTime > closeAt && scriptHost != null
+                    && state == State.Script && scriptHost.Pending != 0)
                 {
-                    string snap = sh.Snapshot();
+                    string snap = scriptHost.Snapshot();
                     if (snap.Contains("Which item") || snap.Contains("Who will get loot"))
-                    { sh.KeyAnswer = 141; sh.Release(); closeAt = Time.unscaledTime + 0.6f; }
+                    { scriptHost.KeyAnswer = 141; scriptHost.Release(); closeAt = Time.unscaledTime + 0.6f; }
                 }
                 yield return new WaitForSecondsRealtime(0.25f);
             }

@@ -58,7 +58,7 @@ namespace DragonWars
             else if (hallCine) DrawHallCine();
             else if (arenaCine) DrawArenaCine();
             else if (pitOn) DrawPit();
-            else if (hallOn && hallKind == 6) { if (state == State.Script && !GemCaption() && sh != null && sh.Pending != 0) DrawScript(); }
+            else if (hallOn && hallKind == 6) { if (state == State.Script && !GemCaption() && scriptHost != null && scriptHost.Pending != 0) DrawScript(); }
             else if (!tourHideHud)
             {
                 DrawInteractSpots();

@@ -357,8 +357,8 @@ namespace DragonWars
         void RidgeDirector()
         {
             // No beats are picked while a cine is playing.
-            if (state != State.Script || sh == null || hallCine) return;
-            string snap = sh.Snapshot();
+            if (state != State.Script || scriptHost == null || hallCine) return;
+            string snap = scriptHost.Snapshot();
             // Later beats are tested first, so when the snapshot holds several phrases the
             // furthest beat wins.
             int b = snap.Contains("Anything you wish is yours") ? 6 : snap.Contains("Victory at last") ? 5

@@ -178,7 +178,7 @@ namespace DragonWars
         {
             // Detection depends on Pending being 3 and on the script text containing "Ask for
             // volunteers". Rewording that menu hides the roster buttons.
-            return state == State.Script && sh != null && sh.Pending == 3 && sh.Snapshot().Contains("Ask for volunteers");
+            return state == State.Script && scriptHost != null && scriptHost.Pending == 3 && scriptHost.Snapshot().Contains("Ask for volunteers");
         }
         private int NewLv(Skill s)
         {

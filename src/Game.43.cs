@@ -342,8 +342,8 @@ public partial class Game : MonoBehaviour {
             // state.
             if (ta == null) return;        // no scripts in this build
             dwData = DwData.Load(ta.bytes);
-            sh = new ScriptHost(this);
-            vm = new DwVm(dwData, sh);
+            scriptHost = new ScriptHost(this);
+            vm = new DwVm(dwData, scriptHost);
             BuildItemTemplates();
             Debug.Log("Scripts: loaded, " + itemTemplates.Count + " item templates");
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-selftest") >= 0) {

@@ -155,14 +155,14 @@ namespace DragonWars
         {
             // Shared state is reset before the thread starts, because the thread reads and writes
             // it.
-            sh.Reset();
+            scriptHost.Reset();
             scriptFinishing = false;
             typedLine = "";
             scriptThread = new System.Threading.Thread(() => {
                 try { work(); }
                 catch (OperationCanceledException) { }
-                catch (Exception e) { sh.Error = e; }
-                finally { sh.Finished = true; }
+                catch (Exception e) { scriptHost.Error = e; }
+                finally { scriptHost.Finished = true; }
             }) { IsBackground = true, Name = "DragonWarsScript" };
             scriptThread.Start();
             // The script gets 25 ms to end on its own. If it has ended by then with one unseen
@@ -171,10 +171,10 @@ namespace DragonWars
             // for a key. With nothing unseen, or after an error, the script finishes at once.
             if (scriptThread.Join(25))
             {
-                if (sh.Unseen && sh.Error == null)
+                if (scriptHost.Unseen && scriptHost.Error == null)
                 {
-                    string one = sh.Snapshot().Replace("\r", "").Trim();
-                    if (one.Length > 0 && one.Length <= 48 && one.IndexOf('\n') < 0 && sh.Title.Length == 0)
+                    string one = scriptHost.Snapshot().Replace("\r", "").Trim();
+                    if (one.Length > 0 && one.Length <= 48 && one.IndexOf('\n') < 0 && scriptHost.Title.Length == 0)
                     {
                         Float(one, new Vector2(640, 250), new Color(0.75f, 0.9f, 1f), false, 1.3f);
                         flashCount++;
@@ -233,11 +233,11 @@ namespace DragonWars
         /// sales and items moved to or from a chest.</summary>
         void ShopWatch()
         {
-            if (sh == null) return;
+            if (scriptHost == null) return;
             // Runs only while the engine waits on a question, and once per new question (the Asks
             // count). The first look only records.
-            if (sh.Pending <= 0) return;
-            int a = sh.Asks;
+            if (scriptHost.Pending <= 0) return;
+            int a = scriptHost.Asks;
             if (a == shopAsks) return;
             shopAsks = a;
             var snap = TakeShopSnap();
@@ -266,7 +266,7 @@ namespace DragonWars
                     else if (goldDiff == 0 && gained.Count > 0 != gone.Count > 0 &&
                              Time.unscaledTime - chestNoticedAt > 1f)
                     {
-                        string seenLow = sh.SeenSoFar().ToLowerInvariant();
+                        string seenLow = scriptHost.SeenSoFar().ToLowerInvariant();
                         bool into = seenLow.Contains("chest") || seenLow.Contains("who will get loot");
                         if (gained.Count > 0)
                             said = kv.Key + (into ? " takes the " : " gets the ") + gained[0].Replace("@", "").Replace("$", "").Trim() + (into ? " out of the chest." : ".");
@@ -295,14 +295,14 @@ namespace DragonWars
             ApplyCellChanges();
             // A fight request. Pending is set to -1 first so the next frame does not start it
             // again, and so ScriptFightOver accepts only this fight's result.
-            if (sh.Pending == 5)
+            if (scriptHost.Pending == 5)
             {
-                sh.Pending = -1;
+                scriptHost.Pending = -1;
                 StartFightForScript();
                 return;
             }
             string one;
-            if (sh.Pending == 1 && IsOneLiner(out one))
+            if (scriptHost.Pending == 1 && IsOneLiner(out one))
             {
                 // The same line is not flashed again within 0.8 s. The prompt is still answered
                 // every time, with the Return code.
@@ -315,15 +315,15 @@ namespace DragonWars
                     lastFlashAt = Time.unscaledTime;
                     flashCount++;
                 }
-                sh.KeyAnswer = 0x8D;
-                sh.Release();
+                scriptHost.KeyAnswer = 0x8D;
+                scriptHost.Release();
                 return;
             }
-            if (sh.Finished && !scriptFinishing)
+            if (scriptHost.Finished && !scriptFinishing)
             {
                 // The script has ended but left text unseen, so the window stays until a key is
                 // pressed.
-                if (sh.Unseen && sh.Error == null) { scriptFinishing = true; return; }
+                if (scriptHost.Unseen && scriptHost.Error == null) { scriptFinishing = true; return; }
                 FinishScript();
             }
         }
@@ -346,7 +346,7 @@ namespace DragonWars
             { arenaEntering = true; StartCoroutine(NamtarRise()); return; }
             // The skip flag lasts for a single fight request.
             arenaRiseSkip = false;
-            string text = sh.LastText != null ? sh.LastText.Trim() : "";
+            string text = scriptHost.LastText != null ? scriptHost.LastText.Trim() : "";
             MonsterType forcedNamed = text.Length > 0 ? Bestiary.ForText(text) : null;
             if (map.id == FinalBattleMapId && (scriptFightGroup == 10 || (scriptFightGroup >= 6 && scriptFightGroup <= 9))) EnterArena();
             state = State.Explore;
@@ -369,15 +369,15 @@ namespace DragonWars
         {
             // Only a fight started from ScriptTick (Pending -1) hands its result back to the
             // script thread.
-            if (sh == null || sh.Pending != -1) return;
-            sh.FightWon = won;
+            if (scriptHost == null || scriptHost.Pending != -1) return;
+            scriptHost.FightWon = won;
             state = State.Script;
-            sh.Release();
+            scriptHost.Release();
         }
 
         void AbortScript()
         {
-            if (sh != null && ScriptRunning) sh.Abort();
+            if (scriptHost != null && ScriptRunning) scriptHost.Abort();
             scriptFinishing = false;
         }
 
@@ -395,9 +395,9 @@ namespace DragonWars
             RosterAfterScript(visited);
             // Waits up to 200 ms for the thread to end before its results are read.
             if (scriptThread != null) scriptThread.Join(200);
-            if (sh.Error != null) Debug.LogWarning("Script error: " + sh.Error.Message);
+            if (scriptHost.Error != null) Debug.LogWarning("Script error: " + scriptHost.Error.Message);
             ApplyCellChanges();
-            string s = sh.Snapshot().Replace("\n", " ").Replace("@", "").Replace("$", "").Trim();
+            string s = scriptHost.Snapshot().Replace("\n", " ").Replace("@", "").Replace("$", "").Trim();
             bool shopRan = shopSaid; shopSaid = false;
             // When the shop watch already reported a trade, a closing text containing " gets " is
             // not said again.
@@ -482,19 +482,19 @@ namespace DragonWars
                 int bodies = 0;
                 foreach (var h in party)
                     bodies += h.items.FindAll(it => it.name != null && it.name.StartsWith("Dead Body")).Count;
-                Debug.Log("[Passage] map "+map.id+" place "+visited.x+","+visited.y+" ev "+visited.ev+" spoke="+sh.Spoke+
-                          " error="+(sh.Error != null ? sh.Error.Message : "none")+" state="+state+" deadBodies="+bodies+
+                Debug.Log("[Passage] map "+map.id+" place "+visited.x+","+visited.y+" ev "+visited.ev+" spoke="+scriptHost.Spoke+
+                          " error="+(scriptHost.Error != null ? scriptHost.Error.Message : "none")+" state="+state+" deadBodies="+bodies+
                           " armedBefore="+scriptArmedBefore);
             }
             // A Leave passage on map 74 goes ahead only when the script ended cleanly, left the
             // player exploring, and no transfer is already pending.
             if (visited != null && visited.kind == 1 && map.id == 74 && visited.label != null && visited.label.StartsWith("Leave") &&
-                sh.Error == null && state == State.Explore && pendingTransfer == null)
+                scriptHost.Error == null && state == State.Explore && pendingTransfer == null)
             {
                 Transfer t = FindCell(map.id, visited.ev);
                 if (t != null) BeginTransfer(t, scriptStepDir);
             }
-            if (visited != null && visited.kind == 1 && sh.Error == null && !sh.Spoke && state == State.Explore && map.id == FinalMapId)
+            if (visited != null && visited.kind == 1 && scriptHost.Error == null && !scriptHost.Spoke && state == State.Explore && map.id == FinalMapId)
             {
                 foreach (var h in party)
                 {
@@ -507,7 +507,7 @@ namespace DragonWars
                     break;
                 }
             }
-            if (visited != null && visited.kind == 1 && map.id == 98 && visited.label == "Pilgrims' boat" && sh.Error == null && state == State.Explore)
+            if (visited != null && visited.kind == 1 && map.id == 98 && visited.label == "Pilgrims' boat" && scriptHost.Error == null && state == State.Explore)
             {
                 var warn = new Color(1f, 0.82f, 0.45f);
                 Say("Every hero must be wearing Pilgrim Garb to board the pilgrims' boat (equip it from the character sheet, C).");
@@ -516,7 +516,7 @@ namespace DragonWars
             }
             // A place that said nothing goes quiet. If it stays silent only from this step's
             // direction but would speak with no direction given, the player is told instead.
-            if (visited != null && sh.Error == null && !sh.Spoke && scriptArmedBefore != visited.ev && places.Contains(visited) &&
+            if (visited != null && scriptHost.Error == null && !scriptHost.Spoke && scriptArmedBefore != visited.ev && places.Contains(visited) &&
                 (visited.kind == 4 || visited.kind == 5 || visited.kind == 6) && !(visited.kind == 5 && visited.sub == 9))
             {
                 byte[] live = LiveState();
@@ -534,16 +534,16 @@ namespace DragonWars
                 // spoke, the cost is taken (never below 0); otherwise the spell is cast as a field
                 // spell.
                 pendingSpellHero = null; pendingSpellCost = 0; pendingSpell = null;
-                if (sh.Spoke && sh.Error == null)
+                if (scriptHost.Spoke && scriptHost.Error == null)
                 {
                     caster.power = Mathf.Max(0, caster.power - cost);
                     if (map != null && map.id == 78 && spell != null && spell.name == "Create Wall" &&
-                        sh.Snapshot().Contains("seals up the leak"))
+                        scriptHost.Snapshot().Contains("seals up the leak"))
                         LeakSealed(caster.name);
                 }
                 else if (spell != null) CastField(caster, spell, true);
             }
-            if (visited != null || sh.Spoke) RefreshQuiet();
+            if (visited != null || scriptHost.Spoke) RefreshQuiet();
         }
 
         void GoQuiet(Place p, bool say)
@@ -607,17 +607,17 @@ namespace DragonWars
         {
             if (hallCine) return;
             if (rosterMode != RosterMode.None) return;
-            if (sh.Pending != ksLastPend) { ksLastPend = sh.Pending; ksPendSince = Time.unscaledTime; }
+            if (scriptHost.Pending != ksLastPend) { ksLastPend = scriptHost.Pending; ksPendSince = Time.unscaledTime; }
             // For 0.45 s after a prompt appears, keys and clicks are swallowed, so a press meant
             // for the last prompt does not answer this one.
-            if ((sh.Pending == 1 || scriptFinishing) && Time.unscaledTime - ksPendSince < 0.45f)
+            if ((scriptHost.Pending == 1 || scriptFinishing) && Time.unscaledTime - ksPendSince < 0.45f)
             {
                 if (Event.current.type == EventType.KeyDown || Event.current.type == EventType.MouseDown)
                     Event.current.Use();
                 return;
             }
             Event e = Event.current;
-            int pend = sh.Pending;
+            int pend = scriptHost.Pending;
             if (paraOpen > 0)
             {
                 // While a paragraph is open, any key or click only closes it.
@@ -630,7 +630,7 @@ namespace DragonWars
                 Input.anyKeyDown && ksAnyFrame != Time.frameCount)
             {
                 ksAnyFrame = Time.frameCount;
-                if (scriptFinishing) FinishScript(); else { sh.KeyAnswer = 0x8D; sh.Release(); }
+                if (scriptFinishing) FinishScript(); else { scriptHost.KeyAnswer = 0x8D; scriptHost.Release(); }
                 return;
             }
             if (e.type == EventType.MouseDown && e.button == 0)
@@ -642,7 +642,7 @@ namespace DragonWars
                 (e.type == EventType.MouseDown || (e.type == EventType.KeyDown && (e.keyCode != KeyCode.None || e.character != 0))))
             {
                 e.Use();
-                if (scriptFinishing) FinishScript(); else { sh.KeyAnswer = 0x8D; sh.Release(); }
+                if (scriptFinishing) FinishScript(); else { scriptHost.KeyAnswer = 0x8D; scriptHost.Release(); }
                 return;
             }
             if (e.type != EventType.KeyDown) return;
@@ -650,13 +650,13 @@ namespace DragonWars
             if (pend == 4) return;
             int c = KeyCodeFor(e);
             if (c == 0) return;                       // keys with no engine code are ignored
-            if (pend == 1 || pend == 3) { e.Use(); sh.KeyAnswer = c; sh.Release(); }
+            if (pend == 1 || pend == 3) { e.Use(); scriptHost.KeyAnswer = c; scriptHost.Release(); }
             else if (pend == 2)
             {
                 int k = c & 0x7F;
                 // Y or Return means yes; N (78) or Escape (0x9B) means no.
-                if (k == 'Y' || c == 0x8D) { e.Use(); sh.YesAnswer = true; sh.Release(); }
-                else if (k == 78 || c == 0x9B) { e.Use(); sh.YesAnswer = false; sh.Release(); }
+                if (k == 'Y' || c == 0x8D) { e.Use(); scriptHost.YesAnswer = true; scriptHost.Release(); }
+                else if (k == 78 || c == 0x9B) { e.Use(); scriptHost.YesAnswer = false; scriptHost.Release(); }
                 // anything else does nothing until Y or N
             }
         }
@@ -676,8 +676,8 @@ namespace DragonWars
         /// show yet, or only a one-line text that ScriptTick flashes.</summary>
         bool ScriptWindowHidden()
         {
-            if (scriptFinishing || (sh.Pending != 1 && sh.Pending != 0)) return false;
-            if (sh.Title.Length == 0 && sh.Snapshot().Trim().Length == 0) return true;
+            if (scriptFinishing || (scriptHost.Pending != 1 && scriptHost.Pending != 0)) return false;
+            if (scriptHost.Title.Length == 0 && scriptHost.Snapshot().Trim().Length == 0) return true;
             string one; return IsOneLiner(out one);
         }
 
@@ -685,8 +685,8 @@ namespace DragonWars
         /// without a title.</summary>
         bool IsOneLiner(out string text)
         {
-            text = sh.Snapshot().Replace("\r", "").Trim();
-            return sh.Title.Length == 0 && text.Length > 0 && text.Length <= 48 && text.IndexOf('\n') < 0;
+            text = scriptHost.Snapshot().Replace("\r", "").Trim();
+            return scriptHost.Title.Length == 0 && text.Length > 0 && text.Length <= 48 && text.IndexOf('\n') < 0;
         }
     }
 }

@@ -11,8 +11,8 @@ namespace DragonWars
         // Who is talking right now?  Read the script's own words.
         Speaker WhoIsSpeaking()
         {
-            if (sh.Plain) { return null; }
-            string said = sh.SeenSoFar().ToLowerInvariant();
+            if (scriptHost.Plain) { return null; }
+            string said = scriptHost.SeenSoFar().ToLowerInvariant();
             if (said.Contains("great cry of joy goes up")) { return null; }     // dragon-slay screen
             // Tested before the role cues because "which item" is also a smith cue; this keeps the
             // loot and item pickers portrait-free.
@@ -180,11 +180,11 @@ namespace DragonWars
             paraLinks.Clear();
             // A parenthesised figure of seven or more digits after "Gold" is removed: "Gold
             // (1234567)" reads "Gold".
-            string text = Regex.Replace(sh.Snapshot(), @"Gold [(][0-9]{7,}[)]", "Gold");
+            string text = Regex.Replace(scriptHost.Snapshot(), @"Gold [(][0-9]{7,}[)]", "Gold");
             // In the Hall of Lords the hall decides who speaks.
             Speaker speaker = hallOn ? HallSpeaker(text) : (IrkallaSpeaking() ?? WhoIsSpeaking());
             // Short yes/no prompts without a speaker or title read larger.
-            bool big = speaker == null && sh.Pending == 2 && sh.Title.Length == 0 && text.Trim().Length < 120 && text.Trim().IndexOf('\n') < 0;
+            bool big = speaker == null && scriptHost.Pending == 2 && scriptHost.Title.Length == 0 && text.Trim().Length < 120 && text.Trim().IndexOf('\n') < 0;
             float panelW = big ? 700f : 1060f;
             float textX = speaker != null ? 230f : 24f;
             // Example: 1060 - 230 - 24 = 806 with a portrait, 1012 without, 652 when big.
@@ -193,7 +193,7 @@ namespace DragonWars
             // Text height plus 150 for chrome and 40 for a title, held to at least 300 with a
             // portrait (room for its 236-high frame), 170 big or 220 otherwise, and at most 300 in
             // the hall or 500 elsewhere.
-            float h = Mathf.Clamp(sized.CalcHeight(new GUIContent(text), w) + 150f + (sh.Title.Length > 0 ? 40 : 0), speaker != null ? 300f : (big ? 170f : 220f), hallOn ? 300f : 500f);
+            float h = Mathf.Clamp(sized.CalcHeight(new GUIContent(text), w) + 150f + (scriptHost.Title.Length > 0 ? 40 : 0), speaker != null ? 300f : (big ? 170f : 220f), hallOn ? 300f : 500f);
             // ABOVE the action bar, never over it.
             Rect panel = new Rect(640f - panelW * 0.5f, 552f - h, panelW, h);
             // Example: h = 300 puts the top at 252 and the bottom at 552.
@@ -214,14 +214,14 @@ namespace DragonWars
                 GUI.Label(new Rect(pf.x - 4f, pf.yMax + 8f, pf.width + 8f, 28f), speaker.name, nameS);
             }
             float y = panel.y + 14;
-            if (sh.Title.Length > 0) { GUI.Label(new Rect(panel.x + textX, y, w, 34), sh.Title, bold); y += 40; }
+            if (scriptHost.Title.Length > 0) { GUI.Label(new Rect(panel.x + textX, y, w, 34), scriptHost.Title, bold); y += 40; }
             // Choice letters are clickable.
-            int pend = sh.Pending;
+            int pend = scriptHost.Pending;
             HashSet<char> letters = new HashSet<char>();
             bool scroll = false;
-            if (pend == 3 && sh.MenuSpec != null) {
+            if (pend == 3 && scriptHost.MenuSpec != null) {
                 // Party entries are answered with the hero's number rather than a letter.
-                foreach (DwMenuEntry e in sh.MenuSpec.Entries) {
+                foreach (DwMenuEntry e in scriptHost.MenuSpec.Entries) {
                     if (e.Kind == DwMenuKind.Party) { scroll = true; }
                     else if (e.Kind == DwMenuKind.Key && e.Lo >= 'A' && e.Lo <= 90) { letters.Add((char)e.Lo); }
                     else if (e.Kind == DwMenuKind.Range && e.Lo >= 'A' && e.Hi <= 90)
@@ -358,8 +358,8 @@ namespace DragonWars
                     }
                     if (GUI.Button(lr, GUIContent.none, GUIStyle.none)) {
                         // The letter is sent with its high bit set, e.g. 'B' (66) becomes 194.
-                        sh.KeyAnswer = 128 | letter;
-                        sh.Release();
+                        scriptHost.KeyAnswer = 128 | letter;
+                        scriptHost.Release();
                     }
                 }
                 Match pmm = ParaRef.Match(ln);
@@ -443,19 +443,19 @@ namespace DragonWars
             } else if (pend == 2) {
                 // an explicit YES/NO, drawn from the VM slot rather than guessed from the words
                 float bw = 250f, gap = 40f, bx = bar.x + (w - (2 * bw + gap)) * 0.5f;
-                if (GUI.Button(new Rect(bx, bar.y, bw, 48), "Yes  (Y)", button)) { sh.YesAnswer = true; sh.Release(); }
-                if (GUI.Button(new Rect(bx + bw + gap, bar.y, bw, 48), "No  (N)", button)) { sh.YesAnswer = false; sh.Release(); }
+                if (GUI.Button(new Rect(bx, bar.y, bw, 48), "Yes  (Y)", button)) { scriptHost.YesAnswer = true; scriptHost.Release(); }
+                if (GUI.Button(new Rect(bx + bw + gap, bar.y, bw, 48), "No  (N)", button)) { scriptHost.YesAnswer = false; scriptHost.Release(); }
             } else if (pend == 4) {
                 GUI.SetNextControlName("scriptline");
                 // The length limit is at least 1 even when MaxLine is 0.
-                typedLine = GUI.TextField(new Rect(bar.x + 60, bar.y + 4, 400, 40), typedLine, Mathf.Max(1, sh.MaxLine), button);
+                typedLine = GUI.TextField(new Rect(bar.x + 60, bar.y + 4, 400, 40), typedLine, Mathf.Max(1, scriptHost.MaxLine), button);
                 GUI.FocusControl("scriptline");
                 bool entered = Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || (int)Event.current.keyCode == 271);
                 if (GUI.Button(new Rect(bar.x + 480, bar.y, 180, 48), "OK", button) || entered) {
-                    sh.LineAnswer = typedLine;
+                    scriptHost.LineAnswer = typedLine;
                     // Cleared so the next typed prompt starts empty.
                     typedLine = "";
-                    sh.Release();
+                    scriptHost.Release();
                 }
             }
             // Drawn last so the paragraph sits over the panel.

@@ -196,7 +196,7 @@ namespace DragonWars
         }
 
         /// The script host's current text on one line.
-        string Snap() => sh == null ? "" : sh.Snapshot().Replace('\n', '|');
+        string Snap() => scriptHost == null ? "" : scriptHost.Snapshot().Replace('\n', '|');
 
         /// Answers up to steps script prompts, logging each one.
         IEnumerator ByzAnswer(string logPath, string tag, Func<string, bool?> yes, int steps)
@@ -206,25 +206,25 @@ namespace DragonWars
                 // Waits in 0.1 s ticks, up to 4 s, while a script runs with no prompt pending. It
                 // stops early as soon as the state leaves Script, and the checks below sort out
                 // why it stopped.
-                for (float w = 0; w < 4f && (state != State.Script || sh == null || sh.Pending == 0) && state == State.Script;
+                for (float w = 0; w < 4f && (state != State.Script || scriptHost == null || scriptHost.Pending == 0) && state == State.Script;
                      w += 0.1f) yield return new WaitForSecondsRealtime(0.1f);
                 if (state == State.Combat) yield break;
-                if (state != State.Script || sh == null) yield break;
+                if (state != State.Script || scriptHost == null) yield break;
                 // A finished script with nothing pending is closed and the loop goes on. That
                 // still uses up one of the steps, so a caller's count covers both prompts and
                 // finishes.
-                if (sh.Pending == 0 && sh.Finished) { FinishScript(); continue; }
-                if (sh.Pending == 0) yield break;
-                if (sh.Pending == -1) yield break;
+                if (scriptHost.Pending == 0 && scriptHost.Finished) { FinishScript(); continue; }
+                if (scriptHost.Pending == 0) yield break;
+                if (scriptHost.Pending == -1) yield break;
                 string said = Snap();
                 if (hallOn) yield return ShotTo("E:/Unity/DragonWars/Tour/hall_dialog_" + k + ".png");
-                File.AppendAllText(logPath, tag + " pending " + sh.Pending + " text: " + said + Environment.NewLine);
+                File.AppendAllText(logPath, tag + " pending " + scriptHost.Pending + " text: " + said + Environment.NewLine);
                 // A yes/no prompt takes the callback's answer, and a null answer counts as yes.
                 // Kind 3 prompts get key 193 and every other kind gets 141.
-                if (sh.Pending == 2) { var y = yes(said); sh.YesAnswer = y ?? true; }
-                else if (sh.Pending == 3) sh.KeyAnswer = 193;
-                else sh.KeyAnswer = 141;
-                sh.Release();
+                if (scriptHost.Pending == 2) { var y = yes(said); scriptHost.YesAnswer = y ?? true; }
+                else if (scriptHost.Pending == 3) scriptHost.KeyAnswer = 193;
+                else scriptHost.KeyAnswer = 141;
+                scriptHost.Release();
                 yield return new WaitForSecondsRealtime(0.6f);
             }
         }

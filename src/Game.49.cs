@@ -60,7 +60,7 @@ namespace DragonWars
                 yield return ShotTo("E:/Unity/DragonWars/Tour/tun_threat_" + (k < 10 ? "0" : "") + k + ".png");
                 // This leaves a plain hall once a prompt is up, or when there is no handler, but
                 // never before the fifth frame.
-                if (!hallCine && k > 3 && (sh == null || sh.Pending != -1)) break;
+                if (!hallCine && k > 3 && (scriptHost == null || scriptHost.Pending != -1)) break;
             }
             if (state == State.Combat)
             {
@@ -84,25 +84,25 @@ namespace DragonWars
                 for (int k = 0; k < 90; k++)
                 {
                     yield return new WaitForSecondsRealtime(0.6f);
-                    File.AppendAllText(logPath, tag + " chain " + k + " map " + map.id + " at " + gx + "," + gy + " state " + state + " hallOn " + hallOn + " kind " + hallKind + " cine " + hallCine + " R187 " + vm.R[187] + " pending " + (sh != null ? sh.Pending : -9) + Environment.NewLine);
+                    File.AppendAllText(logPath, tag + " chain " + k + " map " + map.id + " at " + gx + "," + gy + " state " + state + " hallOn " + hallOn + " kind " + hallKind + " cine " + hallCine + " R187 " + vm.R[187] + " pending " + (scriptHost != null ? scriptHost.Pending : -9) + Environment.NewLine);
                     // Three-digit padding keeps the files in order. For example, k=7 gives
                     // chain_007 and k=42 gives chain_042.
                     yield return ShotTo("E:/Unity/DragonWars/Tour/chain_" + (k < 10 ? "00" : k < 100 ? "0" : "") + k + ".png");
-                    if (state == State.Script && sh != null && !hallCine)
+                    if (state == State.Script && scriptHost != null && !hallCine)
                     {
                         // This must come before the generic yes below. Otherwise the yes/no
                         // question at 7,3 would be answered and the run would go past the point it
                         // is meant to stop at.
-                        if (sh.Pending == 2 && hallKind == 0 && gx == 7 && gy == 3)
+                        if (scriptHost.Pending == 2 && hallKind == 0 && gx == 7 && gy == 3)
                         {
                             File.AppendAllText(logPath, tag + " reached Jordan's question" + Environment.NewLine);
                             yield break;
                         }
                         // Prompts are answered only once the showpiece has ended, since !hallCine
                         // is checked above.
-                        if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }         // the plain yes/no hall questions
-                        else if (sh.Pending == 1) { sh.KeyAnswer = 141; sh.Release(); }     // the hall key prompts
-                        else if (sh.Pending == 0 && sh.Finished) FinishScript();
+                        if (scriptHost.Pending == 2) { scriptHost.YesAnswer = true; scriptHost.Release(); }         // the plain yes/no hall questions
+                        else if (scriptHost.Pending == 1) { scriptHost.KeyAnswer = 141; scriptHost.Release(); }     // the hall key prompts
+                        else if (scriptHost.Pending == 0 && scriptHost.Finished) FinishScript();
                     }
                 }
             File.AppendAllText(logPath, tag + " end: state " + state + " map " + map.id + " pos " + gx + "," + gy + " hallOn " + hallOn + " " + ByzFlags() + Environment.NewLine);
@@ -255,7 +255,7 @@ namespace DragonWars
                     yield return new WaitForSecondsRealtime(1.5f);
                     // A win can hand control to a script. It is finished, and Explore is forced,
                     // so the next Step is taken from the map.
-                    if (state == State.Script && sh != null) FinishScript();
+                    if (state == State.Script && scriptHost != null) FinishScript();
                     state = State.Explore;
                 }
                 File.AppendAllText(logPath, "byzwalk step " + i + " now " + gx + "," + gy + " dir " + dir + " state " + state + " hallOn " + hallOn + " light " + (ambushLight != null ? ambushLight.intensity.ToString("0.00") : "-") + Environment.NewLine);
@@ -305,13 +305,13 @@ namespace DragonWars
             // count toward the 60 as well.
             for (int k = 0; k < 60 && wave < 6; k++)
             {
-                if (state == State.Script && sh != null)
+                if (state == State.Script && scriptHost != null)
                 {
                     // Pending -1 means there is nothing to answer yet, so the loop only waits.
-                    if (sh.Pending == -1) { yield return new WaitForSecondsRealtime(0.5f); continue; }
-                    if (sh.Pending == 1) { sh.KeyAnswer = 141; sh.Release(); }          // the hall's key prompt
-                    else if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }     // yes/no prompts
-                    else if (sh.Pending == 0 && sh.Finished) FinishScript();
+                    if (scriptHost.Pending == -1) { yield return new WaitForSecondsRealtime(0.5f); continue; }
+                    if (scriptHost.Pending == 1) { scriptHost.KeyAnswer = 141; scriptHost.Release(); }          // the hall's key prompt
+                    else if (scriptHost.Pending == 2) { scriptHost.YesAnswer = true; scriptHost.Release(); }     // yes/no prompts
+                    else if (scriptHost.Pending == 0 && scriptHost.Finished) FinishScript();
                     yield return new WaitForSecondsRealtime(0.7f);
                     continue;
                 }
@@ -327,27 +327,27 @@ namespace DragonWars
                         File.AppendAllText(logPath, "byzridge capture " + f + " map " + map.id + " at " + gx + "," + gy
                             + " state " + state + " hallOn " + hallOn + " kind " + hallKind + " cine " + hallCine + " beat " + ridgeBeat + Environment.NewLine);
                         yield return ShotTo("E:/Unity/DragonWars/Tour/capture_" + (f < 10 ? "0" : "") + f + ".png");
-                        if (state == State.Script && sh != null && !hallCine)
+                        if (state == State.Script && scriptHost != null && !hallCine)
                         {
                             // At ridge beat 2, eight extra frames are taken before the key prompt
                             // is answered.
-                            if (sh.Pending == 1 && ridgeBeat == 2)
+                            if (scriptHost.Pending == 1 && ridgeBeat == 2)
                             {
                                 for (int m = 0; m < 8; m++)
                                 {
                                     yield return new WaitForSecondsRealtime(0.9f);
                                     yield return ShotTo("E:/Unity/DragonWars/Tour/arrive_" + m + ".png");
                                 }
-                                sh.KeyAnswer = 141; sh.Release();
+                                scriptHost.KeyAnswer = 141; scriptHost.Release();
                             }
-                            else if (sh.Pending == 1)
+                            else if (scriptHost.Pending == 1)
                             {
                                 yield return new WaitForSecondsRealtime(2.2f);
                                 yield return ShotTo("E:/Unity/DragonWars/Tour/capture_" + (f < 10 ? "0" : "") + f + "b.png");
-                                sh.KeyAnswer = 141; sh.Release();
+                                scriptHost.KeyAnswer = 141; scriptHost.Release();
                             }
-                            else if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                            else if (sh.Pending == 0 && sh.Finished) FinishScript();
+                            else if (scriptHost.Pending == 2) { scriptHost.YesAnswer = true; scriptHost.Release(); }
+                            else if (scriptHost.Pending == 0 && scriptHost.Finished) FinishScript();
                         }
                         // Capture ends on map 106 once no hall is showing, but never in the first
                         // six frames.

@@ -83,12 +83,12 @@ namespace DragonWars
                 // A pending value of -9 means there is no shell. Line breaks become " | " so each
                 // tick stays on one log line.
                 System.IO.File.AppendAllText(logPath, "NERGAL A " + k + " hallOn " + hallOn + " kind " + hallKind + " cine " + hallCine + " state " + state + " pending "
-                    + (sh != null ? sh.Pending : -9) + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + "\n");
+                    + (scriptHost != null ? scriptHost.Pending : -9) + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "") + "\n");
                 // Dialogs are left alone for the first 13 ticks (about 9 s) and then answered with
                 // key 141.
-                if (k > 12 && sh != null && sh.Pending != 0 && state == State.Script)
+                if (k > 12 && scriptHost != null && scriptHost.Pending != 0 && state == State.Script)
                 {
-                    sh.KeyAnswer = 141; sh.Release();
+                    scriptHost.KeyAnswer = 141; scriptHost.Release();
                 }
                 if (state == State.Combat)
                 {
@@ -132,17 +132,17 @@ namespace DragonWars
                     yield return ShotTo("E:/Unity/DragonWars/Tour/nergal_B_" + k.ToString("00") + ".png");
                 if (k % 4 == 0)
                     System.IO.File.AppendAllText(logPath, "NERGAL B " + k + " hallOn " + hallOn + " busy " + nergalBusy + " bitten " + nergalBitten
-                        + " state " + state + " pending " + (sh != null ? sh.Pending : -9)
-                        + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + "\n");
+                        + " state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
+                        + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "") + "\n");
                 // While either of these is set, nothing is answered and the exit test is not
                 // reached.
                 if (nergalBusy || hallCine) continue;
-                if (sh != null && state == State.Script && sh.Pending != 0 && k > 3)
+                if (scriptHost != null && state == State.Script && scriptHost.Pending != 0 && k > 3)
                 {
                     // A dialog pending with 3 gets key 178, and any other gets key 141.
-                    if (sh.Pending == 3) sh.KeyAnswer = 178;
-                    else sh.KeyAnswer = 141;
-                    sh.Release();
+                    if (scriptHost.Pending == 3) scriptHost.KeyAnswer = 178;
+                    else scriptHost.KeyAnswer = 141;
+                    scriptHost.Release();
                 }
                 // Pass B ends once exploring resumes with the hall closed, but not before tick 11.
                 if (state == State.Explore && !hallOn && k > 10) break;
@@ -196,10 +196,10 @@ namespace DragonWars
                     if (!System.IO.File.Exists("E:/Unity/DragonWars/Tour/noshots"))
                         yield return ShotTo("E:/Unity/DragonWars/Tour/queen_" + k.ToString("00") + ".png");
                     File.AppendAllText(logPath, "QUEEN-AFTER " + k + " state " + state + " pending "
-                        + (sh != null ? sh.Pending : -9) + " hallOn " + hallOn
+                        + (scriptHost != null ? scriptHost.Pending : -9) + " hallOn " + hallOn
                         + " teeth " + CountItem("Dragon Tooth") + " gems " + CountItem("Dragon Gem") + " gold " + gold
                         + " flag137 " + ((vm.R[170] & 0x40) != 0)
-                        + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
+                        + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
                     // The field is cleared before the first action runs, so a dialog that the
                     // action opens survives. Dialogs with no actions are just dropped. This only
                     // happens on ticks 8 to 25.
@@ -212,7 +212,7 @@ namespace DragonWars
                     if (k == 30) { Pose(6, 4, 0); Step(0); }
                     if (questDlg != null && k > 30) System.IO.File.AppendAllText(logPath, "QUEEN-AFTER shut dialog: " + questDlg.title + Environment.NewLine);
                     // Only dialogs pending with 1 are answered here.
-                    if (state == State.Script && sh != null && sh.Pending == 1) { sh.KeyAnswer = 141; sh.Release(); }
+                    if (state == State.Script && scriptHost != null && scriptHost.Pending == 1) { scriptHost.KeyAnswer = 141; scriptHost.Release(); }
                     if (scriptFinishing) FinishScript();
                 }
                 // The aftermath variant never runs the walking pass below.
@@ -226,13 +226,13 @@ namespace DragonWars
                     yield return ShotTo("E:/Unity/DragonWars/Tour/queen_" + k.ToString("00") + ".png");
                 if (k % 3 == 0)
                     File.AppendAllText(logPath, "QUEEN " + k + " hallOn " + hallOn + " kind " + hallKind + " cine " + hallCine + " state " + state + " pending "
-                        + (sh != null ? sh.Pending : -9) + " map " + map.id + " at " + gx + "," + gy + " fps " + (1f / Mathf.Max(0.001f, Time.unscaledDeltaTime)).ToString("0")
-                        + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
+                        + (scriptHost != null ? scriptHost.Pending : -9) + " map " + map.id + " at " + gx + "," + gy + " fps " + (1f / Mathf.Max(0.001f, Time.unscaledDeltaTime)).ToString("0")
+                        + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
                 if (hallCine) continue;
                 if (scriptFinishing && k > 6) { FinishScript(); continue; }
-                if (sh != null && state == State.Script && sh.Pending != 0 && k > 6)
+                if (scriptHost != null && state == State.Script && scriptHost.Pending != 0 && k > 6)
                 {
-                    sh.KeyAnswer = 141; sh.Release();
+                    scriptHost.KeyAnswer = 141; scriptHost.Release();
                 }
                 if (state == State.Combat)
                 {
@@ -312,13 +312,13 @@ namespace DragonWars
                 if (!System.IO.File.Exists("E:/Unity/DragonWars/Tour/noshots"))
                     yield return ShotTo("E:/Unity/DragonWars/Tour/gem_" + k.ToString("000") + ".png");
                 if (k % 4 == 0) System.IO.File.AppendAllText(logPath, "GEM " + k + " hallOn " + hallOn + " kind " + hallKind
-                    + " beat " + gemBeat + " state " + state + " pending " + (sh != null ? sh.Pending : -9) + Environment.NewLine);
+                    + " beat " + gemBeat + " state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9) + Environment.NewLine);
                 // The exit test runs before any answer and never before tick 9.
                 if (state == State.Explore && !hallOn && k > 8) break;
-                if (state == State.Script && sh != null && sh.Pending != 0)
+                if (state == State.Script && scriptHost != null && scriptHost.Pending != 0)
                 {
                     // Dialogs are answered only while no hall is showing.
-                    if (!hallOn) { sh.KeyAnswer = 141; sh.Release(); }
+                    if (!hallOn) { scriptHost.KeyAnswer = 141; scriptHost.Release(); }
                 }
                 // A finishing script is completed unless a hall of kind 6 is showing.
                 if (scriptFinishing && (!hallOn || hallKind != 6)) FinishScript();
@@ -327,14 +327,14 @@ namespace DragonWars
             for (int k = 0; k < 14; k++)
             {
                 File.AppendAllText(logPath, "GEM-AFTER " + k + " map " + (map != null ? map.id : -1) + " at " + gx + "," + gy
-                    + " dir " + dir + " state " + state + " pending " + (sh != null ? sh.Pending : -9)
+                    + " dir " + dir + " state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
                     + " slain " + namtarSlain + " remains " + HasRemains() + " final " + QuestStage("final")
                     + " arena " + arenaOn + " hall " + hallOn + " foes " + foes.Count
-                    + " text: " + (sh != null ? sh.Snapshot().Replace('\n', ' ') : "") + Environment.NewLine);
+                    + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', ' ') : "") + Environment.NewLine);
                 yield return ShotTo("E:/Unity/DragonWars/Tour/gemafter_" + k.ToString("00") + ".png");
                 if (state == State.Combat) break;
                 // a pending dialog gets a key, otherwise step
-                if (state == State.Script && sh != null && sh.Pending > 0) { sh.KeyAnswer = 141; sh.Release(); }
+                if (state == State.Script && scriptHost != null && scriptHost.Pending > 0) { scriptHost.KeyAnswer = 141; scriptHost.Release(); }
                 else if (scriptFinishing) FinishScript();
                 else if (state == State.Explore && k >= 1) Step(2);
                 yield return new WaitForSecondsRealtime(1.5f);
@@ -356,10 +356,10 @@ namespace DragonWars
                     if (ScriptRunning) ScriptFightOver(true);
                     else state = State.Explore;
                 }
-                else if (state == State.Script && sh != null && sh.Pending > 0)
+                else if (state == State.Script && scriptHost != null && scriptHost.Pending > 0)
                 {
-                    File.AppendAllText(logPath, "GEM-PAGE " + sh.Snapshot().Replace('\n', ' ') + Environment.NewLine);
-                    sh.KeyAnswer = 141; sh.Release();
+                    File.AppendAllText(logPath, "GEM-PAGE " + scriptHost.Snapshot().Replace('\n', ' ') + Environment.NewLine);
+                    scriptHost.KeyAnswer = 141; scriptHost.Release();
                 }
                 else if (scriptFinishing) FinishScript();
                 // Stops when the party leaves the final battle map, or once exploring resumes

@@ -91,15 +91,15 @@ namespace DragonWars
                     yield return new WaitForSecondsRealtime(0.9f);
                     // A prompt is answered only while a script is actually waiting. Otherwise the
                     // tick just passes.
-                    if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
+                    if (state == Game.State.Script && scriptHost != null && scriptHost.Pending != ScriptHost.None)
                     {
-                        File.AppendAllText(logPath, "stairs88 t" + trial + " asks (pending " + sh.Pending + "): "
-                            + sh.Snapshot().Replace("\n", " | ") + Environment.NewLine);
-                        if (sh.Pending == ScriptHost.YesNoReq)
-                            sh.YesAnswer = true;
+                        File.AppendAllText(logPath, "stairs88 t" + trial + " asks (pending " + scriptHost.Pending + "): "
+                            + scriptHost.Snapshot().Replace("\n", " | ") + Environment.NewLine);
+                        if (scriptHost.Pending == ScriptHost.YesNoReq)
+                            scriptHost.YesAnswer = true;
                         else
-                            sh.KeyAnswer = '\x8d';
-                        sh.Release();
+                            scriptHost.KeyAnswer = '\x8d';
+                        scriptHost.Release();
                     }
                 }
                 // When the message log is empty, an empty string is logged in its place.
@@ -128,11 +128,11 @@ namespace DragonWars
             for (int i = 0; i < 10; i++)
             {
                 yield return new WaitForSecondsRealtime(0.9f);
-                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
+                if (state == Game.State.Script && scriptHost != null && scriptHost.Pending != ScriptHost.None)
                 {
-                    File.AppendAllText(logPath, "stairs88 walk asks: " + sh.Snapshot().Replace("\n", " | ") + Environment.NewLine);
-                    if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = true; else sh.KeyAnswer = '\x8d';
-                    sh.Release();
+                    File.AppendAllText(logPath, "stairs88 walk asks: " + scriptHost.Snapshot().Replace("\n", " | ") + Environment.NewLine);
+                    if (scriptHost.Pending == ScriptHost.YesNoReq) scriptHost.YesAnswer = true; else scriptHost.KeyAnswer = '\x8d';
+                    scriptHost.Release();
                 }
             }
             File.AppendAllText(logPath, "stairs88 walk end: map " + map.id + " cell " + gx + "," + gy + " state " + state + " last message: " + (log.Count > 0 ? log[log.Count - 1] : "") + Environment.NewLine);
@@ -162,14 +162,14 @@ namespace DragonWars
                 yield return new WaitForSecondsRealtime(0.9f);
                 // Before a body has been put, idle ticks are skipped and waiting goes on. After
                 // the put, the first idle tick ends the loop early.
-                if (state != Game.State.Script || sh == null || sh.Pending == ScriptHost.None) { if (put) break; else continue; }
-                string snap = sh.Snapshot();
+                if (state != Game.State.Script || scriptHost == null || scriptHost.Pending == ScriptHost.None) { if (put) break; else continue; }
+                string snap = scriptHost.Snapshot();
                 File.AppendAllText(logPath, "putbody88 menu: " + snap.Replace("\n", " | ") + Environment.NewLine);
-                if (sh.Pending == ScriptHost.Key)
+                if (scriptHost.Pending == ScriptHost.Key)
                 {
                     if (snap.Contains("Who puts"))
                     {
-                        sh.KeyAnswer = '\xb1'; // the first hero
+                        scriptHost.KeyAnswer = '\xb1'; // the first hero
                     }
                     else if (snap.Contains("puts in what"))
                     {
@@ -179,25 +179,25 @@ namespace DragonWars
                         // The key sent is that letter with its high bit set. For example, a match
                         // on "C) Dead Body" gives 0x80 | 0x43 = 0xC3. With no match, the fallback
                         // key is sent and put is still set.
-                        sh.KeyAnswer = m.Success ? (char)(0x80 | m.Groups[1].Value[0]) : '\x9b';
+                        scriptHost.KeyAnswer = m.Success ? (char)(0x80 | m.Groups[1].Value[0]) : '\x9b';
                         put = true;
                     }
                     else if (snap.Contains("A chest") || snap.Contains("An empty chest"))
                     {
                         // The chest menu gets one key before the body is put and a different one
                         // after.
-                        sh.KeyAnswer = put ? '\xc4' : '\xc2';
+                        scriptHost.KeyAnswer = put ? '\xc4' : '\xc2';
                     }
                     else
                     {
-                        sh.KeyAnswer = '\x9b';
+                        scriptHost.KeyAnswer = '\x9b';
                     }
                 }
-                else if (sh.Pending == ScriptHost.YesNoReq)
-                    sh.YesAnswer = true;
+                else if (scriptHost.Pending == ScriptHost.YesNoReq)
+                    scriptHost.YesAnswer = true;
                 else
-                    sh.KeyAnswer = '\x8d';
-                sh.Release();
+                    scriptHost.KeyAnswer = '\x8d';
+                scriptHost.Release();
             }
             yield return new WaitForSecondsRealtime(1f);
             int bodiesLeft = 0;
@@ -215,11 +215,11 @@ namespace DragonWars
             for (int i = 0; i < 10; i++)
             {
                 yield return new WaitForSecondsRealtime(0.9f);
-                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
+                if (state == Game.State.Script && scriptHost != null && scriptHost.Pending != ScriptHost.None)
                 {
-                    File.AppendAllText(logPath, "putbody88 passage asks: " + sh.Snapshot().Replace("\n", " | ") + Environment.NewLine);
-                    if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = true; else sh.KeyAnswer = '\x8d';
-                    sh.Release();
+                    File.AppendAllText(logPath, "putbody88 passage asks: " + scriptHost.Snapshot().Replace("\n", " | ") + Environment.NewLine);
+                    if (scriptHost.Pending == ScriptHost.YesNoReq) scriptHost.YesAnswer = true; else scriptHost.KeyAnswer = '\x8d';
+                    scriptHost.Release();
                 }
             }
             File.AppendAllText(logPath, "putbody88 end: map " + map.id + " cell " + gx + "," + gy + " state " + state + " last message: " + (log.Count > 0 ? log[log.Count - 1] : "") + Environment.NewLine);
@@ -284,13 +284,13 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(0.8f);
             for (int i = 0; i < 6; i++)
             {
-                if (state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None)
+                if (state == Game.State.Script && scriptHost != null && scriptHost.Pending != ScriptHost.None)
                 {
                     // Both answers are set so that either kind of pending prompt is covered by one
                     // Release.
-                    sh.KeyAnswer = '\x8d';  // proceed
-                    sh.YesAnswer = true;
-                    sh.Release();
+                    scriptHost.KeyAnswer = '\x8d';  // proceed
+                    scriptHost.YesAnswer = true;
+                    scriptHost.Release();
                 }
                 else if (state == Game.State.Explore)
                 {
@@ -357,17 +357,17 @@ namespace DragonWars
                 {
                     // Polls every 0.1 s for up to about 4 s, stopping early once a script prompt
                     // is pending.
-                    for (float t = 0f; t < 4f && !(state == Game.State.Script && sh != null && sh.Pending != ScriptHost.None); t += 0.1f)
+                    for (float t = 0f; t < 4f && !(state == Game.State.Script && scriptHost != null && scriptHost.Pending != ScriptHost.None); t += 0.1f)
                         yield return new WaitForSecondsRealtime(0.1f);
-                    File.AppendAllText(logPath, "chest88 t" + trial + " step " + step + " state " + state + " pending " + (sh != null ? sh.Pending : -9)
-                        + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
+                    File.AppendAllText(logPath, "chest88 t" + trial + " step " + step + " state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
+                        + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "") + Environment.NewLine);
                     // When no prompt appeared within the wait, the remaining steps of this trial
                     // are skipped.
-                    if (sh == null || sh.Pending == ScriptHost.None) break;
-                    if (sh.Pending == ScriptHost.Key) sh.KeyAnswer = '\xc1';
-                    else if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = true;
-                    else sh.KeyAnswer = '\x8d';
-                    sh.Release();
+                    if (scriptHost == null || scriptHost.Pending == ScriptHost.None) break;
+                    if (scriptHost.Pending == ScriptHost.Key) scriptHost.KeyAnswer = '\xc1';
+                    else if (scriptHost.Pending == ScriptHost.YesNoReq) scriptHost.YesAnswer = true;
+                    else scriptHost.KeyAnswer = '\x8d';
+                    scriptHost.Release();
                     yield return new WaitForSecondsRealtime(0.8f);
                 }
                 yield return new WaitForSecondsRealtime(1f);

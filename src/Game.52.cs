@@ -92,13 +92,13 @@ namespace DragonWars
             {
                 Step(dir);
                 // Up to about 8 s for the step to start a film, then up to 100 s for it to end.
-                // Pending is logged as -1 when sh is null.
+                // Pending is logged as -1 when scriptHost is null.
                 float tw = 0f; while (tw < 8f && !filmOn) { yield return new WaitForSecondsRealtime(0.1f); tw += 0.1f; }
-                File.AppendAllText(logPath, "viewat step: at " + gx + "," + gy + " state " + state + " film " + (filmOn ? filmName : "none") + " script pending " + (sh != null ? sh.Pending : -1) + Environment.NewLine);
+                File.AppendAllText(logPath, "viewat step: at " + gx + "," + gy + " state " + state + " film " + (filmOn ? filmName : "none") + " script pending " + (scriptHost != null ? scriptHost.Pending : -1) + Environment.NewLine);
                 float t0 = Time.unscaledTime;
                 while (filmOn && Time.unscaledTime - t0 < 100f) yield return null;
                 yield return new WaitForSecondsRealtime(1.5f);
-                File.AppendAllText(logPath, "viewat step: after " + (Time.unscaledTime - t0).ToString("0") + " s film " + filmOn + " state " + state + " script pending " + (sh != null ? sh.Pending : -1) + " text [" + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "") + "]" + Environment.NewLine);
+                File.AppendAllText(logPath, "viewat step: after " + (Time.unscaledTime - t0).ToString("0") + " s film " + filmOn + " state " + state + " script pending " + (scriptHost != null ? scriptHost.Pending : -1) + " text [" + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "") + "]" + Environment.NewLine);
                 yield return ShotTo("E:/Unity/DragonWars/Tour/viewat" + tag + "_after.png");
             }
         }

@@ -113,9 +113,9 @@ namespace DragonWars
                         // autoFight is set on every combat frame so the fight resolves without
                         // input.
                         if (state == State.Combat) { sawCombat = true; autoFight = true; }
-                        else if (sawCombat && state == State.Script && sh != null
+                        else if (sawCombat && state == State.Script && scriptHost != null
                                  && !ScriptWindowHidden()
-                                 && sh.Title.Length == 0 && sh.Snapshot().Trim().Length == 0)
+                                 && scriptHost.Title.Length == 0 && scriptHost.Snapshot().Trim().Length == 0)
                         {
                             // The message box has emptied but has not been
                             // taken down: this is the gap the user sees

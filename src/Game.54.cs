@@ -262,7 +262,7 @@ namespace DragonWars
                 for (int step = 0; step < 9; step++)
                 {
                     // Polls in 0.1 s steps for up to 4 s until a script prompt is waiting.
-                    for (float t = 0; t < 4f && !(state == State.Script && sh != null && sh.Pending != 0); t += 0.1f)
+                    for (float t = 0; t < 4f && !(state == State.Script && scriptHost != null && scriptHost.Pending != 0); t += 0.1f)
                     {
                         yield return new WaitForSecondsRealtime(0.1f);
                     }
@@ -270,25 +270,25 @@ namespace DragonWars
                     File.AppendAllText(
                         logPath,
                         "  step " + step + " state " + state + " pending "
-                        + (sh != null ? sh.Pending : -9) + " text: "
-                        + ((state == State.Script && sh != null)
-                            ? sh.Snapshot().Replace("\n", " | ")
+                        + (scriptHost != null ? scriptHost.Pending : -9) + " text: "
+                        + ((state == State.Script && scriptHost != null)
+                            ? scriptHost.Snapshot().Replace("\n", " | ")
                             : "-")
                         + Environment.NewLine);
                     yield return ShotTo(TourDir + mid + "_heal_" + step + ".png");
                     // No pending prompt means the script has finished or never started.
-                    if (sh == null || sh.Pending == 0)
+                    if (scriptHost == null || scriptHost.Pending == 0)
                     {
                         break;
                     }
 
                     // Pending 3 takes a key, 2 takes a yes/no, and anything else gets 0x8d.
-                    if (sh.Pending == 3)
+                    if (scriptHost.Pending == 3)
                     {
                         // the first menu's first option, whatever it is called
                         var m = System.Text.RegularExpressions.Regex.Match(
-                            sh.Snapshot(), @"(?m)^\s*([A-Za-z0-9])\)\s");
-                        var items = sh.Snapshot().Split('\n');
+                            scriptHost.Snapshot(), @"(?m)^\s*([A-Za-z0-9])\)\s");
+                        var items = scriptHost.Snapshot().Split('\n');
                         int blank = Array.FindIndex(
                             items, l => l.Trim().Length == 0);
                         // otherwise the first line after the first blank one
@@ -298,7 +298,7 @@ namespace DragonWars
                                  && l.Trim().Length > 0);
                         // Letters are sent with the high bit set: "a) ..." sends 0x80 | 'A' =
                         // 0xC1. From step 4 on, 0x9b is sent in place of any chosen option.
-                        sh.KeyAnswer = step >= 4
+                        scriptHost.KeyAnswer = step >= 4
                             ? 0x9b
                             : (m.Success
                                    ? 0x80 | char.ToUpperInvariant(
@@ -309,19 +309,19 @@ namespace DragonWars
                                                nonGold.Trim()[0])
                                          : 0x8d));
                     }
-                    else if (sh.Pending == 2)
+                    else if (scriptHost.Pending == 2)
                     {
                         // Yes/no prompts are always answered yes.
-                        sh.YesAnswer = true;
+                        scriptHost.YesAnswer = true;
                     }
                     else
                     {
-                        sh.KeyAnswer = 0x8d;
+                        scriptHost.KeyAnswer = 0x8d;
                     }
 
                     // Release hands the stored answer back to the waiting script; the answer must
                     // be set first.
-                    sh.Release();
+                    scriptHost.Release();
                     yield return new WaitForSecondsRealtime(0.8f);
                 }
                 // Lets the last answer take effect before health and gold are logged again.
@@ -375,15 +375,15 @@ namespace DragonWars
             for (int step = 0; step < 11; step++)
             {
                 // give the script time to reach its next read
-                for (float t = 0; t < 4f && !(state == State.Script && sh != null && sh.Pending != 0); t += 0.1f)
+                for (float t = 0; t < 4f && !(state == State.Script && scriptHost != null && scriptHost.Pending != 0); t += 0.1f)
                 {
                     yield return new WaitForSecondsRealtime(0.1f);
                 }
                 File.AppendAllText(
                     logPath,
-                    "shop step " + step + " pending " + (sh != null ? sh.Pending : -9)
-                    + " title '" + (sh != null ? sh.Title : "") + "' text: "
-                    + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "-")
+                    "shop step " + step + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
+                    + " title '" + (scriptHost != null ? scriptHost.Title : "") + "' text: "
+                    + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "-")
                     + Environment.NewLine);
                 yield return ShotTo(TourDir + "71_shop_" + step + ".png");
                 // Logging party[0]'s items after every step shows when a purchase lands.
@@ -391,17 +391,17 @@ namespace DragonWars
                     logPath,
                     "  gold " + gold + " T-Rex items: "
                     + string.Join(",", party[0].items.ConvertAll(i => i.name)) + Environment.NewLine);
-                if (sh == null || sh.Pending == 0)
+                if (scriptHost == null || scriptHost.Pending == 0)
                 {
                     break;
                 }
 
                 // One fixed key per step: 177, 194, 193, 193, then 155 for every later step.
-                sh.KeyAnswer = step == 0 ? 177
+                scriptHost.KeyAnswer = step == 0 ? 177
                                : (step == 1 ? 194
                                             : (step == 2 ? 193
                                                          : (step == 3 ? 193 : 155)));
-                sh.Release();
+                scriptHost.Release();
                 yield return new WaitForSecondsRealtime(0.6f);
             }
         }
@@ -474,24 +474,24 @@ namespace DragonWars
                         float t = 0;
                         // Waits up to 6 s for a key menu (Pending 3); other prompt kinds do not
                         // end the wait.
-                        while (t < 6f && !(state == State.Script && sh != null && sh.Pending == 3))
+                        while (t < 6f && !(state == State.Script && scriptHost != null && scriptHost.Pending == 3))
                         {
                             yield return new WaitForSecondsRealtime(0.1f);
                             t += 0.1f;
                         }
                     }
                     // Without a menu the dock is logged with its state and text and abandoned.
-                    if (sh == null || sh.Pending != 3)
+                    if (scriptHost == null || scriptHost.Pending != 3)
                     {
                         File.AppendAllText(
                             logPath,
-                            "  no menu (state " + state + " pending " + (sh != null ? sh.Pending : -9)
-                            + " running " + ScriptRunning + " text: " + (sh != null ? sh.Snapshot().Replace('\n', '|') : "") + ")"
+                            "  no menu (state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
+                            + " running " + ScriptRunning + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', '|') : "") + ")"
                             + Environment.NewLine);
                         break;
                     }
 
-                    string menu = sh.Snapshot();
+                    string menu = scriptHost.Snapshot();
                     // Option letters are read only on the first pass and reused by later passes.
                     if (pass == 0)
                     {
@@ -536,17 +536,17 @@ namespace DragonWars
                     }
 
                     char key = letters[pass];
-                    sh.KeyAnswer = 0x80 | key;
-                    sh.Release();
+                    scriptHost.KeyAnswer = 0x80 | key;
+                    scriptHost.Release();
                     yield return new WaitForSecondsRealtime(2.5f);
                     // let any follow-up prompt resolve (declines, returns)
-                    for (int extra = 0; extra < 4 && state == State.Script && sh != null && sh.Pending != 0; extra++)
+                    for (int extra = 0; extra < 4 && state == State.Script && scriptHost != null && scriptHost.Pending != 0; extra++)
                     {
                         // The kind of the follow-up prompt is not checked, so both a key and a yes
                         // answer are set before each release.
-                        sh.KeyAnswer = 0x8d;
-                        sh.YesAnswer = true;
-                        sh.Release();
+                        scriptHost.KeyAnswer = 0x8d;
+                        scriptHost.YesAnswer = true;
+                        scriptHost.Release();
                         yield return new WaitForSecondsRealtime(1f);
                     }
                     // Logs where the option left the party: map, square and facing.
@@ -643,22 +643,22 @@ namespace DragonWars
                     }
                     {
                         float t = 0;
-                        while (t < 6f && !(state == State.Script && sh != null && sh.Pending == 3))
+                        while (t < 6f && !(state == State.Script && scriptHost != null && scriptHost.Pending == 3))
                         {
                             yield return new WaitForSecondsRealtime(0.1f);
                             t += 0.1f;
                         }
                     }
-                    if (sh == null || sh.Pending != 3)
+                    if (scriptHost == null || scriptHost.Pending != 3)
                     {
                         File.AppendAllText(
                             logPath,
-                            "  no menu (state " + state + " pending " + (sh != null ? sh.Pending : -9)
-                            + " running " + ScriptRunning + " text: " + (sh != null ? sh.Snapshot().Replace('\n', '|') : "") + ")"
+                            "  no menu (state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
+                            + " running " + ScriptRunning + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', '|') : "") + ")"
                             + Environment.NewLine);
                         break;
                     }
-                    string menu = sh.Snapshot();
+                    string menu = scriptHost.Snapshot();
                     if (pass == 0)
                     {
                         File.AppendAllText(
@@ -692,14 +692,14 @@ namespace DragonWars
                     char key = letters[pass];
                     // The flag's letter replaces the parsed one.
                     if (om.Success) key = om.Groups[1].Value[0];
-                    sh.KeyAnswer = 0x80 | key;
-                    sh.Release();
+                    scriptHost.KeyAnswer = 0x80 | key;
+                    scriptHost.Release();
                     yield return new WaitForSecondsRealtime(2.5f);
-                    for (int extra = 0; extra < 4 && state == State.Script && sh != null && sh.Pending != 0; extra++)
+                    for (int extra = 0; extra < 4 && state == State.Script && scriptHost != null && scriptHost.Pending != 0; extra++)
                     {
-                        sh.KeyAnswer = 0x8d;
-                        sh.YesAnswer = true;
-                        sh.Release();
+                        scriptHost.KeyAnswer = 0x8d;
+                        scriptHost.YesAnswer = true;
+                        scriptHost.Release();
                         yield return new WaitForSecondsRealtime(1f);
                     }
                     // Ship places on the landing map are added as new docks.
@@ -746,7 +746,7 @@ namespace DragonWars
                             WalkTo(back, false);
                             float t = 0;
                             // Waits up to 8 s for any pending prompt, not only a key menu.
-                            while (t < 8f && !(state == State.Script && sh != null && sh.Pending != 0))
+                            while (t < 8f && !(state == State.Script && scriptHost != null && scriptHost.Pending != 0))
                             {
                                 yield return new WaitForSecondsRealtime(0.1f);
                                 t += 0.1f;
@@ -754,8 +754,8 @@ namespace DragonWars
                             File.AppendAllText(
                                 logPath,
                                 "    walk back onto ship at " + back.x + "," + back.y + " -> state " + state
-                                + " pending " + (sh != null ? sh.Pending : -9) + " text: "
-                                + (sh != null ? sh.Snapshot().Replace('\n', '|') : "") + Environment.NewLine);
+                                + " pending " + (scriptHost != null ? scriptHost.Pending : -9) + " text: "
+                                + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', '|') : "") + Environment.NewLine);
                         }
                         else
                         {

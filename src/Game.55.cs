@@ -69,24 +69,24 @@ namespace DragonWars {
                     // never trust that the script is waiting: a wait in the
                     // middle of it answers within the second, and a pending
                     // left standing for anything longer is the question.
-                    for (float t = 0; t < 4f && state == State.Script && (sh == null || sh.Pending == 0); t += 0.1f)
+                    for (float t = 0; t < 4f && state == State.Script && (scriptHost == null || scriptHost.Pending == 0); t += 0.1f)
                         yield return new WaitForSecondsRealtime(0.1f);
                     // leave when the script has ended, or when 4 s passed and still nothing is
                     // pending.
-                    if (state != State.Script || sh == null || sh.Pending == 0) break;
+                    if (state != State.Script || scriptHost == null || scriptHost.Pending == 0) break;
                     // only a pick prompt whose text holds "Ask for volunteers" counts as reached;
                     // every other prompt is answered and released.
-                    if (sh.Pending == ScriptHost.MenuReq && sh.Snapshot().Contains("Ask for volunteers")) {
+                    if (scriptHost.Pending == ScriptHost.MenuReq && scriptHost.Snapshot().Contains("Ask for volunteers")) {
                         yield return new WaitForSecondsRealtime(0.3f);
                         result = "VOLUNTEER MENU up=" + TavernMenuUp() + " party " + party.Length;
                         break;
-                    } else if (sh.Pending == ScriptHost.MenuReq)
-                        sh.KeyAnswer = 155;   // the first choice of the prompt's list
-                    else if (sh.Pending == ScriptHost.YesNoReq)
-                        sh.YesAnswer = false;
+                    } else if (scriptHost.Pending == ScriptHost.MenuReq)
+                        scriptHost.KeyAnswer = 155;   // the first choice of the prompt's list
+                    else if (scriptHost.Pending == ScriptHost.YesNoReq)
+                        scriptHost.YesAnswer = false;
                     else
-                        sh.KeyAnswer = 141;   // Esc over a key menu
-                    sh.Release();
+                        scriptHost.KeyAnswer = 141;   // Esc over a key menu
+                    scriptHost.Release();
                     yield return new WaitForSecondsRealtime(0.5f);
                 }
                 // result keeps "script ended" both when the script ended and when all 14 answers

@@ -158,11 +158,11 @@ namespace DragonWars {
                 heroIndex < party.Length && slot >= 0 && slot < party[heroIndex].items.Count &&
                 party[heroIndex].items[slot].name != null && party[heroIndex].items[slot].name.StartsWith("Silver K");
             StartScript(() => vm.RunTriggers());
-            Debug.Log("[Use] script " + (ScriptRunning ? "waiting on the player" : "finished") + ", state " + state + ", spoke " + sh.Spoke +
+            Debug.Log("[Use] script " + (ScriptRunning ? "waiting on the player" : "finished") + ", state " + state + ", spoke " + scriptHost.Spoke +
                 ", irkallaScript " + irkallaScript + ", flag 106 " + QuestBit(vm.R, 106));
             // "Nothing happens" is said only if the script left the state alone, is not waiting,
             // and said nothing.
-            if (state == State.Explore && !ScriptRunning && !sh.Spoke) {
+            if (state == State.Explore && !ScriptRunning && !scriptHost.Spoke) {
                 if (feedDue && !hallIsNergal) {
                     LeaveArena();
                 }
@@ -201,7 +201,7 @@ namespace DragonWars {
             scriptPlace = null;
             scriptArmedBefore = vm.R[62];
             StartScript(() => vm.RunTriggers());
-            if (state == State.Explore && !ScriptRunning && !sh.Spoke) {
+            if (state == State.Explore && !ScriptRunning && !scriptHost.Spoke) {
                 Say(h.name + " tries " + names[attr] + " here, but there is nothing for it to work on.");
             }
         }
@@ -226,7 +226,7 @@ namespace DragonWars {
             scriptPlace = null;
             scriptArmedBefore = vm.R[62];
             StartScript(() => vm.RunTriggers());
-            if (state == State.Explore && !ScriptRunning && !sh.Spoke) {
+            if (state == State.Explore && !ScriptRunning && !scriptHost.Spoke) {
                 Say(pass ? h.name + " tries " + Rules.SkillName(s) + " here, but it has no effect." : h.name + " tries " + Rules.SkillName(s) + " here, without luck. Try again.");
             }
         }
@@ -338,7 +338,7 @@ namespace DragonWars {
                     " state=" + state + " map=" + (map != null ? map.id : -1) +
                     " hall=" + hallOn + "/" + hallKind + " arena=" + arenaOn + " cine=" + arenaCine +
                     " film=" + filmOn + " beat=" + beatOpenFlag +
-                    " dlg=" + (questDlg != null) + " script=" + (sh != null ? sh.Pending.ToString() : "-") +
+                    " dlg=" + (questDlg != null) + " script=" + (scriptHost != null ? scriptHost.Pending.ToString() : "-") +
                     " pit=" + pitOn +
                     " credits=" + creditsOpen + " foes=" + foes.Count);
             }

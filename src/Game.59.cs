@@ -82,8 +82,8 @@ namespace DragonWars
                 " cam " + cam.transform.position.ToString("0.0") + " target " + targetPos.ToString("0.0") +
                 " eye " + EyePos(gx, gy).ToString("0.0") + " dungeon " + (dungeon != null && dungeon.activeSelf) +
                 " f10 " + vm.GetFlag(10, 153) + " f11 " + vm.GetFlag(11, 153) +
-                " pending " + (sh != null ? sh.Pending : -9) +
-                " text [" + (sh != null ? sh.Snapshot().Replace('\n', '|') : "") + "]";
+                " pending " + (scriptHost != null ? scriptHost.Pending : -9) +
+                " text [" + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', '|') : "") + "]";
         }
 
         internal static Item MakeItem(string n, bool armor, int ac, bool scroll)

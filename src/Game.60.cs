@@ -18,9 +18,9 @@ namespace DragonWars
             while (t < secs)
             {
                 yield return new WaitForSecondsRealtime(0.25f);
-                if (state == State.Script && sh != null && sh.Pending != 0 && sh.Pending != 2)
+                if (state == State.Script && scriptHost != null && scriptHost.Pending != 0 && scriptHost.Pending != 2)
                 {
-                    sh.KeyAnswer = 141; sh.Release();
+                    scriptHost.KeyAnswer = 141; scriptHost.Release();
                 }
                 else if (state == State.Script && scriptFinishing)
                 {
@@ -35,13 +35,13 @@ namespace DragonWars
 
         /// <summary>
         /// Builds one log entry. Newlines in the text snapshot become '|' so each entry stays on a
-        /// single line. An empty log or a null sh gives empty brackets.
+        /// single line. An empty log or a null scriptHost gives empty brackets.
         /// </summary>
         string SealState(string tag)
         {
             return "sealrun " + tag + ": map " + map.id + " at " + gx + "," + gy + " dir " + dir + " state " + state
                 + " film " + (filmOn ? filmName : "none") + " boots " + PartyHolds("Golden Boots") + " f86 " + vm.GetFlag(86, 153)
-                + " last [" + (log.Count > 0 ? log[log.Count - 1] : "") + "] text [" + (sh != null ? sh.Snapshot().Replace('\n', '|') : "") + "]";
+                + " last [" + (log.Count > 0 ? log[log.Count - 1] : "") + "] text [" + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', '|') : "") + "]";
         }
 
         /// <summary>
@@ -54,9 +54,9 @@ namespace DragonWars
             while (t < secs)
             {
                 yield return new WaitForSecondsRealtime(0.25f);
-                if (state == State.Script && sh != null && sh.Pending != 0 && !filmOn)
+                if (state == State.Script && scriptHost != null && scriptHost.Pending != 0 && !filmOn)
                 {
-                    sh.KeyAnswer = 141; sh.Release();
+                    scriptHost.KeyAnswer = 141; scriptHost.Release();
                 }
                 t += 0.25f;
             }

@@ -323,23 +323,23 @@ namespace DragonWars
 
             private bool ScriptWait(Game game)
             {
-                // This reduces to: still in Script state with no prompt pending, or no sh at all.
+                // This reduces to: still in Script state with no prompt pending, or no scriptHost at all.
                 // It waits up to 4 seconds for a prompt.
-                if (waited < 4f && ((game.state != State.Script || game.sh == null || game.sh.Pending == 0) && game.state == State.Script))
+                if (waited < 4f && ((game.state != State.Script || game.scriptHost == null || game.scriptHost.Pending == 0) && game.state == State.Script))
                 {
                     current = new WaitForSecondsRealtime(0.1f);
                     step = 17;
                     return true;
                 }
                 // Leaving Script state, or still having no prompt after the wait, ends the run.
-                if (game.state != State.Script || game.sh == null || game.sh.Pending == 0)
+                if (game.state != State.Script || game.scriptHost == null || game.scriptHost.Pending == 0)
                 {
                     return EndScript(game);
                 }
-                snapshot = game.sh.Snapshot();
+                snapshot = game.scriptHost.Snapshot();
                 // Once the volunteers choice has been sent, the next Pending 3 prompt is logged
                 // and captured, and the script is then ended rather than answered.
-                if (volunteersSent && game.sh.Pending == 3)
+                if (volunteersSent && game.scriptHost.Pending == 3)
                 {
                     current = new WaitForSecondsRealtime(0.4f);
                     step = 18;
@@ -347,25 +347,25 @@ namespace DragonWars
                 }
                 // Prompts are told apart by Pending and, for 3, by the snapshot text. Pending 2 is
                 // always answered no.
-                if (game.sh.Pending == 3 && snapshot.Contains("Ask for volunteers"))
+                if (game.scriptHost.Pending == 3 && snapshot.Contains("Ask for volunteers"))
                 {
-                    game.sh.KeyAnswer = 193;
+                    game.scriptHost.KeyAnswer = 193;
                     volunteersSent = true;
                 }
-                else if (game.sh.Pending == 3)
+                else if (game.scriptHost.Pending == 3)
                 {
-                    game.sh.KeyAnswer = 155;
+                    game.scriptHost.KeyAnswer = 155;
                 }
-                else if (game.sh.Pending == 2)
+                else if (game.scriptHost.Pending == 2)
                 {
-                    game.sh.YesAnswer = false;
+                    game.scriptHost.YesAnswer = false;
                 }
                 else
                 {
-                    game.sh.KeyAnswer = 141;
+                    game.scriptHost.KeyAnswer = 141;
                 }
                 // The answer is set before Release so the script resumes with it.
-                game.sh.Release();
+                game.scriptHost.Release();
                 current = new WaitForSecondsRealtime(0.5f);
                 step = 20;
                 return true;

@@ -85,35 +85,35 @@ namespace DragonWars
                 WalkTo(at, false);
                 // Polls every 0.1 s for up to 4 s until a script waits with Pending 3. After the
                 // timeout it goes on anyway.
-                for (float t = 0f; t < 4f && (state != State.Script || sh == null || sh.Pending != 3); t += 0.1f)
+                for (float t = 0f; t < 4f && (state != State.Script || scriptHost == null || scriptHost.Pending != 3); t += 0.1f)
                     yield return new WaitForSecondsRealtime(0.1f);
 
-                string text = sh != null ? sh.Snapshot() : "";
-                File.AppendAllText(logPath, "state " + state + " pending " + (sh != null ? sh.Pending : -9)
+                string text = scriptHost != null ? scriptHost.Snapshot() : "";
+                File.AppendAllText(logPath, "state " + state + " pending " + (scriptHost != null ? scriptHost.Pending : -9)
                     + " R189 " + vm.R[189] + Environment.NewLine + text + Environment.NewLine);
                 yield return ShotTo("E:/Unity/DragonWars/Tour/80_ship_menu.png");
 
                 var choice = new { Success = true, Groups = new string[] { "", key.ToString() } };
                 if (!choice.Success) continue;
                 // The key is sent with its high bit set, e.g. 'S' (83) becomes 211.
-                sh.KeyAnswer = 128 | key;
-                sh.Release();
+                scriptHost.KeyAnswer = 128 | key;
+                scriptHost.Release();
                 yield return new WaitForSecondsRealtime(2.5f);
 
                 // Sends up to eight more answers of 141 with yes, stopping once nothing is pending
                 // or the script has ended.
-                for (int n = 0; n < 8 && state == State.Script && sh != null && sh.Pending != 0; n++)
+                for (int n = 0; n < 8 && state == State.Script && scriptHost != null && scriptHost.Pending != 0; n++)
                 {
-                    sh.KeyAnswer = 141;
-                    sh.YesAnswer = true;
-                    sh.Release();
+                    scriptHost.KeyAnswer = 141;
+                    scriptHost.YesAnswer = true;
+                    scriptHost.Release();
                     yield return new WaitForSecondsRealtime(1.5f);
                 }
                 yield return new WaitForSecondsRealtime(1f);
 
                 File.AppendAllText(logPath, "after choosing " + choice.Groups[1] + ": R189 " + vm.R[189]
                     + " state " + state + " map " + map.id + " at " + gx + "," + gy
-                    + " text: " + (sh != null ? sh.Snapshot().Replace("\n", " | ") : "-") + Environment.NewLine);
+                    + " text: " + (scriptHost != null ? scriptHost.Snapshot().Replace("\n", " | ") : "-") + Environment.NewLine);
                 yield return ShotTo("E:/Unity/DragonWars/Tour/80_ship_after_" + key + ".png");
             }
         }

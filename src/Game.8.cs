@@ -499,7 +499,7 @@ public static bool ChestListEmpty(DragonWars.Vm.DwVm v, DragonWars.Vm.DwData dat
 /// </summary>
 internal void ChestSession(int x, int y, bool spent, int ev)
 {
-    var host = sh;
+    var host = scriptHost;
     var v = vm;
     // The key is made from map and cell, so each chest position has its own stash.
     string key = map.id + ":" + x + ":" + y;

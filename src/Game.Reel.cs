@@ -43,19 +43,19 @@ namespace DragonWars
                     yield return null;
                     continue;
                 }
-                if (state == State.Script && sh != null)
+                if (state == State.Script && scriptHost != null)
                 {
-                    if (sh.Pending != ScriptHost.None && sh.Pending != ScriptHost.Fight)
+                    if (scriptHost.Pending != ScriptHost.None && scriptHost.Pending != ScriptHost.Fight)
                     {
-                        string text = sh.Snapshot();
+                        string text = scriptHost.Snapshot();
                         if (promptSince < 0f) promptSince = now;
                         if (now - promptSince >= ReelHold(text, wait))
                         {
-                            if (sh.Pending == ScriptHost.YesNoReq) sh.YesAnswer = yes == null || yes(text);
-                            else if (sh.Pending == ScriptHost.MenuReq) sh.KeyAnswer = answer != null ? answer(text) | 0x80 : 155;
-                            else if (sh.Pending == ScriptHost.Line) sh.LineAnswer = "";
-                            else sh.KeyAnswer = 141;
-                            sh.Release();
+                            if (scriptHost.Pending == ScriptHost.YesNoReq) scriptHost.YesAnswer = yes == null || yes(text);
+                            else if (scriptHost.Pending == ScriptHost.MenuReq) scriptHost.KeyAnswer = answer != null ? answer(text) | 0x80 : 155;
+                            else if (scriptHost.Pending == ScriptHost.Line) scriptHost.LineAnswer = "";
+                            else scriptHost.KeyAnswer = 141;
+                            scriptHost.Release();
                             promptSince = -1f;
                         }
                     }
@@ -63,7 +63,7 @@ namespace DragonWars
                     {
                         // The last words of a script wait for a key; they get their reading time.
                         if (promptSince < 0f) promptSince = now;
-                        if (now - promptSince >= ReelHold(sh.Snapshot(), wait)) { FinishScript(); promptSince = -1f; }
+                        if (now - promptSince >= ReelHold(scriptHost.Snapshot(), wait)) { FinishScript(); promptSince = -1f; }
                     }
                     else promptSince = -1f;
                 }

@@ -233,7 +233,7 @@ namespace DragonWars
         {
             return note + ": map " + map.id + " at " + gx + "," + gy + " dir " + dir + " state " + state
                 + " last [" + (log.Count > 0 ? log[log.Count - 1] : "") + "] text ["
-                + (sh != null ? sh.Snapshot().Replace('\n', '|') : "") + "]";
+                + (scriptHost != null ? scriptHost.Snapshot().Replace('\n', '|') : "") + "]";
         }
     }
 }

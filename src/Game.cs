@@ -547,7 +547,7 @@ namespace DragonWars
         private bool? hasSaves;
         private DwData dwData;
         private DwVm vm;
-        private ScriptHost sh;
+        private ScriptHost scriptHost;
         /// <summary>
         /// This is a separate System.Threading.Thread. Unity objects and most UnityEngine calls may
         /// only be used from the main thread, so anything this thread runs must not touch them

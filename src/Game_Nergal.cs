@@ -203,9 +203,9 @@ namespace DragonWars
             {
                 return true;
             }
-            if (!this.nergalBitten && this.sh != null && this.state == Game.State.Script)
+            if (!this.nergalBitten && this.scriptHost != null && this.state == Game.State.Script)
             {
-                string shown = this.sh.Snapshot();
+                string shown = this.scriptHost.Snapshot();
                 if (shown.Contains("Excellent, excellent"))
                 {
                     // The victim is the first hero whose trimmed, non-empty name appears in the
