@@ -7,12 +7,12 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
-        private sealed partial class mx : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class MarrowTourRun : IEnumerator<object>, IEnumerator, IDisposable
         {
-            // The step to resume at and the wait it yielded; cjc is the game.
+            // The step to resume at and the wait it yielded; owner is the game.
             private int step;
             private object current;
-            public Game cjc;
+            public Game owner;
             // The log line writer and, once the tavern is found, the tavern script's slot.
             private MarrowLog log;
             private MarrowTavernRun tavernRun;
@@ -29,7 +29,7 @@ namespace DragonWars
             public string logPath;
 
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public mx(int initialState)
+            public MarrowTourRun(int initialState)
             {
                 step = initialState;
             }
@@ -46,7 +46,7 @@ namespace DragonWars
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                Game game = cjc;
+                Game game = owner;
                 switch (step)
                 {
                     default:
@@ -55,7 +55,7 @@ namespace DragonWars
                         step = -1;
                         log = new MarrowLog();
                         log.logPath = logPath;
-                        log.game = cjc;
+                        log.game = owner;
                         int purgatory = Array.FindIndex(game.file.maps, (MapData m) => m.id == 71);
                         game.state = State.Explore;
                         game.SetPaused(paused: false);

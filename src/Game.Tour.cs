@@ -170,11 +170,11 @@ namespace DragonWars
 
         /// <summary>
         /// The tour of the quest with Marrow on map 71: the walk to him, his offer and its fight,
-        /// the reward, then the tavern's script run up to its volunteers. Its body is mx.
+        /// the reward, then the tavern's script run up to its volunteers. Its body is MarrowTourRun.
         /// </summary>
         private IEnumerator MarrowTour(string logPath)
         {
-            return new mx(0) { cjc = this, logPath = logPath };
+            return new MarrowTourRun(0) { owner = this, logPath = logPath };
         }
 
         /// <summary>Saves the next rendered frame as a PNG at path, like Shot, creating its folder.</summary>
