@@ -121,7 +121,7 @@ namespace DragonWars
             // These values differ from the ones written after saving, so the before and after
             // lines only match if the load restored them.
             gold = 123; party[0].xp = 7; party[1].name = "Renamed";
-            party[2].items.Add(Items.Random_(0f)); party[2].weapon = party[2].items[0];
+            party[2].items.Add(Items.RandomFind(0f)); party[2].weapon = party[2].items[0];
             string before = map.id + "," + gx + "," + gy + "," + dir
                 + ",gold" + gold + ",xp" + party[0].xp + "," + party[1].name + "," + party[2].items.Count + ","
                 + (party[2].weapon != null ? party[2].weapon.name : "-");

@@ -38,7 +38,7 @@ namespace DragonWars
 
             party[0].items.Clear();
             // Hero 0 now holds exactly one random item, so the use below always picks that item.
-            party[0].items.Add(Items.Random_(0f));
+            party[0].items.Add(Items.RandomFind(0f));
             File.AppendAllText(logPath, "use-here: can " + CanUseHere + " at " + gx + "," + gy
                 + " ev " + map.Byte2(gx, gy) + Environment.NewLine);
             UseItemHere(0, 0);

@@ -299,7 +299,7 @@ namespace DragonWars
 
 		private void Scavenge()
 		{
-			GiveItem(Items.Random_(0.12f));
+			GiveItem(Items.RandomFind(0.12f));
 		}
 
 		// Who wants a weapon: its damage, the hero's skill with it, and strength to spare.

@@ -53,7 +53,7 @@ namespace DragonWars
         /// Something found: a weapon, a piece of armour or a healing potion, or, with the chance
         /// magicChance, a magic thing: an Elixir, a Fire Bomb, or a Lantern with three uses.
         /// </summary>
-        public static Item Random_(float magicChance)
+        public static Item RandomFind(float magicChance)
         {
             if (Random.value < magicChance)
             {
