@@ -124,7 +124,7 @@ namespace DragonWars
             if (gemBeat == 3 && gemRetortT0 > 0f && Time.unscaledTime - gemRetortT0 < 4.4f)
             {   // The worm's answer, shown on the lower bar.
                 GUIStyle rs = new GUIStyle(gs) { fontSize = 22, fontStyle = FontStyle.Bold };
-                string retort = "NAMTAR:  Back in your hole, worm-mother! I caged your brood once and I will cage it again. Burn me, then: I have died before, and it never lasts!";
+                string retort = "NAMTAR:  " + GemRetortText;
                 float rh = rs.CalcHeight(new GUIContent(retort), w - 30f) + 22f;
                 Rect rb = new Rect(640f - w * 0.5f, 690f - rh, w, rh);
                 GUI.color = new Color(0, 0, 0, 0.6f);
