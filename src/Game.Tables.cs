@@ -449,7 +449,7 @@ namespace DragonWars
                 new Game.SeaHub { x = 29, y = 3, dock = true, menu = "Rustic", board = "board the ship at 29,3", sail = "set sail for Rustic", lx = 29, ly = 3 },
                 new Game.SeaHub { x = 22, y = 18, wood = true, menu = "King", board = "take the Gateway to the Mystic Woods at 22,18 and choose King's Island at the teleport inside (cell 7,10)", lx = 19, ly = 8 },
                 new Game.SeaHub { x = 19, y = 8, wood = true, menu = "Quag", board = "take the Gateway to the Mystic Woods at 19,8 and choose Quag at the teleport inside (cell 7,10)", lx = 22, ly = 18 },
-                new Game.SeaHub { x = FerryX, y = 12, board = "take the ferryman's boat at " + FerryX + ",12", lx = FerryLandX, ly = 20 },
+                new Game.SeaHub { x = FerryX, y = FerryY, board = "take the ferryman's boat at " + FerryX + "," + FerryY, lx = FerryLandX, ly = FerryLandY },
             };
 
             // Each triple is x, y and a third value. The third value stays within 0..3, the same
